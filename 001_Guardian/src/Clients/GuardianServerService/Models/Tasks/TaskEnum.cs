@@ -1,0 +1,21 @@
+namespace Guardian.Clients.GuardianServerService.Models.Tasks
+{
+    /// <summary>
+    /// The numbers are the task ids the server knows, so none may be renumbered.
+    /// </summary>
+    public enum TaskEnum
+    {
+        EsetUpdate = 1,
+        NetworkScan = 2,
+        SendClientInfo = 3,
+        SendLogcollector = 4,
+        SendLogs = 5,
+        DownloadLicenses = 6,
+        SyncSettings = 7,
+        SyncEsetXml = 8,
+        GetSettings = 9,
+        CheckWeeklyUpdatesByDatabase = 10,
+        CheckWeeklyUpdatesByApi = 11,
+        DownloadAwarenessData = 12,
+    }
+}

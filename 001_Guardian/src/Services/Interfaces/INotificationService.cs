@@ -1,0 +1,19 @@
+using System.ComponentModel;
+
+namespace Guardian.Services.Interfaces
+{
+    /// <summary>
+    /// A transient notice the chrome renders atop the page rather than raising a modal window.
+    /// </summary>
+    public interface INotificationService : INotifyPropertyChanged
+    {
+        string Message { get; }
+
+        bool IsVisible { get; }
+
+        /// <summary>
+        /// Shows the message without blocking, unlike a modal dialog.
+        /// </summary>
+        void Show(string message);
+    }
+}

@@ -1,0 +1,16 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Guardian.Client.Service.Processors.Interfaces;
+
+/// <summary>
+/// Synchronises the pending Advanced Policy Configuration XML with the server when there are
+/// differences.
+/// </summary>
+public interface IClientEsetXmlProcessor
+{
+    /// <summary>
+    /// The token lets shutdown stop the sync.
+    /// </summary>
+    Task SyncAndAddClientXml(CancellationToken ct = default);
+}

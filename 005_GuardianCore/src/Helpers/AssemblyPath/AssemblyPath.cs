@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace Guardian.Core.Helpers.AssemblyPath {
+    public class AssemblyPath : IAssemblyPath {
+        public string GetAssemblyDirectoryPath() {
+            // Empty when the entry assembly's location has no directory part.
+            return Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) ?? "";
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Guardian.Server.Service.Models.Gui;
+
+namespace Guardian.Server.Service.Models.Gui;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.Never)] [JsonSerializable(typeof(GuiSnapshot))] [JsonSerializable(typeof(List<GuiDetection>))] [JsonSerializable(typeof(List<GuiAcknowledgement>))] [JsonSerializable(typeof(List<GuiComputer>))] [JsonSerializable(typeof(GuiRmmDiagnostics))] [JsonSerializable(typeof(GuiComputerFacts))] public partial class GuiJsonContext : JsonSerializerContext
+{
+
+}

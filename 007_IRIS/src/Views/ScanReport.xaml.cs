@@ -1,0 +1,23 @@
+using System.Windows;
+
+namespace IRIS.Views
+{
+    /// <summary>
+    /// Interaction logic for ScanReport.xaml
+    /// </summary>
+    public partial class ScanReport : System.Windows.Window
+    {
+        public ScanReport()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Closing only dismisses the report; nothing is returned to the caller.
+        /// </summary>
+        private void OnClickOk(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
