@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Guardian.EfCore.Context;
-using Guardian.EfCore.Models.Eset.EsetUpdateManifest;
+using static Guardian.EfCore.Models.Eset.EsetUpdateManifest;
 using Guardian.EfCore.Repositories.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,5 +1,5 @@
-using Microsoft.EntityFrameworkCore;
 using Guardian.EfCore.Context;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -9,5 +9,6 @@ namespace Guardian.EfCore.Migrations.ServerLogMigrations
 {
     public partial class Initial : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

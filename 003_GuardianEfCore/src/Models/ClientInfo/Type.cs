@@ -8,5 +8,9 @@ public enum Type
   Installed = 1,
   Trusted = 2,
   Rogue = 3,
-  CustomRange = 4
+  CustomRange = 4,
+  /// <summary>
+  /// Found by a network discovery scan; deduplicated by hostname.
+  /// </summary>
+  Discovery = 5
 }

@@ -1,4 +1,4 @@
-using Guardian.EfCore.Models.Eset.EsetUpdateManifest;
+using static Guardian.EfCore.Models.Eset.EsetUpdateManifest;
 
 namespace Guardian.EfCore.Repositories.Interfaces;
 
