@@ -85,8 +85,7 @@ namespace IRIS
                 _notifyIcon.DoubleClick += NotifyIcon_Click;
                 _notifyIcon.ContextMenuStrip = new ContextMenuStrip();
                 _notifyIcon.ContextMenuStrip.Items.Add("Preferences", null, OnClickNavigateIconPreference);
-                // About is wired to the exit handler, so choosing it ends the process.
-                _notifyIcon.ContextMenuStrip.Items.Add("About", null, OnClickExit);
+                _notifyIcon.ContextMenuStrip.Items.Add("About", null, OnClickAbout);
                 _notifyIcon.ContextMenuStrip.Items.Add("-");
                 _notifyIcon.ContextMenuStrip.Items.Add("Exit", null, OnClickExit);
                 SystemTrayVisibility();
@@ -101,6 +100,14 @@ namespace IRIS
         {
             var about = new About();
             about.ShowDialog();
+        }
+
+        /// <summary>
+        ///     Files dropped on the window go to the view model's drop command.
+        /// </summary>
+        private void OnDropFiles(object sender, System.Windows.DragEventArgs e)
+        {
+            ((MainWindowViewModel)DataContext).DroppedFileCommand.Execute(e);
         }
 
         private void OnClickNavigate(object sender, EventArgs e)

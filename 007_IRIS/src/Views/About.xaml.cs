@@ -28,7 +28,7 @@ namespace IRIS.Views
         {
             // Opens the link in the default browser; Handled stops the hyperlink from navigating
             // inside the window.
-            Process.Start(e.Uri.AbsoluteUri);
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
         #endregion Public Constructors

@@ -10,6 +10,8 @@ namespace IRIS.Views
         public ScanReport()
         {
             InitializeComponent();
+            // MainWindowViewModel finds an open report by this name.
+            Name = nameof(ScanReport);
         }
 
         /// <summary>

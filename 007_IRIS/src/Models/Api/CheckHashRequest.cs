@@ -1,0 +1,7 @@
+namespace IRIS.Models.Api
+{
+    public class CheckHashRequest
+    {
+        public string hash { get; set; }
+    }
+}

@@ -1,0 +1,99 @@
+namespace IRIS.Tests
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Security.Cryptography;
+    using System.Threading.Tasks;
+    using System.Windows;
+    using IRIS.Clients;
+    using IRIS.Enum;
+    using IRIS.Helpers;
+    using IRIS.Models;
+    using IRIS.Models.Api;
+    using IRIS.Services;
+    using IRIS.Stubs;
+    using IRIS.ViewModels;
+    using Xunit;
+
+    public class ScanJobTests : IDisposable
+    {
+        private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("iris-");
+
+        public void Dispose() => _dir.Delete(true);
+
+        [Fact]
+        public async Task DroppedFilesAreJudgedByTheApi()
+        {
+            using var api = new IrisScanApi { PendingAnswers = 0 };
+            UseApi(api);
+            var known = Write("known.bin", new byte[] { 1, 2, 3 });
+            api.Known(Hash(known), dirty: true);
+            var unknown = Write("unknown.txt", "plain text"u8.ToArray());
+            var big = Path.Combine(_dir.FullName, "big.bin");
+            using (var stream = File.Create(big))
+                stream.SetLength(10 * 1024 * 1024 + 1);
+            var service = new IrisService(new ApiClient(), null);
+            var viewModel = new MainWindowViewModel(service);
+
+            viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { known, unknown, big }));
+            var rows = viewModel.FilesDropped.ToList();
+            for (var i = 0; i < 300 && rows.Any(r => !r.IsFinished); i++)
+                await Task.Delay(100);
+
+            Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Clean, FileStatus.Error }, rows.Select(r => r.Status));
+            Assert.Equal("Skipped Scanning due to filesize", rows[2].Progress);
+            // The uploaded file is now known to the API; the skipped one was never sent.
+            Assert.Equal("HASH_CHECKED_CLEAN", (await service.CheckHash(new CheckHashRequest { hash = Hash(unknown) })).outcome);
+            Assert.Equal("HASH_CHECKED_UNKNOWN", (await service.CheckHash(new CheckHashRequest { hash = Hash(big) })).outcome);
+        }
+
+        [Fact]
+        public async Task PendingScanIsRecheckedUntilItsVerdict()
+        {
+            using var api = new IrisScanApi { PendingAnswers = 3 };
+            UseApi(api);
+            var infected = Write("infected.txt", IrisScanApi.Signature);
+            var clean = Write("clean.txt", "clean"u8.ToArray());
+            var service = new IrisService(new ApiClient(), null);
+
+            // After a pending upload the file is sent again until the verdict comes.
+            Assert.Equal("FILE_SCAN_PENDING", (await service.ScanFile(Request(infected))).outcome);
+            Assert.Equal("HASH_CHECKED_DIRTY", (await service.ScanFileRepeat(Request(infected), 10)).outcome);
+            // A hash check that finds the scan pending is repeated as well.
+            await service.ScanFile(Request(clean));
+            Assert.Equal("HASH_CHECKED_CLEAN", (await service.CheckHashRepeat(new CheckHashRequest { hash = Hash(clean) }, 10)).outcome);
+        }
+
+        [Fact]
+        public async Task UnreachableApiBecomesAFailedOutcome()
+        {
+            using (var api = new IrisScanApi())
+                UseApi(api);
+            var service = new IrisService(new ApiClient(), null);
+
+            var response = await service.CheckHash(new CheckHashRequest { hash = new string('0', 64) });
+
+            Assert.False(response.result);
+            Assert.StartsWith("Exception", response.outcome);
+        }
+
+        private static void UseApi(IrisScanApi api)
+        {
+            SettingsHelper.Update(nameof(AppSettings.IrisEndpointUrl), $"http://127.0.0.1:{api.Port}/iris");
+            SettingsHelper.Update(nameof(AppSettings.RecheckDelay), 0);
+        }
+
+        private string Write(string name, byte[] content)
+        {
+            var path = Path.Combine(_dir.FullName, name);
+            File.WriteAllBytes(path, content);
+            return path;
+        }
+
+        private static ScanFileRequest Request(string path) =>
+            new() { hash = Hash(path), filesize = new FileInfo(path).Length.ToString(), filename = Path.GetFileName(path), path = path };
+
+        private static string Hash(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+    }
+}
