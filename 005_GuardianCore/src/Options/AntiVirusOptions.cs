@@ -10,7 +10,7 @@ namespace Guardian.Core.Options;
 public class AntiVirusOptions
 {
     public bool EnableSmtpClientSend { get; set; }
-    public UpdateSettings UpdateMethodType { get; set; } = null!;
+    public UpdateSettings UpdateMethodType { get; set; }
     public IdentificationSettings IdentificationSettings { get; set; } = null!;
     public AdditionalSetting AdditionalSettings { get; set; } = null!;
 }

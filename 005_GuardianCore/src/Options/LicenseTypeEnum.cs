@@ -5,4 +5,7 @@ public enum LicenseTypeEnum
     Entry = 1,
     Full = 2,
     Elite = 3,
+    OEM = 4,
+    SERVICE = 5,
+    EsetProtect = 6,
 }

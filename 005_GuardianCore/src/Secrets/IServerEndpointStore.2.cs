@@ -8,5 +8,5 @@ public interface IServerEndpointStore
 
     void SetServerIp(string value);
 
-    (IReadOnlyList<string> AppliedSids, IReadOnlyList<string> SkippedSids) RestrictToAdministrators();
+    (IReadOnlyList<string> Hardened, IReadOnlyList<string> Skipped) RestrictToAdministrators();
 }
