@@ -27,12 +27,12 @@ public static class BundledLevelZip
         // At most one variant exists, so this looks at a single folder.
         foreach (var variant in OtherProgramFilesVariants(esetUpdateFolder))
         {
-            var candidate = Path.Combine(variant, "level.zip");
+            var candidate = System.IO.Path.Combine(variant, "level.zip");
             try
             {
                 // Only the existence of the file is checked. A directory named level.zip is not
                 // matched.
-                if (File.Exists(candidate)) return candidate;
+                if (System.IO.File.Exists(candidate)) return candidate;
             }
             catch (Exception)
             {

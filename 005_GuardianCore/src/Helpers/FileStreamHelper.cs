@@ -13,7 +13,7 @@ namespace Guardian.Core.Helpers
             }
 
             // FileMode.Create truncates an existing file of the same name.
-            using var fileStream = new FileStream(Path.Combine(folderLocation, fileName), FileMode.Create);
+            using var fileStream = new FileStream(System.IO.Path.Combine(folderLocation, fileName), FileMode.Create);
 
             // Requires a seekable stream; the whole stream is copied from the start whatever its
             // current position.

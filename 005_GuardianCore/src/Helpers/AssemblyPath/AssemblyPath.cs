@@ -4,7 +4,7 @@ namespace Guardian.Core.Helpers.AssemblyPath {
     public class AssemblyPath : IAssemblyPath {
         public string GetAssemblyDirectoryPath() {
             // Empty when the entry assembly's location has no directory part.
-            return Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) ?? "";
+            return System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) ?? "";
         }
     }
 }
