@@ -103,7 +103,8 @@ public class GaldaTroApiClient : IGaldaTroApiClient
     /// Saves the body as <paramref name="fileName"/> in <paramref name="downloadFolder"/>. The file
     /// is written under a temporary name and moved into place only when complete, so a failed
     /// download leaves an earlier copy untouched. With <paramref name="checkExists"/> an existing
-    /// copy is only replaced when the server has a newer one (If-Modified-Since).
+    /// copy is only replaced when the server has a newer one (If-Modified-Since); when it has not,
+    /// the copy's write time is renewed.
     /// </summary>
     public async Task<DownloadOutcome> GetFileAsync(string url, string fileName, string downloadFolder,
         bool checkExists = true, bool useBaseUrl = false)
@@ -123,7 +124,12 @@ public class GaldaTroApiClient : IGaldaTroApiClient
         try
         {
             using var response = await SendAsync(request, StoredLogin(), HttpCompletionOption.ResponseHeadersRead);
-            if (response.StatusCode == HttpStatusCode.NotModified) return DownloadOutcome.Completed;
+            if (response.StatusCode == HttpStatusCode.NotModified)
+            {
+                // The server confirmed the copy as current, so it counts as fetched now.
+                System.IO.File.SetLastWriteTimeUtc(target, DateTime.UtcNow);
+                return DownloadOutcome.Completed;
+            }
             if (response.StatusCode == HttpStatusCode.NotFound) return DownloadOutcome.Stalled;
             if (!response.IsSuccessStatusCode)
             {
