@@ -146,7 +146,7 @@ namespace Guardian.Server.Service.Database
             return PendingMigrationRetry.RunAsync(
                 () => configStore.Exists("DbMigrationPending"),
                 ReadAltstandAsync,
-                () => WindowsServiceHelpers.IsWindowsService() && Helpers.ServiceRecovery.RestartsOnFailure("MelneVexEndpointServer"),
+                () => WindowsServiceHelpers.IsWindowsService() && Helpers.ServiceRecovery.RestartsOnFailure(Program.ServiceName),
                 () => Helpers.PlannedRestart.RunAsync(
                     "the previous version's data can be read now and is merged at start, before the server serves again",
                     _services.GetService<Ingest.LogIngestQueue>(),
@@ -199,7 +199,7 @@ namespace Guardian.Server.Service.Database
             IServiceProvider sp = scope.ServiceProvider;
 
             // Provision MUSS vor jeder EF-Operation laufen.
-            PostgresBootstrapper backbone = new(sp.GetRequiredService<ISecretStore>());
+            PostgresBootstrapper backbone = new(sp.GetRequiredService<ISecretStore>(), sp.GetRequiredService<IConfiguration>());
             await backbone.EnsureProvisionedAsync();
 
             // Probe-Connection: öffnet und schließt die Verbindung des
@@ -252,7 +252,7 @@ namespace Guardian.Server.Service.Database
             // Dropping the history table makes the next Migrate treat every migration as unapplied
             // and run them all again. If one of them fails against objects that already exist,
             // Migrate throws and the whole bootstrap attempt is retried.
-            ctx.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS \"__EFMigrationsHistory\"");
+            ctx.Database.ExecuteSqlRaw($"DROP TABLE IF EXISTS \"{schemaName}\".\"__EFMigrationsHistory\"");
 
             ctx.Database.Migrate();
 

@@ -85,14 +85,14 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                     _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.AdditionalSettings?.UpdateServerSettings?.SecurityType,
                     emailServerSecurityType, emailAddress, emailServerSubjectFilter, emailAccepedSenders, emailServerDeleteUpdateEmails);
 
-                if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.POP3
+                if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.Pop3
                     || _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.IMAP) {
                     // This check only logs. int.Parse below still throws on an empty or
                     // non-numeric port, and the finally block then runs.
                     if (string.IsNullOrEmpty(emailServer) || string.IsNullOrEmpty(emailServerPortNumber) || string.IsNullOrEmpty(emailAddress))
                         _logger.Warning("Email update settings incomplete (host/port/user empty) — connection will fail");
                 }
-                if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.POP3) {
+                if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.Pop3) {
                     _logger.Information("Receiving emails by POP3 selected");
                     using (var client = new Pop3Client()) {
                         _logger.Information("POP3 connecting to {Host}:{Port} ({Socket})", emailServer, emailServerPortNumber, emailServerSecurityType);
@@ -205,7 +205,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                         await client.DisconnectAsync(true);
                     }
                 }
-                else if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.External) {
+                else if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.ExternalMailClient) {
                     _logger.Information("Receiving emails by External mail client selected");
 
                     var emailExportFolder = _credentialOptions.Value.AntiVirusUpdateEmailSettings.AdditionalSettings.UpdateServerSettings.ExternalMailFolder;

@@ -1,4 +1,5 @@
 using Guardian.EfCore.Models.Eset;
+using EsetClient = Guardian.EfCore.Models.Eset.Client;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Models.Insight;
 using Guardian.Server.Service.Processors.Interfaces;
@@ -20,10 +21,10 @@ namespace Guardian.Server.Service.Processors
 
         public async Task<List<InsightInformation>> GetInsightInformation()
         {
-            List<Client>? serverLogs = await _serverLogRepository.GetCurrentServerLogs();
+            List<EsetClient>? serverLogs = await _serverLogRepository.GetCurrentServerLogs();
             List<InsightInformation> insightInfo = new List<InsightInformation>();
 
-            foreach (Client client in serverLogs)
+            foreach (EsetClient client in serverLogs)
             {
                 // Each missing log collection counts as 0, so a client with no loaded logs still
                 // gets a row.

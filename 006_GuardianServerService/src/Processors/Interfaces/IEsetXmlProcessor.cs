@@ -1,0 +1,8 @@
+using Guardian.Server.Service.Models.TaskManager;
+
+namespace Guardian.Server.Service.Processors.Interfaces;
+
+public interface IEsetXmlProcessor
+{
+    TaskInformation GetTaskInformation();
+}

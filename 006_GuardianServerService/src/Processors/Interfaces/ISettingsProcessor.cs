@@ -1,0 +1,12 @@
+using Guardian.Server.Service.Models.TaskManager;
+
+namespace Guardian.Server.Service.Processors.Interfaces;
+
+/// <summary>
+/// Settings sync to the portal (SyncSettings) and settings download from it (GetSettings).
+/// </summary>
+public interface ISettingsProcessor
+{
+    TaskInformation GetSyncSettingsTaskInformation();
+    TaskInformation GetGetSettingsTaskInformation();
+}

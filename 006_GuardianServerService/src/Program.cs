@@ -1,0 +1,197 @@
+using System.IO.Pipes;
+using System.Net;
+using System.Reflection;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using Guardian.Core.Clients.GaldaTroApiClient;
+using Guardian.Core.Clients.GaldaTroApiClient.Interfaces;
+using Guardian.Core.Helpers;
+using Guardian.Core.Jobs;
+using Guardian.Core.Logging;
+using Guardian.Core.Options;
+using Guardian.Core.Options.Writable;
+using Guardian.Core.Options.Writable.Interfaces;
+using Guardian.Core.Secrets;
+using Guardian.EfCore.Context;
+using Guardian.EfCore.Repositories;
+using Guardian.EfCore.Repositories.Interfaces;
+using Guardian.Server.Service.Database;
+using Guardian.Server.Service.Ingest;
+using Guardian.Server.Service.Jobs;
+using Guardian.Server.Service.Mapping;
+using Guardian.Server.Service.Processors;
+using Guardian.Server.Service.Processors.Interfaces;
+using Guardian.Stubs;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Quartz;
+using Quartz.Impl;
+using Serilog;
+
+namespace Guardian.Server.Service;
+
+public static class Program
+{
+    /// <summary>The Windows service name; the console checks the service under this name.</summary>
+    public const string ServiceName = "SelroRioEndpointServer";
+
+    public static async Task Main(string[] args)
+    {
+        await using WebApplication app = BuildHost(args);
+        await app.RunAsync();
+    }
+
+    /// <summary>
+    /// Builds the server: the client API on TCP (Server:Address, all; Server:ClientPort, 8016), the console API on the
+    /// named pipe Server:AdminPipe (guardian-admin; on Linux the Unix socket where .NET's pipe
+    /// client looks), the database bootstrap, the scheduler and the UDP discovery answer
+    /// (Server:DiscoveryPort, 8015).
+    /// </summary>
+    public static WebApplication BuildHost(string[] args)
+    {
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
+        IConfiguration config = builder.Configuration;
+
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
+            .MinimumLevel.Override("Microsoft.Hosting.Lifetime", Serilog.Events.LogEventLevel.Information)
+            .MinimumLevel.Override("Quartz", Serilog.Events.LogEventLevel.Warning)
+            .Enrich.FromLogContext()
+            .Enrich.WithThreadId()
+            .WriteTo.Console(outputTemplate: LogLineTemplate.Text, formatProvider: LogLineTemplate.FormatProvider)
+            .WriteTo.File(Path.Combine(LogsFolder(config), "server-.log"), rollingInterval: RollingInterval.Day,
+                outputTemplate: LogLineTemplate.Text, formatProvider: LogLineTemplate.FormatProvider)
+            .CreateLogger();
+        builder.Services.AddSerilog();
+        builder.Host.UseWindowsService(options => options.ServiceName = ServiceName);
+
+        IPAddress address = IPAddress.Parse(config.GetValue("Server:Address", "0.0.0.0")!);
+        int clientPort = config.GetValue("Server:ClientPort", 8016);
+        string adminPipe = config.GetValue("Server:AdminPipe", "guardian-admin")!;
+        string adminSocket = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + adminPipe);
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(address, clientPort);
+            if (OperatingSystem.IsWindows())
+            {
+                kestrel.ListenNamedPipe(adminPipe);
+            }
+            else
+            {
+                File.Delete(adminSocket);
+                kestrel.ListenUnixSocket(adminSocket);
+            }
+        });
+        if (OperatingSystem.IsWindows())
+        {
+            builder.WebHost.UseNamedPipes(pipes => pipes.PipeSecurity = AdministratorsOnly());
+        }
+
+        IServiceCollection services = builder.Services;
+        AddStores(services, config);
+        services.AddSingleton<DbConnectionResolver>();
+        services.AddGuardianContexts(sp => sp.GetRequiredService<DbConnectionResolver>().Resolve());
+        services.AddSingleton<IServerLogRepository, ServerLogRepository>();
+        services.AddSingleton<IServerSettingsRepository, ServerSettingsRepository>();
+        services.AddSingleton<IClientInfoRepository, ClientInfoRepository>();
+        services.AddSingleton<IEsetManifestRepository, EsetManifestRepository>();
+        services.AddSingleton<IGeneralRepository, GeneralRepository>();
+        services.AddSingleton<IAwarenessRepository, AwarenessRepository>();
+        services.AddSingleton<IAcknowledgementRepository, AcknowledgementRepository>();
+
+        services.AddSingleton<IWritableOptions<CredentialOptions>>(sp =>
+            new SecretWritableOptions<CredentialOptions>(sp.GetRequiredService<ISecretStore>(), "Credentials"));
+        services.AddSingleton<IGaldaTroApiClient, GaldaTroApiClient>();
+        services.AddSingleton<ServerMappers>();
+
+        services.AddSingleton<DbReadyState>();
+        services.AddHostedService<DbBootstrapHostedService>();
+        services.AddSingleton<LogIngestQueue>();
+        services.AddHostedService(sp => sp.GetRequiredService<LogIngestQueue>());
+
+        services.AddScoped<IInsightProcessor, InsightProcessor>();
+
+        services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
+        {
+            // A name of its own, so hosts built in one process never share a scheduler.
+            ["quartz.scheduler.instanceName"] = "GuardianServer-" + Guid.NewGuid().ToString("N"),
+            ["quartz.threadPool.maxConcurrency"] = "4",
+        }));
+        services.AddSingleton<JobFactory>();
+        services.AddTransient<TaskJob>();
+        services.AddSingleton<ServerScheduler>();
+        services.AddHostedService<ServerService>();
+
+        services.AddControllers().AddJsonOptions(json =>
+        {
+            foreach (var converter in JsonDefaults.CaseInsensitive.Converters)
+                json.JsonSerializerOptions.Converters.Add(converter);
+        });
+
+        WebApplication app = builder.Build();
+
+        // Until the database is migrated, every request is answered 503 and asked to come back.
+        DbReadyState ready = app.Services.GetRequiredService<DbReadyState>();
+        app.Use(async (context, next) =>
+        {
+            if (!ready.IsReady)
+            {
+                context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                context.Response.Headers.RetryAfter = "5";
+                return;
+            }
+            await next(context);
+        });
+        app.MapControllers();
+
+        if (!OperatingSystem.IsWindows())
+        {
+            // Only the service's own user reaches the console API, as the pipe's ACL admits only
+            // administrators on Windows.
+            app.Lifetime.ApplicationStarted.Register(() =>
+                File.SetUnixFileMode(adminSocket, UnixFileMode.UserRead | UnixFileMode.UserWrite));
+        }
+        return app;
+    }
+
+    /// <summary>The registry stores on Windows; on Linux their file stand-ins from stubs/.</summary>
+    private static void AddStores(IServiceCollection services, IConfiguration config)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            services.AddSingleton<IConfigStore, RegistryConfigStore>();
+            services.AddSingleton<ISecretStore, RegistryDpapiSecretStore>();
+            return;
+        }
+
+        string folder = config.GetValue("Server:StoreFolder", AppContext.BaseDirectory)!;
+        services.AddSingleton<IConfigStore>(new FileConfigStore(Path.Combine(folder, "config.json")));
+        services.AddSingleton<ISecretStore>(new FileSecretStore(Path.Combine(folder, "secrets.json")));
+    }
+
+    private static string LogsFolder(IConfiguration config)
+        => config.GetValue("Server:LogsFolder", Path.Combine(AppContext.BaseDirectory, "Logs"))!;
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static PipeSecurity AdministratorsOnly()
+    {
+        PipeSecurity security = new();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        return security;
+    }
+
+    internal static string Version => typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        ?? typeof(Program).Assembly.GetName().Version!.ToString();
+}
