@@ -12,6 +12,11 @@ namespace Guardian.Components
         Ok,
         Warn,
         Err,
-        Acc
+        Acc,
+
+        /// <summary>
+        /// Info is the accent under its other name, as UiStatusMap reads "info".
+        /// </summary>
+        Info = Acc
     }
 }

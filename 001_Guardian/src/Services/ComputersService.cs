@@ -33,7 +33,7 @@ public class ComputersService : IComputersService
             key: true,
             version: SnapshotVersion(),
             refresh,
-            load: async () => await _client.GetComputersAsync().ConfigureAwait(false),
+            fetch: async () => await _client.GetComputersAsync().ConfigureAwait(false),
             cancellationToken);
     }
 
@@ -43,7 +43,7 @@ public class ComputersService : IComputersService
             key: computerId,
             version: SnapshotVersion(),
             refresh,
-            load: () => _client.GetComputerFactsAsync(computerId),
+            fetch: () => _client.GetComputerFactsAsync(computerId),
             cancellationToken);
     }
 

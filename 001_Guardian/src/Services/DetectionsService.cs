@@ -32,7 +32,7 @@ public class DetectionsService : IDetectionsService
             key,
             version: SnapshotVersion(),
             refresh,
-            load: async () => await _client.GetDetectionsAsync(days, kind, limit).ConfigureAwait(false),
+            fetch: async () => await _client.GetDetectionsAsync(days, kind, limit).ConfigureAwait(false),
             cancellationToken);
     }
 

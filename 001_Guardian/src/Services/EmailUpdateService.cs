@@ -187,10 +187,10 @@ public class EmailUpdateService : IEmailUpdateService
                 : JsonSerializer.Deserialize<ValidateCredentialsResponse>(body, JsonDefaults.CaseInsensitive);
 
             if (result is null)
-                return Failed("The server sent an empty answer.", endpoint, status);
+                return Failed("The server sent an empty answer.", endpoint, status, null);
 
             if (result.issuccessful)
-                return new ConnectionTestResult(true, Clean(result.message) ?? "The test passed.", LicenseType: result.licenseType);
+                return new ConnectionTestResult(true, Clean(result.message) ?? "The test passed.", string.Empty, result.licenseType);
 
             // The failure text is chosen in order: the endpoint's own reading of the server
             // message, then the shortened message, then the fixed failedText. The raw message is

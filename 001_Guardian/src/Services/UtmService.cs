@@ -1,6 +1,6 @@
 using Guardian.Clients.GuardianServerService;
 using Guardian.Clients.GuardianServerService.Models.Tools;
-using Guardian.Clients.GuardianServerService.Models.Utm.Utm;
+using static Guardian.Clients.GuardianServerService.Models.Utm.Utm;
 using Guardian.Services.Interfaces;
 
 namespace Guardian.Services;

@@ -170,6 +170,75 @@ public sealed partial class SnapshotStore : ObservableObject, ISnapshotStore, ID
 	}
 
 	/// <summary>
+	/// Asks the server for the snapshot. Calls that arrive while a fetch runs are collapsed into
+	/// one more fetch after it: each call draws a number from <see cref="_requested"/>, and a call
+	/// whose number a finished fetch already covered returns at once. A transport failure is not
+	/// thrown; it is held in <see cref="IsReachable"/> and <see cref="LastError"/>.
+	/// </summary>
+	private async Task FetchAsync(CancellationToken cancellationToken)
+	{
+		long ticket = Interlocked.Increment(ref _requested);
+		await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+		try
+		{
+			if (Interlocked.Read(ref _completed) >= ticket)
+			{
+				return;
+			}
+
+			// Every call made before this point is answered by this fetch.
+			long covers = Interlocked.Read(ref _requested);
+			try
+			{
+				(GuiSnapshot? snapshot, string? etag) = await _client.GetSnapshotAsync(_etag, cancellationToken).ConfigureAwait(false);
+				_etag = etag;
+				if (snapshot is not null)
+				{
+					Volatile.Write(ref _heldVersion, snapshot.Version);
+				}
+
+				DateTime now = DateTime.UtcNow;
+				Post(() =>
+				{
+					// A 304 keeps the snapshot already held.
+					if (snapshot is not null)
+					{
+						Current = snapshot;
+					}
+
+					CheckedAtUtc = now;
+					IsReachable = true;
+					ServerNeedsUpdate = false;
+					LastError = null;
+					Changed?.Invoke(this, EventArgs.Empty);
+				});
+			}
+			catch (Exception ex) when (ex is ServerUnreachableException or HttpRequestException or IOException or System.Text.Json.JsonException
+				|| (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+			{
+				// A server without the snapshot route, or one whose snapshot does not decode,
+				// answers but is older than this console.
+				bool tooOld = ex is HttpRequestException { StatusCode: System.Net.HttpStatusCode.NotFound }
+					|| ex.InnerException is System.Text.Json.JsonException;
+				string message = ex is ServerUnreachableException ? ex.Message : "The server service did not answer.";
+				Post(() =>
+				{
+					IsReachable = false;
+					ServerNeedsUpdate = tooOld;
+					LastError = message;
+					Changed?.Invoke(this, EventArgs.Empty);
+				});
+			}
+
+			Interlocked.Exchange(ref _completed, covers);
+		}
+		finally
+		{
+			_gate.Release();
+		}
+	}
+
+	/// <summary>
 	/// Marshals back to the view layer. A snapshot that lands after the
 	/// window closed is dropped rather than queued against a dead dispatcher.
 	/// </summary>

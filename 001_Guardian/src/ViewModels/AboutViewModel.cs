@@ -231,7 +231,7 @@ public sealed partial class AboutViewModel : PageViewModel
             IsFactsLoading = !keepShown;
             FactsNote = null;
 
-            var facts = await _computersService.GetComputerFactsAsync(row.Id, refresh, ct);
+            var facts = await _computersService.GetFactsAsync(row.Id, refresh, ct);
             // A cancellation that arrives after the call returns must not overwrite facts of a
             // newer selection.
             if (ct.IsCancellationRequested)

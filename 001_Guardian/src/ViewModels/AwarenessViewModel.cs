@@ -151,13 +151,13 @@ public sealed partial class AwarenessViewModel : PageViewModel {
     }
 
     /// <summary>
-    ///     Reloads the list from the server
+    ///     Has the server sync the exams with the portal, then reloads the list
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanSync))]
     private async System.Threading.Tasks.Task SyncAsync() {
         // A manual sync is not cancelled with the page, so it always finishes and applies its
         // answer.
-        Apply(await _awareness.GetResultsAsync(System.Threading.CancellationToken.None));
+        Apply(await _awareness.SyncAsync(System.Threading.CancellationToken.None));
         _toast.Info(this, Resources.Strings.AwarenessSynced);
     }
 

@@ -231,10 +231,10 @@ public sealed partial class ComputersViewModel : PageViewModel {
         try {
             // Not cancellable, so an action started is always reported.
             var result = await action(id, CancellationToken.None);
-            // Only a Started value of exactly 1 counts as started; any other value is reported as
-            // not started.
-            _toast.Act(this, result.Started == 1
-                ? Resources.Strings.ActionOn.Format(result.ComputerName ?? row.Name, what)
+            // Only an accepted request counts as started; any other answer is reported as not
+            // started.
+            _toast.Act(this, result == GuiActionResult.Accepted
+                ? Resources.Strings.ActionOn.Format(row.Name, what)
                 : Resources.Strings.ActionNotStarted.Format(what, row.Name));
         } catch (Exception exc) {
             // Any failure is logged and shown as not started, so the exception never reaches the

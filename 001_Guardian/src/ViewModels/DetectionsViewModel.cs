@@ -206,7 +206,7 @@ public sealed partial class DetectionsViewModel : PageViewModel
             else
             {
                 var fetched = await _detections.GetDetectionsAsync(
-                    Days, tab.Key, Limit, forceRefresh: IsUserRefresh, cancellationToken);
+                    Days, tab.Key, Limit, refresh: IsUserRefresh, cancellationToken);
                 // Kept under the fetched tab's key; if another tab is now shown, these rows wait
                 // in the cache until the user comes back.
                 _rowsByKind[tab.Key] = fetched.Select(DetectionRow.From).ToList();
@@ -225,7 +225,7 @@ public sealed partial class DetectionsViewModel : PageViewModel
         try
         {
             var acknowledgements = await _acknowledgements.GetAcknowledgementsAsync(
-                Days, forceRefresh: IsUserRefresh, cancellationToken);
+                Days, refresh: IsUserRefresh, cancellationToken);
             _ackRows = acknowledgements.Select(AcknowledgementRow.From).ToList();
             // Reset so the note goes away once the server serves the endpoint.
             _actionsNotSupported = false;

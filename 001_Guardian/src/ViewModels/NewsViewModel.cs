@@ -70,7 +70,7 @@ public sealed partial class NewsViewModel : PageViewModel
         {
             try
             {
-                news = await _news.GetNewsAsync(force: true, ct);
+                news = await _news.GetNewsAsync(sync: true, ct);
             }
             catch (HttpRequestException)
             {
@@ -78,12 +78,12 @@ public sealed partial class NewsViewModel : PageViewModel
                 // exception leaves LoadAsync.
                 _toast.Show("Sync did not work. The list shows the news that the server has.");
 
-                news = await _news.GetNewsAsync(force: false, ct);
+                news = await _news.GetNewsAsync(sync: false, ct);
             }
         }
         else
         {
-            news = await _news.GetNewsAsync(force: false, ct);
+            news = await _news.GetNewsAsync(sync: false, ct);
         }
 
         Items = NewsRow.Build(news, DateTime.UtcNow, _settings.TimeDisplay);

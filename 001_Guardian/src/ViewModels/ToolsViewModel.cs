@@ -437,9 +437,9 @@ public sealed partial class ToolsViewModel : PageViewModel
 
         try
         {
-            var result = await actions.RequestLogCollectionAsync(row.Id, Lifetime);
+            var result = await actions.CollectLogsAsync(row.Id, row.Hostname, Lifetime);
 
-            if (result.Success)
+            if (result == GuiActionResult.Accepted)
             {
                 // Set only on success. A failed request leaves the previous requested state.
                 row.IsRequested = true;
@@ -447,15 +447,15 @@ public sealed partial class ToolsViewModel : PageViewModel
             }
             else
             {
-                // A truncated error text is replaced by null so the fallback sentence is shown,
-                // and the flag is passed on.
-                var truncated = result.Error == GuiActionResult.TruncatedErrorMarker;
-                toast.Show(ActionErrorMessages.For(
-                    truncated ? null : result.Error,
+                // The answer is worded for the row; a refusal without a reason shows the fallback
+                // sentence.
+                row.ErrorMessage = ActionErrorMessages.For(
+                    ActionErrorMessages.Reason(result, row.Id),
                     "Guardian could not send the log collection. Check the server, then request the collection again.",
                     [(row.Hostname, row.Id)],
                     row.Id,
-                    truncated));
+                    false);
+                toast.Show(row.ErrorMessage);
             }
         }
         finally
@@ -545,7 +545,20 @@ public sealed partial class ToolsViewModel : PageViewModel
     private async Task EditRangesAsync()
     {
         using var viewModel = new RangesToScanModalViewModel(discovery);
-        await dialogs.ShowAsync(new RangesToScanModal { DataContext = viewModel });
+        try
+        {
+            await viewModel.LoadAsync(Lifetime);
+            await dialogs.ShowAsync(new RangesToScanModal { DataContext = viewModel });
+            if (viewModel.IsSaved == true)
+            {
+                await viewModel.SaveAsync(Lifetime);
+                await LoadRangesAsync(Lifetime);
+            }
+        }
+        catch (Exception exception) when (exception is ServerUnreachableException or HttpRequestException or JsonException or TaskCanceledException)
+        {
+            toast.Show(exception is ServerUnreachableException ? exception.Message : "The server did not answer. The IP ranges were not changed.");
+        }
     }
 
     /// <summary>

@@ -209,7 +209,7 @@ public sealed partial class UpdatesViewModel : PageViewModel
         {
             // Uses no cancellation token, so leaving the page does not stop the start request or
             // the watch.
-            await WatchDownloadAsync(startedHere: await _downloads.StartUpdateDownloadAsync(largeAllowed, default), allowedLarge: largeAllowed, default);
+            await WatchDownloadAsync(startedHere: await _downloads.StartUpdateAsync(largeAllowed, default), allowedLarge: largeAllowed, default);
             RefreshAsync();
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

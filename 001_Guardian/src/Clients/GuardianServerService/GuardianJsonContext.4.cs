@@ -8,7 +8,7 @@ using Guardian.Clients.GuardianServerService.Models.Logs;
 using Guardian.Clients.GuardianServerService.Models.NetworkScan;
 using Guardian.Clients.GuardianServerService.Models.Tasks;
 using Guardian.Clients.GuardianServerService.Models.Tools;
-using Guardian.Clients.GuardianServerService.Models.Utm.Utm;
+using static Guardian.Clients.GuardianServerService.Models.Utm.Utm;
 using Guardian.Clients.GuardianServerService.NetworkScan;
 using Guardian.Models.Awareness;
 using Guardian.Models.Insight;

@@ -41,7 +41,12 @@ namespace Guardian.Services
         Tools,
         About,
         // The settings gear's page - last so none of the others' values move
-        Settings
+        Settings,
+
+        /// <summary>
+        /// The licence and activation details; the About page shows them.
+        /// </summary>
+        Licensing
     }
 
     public enum ToolsTab
@@ -83,5 +88,11 @@ namespace Guardian.SystemTray
         /// </summary>
         Information = 1,
         Error = 2,
+        Warning = 3,
+
+        /// <summary>
+        /// The same icon as Information.
+        /// </summary>
+        Info = Information,
     }
 }

@@ -37,6 +37,35 @@ public sealed partial class DiagnosticStep : ObservableObject
     }
 
     /// <summary>
+    /// Marks the step as running, with no message.
+    /// </summary>
+    public void StartChecking()
+    {
+        State = DiagnosticState.Running;
+        Result = "Checking…";
+        Message = null;
+    }
+
+    /// <summary>
+    /// Shows an outcome. A null detail keeps the original one, a null result takes the state's
+    /// word, and a known duration is added to the detail.
+    /// </summary>
+    public void Complete(DiagnosticState state, TimeSpan? elapsed, string? detail, string? message, string? result)
+    {
+        State = state;
+        Detail = (detail ?? _defaultDetail) + (elapsed is { } e ? $" · {e.TotalSeconds:0.0} s" : string.Empty);
+        Message = message;
+        Result = result ?? state switch
+        {
+            DiagnosticState.Ok => "Passed",
+            DiagnosticState.Warn => "Warning",
+            DiagnosticState.Err => "Failed",
+            DiagnosticState.Skipped => "Skipped",
+            _ => Result
+        };
+    }
+
+    /// <summary>
     /// Returns the step to a chosen state and result, restores the original detail and clears the
     /// message.
     /// </summary>

@@ -16,6 +16,8 @@ namespace Guardian.Models.Tools
         [ObservableProperty] private string _sent = "—";
         [ObservableProperty] private bool _isRequested;
         [ObservableProperty] private bool _isSending;
+        [ObservableProperty] private bool _isRequesting;
+        [ObservableProperty] private string? _errorMessage;
 
         /// <summary>
         /// Id, hostname and whether this is the local computer stay fixed for the row's lifetime.

@@ -15,5 +15,13 @@ namespace Guardian.Services.Interfaces
         /// Shows the message without blocking, unlike a modal dialog.
         /// </summary>
         void Show(string message);
+
+        /// <summary>
+        /// Tells the outcome of an action the sender started, or a piece of information from it.
+        /// Both show the message like Show.
+        /// </summary>
+        void Act(object sender, string message) => Show(message);
+
+        void Info(object sender, string message) => Show(message);
     }
 }

@@ -1,5 +1,5 @@
 using Guardian.Clients.GuardianServerService.Models.Tools;
-using Guardian.Clients.GuardianServerService.Models.Utm.Utm;
+using static Guardian.Clients.GuardianServerService.Models.Utm.Utm;
 using System.Net.Http;
 
 namespace Guardian.Services.Interfaces

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Windows.Input;
 using Guardian.Commands;
 using Guardian.Modals.RangesToScan.Models;
+using Guardian.Services.Interfaces;
 using Guardian.ViewModels;
 
 namespace Guardian.Modals.RangesToScan.ViewModel;
@@ -14,6 +15,7 @@ public class RangesToScanModalViewModel : ViewModelBase, IDataErrorInfo
     private IEnumerable<IpRange>? _foundedRanges;
     private ObservableCollection<IpRange>? _customRanges;
     private string? _addIpRange;
+    private readonly INetworkDiscoveryService? _discovery;
 
     public IEnumerable<IpRange>? FoundedRanges
     {
@@ -65,6 +67,32 @@ public class RangesToScanModalViewModel : ViewModelBase, IDataErrorInfo
         SaveCommand = new ButtonCommandHandler(_ => SaveButton());
         RemoveIpCommand = new ButtonCommandHandler(RemoveIpRangeButton);
     }
+
+    /// <summary>
+    /// An editor over the server's ranges: LoadAsync reads them, SaveAsync sends the custom ones.
+    /// </summary>
+    public RangesToScanModalViewModel(INetworkDiscoveryService discovery) : this()
+    {
+        _discovery = discovery;
+    }
+
+    /// <summary>Reads the found and the custom ranges together.</summary>
+    public async Task LoadAsync(CancellationToken cancellationToken = default)
+    {
+        if (_discovery is null)
+        {
+            return;
+        }
+
+        var found = _discovery.GetFoundRangesAsync(cancellationToken);
+        var custom = _discovery.GetCustomRangesAsync(cancellationToken);
+        FoundedRanges = await found;
+        CustomRanges = new ObservableCollection<IpRange>(await custom);
+    }
+
+    /// <summary>Sends the whole list of custom ranges, which replaces the saved one.</summary>
+    public Task SaveAsync(CancellationToken cancellationToken = default) =>
+        _discovery?.SaveCustomRangesAsync(CustomRanges?.ToList() ?? [], cancellationToken) ?? Task.CompletedTask;
 
 
     private void AddIpRangeButton()

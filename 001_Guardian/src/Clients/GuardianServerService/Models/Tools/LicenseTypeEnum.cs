@@ -7,5 +7,6 @@ namespace Guardian.Clients.GuardianServerService.Models.Tools
     {
         Entry = 1,
         Full = 2,
+        Elite = 3,
     }
 }
