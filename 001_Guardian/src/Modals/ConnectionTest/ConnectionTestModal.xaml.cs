@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Guardian.Modals.ConnectionTest;
+
+public partial class ConnectionTestModal : UserControl
+{
+    public ConnectionTestModal() => InitializeComponent();
+}

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Guardian.Views;
+
+public partial class ProtectionView : UserControl
+{
+    public ProtectionView() => InitializeComponent();
+}
