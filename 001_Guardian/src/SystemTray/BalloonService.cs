@@ -129,6 +129,9 @@ namespace Guardian.SystemTray
                 LeftClickCommand = new ButtonCommandHandler(_ => ShowConsole(null)),
                 DoubleClickCommand = new ButtonCommandHandler(_ => ShowConsole(null))
             };
+            // An icon made in code is never loaded into a window, so it is put in the tray here;
+            // false keeps the process out of Windows' efficiency mode.
+            _taskbarIcon.ForceCreate(false);
 
             // The licence is learned a moment after launch; the name follows it.
             LicenseTypeService.Instance.PropertyChanged += (_, e) =>
