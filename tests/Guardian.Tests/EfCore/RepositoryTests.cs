@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using ClientInfoType = Guardian.EfCore.Models.ClientInfo.Type;
+using Client = Guardian.EfCore.Models.Eset.Client;
 
 namespace Guardian.Tests.EfCore;
 
