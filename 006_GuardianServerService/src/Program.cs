@@ -5,12 +5,19 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using Guardian.Core.Clients.GaldaTroApiClient;
 using Guardian.Core.Clients.GaldaTroApiClient.Interfaces;
+using Guardian.Core.ESETTools;
 using Guardian.Core.Helpers;
+using Guardian.Core.Helpers.AssemblyPath;
+using Guardian.Core.Helpers.Directory;
+using Guardian.Core.Helpers.File;
+using Guardian.Core.Helpers.Path;
+using Guardian.Core.Helpers.Security.Hash;
 using Guardian.Core.Jobs;
 using Guardian.Core.Logging;
 using Guardian.Core.Options;
 using Guardian.Core.Options.Writable;
 using Guardian.Core.Options.Writable.Interfaces;
+using Guardian.Core.Resources;
 using Guardian.Core.Secrets;
 using Guardian.EfCore.Context;
 using Guardian.EfCore.Repositories;
@@ -68,7 +75,8 @@ public static class Program
             .Enrich.FromLogContext()
             .Enrich.WithThreadId()
             .WriteTo.Console(outputTemplate: LogLineTemplate.Text, formatProvider: LogLineTemplate.FormatProvider)
-            .WriteTo.File(Path.Combine(LogsFolder(config), "server-.log"), rollingInterval: RollingInterval.Day,
+            .WriteTo.File(Path.Combine(new PathHelper(new AssemblyPath()).GetResourcePath(FolderStructure.LogsFolder), "server-.log"),
+                rollingInterval: RollingInterval.Day,
                 outputTemplate: LogLineTemplate.Text, formatProvider: LogLineTemplate.FormatProvider)
             .CreateLogger();
         builder.Services.AddSerilog();
@@ -111,6 +119,11 @@ public static class Program
         services.AddSingleton<IWritableOptions<CredentialOptions>>(sp =>
             new SecretWritableOptions<CredentialOptions>(sp.GetRequiredService<ISecretStore>(), "Credentials"));
         services.AddSingleton<IGaldaTroApiClient, GaldaTroApiClient>();
+        services.AddSingleton<IAssemblyPath, AssemblyPath>();
+        services.AddSingleton<IPathHelper, PathHelper>();
+        services.AddSingleton<IFileHelper, FileHelper>();
+        services.AddSingleton<IDirectoryHelper, DirectoryHelper>();
+        services.AddSingleton<ICryptoHelper, CryptoHelper>();
         services.AddSingleton<ServerMappers>();
 
         services.AddSingleton<DbReadyState>();
@@ -119,6 +132,7 @@ public static class Program
         services.AddHostedService(sp => sp.GetRequiredService<LogIngestQueue>());
 
         services.AddScoped<IInsightProcessor, InsightProcessor>();
+        services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
 
         services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
         {
@@ -163,23 +177,25 @@ public static class Program
         return app;
     }
 
-    /// <summary>The registry stores on Windows; on Linux their file stand-ins from stubs/.</summary>
+    /// <summary>
+    /// The registry stores and the endpoint product on Windows; on Linux their stand-ins from
+    /// stubs/, kept in Server:StoreFolder (the program's folder by default).
+    /// </summary>
     private static void AddStores(IServiceCollection services, IConfiguration config)
     {
         if (OperatingSystem.IsWindows())
         {
             services.AddSingleton<IConfigStore, RegistryConfigStore>();
             services.AddSingleton<ISecretStore, RegistryDpapiSecretStore>();
+            services.AddSingleton<IEsetInformation>(new EsetInformation());
             return;
         }
 
         string folder = config.GetValue("Server:StoreFolder", AppContext.BaseDirectory)!;
         services.AddSingleton<IConfigStore>(new FileConfigStore(Path.Combine(folder, "config.json")));
         services.AddSingleton<ISecretStore>(new FileSecretStore(Path.Combine(folder, "secrets.json")));
+        services.AddSingleton<IEsetInformation>(new EndpointProductStandIn(Path.Combine(folder, "endpoint-product")));
     }
-
-    private static string LogsFolder(IConfiguration config)
-        => config.GetValue("Server:LogsFolder", Path.Combine(AppContext.BaseDirectory, "Logs"))!;
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static PipeSecurity AdministratorsOnly()

@@ -69,19 +69,22 @@ public class ServerWireProcessor : IServerWireProcessor
         {
             switch (connection)
             {
-                case ConnectionEnum.LOGS:
+                case ConnectionEnum.EsetLogs:
                     await _serverApiClient.UploadEsetLogsAsync(serverIp, hostname, payload, ct);
                     break;
-                case ConnectionEnum.CLIENT_INFO:
+                case ConnectionEnum.ClientInfo:
                     await _serverApiClient.UploadClientInfoAsync(serverIp, hostname, payload, ct);
                     break;
-                case ConnectionEnum.SHUTDOWN:
+                case ConnectionEnum.ClientShutdown:
                     await _serverApiClient.UploadShutdownAsync(serverIp, hostname, payload, ct);
                     break;
-                case ConnectionEnum.RESEARCH:
+                case ConnectionEnum.SyncResearchFile:
                     await _serverApiClient.UploadResearchAsync(serverIp, hostname, payload, ct);
                     break;
-                case ConnectionEnum.SETTING:
+                case ConnectionEnum.SyncApplicationLogs:
+                    await _serverApiClient.UploadApplicationLogAsync(serverIp, hostname, Path.GetFileName(file), payload, ct);
+                    break;
+                case ConnectionEnum.SyncSettings:
                 {
                     // Round-trip: ask the server, then apply what came back
                     // locally.
@@ -89,19 +92,19 @@ public class ServerWireProcessor : IServerWireProcessor
                     await _payloadApplier.ApplySettingsFromJsonAsync(settingsJson, ct);
                     break;
                 }
-                case ConnectionEnum.ESET_UPDATE_ALL:
+                case ConnectionEnum.SyncEsetUpdates:
                 {
                     string manifestJson = await _serverApiClient.PostEsetUpdateManifestAsync(serverIp, hostname, payload, ct);
                     await _payloadApplier.ApplyEsetUpdateManifestAsync(serverIp, manifestJson, ct);
                     break;
                 }
-                case ConnectionEnum.LICENSE_ALL:
+                case ConnectionEnum.SyncEsetLicenses:
                 {
                     string manifestJson = await _serverApiClient.GetLicenseFilesAsync(serverIp, hostname, ct);
                     await _payloadApplier.ApplyLicenseManifestAsync(serverIp, manifestJson, ct);
                     break;
                 }
-                case ConnectionEnum.ESET_XML:
+                case ConnectionEnum.SyncEsetSettingsXml:
                 {
                     string xml = await _serverApiClient.GetPendingEsetXmlAsync(serverIp, hostname, ct);
                     if (!string.IsNullOrEmpty(xml))
@@ -111,7 +114,7 @@ public class ServerWireProcessor : IServerWireProcessor
                     }
                     break;
                 }
-                case ConnectionEnum.DEVICE_CONTROL_XML:
+                case ConnectionEnum.SyncDeviceControlXml:
                 {
                     string xml = await _serverApiClient.GetPendingDeviceControlXmlAsync(serverIp, hostname, ct);
                     if (!string.IsNullOrEmpty(xml))
@@ -121,7 +124,7 @@ public class ServerWireProcessor : IServerWireProcessor
                     }
                     break;
                 }
-                case ConnectionEnum.LOGCOLLECTOR:
+                case ConnectionEnum.SyncLogcollector:
                 {
                     // Empty payload: ask for the trigger. Otherwise the
                     // payload is a collected file to upload.
@@ -141,7 +144,7 @@ public class ServerWireProcessor : IServerWireProcessor
             ServerLink.Shared.Succeeded(_logger);
             return true;
         }
-        catch (Exception ex) when (connection == ConnectionEnum.SHUTDOWN
+        catch (Exception ex) when (connection == ConnectionEnum.ClientShutdown
             && (SystemShutdown.HasStarted || ServerLink.IsUnreachable(ex, ct) || ServerLink.IsOwnCancellation(ex, ct)))
         {
             _logger.Information("Shutdown report not delivered: {Message}", ex.Message);

@@ -43,6 +43,12 @@ public sealed class HttpServerApiClient : IServerApiClient
         => PostJsonAsync(serverIp, "/Research/Upload", hostname, json, ct);
 
     // ── Server application log ──────────────────────────────────────────────
+    public Task UploadApplicationLogAsync(string serverIp, string hostname, string fileName, string content, CancellationToken ct = default)
+        => PostJsonAsync(serverIp, "/ApplicationLog/Upload", hostname, content, ct, fileName);
+
+    public Task<string> GetEsetProtectConfigAsync(string serverIp, string hostname, CancellationToken ct = default)
+        => GetJsonAsync(serverIp, "/EsetProtect/ConfigFile", hostname, ct);
+
     public Task<string> GetApplicationLogsListAsync(string serverIp, string hostname, CancellationToken ct = default)
         => GetJsonAsync(serverIp, "/ApplicationLog/ListServerLogs", hostname, ct);
 
@@ -129,7 +135,7 @@ public sealed class HttpServerApiClient : IServerApiClient
         return await resp.Content.ReadAsStringAsync(ct);
     }
 
-    private async Task PostJsonAsync(string serverIp, string path, string hostname, string json, CancellationToken ct)
+    private async Task PostJsonAsync(string serverIp, string path, string hostname, string json, CancellationToken ct, string? fileName = null)
     {
         if (string.IsNullOrWhiteSpace(serverIp))
             throw new InvalidOperationException("Server IP is unknown; cannot POST.");
@@ -139,6 +145,7 @@ public sealed class HttpServerApiClient : IServerApiClient
             Content = new StringContent(json ?? "", Encoding.UTF8, "application/json"),
         };
         req.Headers.TryAddWithoutValidation("X-Hostname", hostname ?? "");
+        if (fileName != null) req.Headers.TryAddWithoutValidation("X-FileName", fileName);
         using var resp = await _http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)
         {

@@ -17,6 +17,12 @@ public interface IServerApiClient
     Task UploadShutdownAsync(string serverIp, string hostname, string json, CancellationToken ct = default);
     Task UploadResearchAsync(string serverIp, string hostname, string json, CancellationToken ct = default);
 
+    /// <summary>Uploads one of the client's application log files.</summary>
+    Task UploadApplicationLogAsync(string serverIp, string hostname, string fileName, string content, CancellationToken ct = default);
+
+    /// <summary>The management agent's install_config.ini for this client; empty when there is none.</summary>
+    Task<string> GetEsetProtectConfigAsync(string serverIp, string hostname, CancellationToken ct = default);
+
     /// <summary>The list of application log file names.</summary>
     Task<string> GetApplicationLogsListAsync(string serverIp, string hostname, CancellationToken ct = default);
 

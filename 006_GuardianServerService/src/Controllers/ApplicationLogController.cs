@@ -1,0 +1,32 @@
+using Guardian.Core.Resources;
+using Guardian.Server.Service.Models.ApplicationLog;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Guardian.Server.Service.Controllers;
+
+/// <summary>
+/// The server's application log files, and the clients' own, which they send in under the server's
+/// log folder (one folder per client).
+/// </summary>
+public class ApplicationLogController : ClientApiController
+{
+    [HttpGet]
+    public IActionResult ListServerLogs()
+    {
+        string folder = Folder(FolderStructure.LogsFolder);
+        List<LogInformation> logs = Directory.Exists(folder)
+            ? Directory.GetFiles(folder).Order()
+                .Select(path => new LogInformation { LogTime = System.IO.File.GetLastWriteTimeUtc(path), LogLocation = path }).ToList()
+            : [];
+        return Ok(logs);
+    }
+
+    [HttpPost]
+    public async Task<IActionResult> Upload()
+    {
+        string fileName = Path.GetFileName(Request.Headers["X-FileName"].ToString());
+        if (Hostname is not { } host || fileName.Length == 0) return BadRequest();
+        await SaveUploadAsync(Folder(FolderStructure.LogsFolder), host, fileName);
+        return Ok();
+    }
+}
