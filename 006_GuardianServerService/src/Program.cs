@@ -63,6 +63,8 @@ public static class Program
         WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = args,
+            // The controllers are found in this assembly also when another one (a test) starts it.
+            ApplicationName = typeof(Program).Assembly.GetName().Name,
             ContentRootPath = AppContext.BaseDirectory,
         });
         IConfiguration config = builder.Configuration;

@@ -9,9 +9,11 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using ClientInfoType = Guardian.EfCore.Models.ClientInfo.Type;
-using Client = Guardian.EfCore.Models.Eset.Client;
 
 namespace Guardian.Tests.EfCore;
+
+// Inside the namespace, so it wins over the namespace Guardian.Client (004).
+using Client = Guardian.EfCore.Models.Eset.Client;
 
 [Collection(DatabaseCollection.Name)]
 public sealed class RepositoryTests(PostgresDatabase db)

@@ -1,0 +1,62 @@
+using Guardian.Server.Service;
+using Guardian.Server.Service.Database;
+using Guardian.Tests.EfCore;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+
+namespace Guardian.Tests.Server;
+
+/// <summary>
+/// The real server host, built by Program.BuildHost, against a database that does not exist yet. It
+/// listens on a loopback address of its own (TCP 8016, the port the client service names, and UDP
+/// 8015) and on an admin socket of its own; it is waited for until its database is ready.
+/// </summary>
+public sealed class ServerHost : IAsyncLifetime
+{
+    public string Address { get; } = $"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(0, 255)}.{Random.Shared.Next(2, 255)}";
+    public string AdminPipe { get; } = "guardian-admin-" + Guid.NewGuid().ToString("N")[..8];
+    public string ConnectionString { get; }
+    public WebApplication App { get; private set; }
+    public IServiceProvider Services => App.Services;
+
+    private readonly string _database = "guardian_host_" + Guid.NewGuid().ToString("N")[..12];
+    private readonly string _storeFolder = Path.Combine(Path.GetTempPath(), "guardian-host-" + Guid.NewGuid().ToString("N")[..8]);
+
+    public ServerHost()
+    {
+        ConnectionString = new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Database = _database }.ToString();
+    }
+
+    public static WebApplication Build(string address, string adminPipe, string connectionString, string storeFolder) => Program.BuildHost([
+        "--Db:ConnectionString=" + connectionString,
+        "--Server:Address=" + address,
+        "--Server:AdminPipe=" + adminPipe,
+        "--Server:StoreFolder=" + storeFolder,
+    ]);
+
+    public async Task InitializeAsync()
+    {
+        App = Build(Address, AdminPipe, ConnectionString, _storeFolder);
+        await App.StartAsync();
+        await App.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await App.StopAsync();
+        await App.DisposeAsync();
+        NpgsqlConnection.ClearAllPools();
+        using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Database = "postgres" }.ToString());
+        connection.Open();
+        using var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS {_database} WITH (FORCE)", connection);
+        command.ExecuteNonQuery();
+        Directory.Delete(_storeFolder, recursive: true);
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class ServerCollection : ICollectionFixture<ServerHost>
+{
+    public const string Name = "server";
+}
