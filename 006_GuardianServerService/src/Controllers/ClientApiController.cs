@@ -20,7 +20,7 @@ public abstract class ClientApiController : ControllerBase
         get
         {
             string host = Request.Headers["X-Hostname"].ToString().Trim();
-            return host.Length > 0 && host == Path.GetFileName(host) ? host : null;
+            return host.Length > 0 && host == Path.GetFileName(host) && host is not ("." or "..") ? host : null;
         }
     }
 

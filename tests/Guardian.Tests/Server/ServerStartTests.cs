@@ -6,7 +6,9 @@ using System.Security.Principal;
 using System.Text;
 using Guardian.Client.Service.Processors.Services;
 using Guardian.Core.Discovery;
+using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Jobs;
+using Guardian.Tests.EfCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Quartz;
@@ -93,5 +95,35 @@ public sealed class ServerStartTests(ServerHost host)
             await app.StopAsync();
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task BootstrapRecreatesAContextsMissingTablesAndKeepsTheOthersHistory()
+    {
+        using var db = new PostgresDatabase();
+        Execute(db.ConnectionString, "DROP TABLE awareness.\"AwarenessData\", awareness.\"AwarenessExams\", awareness.\"AwarenessState\"");
+        string folder = Path.Combine(Path.GetTempPath(), "guardian-host-" + Guid.NewGuid().ToString("N")[..8]);
+        string address = $"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(0, 255)}.{Random.Shared.Next(2, 255)}";
+        await using var app = ServerHost.Build(address, "guardian-admin-" + Guid.NewGuid().ToString("N")[..8], db.ConnectionString, folder);
+        await app.StartAsync();
+        try
+        {
+            await app.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
+            Assert.Equal(3L, Execute(db.ConnectionString, "SELECT count(*) FROM information_schema.tables WHERE table_schema = 'awareness' AND table_name <> '__EFMigrationsHistory'"));
+            Assert.True((long)Execute(db.ConnectionString, "SELECT count(*) FROM \"serverLog\".\"__EFMigrationsHistory\"") > 0);
+        }
+        finally
+        {
+            await app.StopAsync();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    private static object Execute(string connectionString, string sql)
+    {
+        using var connection = new NpgsqlConnection(connectionString);
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        return command.ExecuteScalar();
     }
 }
