@@ -57,7 +57,7 @@ namespace Guardian.ClientSystemTray
 
             // The id is stored as a string; Convert.ToInt32 above parses it back on the next
             // start.
-            regKeyAppRoot?.SetValue("TrayAgentProcessId", currentInstance.Id, RegistryValueKind.String);
+            regKeyAppRoot?.SetValue("TrayAgentProcessId", currentInstance.Id.ToString(), RegistryValueKind.String);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new SystemTrayContext());
