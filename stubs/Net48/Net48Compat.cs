@@ -25,6 +25,8 @@ namespace System
             {
                 get
                 {
+                    // Under Mono the process is the runtime; the executable started is the entry exe.
+                    if (Type.GetType("Mono.Runtime") != null) return Reflection.Assembly.GetEntryAssembly()?.Location;
                     using var process = Process.GetCurrentProcess();
                     return process.MainModule?.FileName;
                 }
