@@ -53,10 +53,10 @@ public static class Program
     }
 
     /// <summary>
-    /// Builds the server: the client API on TCP (Server:Address, all; Server:ClientPort, 8016), the console API on the
-    /// named pipe Server:AdminPipe (guardian-admin; on Linux the Unix socket where .NET's pipe
-    /// client looks), the database bootstrap, the scheduler and the UDP discovery answer
-    /// (Server:DiscoveryPort, 8015).
+    /// Builds the server: the client API on TCP (Server:Address, all addresses; Server:ClientPort,
+    /// 8016), the console API on the named pipe Server:AdminPipe (guardian-admin; on Linux the Unix
+    /// socket where .NET's pipe client looks), the database bootstrap, the scheduler and the UDP
+    /// discovery answer (Server:Address; Server:DiscoveryPort, 8015).
     /// </summary>
     public static WebApplication BuildHost(string[] args)
     {
