@@ -22,6 +22,7 @@ using Guardian.Core.Secrets;
 using Guardian.EfCore.Context;
 using Guardian.EfCore.Repositories;
 using Guardian.EfCore.Repositories.Interfaces;
+using Guardian.Server.Service.Caching;
 using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Ingest;
 using Guardian.Server.Service.Jobs;
@@ -135,6 +136,9 @@ public static class Program
 
         services.AddScoped<IInsightProcessor, InsightProcessor>();
         services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
+
+        // Console API (admin pipe).
+        services.AddSingleton<GuiSnapshotCache>();
 
         services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
         {
