@@ -151,7 +151,8 @@ public static class Program
         services.AddSingleton<ServerScheduler>();
         services.AddHostedService<ServerService>();
 
-        services.AddControllers().AddJsonOptions(json =>
+        // The wire's models leave any part out; a non-nullable reference is no required field.
+        services.AddControllers(mvc => mvc.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddJsonOptions(json =>
         {
             foreach (var converter in JsonDefaults.CaseInsensitive.Converters)
                 json.JsonSerializerOptions.Converters.Add(converter);

@@ -63,6 +63,8 @@ public sealed class ConsoleServer : IAsyncLifetime
         Rmm("protection-status", """{"id":1,"result":{"status":"warning","description":"Real-time file system protection is paused","statuses":[{"id":"rtp","status":"warning","description":"Paused by the user"}]}}""");
         Rmm("activation-status", """{"id":1,"result":{"status":"activated"}}""");
         Rmm("license-info", """{"id":1,"result":{"type":"business","expiration_date":"2027-06-30","expiration_state":"ok"}}""");
+        // The portal is not reachable: its address points at a closed loopback port.
+        new Guardian.Stubs.FileConfigStore(Path.Combine(StoreFolder, "config.json")).Set("ApiBaseUrl", "http://127.0.0.1:9");
         App = Build(Address, _pipe, new NpgsqlConnectionStringBuilder(PgServer) { Database = Database }.ToString(), StoreFolder);
         await App.StartAsync();
         await App.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);

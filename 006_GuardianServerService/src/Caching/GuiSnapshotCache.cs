@@ -102,6 +102,9 @@ public sealed class GuiSnapshotCache
     public async Task<IReadOnlyDictionary<string, DetectionLogCounts>> GetDetectionsByHostAsync(CancellationToken cancellationToken)
         => (await _detections.GetAsync(cancellationToken)).DetectionsByHost;
 
+    /// <summary>The endpoint product's part alone, for the tray's notices.</summary>
+    public Task<GuiEndpointState> GetEndpointAsync(CancellationToken cancellationToken) => _endpoint.GetAsync(cancellationToken);
+
     /// <summary>Drops every part, so the next read builds them anew.</summary>
     public void Invalidate()
     {

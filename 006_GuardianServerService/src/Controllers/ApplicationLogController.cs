@@ -11,15 +11,29 @@ namespace Guardian.Server.Service.Controllers;
 public class ApplicationLogController : ClientApiController
 {
     [HttpGet]
-    public IActionResult ListServerLogs()
+    public IActionResult ListServerLogs() => Ok(Logs(Folder(FolderStructure.LogsFolder)));
+
+    /// <summary>The server's own log files, for the console.</summary>
+    [HttpGet]
+    [AdminPipeOnly]
+    public List<LogInformation> GetAllServerLogs() => Logs(Folder(FolderStructure.LogsFolder));
+
+    /// <summary>The log files each client sent in, for the console.</summary>
+    [HttpGet]
+    [AdminPipeOnly]
+    public List<ClientLog> GetAllClientLogs()
     {
         string folder = Folder(FolderStructure.LogsFolder);
-        List<LogInformation> logs = Directory.Exists(folder)
-            ? Directory.GetFiles(folder).Order()
-                .Select(path => new LogInformation { LogTime = System.IO.File.GetLastWriteTimeUtc(path), LogLocation = path }).ToList()
+        return Directory.Exists(folder)
+            ? Directory.GetDirectories(folder).Order()
+                .Select(client => new ClientLog { ClientName = Path.GetFileName(client), Logs = Logs(client) }).ToList()
             : [];
-        return Ok(logs);
     }
+
+    private static List<LogInformation> Logs(string folder) => Directory.Exists(folder)
+        ? Directory.GetFiles(folder).Order()
+            .Select(path => new LogInformation { LogTime = System.IO.File.GetLastWriteTimeUtc(path), LogLocation = path }).ToList()
+        : [];
 
     [HttpPost]
     public async Task<IActionResult> Upload()

@@ -21,6 +21,18 @@ public class LogcollectorController(IClientInfoRepository clients) : ClientApiCo
         return Ok(new LogcollectorMessage { Days = client.LogcollectorDays, Flags = client.LogcollectorFlags, Trigger = client.LogcollectorTrigger });
     }
 
+    /// <summary>The console asks a client to collect its logs (admin pipe only); 404 for an unknown host.</summary>
+    [HttpPost]
+    [AdminPipeOnly]
+    public async Task<IActionResult> TriggerClient(string hostName)
+    {
+        ClientInfo client = await clients.GetClientInfoByHostName(hostName, null);
+        if (client is null) return NotFound();
+        client.LogcollectorTrigger = true;
+        await clients.AddorUpdateClientInfo(client);
+        return Ok();
+    }
+
     [HttpPost]
     public async Task<IActionResult> Upload()
     {

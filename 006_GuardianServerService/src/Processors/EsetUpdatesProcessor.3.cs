@@ -42,6 +42,24 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor {
         ChecksumMismatch,
         CouldNotCheck,
     }
+    public DownloadState GetDownloadState() {
+        FileInfo[] files = Directory.Exists(_tempFolder)
+            ? new DirectoryInfo(_tempFolder).GetFiles("*", SearchOption.AllDirectories)
+            : [];
+        return new DownloadState {
+            CurrentDownloadingFileName = files.OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.Name,
+            AlreadyDownloadedFiles = files.Length,
+            AlreadyDownloadedSize = files.Sum(f => f.Length),
+            TotalDownloadFiles = files.Length,
+            TotalDownloadSize = files.Sum(f => f.Length),
+        };
+    }
+
+    public EmailUpdateViewModel GetEmailUpdateInformation() => new() {
+        LastTimeEmailUpdateConnected = _lastEmailUpdateDateTime,
+        LastEmailUpdateConnectionCheck = _lastEmailConnectionCheck,
+    };
+
     public async Task<EsetUpdateViewModel> GetEsetUpdateFolderInformation() {
         long? downloadedVersion = null;
         string[] versionFiles = Directory.GetFiles(_esetUpdateFolder,

@@ -10,4 +10,10 @@ public interface IEsetUpdateProcessor
     TaskInformation GetWeeklyCheckTaskInformation();
     Task CheckWeeklyUpdateFilesCompleteAsync(bool byDatabase);
     Task<EsetUpdateViewModel> GetEsetUpdateFolderInformation();
+
+    /// <summary>The weekly download in progress: the files in the download folder so far.</summary>
+    DownloadState GetDownloadState();
+
+    /// <summary>When the update mailbox was last reached, and whether the sign-in worked.</summary>
+    EmailUpdateViewModel GetEmailUpdateInformation();
 }

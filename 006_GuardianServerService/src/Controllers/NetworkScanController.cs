@@ -1,0 +1,88 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using Guardian.EfCore.Models.ClientInfo;
+using Guardian.EfCore.Repositories.Interfaces;
+using Guardian.Server.Service.Models.TaskManager;
+using Microsoft.AspNetCore.Mvc;
+using Quartz;
+using ClientType = Guardian.EfCore.Models.ClientInfo.Type;
+
+namespace Guardian.Server.Service.Controllers;
+
+/// <summary>
+/// Network discovery for the console (admin pipe only): the nodes found, the scan task's state,
+/// the ranges the scan covers (this server's networks, and the custom ones kept as CustomRange rows).
+/// </summary>
+[ApiController]
+[AdminPipeOnly]
+[Route("[controller]/[action]")]
+public class NetworkScanController(IClientInfoRepository clients, ISchedulerFactory schedulers) : ControllerBase
+{
+    public sealed class IpRange
+    {
+        public string? IpAddress { get; set; }
+    }
+
+    [HttpGet]
+    public async Task<object> GetNetworkScanView()
+    {
+        var (last, next, running) = await ConsoleTasks.StateAsync(schedulers, TaskEnum.NetworkScan);
+        return new
+        {
+            NetworkScanStarted = last,
+            NetworkScanFinished = running ? null : last,
+            NextTimeNetworkScan = next,
+            NetworkScanClients = (await clients.GetClientInfosExcludingType(ClientType.CustomRange)).OrderBy(c => c.Hostname).ToList(),
+        };
+    }
+
+    [HttpGet]
+    public async Task<object> GetNetworkScanState()
+    {
+        var (_, _, running) = await ConsoleTasks.StateAsync(schedulers, TaskEnum.NetworkScan);
+        return new { NetworkScanStarted = running };
+    }
+
+    /// <summary>Starts the network scan task now; 409 when it is not scheduled.</summary>
+    [HttpPost]
+    public async Task<IActionResult> PostNetworkScan()
+        => await ConsoleTasks.RunNowAsync(schedulers, TaskEnum.NetworkScan) ? Ok() : Conflict();
+
+    /// <summary>The IPv4 networks of this server's interfaces that are up, as CIDR ranges.</summary>
+    [HttpGet]
+    public List<IpRange> GetFoundedRanges() => NetworkInterface.GetAllNetworkInterfaces()
+        .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+        .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+        .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
+        .Select(a => Cidr(a.Address, a.PrefixLength))
+        .Distinct()
+        .Select(range => new IpRange { IpAddress = range })
+        .ToList();
+
+    [HttpGet]
+    public async Task<List<IpRange>> GetCustomRanges()
+        => (await clients.GetClientInfosByType(ClientType.CustomRange)).Select(c => new IpRange { IpAddress = c.Ip }).ToList();
+
+    /// <summary>Replaces the custom ranges with the list sent.</summary>
+    [HttpPost]
+    public async Task<IActionResult> PostAddCustomRanges([FromBody] List<IpRange> ranges)
+    {
+        foreach (ClientInfo old in await clients.GetClientInfosByType(ClientType.CustomRange))
+        {
+            await clients.RemoveClient(old);
+        }
+        foreach (string range in ranges.Select(r => r.IpAddress?.Trim()).Where(r => !string.IsNullOrEmpty(r)).Distinct()!)
+        {
+            await clients.AddorUpdateClientInfo(new ClientInfo { Ip = range, Type = ClientType.CustomRange, MacAddresses = [] });
+        }
+        return Ok();
+    }
+
+    internal static string Cidr(IPAddress address, int prefix)
+    {
+        uint mask = prefix == 0 ? 0 : uint.MaxValue << (32 - prefix);
+        uint value = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(address.GetAddressBytes())) & mask;
+        return new IPAddress(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)value))) + "/" + prefix;
+    }
+}
