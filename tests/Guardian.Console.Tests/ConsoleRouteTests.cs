@@ -84,11 +84,12 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
     {
         var clients = server.Get<IClientInfoRepository>();
         await clients.AddorUpdateClientInfo(new ClientInfo { Hostname = _host, Type = ClientType.Rogue, Ip = "10.9.8.7", MacAddresses = ["AA:BB:CC:00:11:22"] });
+        await clients.AddorUpdateClientInfo(new ClientInfo { Hostname = _host + "-C", Type = ClientType.Installed, Ip = "10.7.7.20", MacAddresses = [] });
 
         await Client.SaveCustomRangesAsync([new IpRange { IpAddress = "10.1.2.0/24" }, new IpRange { IpAddress = "10.1.3.4" }]);
         await Client.SaveCustomRangesAsync([new IpRange { IpAddress = "10.1.2.0/24" }]);
         Assert.Equal(["10.1.2.0/24"], (await Client.GetCustomRangesAsync()).Select(r => r.IpAddress));
-        Assert.All(await Client.GetFoundRangesAsync(), r => Assert.Matches(@"^\d+\.\d+\.\d+\.\d+/\d+$", r.IpAddress));
+        Assert.Contains(await Client.GetFoundRangesAsync(), r => r.IpAddress == "10.7.7.0/24");
 
         var view = await Client.GetNetworkScanViewAsync();
         Assert.Contains(view.NetworkScanClients, c => c.Hostname == _host);

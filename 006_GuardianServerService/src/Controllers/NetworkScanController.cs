@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Repositories.Interfaces;
@@ -12,7 +11,7 @@ namespace Guardian.Server.Service.Controllers;
 
 /// <summary>
 /// Network discovery for the console (admin pipe only): the nodes found, the scan task's state,
-/// the ranges the scan covers (this server's networks, and the custom ones kept as CustomRange rows).
+/// the ranges the scan covers (the clients' networks, and the custom ones kept as CustomRange rows).
 /// </summary>
 [ApiController]
 [AdminPipeOnly]
@@ -49,14 +48,13 @@ public class NetworkScanController(IClientInfoRepository clients, ISchedulerFact
     public async Task<IActionResult> PostNetworkScan()
         => await ConsoleTasks.RunNowAsync(schedulers, TaskEnum.NetworkScan) ? Ok() : Conflict();
 
-    /// <summary>The IPv4 networks of this server's interfaces that are up, as CIDR ranges.</summary>
+    /// <summary>The ranges the scan finds by itself: the /24 networks of the computers running the Guardian client.</summary>
     [HttpGet]
-    public List<IpRange> GetFoundedRanges() => NetworkInterface.GetAllNetworkInterfaces()
-        .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-        .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-        .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-        .Select(a => Cidr(a.Address, a.PrefixLength))
+    public async Task<List<IpRange>> GetFoundedRanges() => (await clients.GetClientInfosByType(ClientType.Installed))
+        .Where(c => IPAddress.TryParse(c.Ip, out IPAddress? ip) && ip.AddressFamily == AddressFamily.InterNetwork)
+        .Select(c => string.Join('.', c.Ip.Split('.').Take(3)) + ".0/24")
         .Distinct()
+        .Order()
         .Select(range => new IpRange { IpAddress = range })
         .ToList();
 
@@ -77,12 +75,5 @@ public class NetworkScanController(IClientInfoRepository clients, ISchedulerFact
             await clients.AddorUpdateClientInfo(new ClientInfo { Ip = range, Type = ClientType.CustomRange, MacAddresses = [] });
         }
         return Ok();
-    }
-
-    internal static string Cidr(IPAddress address, int prefix)
-    {
-        uint mask = prefix == 0 ? 0 : uint.MaxValue << (32 - prefix);
-        uint value = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(address.GetAddressBytes())) & mask;
-        return new IPAddress(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)value))) + "/" + prefix;
     }
 }
