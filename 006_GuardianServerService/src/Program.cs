@@ -26,6 +26,7 @@ using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Ingest;
 using Guardian.Server.Service.Jobs;
 using Guardian.Server.Service.Mapping;
+using Guardian.Server.Service.Models.TaskManager;
 using Guardian.Server.Service.Processors;
 using Guardian.Server.Service.Processors.Interfaces;
 using Guardian.Stubs;
@@ -135,6 +136,30 @@ public static class Program
 
         services.AddScoped<IInsightProcessor, InsightProcessor>();
         services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
+
+        // The scheduled tasks that reach the portal, the network scan and the news, and the task
+        // manager over all scheduled tasks.
+        services.AddSingleton<PortalCalls>();
+        services.AddSingleton<INewsProcessor, NewsProcessor>();
+        services.AddSingleton<INetworkScanProcessor, NetworkScanProcessor>();
+        services.AddSingleton<IClientInfoServerProcessor, ClientInfoServerProcessor>();
+        services.AddSingleton<ILogcollectorProcessor, LogcollectorProcessor>();
+        services.AddSingleton<IServerLogProcessor, ServerLogProcessor>();
+        services.AddSingleton<ILicenseProcessor, LicenseProcessor>();
+        services.AddSingleton<ISettingsProcessor, SettingsProcessor>();
+        services.AddSingleton<IEsetXmlProcessor, EsetXmlProcessor>();
+        services.AddSingleton<IAwarenessProcessor, AwarenessProcessor>();
+        services.AddServerTask<INetworkScanProcessor>(TaskEnum.NetworkScan, (p, ct) => p.ScanNetwork(ct));
+        services.AddServerTask<IClientInfoServerProcessor>(TaskEnum.SendClientInfo, (p, _) => p.SendClientInfo());
+        services.AddServerTask<ILogcollectorProcessor>(TaskEnum.SendLogcollector, (p, _) => p.SendLogcollector());
+        services.AddServerTask<IServerLogProcessor>(TaskEnum.SendLogs, (p, _) => p.SendLogs());
+        services.AddServerTask<ILicenseProcessor>(TaskEnum.DownloadLicenses, (p, _) => p.DownloadLicenses());
+        services.AddServerTask<ISettingsProcessor>(TaskEnum.SyncSettings, (p, _) => p.SyncSettings());
+        services.AddServerTask<ISettingsProcessor>(TaskEnum.GetSettings, (p, _) => p.GetSettings());
+        services.AddServerTask<IEsetXmlProcessor>(TaskEnum.SyncEsetXml, (p, _) => p.SyncEsetXml());
+        // The server settings hold no interval for the awareness download: daily.
+        services.AddServerTask<IAwarenessProcessor>(TaskEnum.DownloadAwarenessData, (p, _) => p.DownloadAwarenessData(), 86400);
+        services.AddSingleton<ITaskManagerProcessor, TaskManagerProcessor>();
 
         services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
         {

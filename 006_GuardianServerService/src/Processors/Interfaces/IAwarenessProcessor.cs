@@ -5,4 +5,6 @@ namespace Guardian.Server.Service.Processors.Interfaces;
 public interface IAwarenessProcessor
 {
     TaskInformation GetTaskInformation();
+    /// <summary>Downloads the crew's awareness results from the portal (DownloadAwarenessData).</summary>
+    Task DownloadAwarenessData();
 }

@@ -5,4 +5,6 @@ namespace Guardian.Server.Service.Processors.Interfaces;
 public interface ILicenseProcessor
 {
     TaskInformation GetTaskInformation();
+    /// <summary>Downloads the endpoint product's licence files from the portal (DownloadLicenses).</summary>
+    Task DownloadLicenses();
 }

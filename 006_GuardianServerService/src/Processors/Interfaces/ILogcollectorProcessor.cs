@@ -5,4 +5,6 @@ namespace Guardian.Server.Service.Processors.Interfaces;
 public interface ILogcollectorProcessor
 {
     TaskInformation GetTaskInformation();
+    /// <summary>Sends the clients' collected logs to the portal (SendLogcollector).</summary>
+    Task SendLogcollector();
 }

@@ -5,4 +5,6 @@ namespace Guardian.Server.Service.Processors.Interfaces;
 public interface INetworkScanProcessor
 {
     TaskInformation GetTaskInformation();
+    /// <summary>Pings the found and custom ranges and records what answers (NetworkScan).</summary>
+    Task ScanNetwork(CancellationToken ct = default);
 }

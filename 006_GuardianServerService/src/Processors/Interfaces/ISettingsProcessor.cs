@@ -9,4 +9,8 @@ public interface ISettingsProcessor
 {
     TaskInformation GetSyncSettingsTaskInformation();
     TaskInformation GetGetSettingsTaskInformation();
+    /// <summary>Sends the server and client settings to the portal (SyncSettings).</summary>
+    Task SyncSettings();
+    /// <summary>Applies the portal's settings changes and actions (GetSettings).</summary>
+    Task GetSettings();
 }
