@@ -32,7 +32,11 @@ namespace Guardian.EfCore.Repositories
         {
             using IServiceScope scope = _scopeFactory.CreateScope();
             GeneralContext context = scope.ServiceProvider.GetRequiredService<GeneralContext>();
-            _ = context.Update(awareness);
+            // The key is the portal's id, never generated, so a new row must be added.
+            if (await context.AwarenessData.AsNoTracking().AnyAsync(a => a.Id == awareness.Id))
+                _ = context.Update(awareness);
+            else
+                _ = await context.AddAsync(awareness);
             _ = await context.SaveChangesAsync();
             _ = context.Entry(awareness).State = EntityState.Detached;
         }
