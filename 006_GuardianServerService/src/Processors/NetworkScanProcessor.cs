@@ -33,8 +33,7 @@ public sealed class NetworkScanProcessor(IClientInfoRepository clients) : INetwo
     public Task ScanNetwork(CancellationToken ct = default) => _record.Run(async () =>
     {
         List<ClientInfo> known = await clients.GetClientInfos();
-        var ranges = known.Where(c => c.Type == NodeType.Installed && IPAddress.TryParse(c.Ip, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork)
-            .Select(c => string.Join('.', c.Ip.Split('.').Take(3)) + ".0/24")
+        var ranges = FoundRanges(known)
             .Concat(known.Where(c => c.Type == NodeType.CustomRange && !string.IsNullOrWhiteSpace(c.Ip)).Select(c => c.Ip.Trim()))
             .Distinct().ToList();
         List<IPAddress> addresses = ranges.SelectMany(Addresses).Distinct().ToList();
@@ -79,6 +78,12 @@ public sealed class NetworkScanProcessor(IClientInfoRepository clients) : INetwo
         await clients.CheckNodeRetention();
         return true;
     });
+
+    public async Task<List<string>> GetFoundRanges() => FoundRanges(await clients.GetClientInfos()).Distinct().ToList();
+
+    private static IEnumerable<string> FoundRanges(IEnumerable<ClientInfo> known)
+        => known.Where(c => c.Type == NodeType.Installed && IPAddress.TryParse(c.Ip, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork)
+            .Select(c => string.Join('.', c.Ip.Split('.').Take(3)) + ".0/24");
 
     /// <summary>The name the address resolves to, or the address itself.</summary>
     private static async Task<string> HostName(IPAddress address)

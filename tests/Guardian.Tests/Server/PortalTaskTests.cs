@@ -18,6 +18,7 @@ using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Jobs;
 using Guardian.Server.Service.Models.TaskManager;
+using Guardian.Server.Service.Processors.Interfaces;
 using Guardian.Stubs;
 using Guardian.Tests.EfCore;
 using Microsoft.AspNetCore.Builder;
@@ -114,6 +115,17 @@ public sealed class PortalTaskTests(PortalHost server) : IClassFixture<PortalHos
         Assert.True(done(value), "the task's work did not show within 30 s");
         return value;
     }
+
+    /// <summary>The console's HTTP client over the admin pipe, connected the way the console connects.</summary>
+    private HttpClient Console() => new(new SocketsHttpHandler
+    {
+        ConnectCallback = async (_, ct) =>
+        {
+            var pipe = new NamedPipeClientStream(".", server.AdminPipe, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
+            await pipe.ConnectAsync(ct);
+            return pipe;
+        }
+    }) { BaseAddress = new Uri("http://guardian-admin/") };
 
     private Task<PortalStandIn.Upload> Received(string route, Func<PortalStandIn.Upload, bool> match)
         => Eventually(() => Task.FromResult(Portal.Received(route).FirstOrDefault(match)), u => u is not null);
@@ -279,19 +291,51 @@ public sealed class PortalTaskTests(PortalHost server) : IClassFixture<PortalHos
     public async Task ConsoleNewsRefreshFetchesFromThePortal()
     {
         Portal.GiveNews(new NewsItem { subject = "Console news " + _host, message = "Read me", date = DateTime.UtcNow });
-        using var console = new HttpClient(new SocketsHttpHandler
-        {
-            ConnectCallback = async (_, ct) =>
-            {
-                var pipe = new NamedPipeClientStream(".", server.AdminPipe, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
-                await pipe.ConnectAsync(ct);
-                return pipe;
-            }
-        }) { BaseAddress = new Uri("http://guardian-admin/") };
+        using HttpClient console = Console();
 
         var news = JsonSerializer.Deserialize<List<NewsItem>>(await console.GetStringAsync("News/GetEmergencyCyberNews?refresh=true"));
 
         Assert.Contains(news, n => n.subject == "Console news " + _host);
         Assert.True(await Get<IGeneralRepository>().GetUnreadNewsCount() > 0);
+    }
+
+    [Fact]
+    public async Task TaskManagerListsTheTasksAndStartsOneOnRequest()
+    {
+        using HttpClient console = Console();
+        var view = JsonSerializer.Deserialize<TaskManagerViewModel>(await console.GetStringAsync("TaskManager/GetTaskManagerView"), JsonDefaults.CaseInsensitive);
+        Assert.Contains(view.Tasks, t => t.TaskName == TaskEnum.DownloadAwarenessData && t.NextStart is not null);
+
+        string threat = "Started-" + _host;
+        await Get<IServerLogRepository>().AppendClientLogs(new EsetClient { VirusLogs = [new VirusLog { ThreatName = threat, LogSaveDate = DateTime.UtcNow }] }, _host, "127.0.0.1");
+        (await console.PostAsync($"TaskManager/PostStartTask?Task={(int)TaskEnum.SendLogs}", null)).EnsureSuccessStatusCode();
+
+        await Received("/logs", u => u.Text.Contains(threat));
+    }
+
+    [Fact]
+    public async Task AnOemLicenceSendsTheClientInfoButNoLogs()
+    {
+        var credentials = Get<IWritableOptions<CredentialOptions>>();
+        var logs = Get<IServerLogRepository>();
+        string threat = "Oem-" + _host;
+        await logs.AppendClientLogs(new EsetClient { VirusLogs = [new VirusLog { ThreatName = threat, LogSaveDate = DateTime.UtcNow }] }, _host, "127.0.0.1");
+        await Get<IClientInfoRepository>().AddorUpdateClientInfo(new ClientInfo { Hostname = _host, Type = ClientType.Installed });
+        credentials.Update(options => options.LicenseType = LicenseTypeEnum.OEM);
+        try
+        {
+            DateTimeOffset started = DateTimeOffset.UtcNow;
+            await Run(TaskEnum.SendLogs);
+            await Run(TaskEnum.SendClientInfo);
+
+            await Received("/clientinfo", u => u.Text.Contains(_host));
+            await Eventually(() => Task.FromResult(Get<IServerLogProcessor>().GetTaskInformation()), i => i.LastFinished >= started);
+            Assert.DoesNotContain(Portal.Received("/logs"), u => u.Text.Contains(threat));
+            Assert.Contains(await logs.GetServerLogsNotSend(), c => c.VirusLogs?.Any(v => v.ThreatName == threat) == true);
+        }
+        finally
+        {
+            credentials.Update(options => options.LicenseType = LicenseTypeEnum.Full);
+        }
     }
 }
