@@ -129,14 +129,6 @@ public static class Program
         services.AddSingleton<ICryptoHelper, CryptoHelper>();
         services.AddSingleton<ServerMappers>();
 
-        services.AddSingleton<DbReadyState>();
-        services.AddHostedService<DbBootstrapHostedService>();
-        services.AddSingleton<LogIngestQueue>();
-        services.AddHostedService(sp => sp.GetRequiredService<LogIngestQueue>());
-
-        services.AddScoped<IInsightProcessor, InsightProcessor>();
-        services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
-
         // The scheduled tasks that reach the portal, the network scan and the news, and the task
         // manager over all scheduled tasks.
         services.AddSingleton<PortalCalls>();
@@ -160,6 +152,14 @@ public static class Program
         // The server settings hold no interval for the awareness download: daily.
         services.AddServerTask<IAwarenessProcessor>(TaskEnum.DownloadAwarenessData, (p, _) => p.DownloadAwarenessData(), 86400);
         services.AddSingleton<ITaskManagerProcessor, TaskManagerProcessor>();
+
+        services.AddSingleton<DbReadyState>();
+        services.AddHostedService<DbBootstrapHostedService>();
+        services.AddSingleton<LogIngestQueue>();
+        services.AddHostedService(sp => sp.GetRequiredService<LogIngestQueue>());
+
+        services.AddScoped<IInsightProcessor, InsightProcessor>();
+        services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
 
         services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
         {

@@ -25,6 +25,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Quartz;
+using Quartz.Impl.Matchers;
 
 namespace Guardian.Tests.Server;
 
@@ -60,6 +61,11 @@ public sealed class PortalHost : IAsyncLifetime
         await App.StartAsync();
         await App.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);
 
+        // The scheduler starts every task once at start; those runs (without a licence) end first.
+        IScheduler scheduler = await App.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
+        for (int i = 0; i < 600 && !await StartRunsEnded(scheduler); i++)
+            await Task.Delay(100);
+
         App.Services.GetRequiredService<IWritableOptions<CredentialOptions>>().Update(options =>
         {
             options.Username = "vessel";
@@ -67,6 +73,15 @@ public sealed class PortalHost : IAsyncLifetime
             options.VesselName = "MV Stand-in";
             options.LicenseType = LicenseTypeEnum.Full;
         });
+    }
+
+    private static async Task<bool> StartRunsEnded(IScheduler scheduler)
+    {
+        var jobs = await scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(TaskTriggerKeys.Group));
+        if (!scheduler.IsStarted || jobs.Count == 0 || (await scheduler.GetCurrentlyExecutingJobs()).Count > 0) return false;
+        foreach (JobKey job in jobs)
+            if ((await scheduler.GetTriggersOfJob(job)).Any(t => t.Key.Group == TaskTriggerKeys.Group && t.GetPreviousFireTimeUtc() is null)) return false;
+        return true;
     }
 
     public async Task DisposeAsync()
