@@ -26,6 +26,7 @@ using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Ingest;
 using Guardian.Server.Service.Jobs;
 using Guardian.Server.Service.Mapping;
+using Guardian.Server.Service.Models.TaskManager;
 using Guardian.Server.Service.Processors;
 using Guardian.Server.Service.Processors.Interfaces;
 using Guardian.Stubs;
@@ -135,6 +136,11 @@ public static class Program
 
         services.AddScoped<IInsightProcessor, InsightProcessor>();
         services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
+
+        services.AddSingleton<IEsetUpdateProcessor, EsetUpdatesProcessor>();
+        services.AddServerTask<IEsetUpdateProcessor>(TaskEnum.EsetUpdate, (p, _) => p.DownloadUpdatesAsync());
+        services.AddServerTask<IEsetUpdateProcessor>(TaskEnum.CheckWeeklyUpdatesByDatabase, (p, _) => p.CheckWeeklyUpdatesAsync(byDatabase: true));
+        services.AddServerTask<IEsetUpdateProcessor>(TaskEnum.CheckWeeklyUpdatesByApi, (p, _) => p.CheckWeeklyUpdatesAsync(byDatabase: false));
 
         services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
         {

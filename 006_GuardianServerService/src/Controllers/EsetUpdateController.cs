@@ -10,7 +10,7 @@ namespace Guardian.Server.Service.Controllers;
 /// <summary>
 /// A client posts the update files it holds (name, size, CRC-32); the answer carries the server's
 /// files of the update method in force that the client lacks or holds in another form: the daily
-/// repository for daily updates, the update sets otherwise.
+/// repository for daily and mailed updates, the update sets otherwise.
 /// </summary>
 public class EsetUpdateController(IServerSettingsRepository settings, ICryptoHelper crypto) : ClientApiController
 {
@@ -21,7 +21,10 @@ public class EsetUpdateController(IServerSettingsRepository settings, ICryptoHel
         if (!TryRead(await ReadBodyAsync(), out List<DailyManifest> held)) held = [];
 
         UpdateSettings method = (await settings.GetSettings()).UpdateSetting;
-        string root = Folder(method == UpdateSettings.Daily ? FolderStructure.DailyRepoFolder : FolderStructure.EsetUpdatesFolder);
+        // Daily updates and the sets that come by mail are unpacked into the daily repository.
+        bool daily = method is UpdateSettings.Daily or UpdateSettings.OnlyDailySignature or UpdateSettings.Pop3
+            or UpdateSettings.IMAP or UpdateSettings.ExternalMailClient or UpdateSettings.Email;
+        string root = Folder(daily ? FolderStructure.DailyRepoFolder : FolderStructure.EsetUpdatesFolder);
         Dictionary<string, DailyManifest> byName = (held ?? []).Where(f => f.Filename != null)
             .GroupBy(f => f.Filename!.Replace('\\', '/'), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);

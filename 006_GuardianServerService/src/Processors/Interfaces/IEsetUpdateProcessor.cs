@@ -10,4 +10,10 @@ public interface IEsetUpdateProcessor
     TaskInformation GetWeeklyCheckTaskInformation();
     Task CheckWeeklyUpdateFilesCompleteAsync(bool byDatabase);
     Task<EsetUpdateViewModel> GetEsetUpdateFolderInformation();
+
+    /// <summary>The update task (TaskEnum.EsetUpdate).</summary>
+    Task DownloadUpdatesAsync();
+
+    /// <summary>The weekly check tasks (TaskEnum.CheckWeeklyUpdatesByDatabase / ByApi).</summary>
+    Task CheckWeeklyUpdatesAsync(bool byDatabase);
 }
