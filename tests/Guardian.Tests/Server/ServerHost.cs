@@ -1,5 +1,6 @@
 using Guardian.Server.Service;
 using Guardian.Server.Service.Database;
+using Guardian.Stubs;
 using Guardian.Tests.EfCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,6 +20,8 @@ public sealed class ServerHost : IAsyncLifetime
     public string ConnectionString { get; }
     public WebApplication App { get; private set; }
     public IServiceProvider Services => App.Services;
+    /// <summary>The update mirror the host is pointed at, serving its folder "mirror".</summary>
+    public UpdateMirrorStandIn Mirror { get; }
 
     private readonly string _database = "guardian_host_" + Guid.NewGuid().ToString("N")[..12];
     private readonly string _storeFolder = Path.Combine(Path.GetTempPath(), "guardian-host-" + Guid.NewGuid().ToString("N")[..8]);
@@ -26,18 +29,28 @@ public sealed class ServerHost : IAsyncLifetime
     public ServerHost()
     {
         ConnectionString = new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Database = _database }.ToString();
+        Mirror = new UpdateMirrorStandIn(Path.Combine(_storeFolder, "mirror"));
     }
 
-    public static WebApplication Build(string address, string adminPipe, string connectionString, string storeFolder) => Program.BuildHost([
-        "--Db:ConnectionString=" + connectionString,
-        "--Server:Address=" + address,
-        "--Server:AdminPipe=" + adminPipe,
-        "--Server:StoreFolder=" + storeFolder,
-    ]);
+    /// <summary>
+    /// The host, its update mirror setting pointed at <paramref name="mirrorUrl"/> on loopback (by
+    /// default a port nobody answers), so its update task never reaches the address the code names.
+    /// </summary>
+    public static WebApplication Build(string address, string adminPipe, string connectionString, string storeFolder,
+        string mirrorUrl = "http://127.0.0.1:9")
+    {
+        new FileConfigStore(Path.Combine(storeFolder, "config.json")).Set("EsetUpdatesBaseUrl", mirrorUrl);
+        return Program.BuildHost([
+            "--Db:ConnectionString=" + connectionString,
+            "--Server:Address=" + address,
+            "--Server:AdminPipe=" + adminPipe,
+            "--Server:StoreFolder=" + storeFolder,
+        ]);
+    }
 
     public async Task InitializeAsync()
     {
-        App = Build(Address, AdminPipe, ConnectionString, _storeFolder);
+        App = Build(Address, AdminPipe, ConnectionString, _storeFolder, Mirror.Url);
         await App.StartAsync();
         await App.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);
     }
@@ -46,6 +59,7 @@ public sealed class ServerHost : IAsyncLifetime
     {
         await App.StopAsync();
         await App.DisposeAsync();
+        Mirror.Dispose();
         NpgsqlConnection.ClearAllPools();
         using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Database = "postgres" }.ToString());
         connection.Open();

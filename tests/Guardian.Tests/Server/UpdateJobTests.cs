@@ -1,0 +1,299 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.Json;
+using Guardian.Client.Service.Processors.Services;
+using Guardian.Core.Enums;
+using Guardian.Core.Helpers;
+using Guardian.Core.Helpers.Path;
+using Guardian.Core.Options;
+using Guardian.Core.Options.Writable.Interfaces;
+using Guardian.Core.Resources;
+using Guardian.EfCore.Models.ClientInfo;
+using Guardian.EfCore.Models.Eset;
+using Guardian.EfCore.Models.Settings;
+using Guardian.EfCore.Repositories.Interfaces;
+using Guardian.Server.Service.Jobs;
+using Guardian.Server.Service.Models.TaskManager;
+using Microsoft.Extensions.DependencyInjection;
+using MimeKit;
+using Quartz;
+using Quartz.Impl.Matchers;
+
+namespace Guardian.Tests.Server;
+
+/// <summary>
+/// The update task and the two weekly checks, each fired through the running server's scheduler,
+/// against the update mirror stand-in and a Debian mail server on loopback.
+/// </summary>
+[Collection(ServerCollection.Name)]
+public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassFixture<MailServer>
+{
+    // Rising within a run, so no set made here is behind the chain an earlier test's download saw.
+    private static int _version = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 100_000_000);
+    private readonly int _setVersion = Interlocked.Increment(ref _version);
+    private readonly string _date = "2026" + Random.Shared.Next(1_000_000, 9_999_999);
+
+    private T Get<T>() => server.Services.GetRequiredService<T>();
+    private string Folder(string name) => Get<IPathHelper>().GetResourcePath(name);
+    private string LocalSet => Path.Combine(Folder(FolderStructure.EsetUpdatesFolder), _date);
+    private string MirrorSet => Path.Combine(server.Mirror.Folder, "weekly", _date);
+
+    [Fact]
+    public async Task UpdateTaskFetchesTheMirrorsChainIntoTheUpdateFolderAndTheManifestStore()
+    {
+        await WithSet(async () =>
+        {
+            await Run(TaskEnum.EsetUpdate);
+
+            Assert.Equal("sixty-four", File.ReadAllText(Path.Combine(LocalSet, "x64", "em001.nup")));
+            Assert.Equal(_setVersion.ToString(), File.ReadAllText(Path.Combine(LocalSet, "version.txt")));
+            var stored = Assert.Single(await Get<IEsetManifestRepository>().GetUpdateManifests(), u => u.signature_date == _date);
+            Assert.Equal((_setVersion, $"weekly/{_date}/x64/em001.nup"), (stored.version, Assert.Single(stored.files.x64).filename));
+        });
+    }
+
+    [Fact]
+    public async Task WeeklyCheckByDatabaseReplacesAFileThatNoLongerMatchesTheStoredManifest()
+    {
+        await WithSet(async () =>
+        {
+            using var mirror = new HttpClient();
+            var manifest = JsonSerializer.Deserialize<EsetUpdateManifest>(await mirror.GetStringAsync(server.Mirror.Url + "/weekly/manifest.json"), JsonDefaults.CaseInsensitive);
+            await Get<IEsetManifestRepository>().AddorUpdateEsetUpdate(manifest.updates.Single(u => u.signature_date == _date));
+            Directory.CreateDirectory(Path.Combine(LocalSet, "x64"));
+            File.WriteAllText(Path.Combine(LocalSet, "x64", "em001.nup"), "sixty-for!");
+
+            await Run(TaskEnum.CheckWeeklyUpdatesByDatabase);
+
+            Assert.Equal("sixty-four", File.ReadAllText(Path.Combine(LocalSet, "x64", "em001.nup")));
+        });
+    }
+
+    [Fact]
+    public async Task WeeklyCheckByApiFetchesWhatALocalSetLacks()
+    {
+        await WithSet(async () =>
+        {
+            Directory.CreateDirectory(LocalSet);
+            File.WriteAllText(Path.Combine(LocalSet, "version.txt"), _setVersion.ToString());
+
+            await Run(TaskEnum.CheckWeeklyUpdatesByApi);
+
+            Assert.Equal("sixty-four", File.ReadAllText(Path.Combine(LocalSet, "x64", "em001.nup")));
+        });
+    }
+
+    [Fact]
+    public async Task UpdateTaskOnPop3ImportsTheMailedSetIntoTheDailyRepositoryAndDeletesTheMail()
+    {
+        var message = new MimeMessage { Subject = "Re: AV updates " + _date };
+        message.From.Add(MailboxAddress.Parse("sender@mirror.test"));
+        message.To.Add(MailboxAddress.Parse("updates@guardian.test"));
+        var body = new BodyBuilder { TextBody = "updates" };
+        body.Attachments.Add($"set-{_date}.zip", Zip(("update.ver", $"[ENGINE]\nversion={_setVersion} ({_date})\nversionid={_setVersion}\n"), ($"em{_date}.nup", "daily")));
+        message.Body = body.ToMessageBody();
+        mail.Deliver(message);
+
+        // A set left from an earlier run whose archive is cut off is dropped, not imported.
+        string leftover = Path.Combine(Folder(FolderStructure.EsetMirrorFolder), "Updates", "set-00000000000000-" + _date);
+        Directory.CreateDirectory(leftover);
+        File.WriteAllBytes(Path.Combine(leftover, "cut.zip"), Zip(($"cut{_date}.nup", "cut"))[..20]);
+
+        var settings = Get<IServerSettingsRepository>();
+        var credentials = Get<IWritableOptions<CredentialOptions>>();
+        ServerSettings stored = await settings.GetSettings();
+        UpdateSettings method = stored.UpdateSetting;
+        AntiVirusOptions mailSettings = credentials.Value.AntiVirusUpdateEmailSettings;
+        stored.UpdateSetting = UpdateSettings.Pop3;
+        await settings.AddorUpdateServerSettings(stored);
+        credentials.Update(o => o.AntiVirusUpdateEmailSettings = new AntiVirusOptions
+        {
+            UpdateMethodType = UpdateSettings.Pop3,
+            IdentificationSettings = new IdentificationSettings { EmailCredentials = new Credentials { Username = MailServer.User, Password = MailServer.Password } },
+            AdditionalSettings = new AdditionalSetting
+            {
+                UpdateServerSettings = new UpdateServerSettings { Address = "127.0.0.1", PortNumber = mail.Port.ToString(), SecurityType = SecurityType.NoSSLTLS, EnableDeleteExportEmails = true },
+                AttachmentExportSettings = new AttachmentExportSettings { SubjectFilter = "AV updates", SenderFilter = "mirror.test" },
+            },
+        });
+        string daily = Folder(FolderStructure.DailyRepoFolder);
+        try
+        {
+            await Run(TaskEnum.EsetUpdate);
+
+            Assert.Equal("daily", File.ReadAllText(Path.Combine(daily, $"em{_date}.nup")));
+            Assert.Contains($"versionid={_setVersion}", File.ReadAllText(Path.Combine(daily, "update.ver")));
+            Assert.False(File.Exists(Path.Combine(daily, $"cut{_date}.nup")));
+            Assert.False(Directory.Exists(leftover));
+            Assert.Empty(mail.Messages());
+        }
+        finally
+        {
+            stored.UpdateSetting = method;
+            await settings.AddorUpdateServerSettings(stored);
+            credentials.Update(o => o.AntiVirusUpdateEmailSettings = mailSettings);
+            File.Delete(Path.Combine(daily, "update.ver"));
+            File.Delete(Path.Combine(daily, $"em{_date}.nup"));
+        }
+    }
+
+    /// <summary>
+    /// A set on the mirror (x64 file "em001.nup"), a 64-bit client for the server to fetch it for,
+    /// the action, then both sets gone.
+    /// </summary>
+    private async Task WithSet(Func<Task> act)
+    {
+        Directory.CreateDirectory(Path.Combine(MirrorSet, "x64"));
+        File.WriteAllText(Path.Combine(MirrorSet, "version.txt"), _setVersion.ToString());
+        File.WriteAllText(Path.Combine(MirrorSet, "x64", "em001.nup"), "sixty-four");
+        var client = new ClientDataPayload { ClientInfo = new ClientInfo { MacAddresses = ["0a0b0c0d0e0f"], Os = "Windows 11", OsType = "64-bits" } };
+        await new HttpServerApiClient().UploadClientInfoAsync(server.Address, "UPD-" + _date, JsonSerializer.Serialize(client));
+        try
+        {
+            await act();
+        }
+        finally
+        {
+            Directory.Delete(MirrorSet, recursive: true);
+            if (Directory.Exists(LocalSet)) Directory.Delete(LocalSet, recursive: true);
+        }
+    }
+
+    /// <summary>Fires the task's job as the scheduler does and waits for that run to end; fails on its error.</summary>
+    private async Task Run(TaskEnum task)
+    {
+        IScheduler scheduler = await Get<ISchedulerFactory>().GetScheduler();
+        var run = new RunListener(TaskTriggerKeys.JobFor(task), DateTimeOffset.UtcNow);
+        scheduler.ListenerManager.AddJobListener(run, KeyMatcher<JobKey>.KeyEquals(run.Job));
+        try
+        {
+            await scheduler.TriggerJob(run.Job);
+            JobExecutionException error = await run.Ended.Task.WaitAsync(TimeSpan.FromSeconds(90));
+            Assert.Null(error);
+        }
+        finally
+        {
+            scheduler.ListenerManager.RemoveJobListener(run.Name);
+        }
+    }
+
+    private sealed class RunListener(JobKey job, DateTimeOffset firedFrom) : IJobListener
+    {
+        public JobKey Job => job;
+        public string Name { get; } = "test-run-" + Guid.NewGuid().ToString("N");
+        public TaskCompletionSource<JobExecutionException> Ended { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public Task JobToBeExecuted(IJobExecutionContext context, CancellationToken ct) => Task.CompletedTask;
+        public Task JobExecutionVetoed(IJobExecutionContext context, CancellationToken ct) => Task.CompletedTask;
+
+        public Task JobWasExecuted(IJobExecutionContext context, JobExecutionException error, CancellationToken ct)
+        {
+            if (context.FireTimeUtc >= firedFrom) Ended.TrySetResult(error);
+            return Task.CompletedTask;
+        }
+    }
+
+    private static byte[] Zip(params (string Name, string Text)[] entries)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in entries)
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                writer.Write(text);
+            }
+        }
+        return buffer.ToArray();
+    }
+}
+
+/// <summary>
+/// Debian's dovecot serving POP3 on a free loopback port, with one mailbox (a Maildir the test
+/// delivers to by writing files into it). .ci/run installs dovecot-pop3d.
+/// </summary>
+public sealed class MailServer : IDisposable
+{
+    public const string User = "updates";
+    public const string Password = "mailbox-secret";
+
+    public int Port { get; }
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "guardian-mail-" + Guid.NewGuid().ToString("N")[..8]);
+    private readonly string _maildir;
+    private readonly Process _dovecot;
+
+    public MailServer()
+    {
+        _maildir = Path.Combine(_root, "home", User, "Maildir");
+        foreach (string sub in new[] { "new", "cur", "tmp" })
+            Directory.CreateDirectory(Path.Combine(_maildir, sub));
+        // The mailbox is read and written by dovecot's mail process, which runs as the user dovecot.
+        foreach (string folder in Directory.GetDirectories(_root, "*", SearchOption.AllDirectories).Append(_root))
+            File.SetUnixFileMode(folder, (UnixFileMode)0b111_111_111);
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        File.WriteAllText(Path.Combine(_root, "users"), $"{User}:{{PLAIN}}{Password}\n");
+        File.WriteAllText(Path.Combine(_root, "dovecot.conf"), $$"""
+            base_dir = {{_root}}/run
+            state_dir = {{_root}}/state
+            log_path = {{_root}}/dovecot.log
+            protocols = pop3
+            listen = 127.0.0.1
+            ssl = no
+            disable_plaintext_auth = no
+            first_valid_uid = 1
+            default_internal_user = dovecot
+            default_login_user = dovenull
+            passdb {
+              driver = passwd-file
+              args = scheme=PLAIN {{_root}}/users
+            }
+            userdb {
+              driver = static
+              args = uid=dovecot gid=dovecot home={{_root}}/home/%u
+            }
+            mail_location = maildir:~/Maildir
+            service pop3-login {
+              inet_listener pop3 {
+                port = {{Port}}
+              }
+            }
+            """);
+        _dovecot = Process.Start(new ProcessStartInfo("/usr/sbin/dovecot", ["-F", "-c", Path.Combine(_root, "dovecot.conf")]));
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, Port);
+                break;
+            }
+            catch (SocketException) when (i < 100 && !_dovecot.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public void Deliver(MimeMessage message)
+    {
+        string file = Path.Combine(_maildir, "new", Guid.NewGuid().ToString("N") + ".eml");
+        message.WriteTo(file);
+        File.SetUnixFileMode(file, (UnixFileMode)0b110_110_110);
+    }
+
+    public string[] Messages() => Directory.GetFiles(Path.Combine(_maildir, "new")).Concat(Directory.GetFiles(Path.Combine(_maildir, "cur"))).ToArray();
+
+    public void Dispose()
+    {
+        _dovecot.Kill(entireProcessTree: true);
+        _dovecot.WaitForExit();
+        Directory.Delete(_root, recursive: true);
+    }
+}
