@@ -102,13 +102,8 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
         Directory.CreateDirectory(leftover);
         File.WriteAllBytes(Path.Combine(leftover, "cut.zip"), Zip(($"cut{_date}.nup", "cut"))[..20]);
 
-        var settings = Get<IServerSettingsRepository>();
         var credentials = Get<IWritableOptions<CredentialOptions>>();
-        ServerSettings stored = await settings.GetSettings();
-        UpdateSettings method = stored.UpdateSetting;
         AntiVirusOptions mailSettings = credentials.Value.AntiVirusUpdateEmailSettings;
-        stored.UpdateSetting = UpdateSettings.Pop3;
-        await settings.AddorUpdateServerSettings(stored);
         credentials.Update(o => o.AntiVirusUpdateEmailSettings = new AntiVirusOptions
         {
             UpdateMethodType = UpdateSettings.Pop3,
@@ -122,7 +117,7 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
         string daily = Folder(FolderStructure.DailyRepoFolder);
         try
         {
-            await Run(TaskEnum.EsetUpdate);
+            await WithUpdateSetting(UpdateSettings.Pop3, () => Run(TaskEnum.EsetUpdate));
 
             Assert.Equal("daily", File.ReadAllText(Path.Combine(daily, $"em{_date}.nup")));
             Assert.Contains($"versionid={_setVersion}", File.ReadAllText(Path.Combine(daily, "update.ver")));
@@ -132,11 +127,49 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
         }
         finally
         {
-            stored.UpdateSetting = method;
-            await settings.AddorUpdateServerSettings(stored);
             credentials.Update(o => o.AntiVirusUpdateEmailSettings = mailSettings);
             File.Delete(Path.Combine(daily, "update.ver"));
             File.Delete(Path.Combine(daily, $"em{_date}.nup"));
+        }
+    }
+
+    [Fact]
+    public async Task UpdateTaskOnDailyFetchesTheFilesOfTheMirrorsIndexIntoTheDailyRepository()
+    {
+        // v10: the server settings' default daily mirror version.
+        string mirrored = Path.Combine(server.Mirror.Folder, "v10", _date);
+        string daily = Path.Combine(Folder(FolderStructure.DailyRepoFolder), _date);
+        Directory.CreateDirectory(mirrored);
+        File.WriteAllText(Path.Combine(mirrored, "em002.nup"), "daily file");
+        try
+        {
+            await WithUpdateSetting(UpdateSettings.Daily, () => Run(TaskEnum.EsetUpdate));
+
+            Assert.Equal("daily file", File.ReadAllText(Path.Combine(daily, "em002.nup")));
+        }
+        finally
+        {
+            Directory.Delete(mirrored, recursive: true);
+            if (Directory.Exists(daily)) Directory.Delete(daily, recursive: true);
+        }
+    }
+
+    /// <summary>The action with the server settings' update method set to <paramref name="method"/>, then set back.</summary>
+    private async Task WithUpdateSetting(UpdateSettings method, Func<Task> act)
+    {
+        var settings = Get<IServerSettingsRepository>();
+        ServerSettings stored = await settings.GetSettings();
+        UpdateSettings before = stored.UpdateSetting;
+        stored.UpdateSetting = method;
+        await settings.AddorUpdateServerSettings(stored);
+        try
+        {
+            await act();
+        }
+        finally
+        {
+            stored.UpdateSetting = before;
+            await settings.AddorUpdateServerSettings(stored);
         }
     }
 
