@@ -161,6 +161,11 @@ public static class Program
         services.AddScoped<IInsightProcessor, InsightProcessor>();
         services.AddScoped<IEsetProtectProcessor, EsetProtectProcessor>();
 
+        services.AddSingleton<IEsetUpdateProcessor, EsetUpdatesProcessor>();
+        services.AddServerTask<IEsetUpdateProcessor>(TaskEnum.EsetUpdate, (p, _) => p.DownloadUpdatesAsync());
+        services.AddServerTask<IEsetUpdateProcessor>(TaskEnum.CheckWeeklyUpdatesByDatabase, (p, _) => p.CheckWeeklyUpdatesAsync(byDatabase: true));
+        services.AddServerTask<IEsetUpdateProcessor>(TaskEnum.CheckWeeklyUpdatesByApi, (p, _) => p.CheckWeeklyUpdatesAsync(byDatabase: false));
+
         services.AddSingleton<ISchedulerFactory>(new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
         {
             // A name of its own, so hosts built in one process never share a scheduler.
