@@ -134,7 +134,7 @@ public sealed class PortalStandIn : IDisposable
     private async Task Answer(HttpListenerContext context)
     {
         HttpListenerRequest request = context.Request;
-        string path = request.Url!.AbsolutePath;
+        string path = Uri.UnescapeDataString(request.Url!.AbsolutePath);
         string route = path.StartsWith(ApiPath + "/") ? path[ApiPath.Length..] : path;
         if (route == "/authenticate")
         {
