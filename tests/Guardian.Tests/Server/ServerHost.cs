@@ -34,12 +34,15 @@ public sealed class ServerHost : IAsyncLifetime
 
     /// <summary>
     /// The host, its update mirror setting pointed at <paramref name="mirrorUrl"/> on loopback (by
-    /// default a port nobody answers), so its update task never reaches the address the code names.
+    /// default a port nobody answers) and its portal setting at a port nobody answers, so no task
+    /// reaches the addresses the code names.
     /// </summary>
     public static WebApplication Build(string address, string adminPipe, string connectionString, string storeFolder,
         string mirrorUrl = "http://127.0.0.1:9")
     {
-        new FileConfigStore(Path.Combine(storeFolder, "config.json")).Set("EsetUpdatesBaseUrl", mirrorUrl);
+        var config = new FileConfigStore(Path.Combine(storeFolder, "config.json"));
+        config.Set("EsetUpdatesBaseUrl", mirrorUrl);
+        if (!config.Exists("ApiBaseUrl")) config.Set("ApiBaseUrl", "http://127.0.0.1:9");
         return Program.BuildHost([
             "--Db:ConnectionString=" + connectionString,
             "--Server:Address=" + address,
