@@ -16,4 +16,10 @@ public interface IEsetUpdateProcessor
 
     /// <summary>When the update mailbox was last reached, and whether the sign-in worked.</summary>
     EmailUpdateViewModel GetEmailUpdateInformation();
+
+    /// <summary>The update task (TaskEnum.EsetUpdate).</summary>
+    Task DownloadUpdatesAsync();
+
+    /// <summary>The weekly check tasks (TaskEnum.CheckWeeklyUpdatesByDatabase / ByApi).</summary>
+    Task CheckWeeklyUpdatesAsync(bool byDatabase);
 }
