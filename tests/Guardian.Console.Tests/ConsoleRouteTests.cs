@@ -83,17 +83,17 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
     public async Task NetworkDiscoveryListsEditsAndKeepsTheCustomRanges()
     {
         var clients = server.Get<IClientInfoRepository>();
-        await clients.AddorUpdateClientInfo(new ClientInfo { Hostname = _host, Type = ClientType.Rogue, Ip = "10.9.8.7", MacAddresses = ["AA:BB:CC:00:11:22"] });
-        await clients.AddorUpdateClientInfo(new ClientInfo { Hostname = _host + "-C", Type = ClientType.Installed, Ip = "10.7.7.20", MacAddresses = [] });
+        await clients.AddorUpdateClientInfo(new ClientInfo { Hostname = _host, Type = ClientType.Rogue, Ip = "127.9.8.7", MacAddresses = ["AA:BB:CC:00:11:22"] });
+        await clients.AddorUpdateClientInfo(new ClientInfo { Hostname = _host + "-C", Type = ClientType.Installed, Ip = "127.7.7.20", MacAddresses = [] });
 
-        await Client.SaveCustomRangesAsync([new IpRange { IpAddress = "10.1.2.0/24" }, new IpRange { IpAddress = "10.1.3.4" }]);
-        await Client.SaveCustomRangesAsync([new IpRange { IpAddress = "10.1.2.0/24" }]);
-        Assert.Equal(["10.1.2.0/24"], (await Client.GetCustomRangesAsync()).Select(r => r.IpAddress));
-        Assert.Contains(await Client.GetFoundRangesAsync(), r => r.IpAddress == "10.7.7.0/24");
+        await Client.SaveCustomRangesAsync([new IpRange { IpAddress = "127.1.2.0/24" }, new IpRange { IpAddress = "127.1.3.4" }]);
+        await Client.SaveCustomRangesAsync([new IpRange { IpAddress = "127.1.2.0/24" }]);
+        Assert.Equal(["127.1.2.0/24"], (await Client.GetCustomRangesAsync()).Select(r => r.IpAddress));
+        Assert.Contains(await Client.GetFoundRangesAsync(), r => r.IpAddress == "127.7.7.0/24");
 
         var view = await Client.GetNetworkScanViewAsync();
         Assert.Contains(view.NetworkScanClients, c => c.Hostname == _host);
-        Assert.DoesNotContain(view.NetworkScanClients, c => c.Ip == "10.1.2.0/24");
+        Assert.DoesNotContain(view.NetworkScanClients, c => c.Ip == "127.1.2.0/24");
         Assert.Contains(await Client.GetClientInfosAsync(), c => c.Hostname == _host);
         Assert.False((await Client.GetNetworkScanStateAsync()).NetworkScanStarted);
 
@@ -120,8 +120,20 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
             });
             await general.SaveChangesAsync();
         }
-        var result = Assert.Single(await Client.GetAwarenessDataAsync(refresh: false), a => a.Id == _host);
+        // A refresh and the sync run the awareness task to its end first (here without a portal licence).
+        var result = Assert.Single(await Client.GetAwarenessDataAsync(refresh: true), a => a.Id == _host);
         Assert.Equal(("A. Sailor", true, "9/10"), (result.Examinee_name, result.Passed, result.Ratio));
+        await Client.SyncAwarenessExamsAsync();
+    }
+
+    [Fact]
+    public async Task UpdateRoutesReadTheUpdateProcessorAndStartItsTask()
+    {
+        var view = await Client.GetUpdateViewAsync();
+        Assert.Equal(Guardian.Models.Settings.UpdateSettings.Weekly, view.UpdateType);
+        Assert.Equal(0, (await Client.GetDownloadStateAsync()).AlreadyDownloadedFiles);
+        Assert.False((await Client.GetEmailUpdateViewAsync()).LastEmailUpdateConnectionCheck);
+        Assert.True(await Client.StartUpdateAsync(allowOver20Mb: false));
     }
 
     [Fact]

@@ -38,12 +38,19 @@ public sealed class ConsoleServer : IAsyncLifetime
 
     public T Get<T>() => Services.GetRequiredService<T>();
 
-    public static WebApplication Build(string address, string pipe, string connectionString, string storeFolder) => Program.BuildHost([
+    /// <summary>The host, its portal and update mirror settings pointed at a loopback port nobody answers.</summary>
+    public static WebApplication Build(string address, string pipe, string connectionString, string storeFolder)
+    {
+        var config = new Guardian.Stubs.FileConfigStore(Path.Combine(storeFolder, "config.json"));
+        config.Set("ApiBaseUrl", "http://127.0.0.1:9");
+        config.Set("EsetUpdatesBaseUrl", "http://127.0.0.1:9");
+        return Program.BuildHost([
         "--Db:ConnectionString=" + connectionString,
         "--Server:Address=" + address,
         "--Server:AdminPipe=" + pipe,
         "--Server:StoreFolder=" + storeFolder,
     ]);
+    }
 
     /// <summary>Points the console's pipe name at the host listening on <paramref name="pipe"/>.</summary>
     public static void LinkConsolePipeTo(string pipe)
@@ -63,8 +70,6 @@ public sealed class ConsoleServer : IAsyncLifetime
         Rmm("protection-status", """{"id":1,"result":{"status":"warning","description":"Real-time file system protection is paused","statuses":[{"id":"rtp","status":"warning","description":"Paused by the user"}]}}""");
         Rmm("activation-status", """{"id":1,"result":{"status":"activated"}}""");
         Rmm("license-info", """{"id":1,"result":{"type":"business","expiration_date":"2027-06-30","expiration_state":"ok"}}""");
-        // The portal is not reachable: its address points at a closed loopback port.
-        new Guardian.Stubs.FileConfigStore(Path.Combine(StoreFolder, "config.json")).Set("ApiBaseUrl", "http://127.0.0.1:9");
         App = Build(Address, _pipe, new NpgsqlConnectionStringBuilder(PgServer) { Database = Database }.ToString(), StoreFolder);
         await App.StartAsync();
         await App.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);
