@@ -17,8 +17,6 @@ using Guardian.EfCore.Models.General.Awareness;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Modals.RangesToScan.Models;
 using Guardian.Models.Settings;
-using Guardian.EfCore.Context;
-using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using ClientType = Guardian.EfCore.Models.ClientInfo.Type;
 using ConsoleCredentials = Guardian.Clients.GuardianServerService.Models.Tools.CredentialOptions;
@@ -110,16 +108,11 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
     [Fact]
     public async Task AwarenessResultsComeFromTheDatabase()
     {
-        using (var scope = server.Services.CreateScope())
+        await server.Get<IGeneralRepository>().AddorUpdateAwarenessData(new Awareness
         {
-            var general = scope.ServiceProvider.GetRequiredService<GeneralContext>();
-            general.AwarenessData.Add(new Awareness
-            {
             Id = _host, ExamineeName = "A. Sailor", ExamineeId = "7", Email = "a@ship.example", Passed = true, Ratio = "9/10",
-                StartedAt = DateTime.UtcNow.AddHours(-1), CompletedAt = DateTime.UtcNow, SignoffDate = "2026-12-01",
-            });
-            await general.SaveChangesAsync();
-        }
+            StartedAt = DateTime.UtcNow.AddHours(-1), CompletedAt = DateTime.UtcNow, SignoffDate = "2026-12-01",
+        });
         // A refresh and the sync run the awareness task to its end first (here without a portal licence).
         var result = Assert.Single(await Client.GetAwarenessDataAsync(refresh: true), a => a.Id == _host);
         Assert.Equal(("A. Sailor", true, "9/10"), (result.Examinee_name, result.Passed, result.Ratio));
