@@ -2,7 +2,8 @@
 // service and log collector), which Guardian.Core.ESETTools.EsetInformation drives on Windows.
 // Each answer is read from a JSON file in one folder, named after the RMM call (e.g.
 // "update-status.json"); a missing file answers null. Each action it is driven to do is appended
-// as one line "<action>\t<argument>" to "actions.log" in the same folder.
+// as one line "<action>\t<argument>" to "actions.log" in the same folder; the log collector's
+// output is a copy of the folder's "logcollector.xml".
 using System.Text.Json;
 using Guardian.Core.ESETTools;
 using Guardian.Core.Helpers;
@@ -45,7 +46,19 @@ public class EndpointProductStandIn : IEsetInformation
     public Task UpdateUpdatesAsync() => Record("update", "");
     public Task StartScan() => Record("scan", "");
     public Task SetPolicies(string base64PolicyString) => Record("policies", base64PolicyString);
-    public Task ExecuteLogcollector(string arguments) => Record("logcollector", arguments);
+
+    /// <summary>
+    /// Like the collector, writes its output to the file its command line ends with (quoted):
+    /// a copy of "logcollector.xml" of the folder, when there is one.
+    /// </summary>
+    public async Task ExecuteLogcollector(string arguments)
+    {
+        await Record("logcollector", arguments);
+        var collected = Path.Combine(_folder, "logcollector.xml");
+        var command = arguments.TrimEnd();
+        var quote = command.Length > 1 && command.EndsWith('"') ? command.LastIndexOf('"', command.Length - 2) : -1;
+        if (quote >= 0 && File.Exists(collected)) File.Copy(collected, command[(quote + 1)..^1], true);
+    }
 
     /// <summary>Like the product, answers with the activation status after the change.</summary>
     public async Task<RMMStatusActivation?> SetConfigurationAsync(string configFilePath)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 using System.Threading.Tasks;
 
 namespace Guardian.Client.Service.Helpers;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 using System.Reflection;
 using Guardian.Core.Helpers.ComputerFacts;
 using Guardian.EfCore.Models.ClientInfo;

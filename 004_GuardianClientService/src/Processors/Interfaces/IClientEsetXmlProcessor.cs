@@ -13,4 +13,7 @@ public interface IClientEsetXmlProcessor
     /// The token lets shutdown stop the sync.
     /// </summary>
     Task SyncAndAddClientXml(CancellationToken ct = default);
+
+    /// <summary>The same for the pending device control XML.</summary>
+    Task SyncDeviceControlXml(CancellationToken ct = default);
 }
