@@ -11,7 +11,7 @@ namespace Guardian.Client.Service.Jobs;
 /// <summary>
 /// Schedules every <see cref="ClientJob"/> at the interval of the local client settings. A
 /// setting of 0 or less (the server hands some out that way) takes the default the settings
-/// store gives the column.
+/// store gives the column. A job already scheduled at its interval keeps its schedule.
 /// </summary>
 public sealed class ClientScheduler(ISchedulerFactory schedulerFactory, IClientSettingsRepository settingsRepository, IServiceScopeFactory scopes) : IClientScheduler
 {
@@ -25,6 +25,11 @@ public sealed class ClientScheduler(ISchedulerFactory schedulerFactory, IClientS
         foreach (ClientJob job in ClientJob.All)
         {
             int seconds = IntervalSeconds(job, settings);
+            if (await scheduler.GetTrigger(new TriggerKey(job.Name, "client")) is ISimpleTrigger { RepeatInterval: var every }
+                && every == TimeSpan.FromSeconds(seconds))
+            {
+                continue;
+            }
             IJobDetail detail = JobBuilder.Create<ClientTaskJob>().WithIdentity(job.Key).Build();
             ITrigger trigger = TriggerBuilder.Create()
                 .WithIdentity(job.Name, "client")
