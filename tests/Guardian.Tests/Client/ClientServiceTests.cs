@@ -9,6 +9,7 @@ using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
+using Quartz;
 using static Guardian.EfCore.Models.Settings.ClientActions;
 
 namespace Guardian.Tests.Client;
@@ -101,6 +102,17 @@ public sealed class ClientServiceTests(ClientServiceHost client)
 
         Assert.Equal(["scan\t", "update\t"], Actions.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Order());
         Assert.All((await Server<IServerSettingsRepository>().GetSettingsClientByHostname(Host)).ClientActions, a => Assert.True(a.Triggered));
+    }
+
+    [Fact]
+    public async Task AnIntervalTheServerLeavesAtZeroKeepsTheSettingsStoreDefault()
+    {
+        await client.RunJob("Settings");
+
+        var local = await client.Host.Services.GetRequiredService<IClientSettingsRepository>().GetSettings();
+        var scheduler = await client.Host.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
+        var trigger = (ISimpleTrigger)await scheduler.GetTrigger(new TriggerKey("LogcollectorData", "client"));
+        Assert.Equal((0, TimeSpan.FromSeconds(604800)), (local.SyncClientLogcollectorDataSeconds, trigger.RepeatInterval));
     }
 
     [Fact]
