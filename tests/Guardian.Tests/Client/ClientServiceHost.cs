@@ -1,5 +1,4 @@
 using Guardian.Client.Service.Jobs;
-using Guardian.Core.Secrets;
 using Guardian.Tests.Server;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -30,8 +29,6 @@ public sealed class ClientServiceHost : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Server.InitializeAsync();
-        // The server asks the portal only where the tests leave it no cached answer; never at its fixed address.
-        Server.Services.GetRequiredService<IConfigStore>().Set("ApiBaseUrl", "http://127.0.0.1:9");
         Directory.CreateDirectory(Folder);
         File.WriteAllText(Path.Combine(Folder, "serverIp.txt"), Server.Address);
         await StartAsync();
