@@ -12,6 +12,8 @@
 //   GET  /news?newsfilterdate=   the news it was given dated after the filter.
 //   GET  /eset-xml/{host}, /device-control-xml/{host}   the policy it was given for the host, once.
 //   GET  /api/awareness/v1/results   the awareness results it was given.
+//   GET  /utm/dashboard   the firewall dashboard it was given, else 404.
+//   GET  /reports/{kind}   the PDF report of that kind it was given (security, risk-assessment), else 404.
 // Every other route wants a basic-auth login (any: it holds no accounts), as the portal does.
 using System.Net;
 using System.Net.Sockets;
@@ -23,6 +25,7 @@ using Guardian.Core.Models.Awareness;
 using Guardian.Core.Models.License;
 using Guardian.Core.Models.NewsItem;
 using Guardian.Core.Models.Settings;
+using Guardian.Core.Models.Utm;
 
 namespace Guardian.Stubs;
 
@@ -41,6 +44,8 @@ public sealed class PortalStandIn : IDisposable
     private readonly Dictionary<string, LicenseUpdate.LicenseFile> _licences = new();
     private readonly Dictionary<string, string> _policies = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<AwarenessInputData> _awareness = new();
+    private readonly Dictionary<string, byte[]> _reports = new();
+    private Utm.UtmDashboard? _utmDashboard;
     private DateTime _newsServedUpTo = DateTime.MinValue;
 
     public PortalStandIn(string apiPath = "/endpoint/v4ng", int port = 0)
@@ -93,6 +98,17 @@ public sealed class PortalStandIn : IDisposable
     public void GiveAwareness(AwarenessInputData result)
     {
         lock (_lock) _awareness.Add(result);
+    }
+
+    public void GiveUtmDashboard(Utm.UtmDashboard dashboard)
+    {
+        lock (_lock) _utmDashboard = dashboard;
+    }
+
+    /// <summary>A PDF report of <paramref name="kind"/> (security or risk-assessment).</summary>
+    public void GiveReport(string kind, byte[] pdf)
+    {
+        lock (_lock) _reports["/reports/" + kind] = pdf;
     }
 
     /// <summary>The uploads taken whole on <paramref name="route"/> (such as /logs).</summary>
@@ -175,6 +191,8 @@ public sealed class PortalStandIn : IDisposable
                 },
                 "/news" => NewsAnswer(request.QueryString["newsfilterdate"]),
                 AwarenessPath + "/results" => new AwarenessInput { Result = true, Data = [.. _awareness] },
+                "/utm/dashboard" => _utmDashboard,
+                _ when _reports.TryGetValue(route, out byte[]? pdf) => pdf,
                 _ when _policies.Remove(route, out string? xml) => Encoding.UTF8.GetBytes(xml),
                 _ => null,
             };
@@ -186,7 +204,7 @@ public sealed class PortalStandIn : IDisposable
             return;
         }
         byte[] bytes = answer as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(answer);
-        context.Response.ContentType = answer is byte[] ? "application/xml" : "application/json";
+        context.Response.ContentType = answer is not byte[] ? "application/json" : route.StartsWith("/reports/") ? "application/pdf" : "application/xml";
         await context.Response.OutputStream.WriteAsync(bytes);
     }
 
