@@ -6,8 +6,8 @@ using MimeKit;
 namespace Guardian.Tests.Server;
 
 /// <summary>
-/// Debian's dovecot serving POP3 on a free loopback port, with one mailbox (a Maildir the test
-/// delivers to by writing files into it). .ci/run installs dovecot-pop3d.
+/// Debian's dovecot serving POP3 and IMAP on free loopback ports, with one mailbox (a Maildir the
+/// test delivers to by writing files into it). .ci/run installs dovecot-pop3d and dovecot-imapd.
 /// </summary>
 public sealed class MailServer : IDisposable
 {
@@ -15,6 +15,7 @@ public sealed class MailServer : IDisposable
     public const string Password = "mailbox-secret";
 
     public int Port { get; }
+    public int ImapPort { get; }
     private readonly string _root = Path.Combine(Path.GetTempPath(), "guardian-mail-" + Guid.NewGuid().ToString("N")[..8]);
     private readonly string _maildir;
     private readonly Process _dovecot;
@@ -29,15 +30,19 @@ public sealed class MailServer : IDisposable
             File.SetUnixFileMode(folder, (UnixFileMode)0b111_111_111);
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
+        var imapProbe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
+        imapProbe.Start();
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        ImapPort = ((IPEndPoint)imapProbe.LocalEndpoint).Port;
         probe.Stop();
+        imapProbe.Stop();
         File.WriteAllText(Path.Combine(_root, "users"), $"{User}:{{PLAIN}}{Password}\n");
         File.WriteAllText(Path.Combine(_root, "dovecot.conf"), $$"""
             base_dir = {{_root}}/run
             state_dir = {{_root}}/state
             log_path = {{_root}}/dovecot.log
-            protocols = pop3
+            protocols = pop3 imap
             listen = 127.0.0.1
             ssl = no
             disable_plaintext_auth = no
@@ -56,6 +61,11 @@ public sealed class MailServer : IDisposable
             service pop3-login {
               inet_listener pop3 {
                 port = {{Port}}
+              }
+            }
+            service imap-login {
+              inet_listener imap {
+                port = {{ImapPort}}
               }
             }
             """);
