@@ -4,7 +4,7 @@ using Guardian.Clients.GuardianServerService;
 using Guardian.Clients.GuardianServerService.Models.EmailUpdates;
 using Guardian.Core.Options.Writable.Interfaces;
 using Guardian.Core.Secrets;
-using Guardian.Stubs;
+using Guardian.Servers.Stubs;
 using Guardian.Tests.Server;
 using netDumbster.smtp;
 using CredentialOptions = Guardian.Core.Options.CredentialOptions;

@@ -19,6 +19,7 @@ using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Jobs;
 using Guardian.Server.Service.Models.TaskManager;
 using Guardian.Server.Service.Processors.Interfaces;
+using Guardian.Servers.Stubs;
 using Guardian.Stubs;
 using Guardian.Tests.EfCore;
 using Microsoft.AspNetCore.Builder;

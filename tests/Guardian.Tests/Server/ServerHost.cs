@@ -1,5 +1,6 @@
 using Guardian.Server.Service;
 using Guardian.Server.Service.Database;
+using Guardian.Servers.Stubs;
 using Guardian.Stubs;
 using Guardian.Tests.EfCore;
 using Microsoft.AspNetCore.Builder;

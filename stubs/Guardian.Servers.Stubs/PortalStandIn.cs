@@ -27,7 +27,7 @@ using Guardian.Core.Models.NewsItem;
 using Guardian.Core.Models.Settings;
 using Guardian.Core.Models.Utm;
 
-namespace Guardian.Stubs;
+namespace Guardian.Servers.Stubs;
 
 public sealed class PortalStandIn : IDisposable
 {

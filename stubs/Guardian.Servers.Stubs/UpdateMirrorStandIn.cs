@@ -17,7 +17,7 @@ using Guardian.Core.Helpers;
 using Guardian.Core.Models;
 using Guardian.EfCore.Models.Eset;
 
-namespace Guardian.Stubs;
+namespace Guardian.Servers.Stubs;
 
 public sealed class UpdateMirrorStandIn : IDisposable
 {
