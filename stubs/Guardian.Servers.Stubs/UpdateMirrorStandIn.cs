@@ -7,7 +7,8 @@
 //                                          holding version.txt and x64/, x86/ is one update; with N,
 //                                          the updates from version N on
 //   GET /{path}                            the file {folder}/{path}; 404 when there is none
-// It asks for no login: the licence check is the portal's.
+// Every route wants a basic-auth login (any: it holds no accounts), as the mirror wants the update
+// credentials; without one it answers 401.
 using System.IO.Hashing;
 using System.Net;
 using System.Net.Sockets;
@@ -56,6 +57,11 @@ public sealed class UpdateMirrorStandIn : IDisposable
 
     private void Answer(HttpListenerContext context)
     {
+        if (context.Request.Headers["Authorization"]?.StartsWith("Basic ") != true)
+        {
+            context.Response.StatusCode = 401;
+            return;
+        }
         string path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath).Trim('/');
         object? listing = path switch
         {

@@ -28,14 +28,14 @@ public sealed class PortalCalls(IGaldaTroApiClient api, ICryptoHelper crypto, IW
 
     /// <summary>
     /// Whether a stored portal login holds a licence (the portal gave it at login), and whether
-    /// that licence has <paramref name="task"/> (null: a call of no task, such as the news): an OEM
-    /// licence has only the update and client info tasks, as the task manager lists them.
+    /// that licence has <paramref name="task"/> (null: a call of no task, such as the news): of the
+    /// portal tasks an OEM licence has only the client info task, as the task manager lists them.
     /// </summary>
     public bool Licensed(TaskEnum? task)
     {
         CredentialOptions? options = credentials.Value;
         bool licensed = options?.LicenseType is not null && options.HasPortalLogin()
-            && (options.LicenseType != LicenseTypeEnum.OEM || task is TaskEnum.EsetUpdate or TaskEnum.SendClientInfo);
+            && (options.LicenseType != LicenseTypeEnum.OEM || task is TaskEnum.SendClientInfo);
         if (!licensed) Logger.Information("{Task} skipped: the server holds no portal licence for it", task?.ToString() ?? "Portal call");
         return licensed;
     }

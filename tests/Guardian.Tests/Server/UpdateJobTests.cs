@@ -60,7 +60,7 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
     {
         await WithSet(async () =>
         {
-            using var mirror = new HttpClient();
+            using var mirror = new HttpClient { DefaultRequestHeaders = { Authorization = new("Basic", Convert.ToBase64String("vessel:secret"u8)) } };
             var manifest = JsonSerializer.Deserialize<EsetUpdateManifest>(await mirror.GetStringAsync(server.Mirror.Url + "/weekly/manifest.json"), JsonDefaults.CaseInsensitive);
             await Get<IEsetManifestRepository>().AddorUpdateEsetUpdate(manifest.updates.Single(u => u.signature_date == _date));
             Directory.CreateDirectory(Path.Combine(LocalSet, "x64"));
@@ -195,9 +195,13 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
         }
     }
 
-    /// <summary>Fires the task's job as the scheduler does and waits for that run to end; fails on its error.</summary>
+    /// <summary>
+    /// Fires the task's job as the scheduler does and waits for that run to end; fails on its error.
+    /// The mirror wants the update login: it is stored first, as a portal login stores it.
+    /// </summary>
     private async Task Run(TaskEnum task)
     {
+        Get<IWritableOptions<CredentialOptions>>().Update(o => (o.Username, o.Password) = ("vessel", "secret"));
         IScheduler scheduler = await Get<ISchedulerFactory>().GetScheduler();
         var run = new RunListener(TaskTriggerKeys.JobFor(task), DateTimeOffset.UtcNow);
         scheduler.ListenerManager.AddJobListener(run, KeyMatcher<JobKey>.KeyEquals(run.Job));
