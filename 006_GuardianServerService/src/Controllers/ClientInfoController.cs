@@ -19,10 +19,7 @@ public class ClientInfoController(IClientInfoRepository clients, ServerMappers m
     public async Task<IActionResult> GetClientInfoByHostOrMac(string hostOrMac)
     {
         string key = hostOrMac?.Trim() ?? "";
-        string mac = NetworkHelper.FormatMacs([key]).FirstOrDefault() ?? "";
-        ClientInfo? node = (await clients.GetClientInfos()).FirstOrDefault(c =>
-            string.Equals(c.Hostname, key, StringComparison.OrdinalIgnoreCase)
-            || (mac.Length > 0 && c.MacAddresses?.Contains(mac, StringComparer.OrdinalIgnoreCase) == true));
+        ClientInfo? node = await clients.GetClientInfoByHostName(key, NetworkHelper.FormatMacs([key]));
         return node is null ? BadRequest() : Ok(node);
     }
 

@@ -1,8 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Models.TaskManager;
+using Guardian.Server.Service.Processors.Interfaces;
 using Microsoft.AspNetCore.Mvc;
 using Quartz;
 using ClientType = Guardian.EfCore.Models.ClientInfo.Type;
@@ -16,7 +15,7 @@ namespace Guardian.Server.Service.Controllers;
 [ApiController]
 [AdminPipeOnly]
 [Route("[controller]/[action]")]
-public class NetworkScanController(IClientInfoRepository clients, ISchedulerFactory schedulers) : ControllerBase
+public class NetworkScanController(IClientInfoRepository clients, INetworkScanProcessor scans, ISchedulerFactory schedulers) : ControllerBase
 {
     public sealed class IpRange
     {
@@ -50,13 +49,8 @@ public class NetworkScanController(IClientInfoRepository clients, ISchedulerFact
 
     /// <summary>The ranges the scan finds by itself: the /24 networks of the computers running the Guardian client.</summary>
     [HttpGet]
-    public async Task<List<IpRange>> GetFoundedRanges() => (await clients.GetClientInfosByType(ClientType.Installed))
-        .Where(c => IPAddress.TryParse(c.Ip, out IPAddress? ip) && ip.AddressFamily == AddressFamily.InterNetwork)
-        .Select(c => string.Join('.', c.Ip.Split('.').Take(3)) + ".0/24")
-        .Distinct()
-        .Order()
-        .Select(range => new IpRange { IpAddress = range })
-        .ToList();
+    public async Task<List<IpRange>> GetFoundedRanges()
+        => (await scans.GetFoundRanges()).Order().Select(range => new IpRange { IpAddress = range }).ToList();
 
     [HttpGet]
     public async Task<List<IpRange>> GetCustomRanges()
