@@ -29,9 +29,16 @@ public static class CredentialOptionsExtensions
     /// </summary>
     public static bool HasPortalLogin(this CredentialOptions options)
     {
+        var (username, password) = options.PortalLogin();
+        return !string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(password);
+    }
+
+    /// <summary>The portal login as <see cref="HasPortalLogin"/> reads it; either part may be null.</summary>
+    public static (string? Username, string? Password) PortalLogin(this CredentialOptions? options)
+    {
         var id = options?.AntiVirusUpdateEmailSettings?.IdentificationSettings?.DownloadCredentials;
         var username = !string.IsNullOrWhiteSpace(id?.Username) ? id!.Username : options?.Username;
         var password = !string.IsNullOrWhiteSpace(id?.Password) ? id!.Password : options?.Password;
-        return !string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(password);
+        return (username, password);
     }
 }

@@ -74,9 +74,9 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     private DateTimeOffset? _downloadFinished;
     private DateTimeOffset? _downloadNextTime;
 
-    private readonly TaskInformation _updateTask = new() { TaskName = TaskEnum.EsetUpdate };
-    private readonly TaskInformation _databaseCheckTask = new() { TaskName = TaskEnum.CheckWeeklyUpdatesByDatabase };
-    private readonly TaskInformation _weeklyCheckTask = new() { TaskName = TaskEnum.CheckWeeklyUpdatesByApi };
+    private readonly TaskRecord _updateTask = new(TaskEnum.EsetUpdate);
+    private readonly TaskRecord _databaseCheckTask = new(TaskEnum.CheckWeeklyUpdatesByDatabase);
+    private readonly TaskRecord _weeklyCheckTask = new(TaskEnum.CheckWeeklyUpdatesByApi);
 
     public EsetUpdatesProcessor(
         IServerSettingsRepository settingsRepository,
@@ -112,9 +112,9 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
             _directoryHelper.CreateDirectory(folder);
     }
 
-    public TaskInformation GetTaskInformation() => _updateTask;
-    public TaskInformation GetDatabaseCheckTaskInformation() => _databaseCheckTask;
-    public TaskInformation GetWeeklyCheckTaskInformation() => _weeklyCheckTask;
+    public TaskInformation GetTaskInformation() => _updateTask.Information;
+    public TaskInformation GetDatabaseCheckTaskInformation() => _databaseCheckTask.Information;
+    public TaskInformation GetWeeklyCheckTaskInformation() => _weeklyCheckTask.Information;
 
     /// <summary>
     /// The update task: the update method in the server settings decides whether the daily mirror,
@@ -144,24 +144,19 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     public Task CheckWeeklyUpdatesAsync(bool byDatabase)
         => RunTask(byDatabase ? _databaseCheckTask : _weeklyCheckTask, () => CheckWeeklyUpdateFilesCompleteAsync(byDatabase));
 
-    private async Task RunTask(TaskInformation task, Func<Task> run)
+    private async Task RunTask(TaskRecord task, Func<Task> run)
     {
         await _runLock.WaitAsync();
-        task.LastStarted = DateTimeOffset.UtcNow;
         try
         {
-            await run();
-            task.LastFailed = false;
-            task.LastSucceeded = DateTimeOffset.UtcNow;
-        }
-        catch
-        {
-            task.LastFailed = true;
-            throw;
+            await task.Run(async () =>
+            {
+                await run();
+                return true;
+            });
         }
         finally
         {
-            task.LastFinished = DateTimeOffset.UtcNow;
             _runLock.Release();
         }
     }
@@ -195,12 +190,9 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     private async Task DownloadDailyAsync(string? mirrorVersion)
     {
         mirrorVersion = string.IsNullOrWhiteSpace(mirrorVersion) ? "v10" : mirrorVersion;
-        CredentialOptions? options = _credentialOptions?.Value;
-        Credentials? download = options?.AntiVirusUpdateEmailSettings?.IdentificationSettings?.DownloadCredentials;
-        string username = !string.IsNullOrWhiteSpace(download?.Username) ? download!.Username : options?.Username ?? string.Empty;
-        string password = !string.IsNullOrWhiteSpace(download?.Password) ? download!.Password : options?.Password ?? string.Empty;
+        var (username, password) = _credentialOptions.Value.PortalLogin();
 
-        List<DailyManifest> index = await _apiClient.ValidateToGetIndex(username, password, mirrorVersion);
+        List<DailyManifest> index = await _apiClient.ValidateToGetIndex(username ?? string.Empty, password ?? string.Empty, mirrorVersion);
         _logger.Information("Daily mirror {Version} lists {Count} files", mirrorVersion, index.Count);
         _linkLostDuringDownload = false;
         string mirror = $"{GuardianEndpoints.MirrorHost(_configStore)}/{mirrorVersion}";

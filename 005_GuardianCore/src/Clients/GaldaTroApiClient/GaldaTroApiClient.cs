@@ -299,17 +299,12 @@ public class GaldaTroApiClient : IGaldaTroApiClient
         => Uri.TryCreate(baseUrl, UriKind.Absolute, out var own)
            && string.Equals(uri.Host, own.Host, StringComparison.OrdinalIgnoreCase) && uri.Port == own.Port;
 
-    /// <summary>
-    /// The stored portal login: the download credentials first, each part falling back to the
-    /// top-level value, as <see cref="CredentialOptionsExtensions.HasPortalLogin"/> reads it.
-    /// </summary>
+    /// <summary>The stored portal login (<see cref="CredentialOptionsExtensions.PortalLogin"/>) and its proxy choice.</summary>
     private (string? Username, string? Password, bool IgnoreProxy) StoredLogin()
     {
         var options = _credentialOptions?.Value;
-        var download = options?.AntiVirusUpdateEmailSettings?.IdentificationSettings?.DownloadCredentials;
-        var username = !string.IsNullOrWhiteSpace(download?.Username) ? download!.Username : options?.Username;
-        var password = !string.IsNullOrWhiteSpace(download?.Password) ? download!.Password : options?.Password;
-        return (username, password, download?.EnableIgnoreProxy == true);
+        var (username, password) = options.PortalLogin();
+        return (username, password, options?.AntiVirusUpdateEmailSettings?.IdentificationSettings?.DownloadCredentials?.EnableIgnoreProxy == true);
     }
 
     private static async Task SaveAsync(HttpResponseMessage response, string target)
