@@ -21,8 +21,11 @@ public class EsetUpdatesController(IEsetUpdateProcessor updates, ISchedulerFacto
     [HttpGet]
     public EmailUpdateViewModel GetEmailUpdateView() => updates.GetEmailUpdateInformation();
 
-    /// <summary>Runs the update task now; 409 when it is not scheduled.</summary>
+    /// <summary>Runs the update task now, a weekly set over 20 MB only when allowed; 409 when it is not scheduled.</summary>
     [HttpPost]
     public async Task<IActionResult> PostLatestDownloads(bool allowBiggerThen20Mb)
-        => await ConsoleTasks.RunNowAsync(schedulers, TaskEnum.EsetUpdate) ? Ok() : Conflict();
+    {
+        updates.LargeDownloadAllowed = allowBiggerThen20Mb;
+        return await ConsoleTasks.RunNowAsync(schedulers, TaskEnum.EsetUpdate) ? Ok() : Conflict();
+    }
 }

@@ -43,15 +43,14 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor {
         CouldNotCheck,
     }
     public DownloadState GetDownloadState() {
-        FileInfo[] files = Directory.Exists(_tempFolder)
-            ? new DirectoryInfo(_tempFolder).GetFiles("*", SearchOption.AllDirectories)
-            : [];
+        DownloadSet download = _download;
+        FileInfo[] present = download.Files.Select(file => new FileInfo(file)).Where(file => file.Exists).ToArray();
         return new DownloadState {
-            CurrentDownloadingFileName = files.OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.Name,
-            AlreadyDownloadedFiles = files.Length,
-            AlreadyDownloadedSize = files.Sum(f => f.Length),
-            TotalDownloadFiles = files.Length,
-            TotalDownloadSize = files.Sum(f => f.Length),
+            CurrentDownloadingFileName = download.Files.FirstOrDefault(file => !File.Exists(file)) is { } next ? Path.GetFileName(next) : null,
+            AlreadyDownloadedFiles = present.Length,
+            AlreadyDownloadedSize = present.Sum(f => f.Length),
+            TotalDownloadFiles = download.Files.Count,
+            TotalDownloadSize = download.Size,
         };
     }
 

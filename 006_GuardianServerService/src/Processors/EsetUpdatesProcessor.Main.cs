@@ -73,6 +73,21 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     private DateTimeOffset? _downloadStarted;
     private DateTimeOffset? _downloadFinished;
     private DateTimeOffset? _downloadNextTime;
+    /// <summary>The files (and their total size) of the set or daily index being downloaded, or held back.</summary>
+    private DownloadSet _download = DownloadSet.None;
+    /// <summary>A weekly set of this run waits for the console's allowance; the sets after it wait too.</summary>
+    private bool _downloadHeldBack;
+
+    /// <summary>A weekly set of this size or more waits until the console allows it (<see cref="LargeDownloadAllowed"/>).</summary>
+    public const long LargeDownloadBytes = 20 * 1024 * 1024;
+
+    /// <inheritdoc/>
+    public bool LargeDownloadAllowed { get; set; }
+
+    private sealed record DownloadSet(List<string> Files, long Size)
+    {
+        public static readonly DownloadSet None = new([], 0);
+    }
 
     private readonly TaskRecord _updateTask = new(TaskEnum.EsetUpdate);
     private readonly TaskRecord _databaseCheckTask = new(TaskEnum.CheckWeeklyUpdatesByDatabase);
@@ -138,6 +153,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                 break;
         }
         _downloadFinished = DateTimeOffset.UtcNow;
+        LargeDownloadAllowed = false;
     });
 
     /// <summary>The weekly check task, by the stored manifest or by the mirror's.</summary>
@@ -147,6 +163,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     private async Task RunTask(TaskRecord task, Func<Task> run)
     {
         await _runLock.WaitAsync();
+        _downloadHeldBack = false;
         try
         {
             await task.Run(async () =>
@@ -157,6 +174,8 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
         }
         finally
         {
+            if (!_downloadHeldBack)
+                _download = DownloadSet.None;
             _runLock.Release();
         }
     }
@@ -194,6 +213,8 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
 
         List<DailyManifest> index = await _apiClient.ValidateToGetIndex(username ?? string.Empty, password ?? string.Empty, mirrorVersion);
         _logger.Information("Daily mirror {Version} lists {Count} files", mirrorVersion, index.Count);
+        _download = new DownloadSet(index.Select(entry => ContainedPath.TryResolve(_dailyRepositoryFolder, entry.Filename ?? "", out string path) ? path : null)
+            .OfType<string>().ToList(), index.Sum(entry => entry.Filesize));
         _linkLostDuringDownload = false;
         string mirror = $"{GuardianEndpoints.MirrorHost(_configStore)}/{mirrorVersion}";
         foreach (DailyManifest entry in index)
@@ -255,20 +276,29 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
 
     /// <summary>
     /// Downloads the files of one architecture of <paramref name="update"/> into its set in the temp
-    /// folder, with the set's version.txt and sig.txt. True when every file arrived intact.
+    /// folder, with the set's version.txt and sig.txt. True when every file arrived intact. Files of
+    /// <see cref="LargeDownloadBytes"/> or more wait (false) unless the console allowed them.
     /// </summary>
     private async Task<bool> DownloadFiles(EsetUpdateManifest.EsetUpdate update, bool x64)
     {
-        if (!ContainedPath.TryResolve(_tempFolder, update.signature_date, out string set))
+        if (_downloadHeldBack || !ContainedPath.TryResolve(_tempFolder, update.signature_date, out string set))
             return false;
         string folder = Path.Combine(set, x64 ? "x64" : "x86");
+        List<EsetUpdateManifest.UpdateFile> files = (x64 ? update.files?.x64 : update.files?.x86) ?? [];
+        _download = new DownloadSet(files.Select(file => Path.Combine(folder, Path.GetFileName(file.filename))).ToList(), files.Sum(file => (long)file.size));
+        if (_download.Size >= LargeDownloadBytes && !LargeDownloadAllowed)
+        {
+            _downloadHeldBack = true;
+            _logger.Warning("Update {SignatureDate} ({Size} bytes) waits until the console allows a download over 20 MB", update.signature_date, _download.Size);
+            return false;
+        }
         _directoryHelper.CreateDirectory(folder);
         _fileHelper.WriteAllText(Path.Combine(set, "version.txt"), update.version.ToString());
         _fileHelper.WriteAllText(Path.Combine(set, "sig.txt"), update.signature_date);
 
         string mirror = GuardianEndpoints.MirrorHost(_configStore);
         bool complete = true;
-        foreach (EsetUpdateManifest.UpdateFile file in (x64 ? update.files?.x64 : update.files?.x86) ?? [])
+        foreach (EsetUpdateManifest.UpdateFile file in files)
         {
             string name = Path.GetFileName(file.filename);
             DownloadOutcome outcome = await _apiClient.GetFileAsync($"{mirror}/{file.filename.TrimStart('/')}", name, folder, checkExists: false);
@@ -283,6 +313,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                 complete = false;
             }
         }
+        _download = DownloadSet.None;
         return complete;
     }
 

@@ -171,12 +171,13 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
             }
 
             // A complete set is moved into place by its signature date; an incomplete one is
-            // reported only when the link stayed up, since a lost link makes the failure expected.
+            // reported only when the link stayed up and it was not held back, since then the
+            // failure is expected.
             if (downloadComplete)
             {
                 await CopyCompleteSetsFromTemp([update.signature_date]);
             }
-            else if (!_linkLostDuringDownload)
+            else if (!_linkLostDuringDownload && !_downloadHeldBack)
             {
                 ReportIncompleteSet(update);
             }

@@ -16,7 +16,10 @@ using Guardian.EfCore.Models.Eset;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Jobs;
+using Guardian.Server.Service.Models.EsetUpdate;
 using Guardian.Server.Service.Models.TaskManager;
+using Guardian.Server.Service.Processors;
+using Guardian.Server.Service.Processors.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
 using Quartz;
@@ -52,6 +55,28 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
             Assert.Equal(_setVersion.ToString(), File.ReadAllText(Path.Combine(LocalSet, "version.txt")));
             var stored = Assert.Single(await Get<IEsetManifestRepository>().GetUpdateManifests(), u => u.signature_date == _date);
             Assert.Equal((_setVersion, $"weekly/{_date}/x64/em001.nup"), (stored.version, Assert.Single(stored.files.x64).filename));
+        });
+    }
+
+    [Fact]
+    public async Task AWeeklySetOf20MbWaitsWithItsTotalsShownUntilTheConsoleAllowsIt()
+    {
+        await WithSet(async () =>
+        {
+            var updates = Get<IEsetUpdateProcessor>();
+            File.WriteAllBytes(Path.Combine(MirrorSet, "x64", "em002.nup"), new byte[EsetUpdatesProcessor.LargeDownloadBytes]);
+
+            await Run(TaskEnum.EsetUpdate);
+
+            DownloadState held = updates.GetDownloadState();
+            Assert.Equal((2, 0, EsetUpdatesProcessor.LargeDownloadBytes + 10), (held.TotalDownloadFiles, held.AlreadyDownloadedFiles, held.TotalDownloadSize));
+            Assert.False(Directory.Exists(LocalSet));
+
+            updates.LargeDownloadAllowed = true; // as the console's PostLatestDownloads?allowBiggerThen20Mb=true
+            await Run(TaskEnum.EsetUpdate);
+
+            Assert.Equal(EsetUpdatesProcessor.LargeDownloadBytes, new FileInfo(Path.Combine(LocalSet, "x64", "em002.nup")).Length);
+            Assert.Equal((0, false), (updates.GetDownloadState().TotalDownloadFiles, updates.LargeDownloadAllowed));
         });
     }
 

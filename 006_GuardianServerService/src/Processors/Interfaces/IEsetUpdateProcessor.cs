@@ -11,8 +11,14 @@ public interface IEsetUpdateProcessor
     Task CheckWeeklyUpdateFilesCompleteAsync(bool byDatabase);
     Task<EsetUpdateViewModel> GetEsetUpdateFolderInformation();
 
-    /// <summary>The weekly download in progress: the files in the download folder so far.</summary>
+    /// <summary>
+    /// The download in progress (or held back): the files of the set or daily index being fetched,
+    /// as totals, and those already present.
+    /// </summary>
     DownloadState GetDownloadState();
+
+    /// <summary>The console's allowance for the next update run: a weekly set over 20 MB may be fetched.</summary>
+    bool LargeDownloadAllowed { get; set; }
 
     /// <summary>When the update mailbox was last reached, and whether the sign-in worked.</summary>
     EmailUpdateViewModel GetEmailUpdateInformation();
