@@ -14,6 +14,9 @@
 //   GET  /api/awareness/v1/results   the awareness results it was given.
 //   GET  /utm/dashboard   the firewall dashboard it was given, else 404.
 //   GET  /reports/{kind}   the PDF report of that kind it was given (security, risk-assessment), else 404.
+//   GET  /acknowledgements?since=&cursor=   the acknowledgements it was given created at or after
+//        since, oldest first, in pages of AcknowledgementPageSize; cursor is where a page starts,
+//        and each page but the last names the next one's.
 // Every other route wants a basic-auth login (any: it holds no accounts), as the portal does.
 using System.Net;
 using System.Net.Sockets;
@@ -21,6 +24,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Guardian.Core.Models.Acknowledgements;
 using Guardian.Core.Models.Awareness;
 using Guardian.Core.Models.License;
 using Guardian.Core.Models.NewsItem;
@@ -32,6 +36,7 @@ namespace Guardian.Servers.Stubs;
 public sealed class PortalStandIn : IDisposable
 {
     public const string AwarenessPath = "/api/awareness/v1";
+    public const int AcknowledgementPageSize = 2;
 
     /// <summary>One upload the portal took whole.</summary>
     public sealed record Upload(string FileName, string? Hostname, string? TimeStamp, string Text);
@@ -44,6 +49,7 @@ public sealed class PortalStandIn : IDisposable
     private readonly Dictionary<string, LicenseUpdate.LicenseFile> _licences = new();
     private readonly Dictionary<string, string> _policies = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<AwarenessInputData> _awareness = new();
+    private readonly List<AcknowledgementItem> _acknowledgements = new();
     private readonly Dictionary<string, byte[]> _reports = new();
     private Utm.UtmDashboard? _utmDashboard;
     private DateTime _newsServedUpTo = DateTime.MinValue;
@@ -98,6 +104,11 @@ public sealed class PortalStandIn : IDisposable
     public void GiveAwareness(AwarenessInputData result)
     {
         lock (_lock) _awareness.Add(result);
+    }
+
+    public void GiveAcknowledgement(AcknowledgementItem acknowledgement)
+    {
+        lock (_lock) _acknowledgements.Add(acknowledgement);
     }
 
     public void GiveUtmDashboard(Utm.UtmDashboard dashboard)
@@ -192,6 +203,7 @@ public sealed class PortalStandIn : IDisposable
                 "/news" => NewsAnswer(request.QueryString["newsfilterdate"]),
                 AwarenessPath + "/results" => new AwarenessInput { Result = true, Data = [.. _awareness] },
                 "/utm/dashboard" => _utmDashboard,
+                "/acknowledgements" => AcknowledgementsAnswer(request.QueryString["since"], request.QueryString["cursor"]),
                 _ when _reports.TryGetValue(route, out byte[]? pdf) => pdf,
                 _ when _policies.Remove(route, out string? xml) => Encoding.UTF8.GetBytes(xml),
                 _ => null,
@@ -216,6 +228,20 @@ public sealed class PortalStandIn : IDisposable
         answer.Xml_downloads_available = _policies.Count > 0;
         answer.has_news_messages = _news.Any(n => n.date > _newsServedUpTo);
         return answer;
+    }
+
+    private AcknowledgementsPage AcknowledgementsAnswer(string? since, string? cursor)
+    {
+        DateTime from = DateTime.TryParse(since, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed) ? parsed : DateTime.MinValue;
+        int start = int.TryParse(cursor, out int at) ? at : 0;
+        List<AcknowledgementItem> matching = _acknowledgements.Where(a => a.CreatedAtUtc >= from).OrderBy(a => a.CreatedAtUtc).ToList();
+        int next = start + AcknowledgementPageSize;
+        return new AcknowledgementsPage
+        {
+            Acks = matching.Skip(start).Take(AcknowledgementPageSize).ToList(),
+            NextCursor = next < matching.Count ? next.ToString() : null,
+            ServerTime = DateTime.UtcNow,
+        };
     }
 
     private List<NewsItem> NewsAnswer(string? filter)

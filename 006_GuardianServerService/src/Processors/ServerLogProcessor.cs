@@ -21,7 +21,7 @@ public sealed class ServerLogProcessor(IServerLogRepository logs, PortalCalls po
     private static readonly TimeSpan SentLogRetention = TimeSpan.FromDays(7);
 
     /// <summary>Sent detection logs: the console shows 30 days, Insight the calendar month.</summary>
-    private static readonly TimeSpan SentDetectionRetention = TimeSpan.FromDays(31);
+    public static readonly TimeSpan SentDetectionRetention = TimeSpan.FromDays(31);
 
     private static readonly ILogger Logger = Log.ForContext<ServerLogProcessor>();
     private readonly TaskRecord _record = new(TaskEnum.SendLogs, Route);

@@ -1,8 +1,10 @@
 using System.Text.Json;
 using AutoMapper;
+using Guardian.Core.Models.Acknowledgements;
 using Guardian.Core.Models.Settings;
 using Guardian.Core.Options;
 using Guardian.Core.Options.Writable.Interfaces;
+using Guardian.EfCore.Models.Eset;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Jobs;
@@ -18,10 +20,12 @@ namespace Guardian.Server.Service.Processors;
 /// SyncSettings sends the server's settings (with the vessel name and version) and every client's
 /// settings to the portal. GetSettings applies the portal's answer: the server and client changes
 /// it names (a null value changes nothing), the client actions it queues, the server actions it
-/// asks for at once (their tasks are started) and its news flag, on which the news are fetched.
+/// asks for at once (their tasks are started) and its news flag, on which the news are fetched;
+/// first it takes the acknowledgements made on the portal.
 /// </summary>
 public sealed class SettingsProcessor(
     IServerSettingsRepository settings,
+    IAcknowledgementRepository acknowledgements,
     ServerMappers mappers,
     PortalCalls portal,
     INewsProcessor news,
@@ -29,6 +33,7 @@ public sealed class SettingsProcessor(
     IWritableOptions<CredentialOptions> credentials) : ISettingsProcessor
 {
     public const string Route = "/settings";
+    public const string AcknowledgementsRoute = "/acknowledgements";
 
     private static readonly ILogger Logger = Log.ForContext<SettingsProcessor>();
 
@@ -62,6 +67,7 @@ public sealed class SettingsProcessor(
     {
         if (!portal.Licensed(TaskEnum.GetSettings)) return false;
 
+        await PullAcknowledgements();
         SettingsPortalResponse? answer = await portal.GetJson<SettingsPortalResponse>(Route);
         if (answer is null) return true;
 
@@ -106,6 +112,30 @@ public sealed class SettingsProcessor(
         if (server.HasNewMessages == true) await news.FetchNews();
         return true;
     });
+
+    /// <summary>
+    /// Pages through the portal's acknowledgements made since the newest stored one and stores them;
+    /// with none stored, all of them replace the table. Then those past the detection logs'
+    /// retention are deleted.
+    /// </summary>
+    private async Task PullAcknowledgements()
+    {
+        DateTime? newest = await acknowledgements.GetNewestCreatedAtUtc();
+        List<AcknowledgementItem> items = [];
+        string? cursor = null;
+        do
+        {
+            AcknowledgementsPage? page = await portal.GetJson<AcknowledgementsPage>(AcknowledgementsRoute
+                + "?since=" + Uri.EscapeDataString(newest?.ToString("o") ?? "") + "&cursor=" + Uri.EscapeDataString(cursor ?? ""));
+            items.AddRange(page?.Acks ?? []);
+            cursor = page?.NextCursor;
+        } while (!string.IsNullOrEmpty(cursor));
+
+        List<Acknowledgement> pulled = AcknowledgementMapping.ToEntities(items);
+        if (newest is null) await acknowledgements.ReplaceAcknowledgements(pulled);
+        else await acknowledgements.UpsertAcknowledgements(pulled);
+        await acknowledgements.DeleteAcknowledgementsOlderThan(DateTime.UtcNow - ServerLogProcessor.SentDetectionRetention);
+    }
 
     private async Task<SettingsClient?> Client(string? hostname)
     {

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Guardian.Core.Helpers;
 using Guardian.Core.Helpers.Path;
+using Guardian.Core.Models.Acknowledgements;
 using Guardian.Core.Models.Awareness;
 using Guardian.Core.Models.NewsItem;
 using Guardian.Core.Models.Settings;
@@ -262,6 +263,24 @@ public sealed class PortalTaskTests(PortalHost server) : IClassFixture<PortalHos
         SettingsClient client = await settings.GetSettingsClientByHostname(_host);
         Assert.Equal(77, client.ClientSettings.SyncClientEsetXml);
         Assert.Equal(ClientActions.ClientActionsEnum.StartEsetScan, Assert.Single(client.ClientActions).Action);
+    }
+
+    [Fact]
+    public async Task GetSettingsStoresThePortalsAcknowledgementsPageByPageButNoneOlderThanTheDetectionLogs()
+    {
+        DateTime now = DateTime.UtcNow;
+        await Get<IServerLogRepository>().AppendClientLogs(new EsetClient { VirusLogs = [new VirusLog { Time = "t-" + _host, ThreatName = "Eicar", LogSaveDate = now }] }, _host, "127.0.0.1");
+        string[] ids = [.. Enumerable.Range(1, PortalStandIn.AcknowledgementPageSize + 1).Select(i => $"ack-{i}-{_host}")];
+        foreach (string id in ids)
+            Portal.GiveAcknowledgement(new AcknowledgementItem { AckId = id, CreatedAtUtc = now, Logs = [new AcknowledgementLogItem { LogClass = "virus", Hostname = _host, Time = "t-" + _host }] });
+        Portal.GiveAcknowledgement(new AcknowledgementItem { AckId = "old-" + _host, CreatedAtUtc = now.AddDays(-40) });
+
+        await Run(TaskEnum.GetSettings);
+
+        await Eventually(() => Task.FromResult(Get<ISettingsProcessor>().GetGetSettingsTaskInformation()), i => i.LastFinished >= now);
+        var stored = (await Get<IAcknowledgementRepository>().GetAcknowledgementsSince(now.AddDays(-60))).Where(a => a.Acknowledgement.AckId.EndsWith(_host)).ToList();
+        Assert.Equal(ids, stored.Select(a => a.Acknowledgement.AckId).Order());
+        Assert.All(stored, a => Assert.Equal(1, a.MatchedCount));
     }
 
     [Fact]

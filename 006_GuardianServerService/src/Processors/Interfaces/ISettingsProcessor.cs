@@ -11,6 +11,6 @@ public interface ISettingsProcessor
     TaskInformation GetGetSettingsTaskInformation();
     /// <summary>Sends the server and client settings to the portal (SyncSettings).</summary>
     Task SyncSettings();
-    /// <summary>Applies the portal's settings changes and actions (GetSettings).</summary>
+    /// <summary>Takes the portal's acknowledgements, then applies its settings changes and actions (GetSettings).</summary>
     Task GetSettings();
 }
