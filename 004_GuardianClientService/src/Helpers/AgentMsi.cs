@@ -59,11 +59,12 @@ public sealed class AgentMsi : IAgentMsi
     private static string? ReadProperty(string msiPath, string property)
     {
         if (MsiOpenDatabase(msiPath, IntPtr.Zero, out IntPtr database) != 0) throw new IOException($"{msiPath} is not a readable package");
-        IntPtr view = IntPtr.Zero, record = IntPtr.Zero;
+        IntPtr view = IntPtr.Zero, record = IntPtr.Zero, parameter = MsiCreateRecord(1);
         try
         {
-            if (MsiDatabaseOpenView(database, $"SELECT `Value` FROM `Property` WHERE `Property` = '{property}'", out view) != 0
-                || MsiViewExecute(view, IntPtr.Zero) != 0 || MsiViewFetch(view, out record) != 0)
+            if (MsiDatabaseOpenView(database, "SELECT `Value` FROM `Property` WHERE `Property` = ?", out view) != 0
+                || MsiRecordSetString(parameter, 1, property) != 0
+                || MsiViewExecute(view, parameter) != 0 || MsiViewFetch(view, out record) != 0)
                 return null;
             var value = new StringBuilder(256);
             int length = value.Capacity;
@@ -73,12 +74,15 @@ public sealed class AgentMsi : IAgentMsi
         {
             if (record != IntPtr.Zero) MsiCloseHandle(record);
             if (view != IntPtr.Zero) MsiCloseHandle(view);
+            MsiCloseHandle(parameter);
             MsiCloseHandle(database);
         }
     }
 
     [DllImport("msi.dll", CharSet = CharSet.Unicode)] private static extern uint MsiOpenDatabase(string path, IntPtr persist, out IntPtr database);
     [DllImport("msi.dll", CharSet = CharSet.Unicode)] private static extern uint MsiDatabaseOpenView(IntPtr database, string query, out IntPtr view);
+    [DllImport("msi.dll")] private static extern IntPtr MsiCreateRecord(uint fields);
+    [DllImport("msi.dll", CharSet = CharSet.Unicode)] private static extern uint MsiRecordSetString(IntPtr record, uint field, string value);
     [DllImport("msi.dll")] private static extern uint MsiViewExecute(IntPtr view, IntPtr record);
     [DllImport("msi.dll")] private static extern uint MsiViewFetch(IntPtr view, out IntPtr record);
     [DllImport("msi.dll", CharSet = CharSet.Unicode)] private static extern uint MsiRecordGetString(IntPtr record, uint field, StringBuilder value, ref int length);

@@ -13,7 +13,7 @@ namespace Guardian.Client.Service.Processors;
 
 /// <summary>
 /// This client's settings and the actions the console queued for it, fetched from the server
-/// (the wire stores them locally); the jobs are rescheduled when an interval changed. Each stored
+/// (the wire stores them locally); after each sync the jobs whose interval changed are rescheduled. Each stored
 /// action runs once.
 /// </summary>
 public class ClientSettingsProcessor(IServerWireProcessor wire, IClientSettingsRepository settings, IClientScheduler scheduler,
@@ -24,13 +24,7 @@ public class ClientSettingsProcessor(IServerWireProcessor wire, IClientSettingsR
 
     public async Task SettingsSync(CancellationToken ct = default)
     {
-        string before = Intervals(await settings.GetSettings());
-        if (!await wire.DispatchAsync("", ConnectionEnum.SyncSettings, ct)) return;
-        if (Intervals(await settings.GetSettings()) != before)
-        {
-            _logger.Information("The server changed the job intervals; the jobs are scheduled anew");
-            await scheduler.ScheduleJobs();
-        }
+        if (await wire.DispatchAsync("", ConnectionEnum.SyncSettings, ct)) await scheduler.ScheduleJobs();
     }
 
     public async Task HandleClientActions(CancellationToken ct = default)
@@ -68,10 +62,4 @@ public class ClientSettingsProcessor(IServerWireProcessor wire, IClientSettingsR
             }
         }
     }
-
-    private static string Intervals(ClientSettings? s) => s is null ? "" : string.Join(",",
-        s.SaveEsetLogsIntervalSeconds, s.SendEsetLogsToServerIntervalSeconds, s.SyncClientSettingsIntervalSeconds,
-        s.SendClientInfoToServerIntervalSeconds, s.SyncClientEsetUpdatesIntervalSeconds, s.SyncClientEsetLicensesIntervalSeconds,
-        s.SyncClientLogcollectorRequestSeconds, s.SyncClientLogcollectorDataSeconds, s.SyncClientApplicationLogs,
-        s.SyncClientEsetXml, s.SyncClientEsetPolicies);
 }
