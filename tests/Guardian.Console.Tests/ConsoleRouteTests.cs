@@ -17,6 +17,8 @@ using Guardian.EfCore.Models.General.Awareness;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Modals.RangesToScan.Models;
 using Guardian.Models.Settings;
+using Guardian.Tests.EfCore;
+using Guardian.Tests.Server;
 using Npgsql;
 using ClientType = Guardian.EfCore.Models.ClientInfo.Type;
 using ConsoleCredentials = Guardian.Clients.GuardianServerService.Models.Tools.CredentialOptions;
@@ -113,10 +115,10 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
             Id = _host, ExamineeName = "A. Sailor", ExamineeId = "7", Email = "a@ship.example", Passed = true, Ratio = "9/10",
             StartedAt = DateTime.UtcNow.AddHours(-1), CompletedAt = DateTime.UtcNow, SignoffDate = "2026-12-01",
         });
-        // A refresh and the sync run the awareness task to its end first (here without a portal licence).
+        // The sync, then the refresh, as the console syncs: each runs the awareness task to its end first (here without a portal licence).
+        await Client.SyncAwarenessExamsAsync();
         var result = Assert.Single(await Client.GetAwarenessDataAsync(refresh: true), a => a.Id == _host);
         Assert.Equal(("A. Sailor", true, "9/10"), (result.Examinee_name, result.Passed, result.Ratio));
-        await Client.SyncAwarenessExamsAsync();
     }
 
     [Fact]
@@ -184,8 +186,8 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
     {
         string role = "guardian_late_" + Guid.NewGuid().ToString("N")[..8];
         string pipe = "guardian-admin-" + Guid.NewGuid().ToString("N")[..8];
-        string connection = new NpgsqlConnectionStringBuilder(ConsoleServer.PgServer) { Username = role, Password = "late", Database = role }.ToString();
-        await using var app = ConsoleServer.Build($"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(0, 255)}.{Random.Shared.Next(2, 255)}",
+        string connection = new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Username = role, Password = "late", Database = role }.ToString();
+        await using var app = ServerHost.Build($"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(0, 255)}.{Random.Shared.Next(2, 255)}",
             pipe, connection, Path.Combine(ConsoleServer.TempFolder, role));
         await app.StartAsync();
         ConsoleServer.LinkConsolePipeTo(pipe);
@@ -194,7 +196,7 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
             Task<string> version = new ServerServiceClient().GetServiceVersionAsync();
             await Task.Delay(TimeSpan.FromSeconds(1));
             Assert.False(version.IsCompleted);
-            ConsoleServer.Execute(ConsoleServer.PgServer, $"CREATE ROLE {role} LOGIN CREATEDB PASSWORD 'late'");
+            PostgresDatabase.Execute($"CREATE ROLE {role} LOGIN CREATEDB PASSWORD 'late'");
             Assert.NotEmpty(await version.WaitAsync(TimeSpan.FromSeconds(90)));
         }
         finally
@@ -202,8 +204,8 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
             server.RestoreLink();
             await app.StopAsync();
             NpgsqlConnection.ClearAllPools();
-            ConsoleServer.Execute(ConsoleServer.PgServer, $"DROP DATABASE IF EXISTS {role} WITH (FORCE)");
-            ConsoleServer.Execute(ConsoleServer.PgServer, $"DROP ROLE IF EXISTS {role}");
+            PostgresDatabase.Execute($"DROP DATABASE IF EXISTS {role} WITH (FORCE)");
+            PostgresDatabase.Execute($"DROP ROLE IF EXISTS {role}");
         }
     }
 }

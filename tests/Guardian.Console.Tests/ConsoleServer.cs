@@ -1,7 +1,8 @@
 using System.Runtime.CompilerServices;
 using Guardian.Clients.GuardianServerService;
-using Guardian.Server.Service;
 using Guardian.Server.Service.Database;
+using Guardian.Tests.EfCore;
+using Guardian.Tests.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -16,8 +17,6 @@ namespace Guardian.ConsoleApi.Tests;
 /// </summary>
 public sealed class ConsoleServer : IAsyncLifetime
 {
-    public static readonly string PgServer = Environment.GetEnvironmentVariable("GUARDIAN_TEST_PG")
-        ?? "Host=127.0.0.1;Port=5433;Username=guardian;Password=guardian";
     public static readonly string TempFolder = Path.Combine(Path.GetTempPath(), "guardian-console-" + Guid.NewGuid().ToString("N")[..8]);
 
     /// <summary>Before any pipe is opened: the pipe folder of this process.</summary>
@@ -38,20 +37,6 @@ public sealed class ConsoleServer : IAsyncLifetime
 
     public T Get<T>() => Services.GetRequiredService<T>();
 
-    /// <summary>The host, its portal and update mirror settings pointed at a loopback port nobody answers.</summary>
-    public static WebApplication Build(string address, string pipe, string connectionString, string storeFolder)
-    {
-        var config = new Guardian.Stubs.FileConfigStore(Path.Combine(storeFolder, "config.json"));
-        config.Set("ApiBaseUrl", "http://127.0.0.1:9");
-        config.Set("EsetUpdatesBaseUrl", "http://127.0.0.1:9");
-        return Program.BuildHost([
-        "--Db:ConnectionString=" + connectionString,
-        "--Server:Address=" + address,
-        "--Server:AdminPipe=" + pipe,
-        "--Server:StoreFolder=" + storeFolder,
-    ]);
-    }
-
     /// <summary>Points the console's pipe name at the host listening on <paramref name="pipe"/>.</summary>
     public static void LinkConsolePipeTo(string pipe)
     {
@@ -70,7 +55,7 @@ public sealed class ConsoleServer : IAsyncLifetime
         Rmm("protection-status", """{"id":1,"result":{"status":"warning","description":"Real-time file system protection is paused","statuses":[{"id":"rtp","status":"warning","description":"Paused by the user"}]}}""");
         Rmm("activation-status", """{"id":1,"result":{"status":"activated"}}""");
         Rmm("license-info", """{"id":1,"result":{"type":"business","expiration_date":"2027-06-30","expiration_state":"ok"}}""");
-        App = Build(Address, _pipe, new NpgsqlConnectionStringBuilder(PgServer) { Database = Database }.ToString(), StoreFolder);
+        App = ServerHost.Build(Address, _pipe, new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Database = Database }.ToString(), StoreFolder);
         await App.StartAsync();
         await App.Services.GetRequiredService<DbReadyState>().WaitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);
         RestoreLink();
@@ -83,16 +68,8 @@ public sealed class ConsoleServer : IAsyncLifetime
         await App.StopAsync();
         await App.DisposeAsync();
         NpgsqlConnection.ClearAllPools();
-        Execute(PgServer, $"DROP DATABASE IF EXISTS {Database} WITH (FORCE)");
+        PostgresDatabase.Execute($"DROP DATABASE IF EXISTS {Database} WITH (FORCE)");
         Directory.Delete(TempFolder, recursive: true);
-    }
-
-    public static void Execute(string connectionString, string sql)
-    {
-        using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(connectionString) { Database = "postgres" }.ToString());
-        connection.Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        command.ExecuteNonQuery();
     }
 
     /// <summary>Writes the endpoint product stand-in's answer to one RMM call.</summary>

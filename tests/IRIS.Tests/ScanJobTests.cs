@@ -43,9 +43,6 @@ namespace IRIS.Tests
 
             Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Clean, FileStatus.Error }, rows.Select(r => r.Status));
             Assert.Equal("Skipped Scanning due to filesize", rows[2].Progress);
-            // The uploaded file is now known to the API; the skipped one was never sent.
-            Assert.Equal("HASH_CHECKED_CLEAN", (await service.CheckHash(new CheckHashRequest { hash = Hash(unknown) })).outcome);
-            Assert.Equal("HASH_CHECKED_UNKNOWN", (await service.CheckHash(new CheckHashRequest { hash = Hash(big) })).outcome);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Guardian.Core.Helpers;
 using Guardian.Core.Helpers.Path;
 using Guardian.Core.Options;
 using Guardian.Core.Options.Writable.Interfaces;
@@ -11,11 +12,13 @@ using Guardian.EfCore.Repositories.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Quartz;
 using static Guardian.EfCore.Models.Settings.ClientActions;
+using static Guardian.Tests.Poll;
 
 namespace Guardian.Tests.Client;
 
 // Inside the namespace, so it wins over the namespace Guardian.Client (004).
 using EsetClient = Guardian.EfCore.Models.Eset.Client;
+using ClientType = Guardian.EfCore.Models.ClientInfo.Type;
 
 /// <summary>
 /// The running client service against the running server, reached through the pin file: one test
@@ -32,13 +35,6 @@ public sealed class ClientServiceTests(ClientServiceHost client)
     private string Actions => File.Exists(Path.Combine(client.Product, "actions.log")) ? File.ReadAllText(Path.Combine(client.Product, "actions.log")) : "";
 
     private void ProductAnswers(string call, object answer) => File.WriteAllText(Path.Combine(client.Product, call + ".json"), JsonSerializer.Serialize(answer));
-
-    private static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        T value = await read();
-        for (int i = 0; i < 100 && !done(value); i++, await Task.Delay(100)) value = await read();
-        return value;
-    }
 
     private async Task Queue(ClientActionsEnum action)
     {
@@ -59,6 +55,7 @@ public sealed class ClientServiceTests(ClientServiceHost client)
         EsetClient stored = await Eventually(() => Server<IServerLogRepository>().GetServerLogsByHostname(Host),
             logs => logs?.VirusLogs?.Any(l => l.ThreatName == threat) == true);
         Assert.NotNull(Assert.Single(stored.VirusLogs, l => l.ThreatName == threat).TimeUtc);
+        Assert.Equal("127.0.0.1", stored.ClientIpAdres);
     }
 
     [Fact]
@@ -74,7 +71,8 @@ public sealed class ClientServiceTests(ClientServiceHost client)
 
         var clients = Server<IClientInfoRepository>();
         ClientInfo stored = await clients.GetClientInfoByHostName(Host, null);
-        Assert.Equal(("11.1.42", "30123", "20261201", true), (stored.EsetProductVersion, stored.EsetVersion, stored.EsetSigdate, stored.EsetRmmEnabled));
+        Assert.Equal(("11.1.42", "30123", "20261201", true, ClientType.Installed), (stored.EsetProductVersion, stored.EsetVersion, stored.EsetSigdate, stored.EsetRmmEnabled, stored.Type));
+        Assert.Equal(NetworkHelper.FormatMacs(NetworkHelper.GetPhysicalMacAddresses()), stored.MacAddresses);
         Assert.Equal(@"USB\VID_0781&PID_5581", Assert.Single(await clients.GetDeviceInfosByHostname(Host), d => d.Serial == "S-42").ClassId);
         Assert.Equal(Host, (await clients.GetFacts(stored.Id)).Hostname);
     }
@@ -220,7 +218,8 @@ public sealed class ClientServiceTests(ClientServiceHost client)
 
         await client.RunJob("LogcollectorRequest");
 
-        Assert.False((await clients.GetClientInfoByHostName(Host, null)).LogcollectorTrigger);
+        ClientInfo collected = await clients.GetClientInfoByHostName(Host, null);
+        Assert.Equal((false, true), (collected.LogcollectorTrigger, collected.LogcollectorLastGenerated.HasValue));
         Assert.Contains("logcollector\t/Age:3 /Targets:Proc,EvLogApp ", Actions);
         Assert.Contains(Directory.GetFiles(Path.Combine(ServerFolder(FolderStructure.LogcollectorJsonFolder), Host)), f => File.ReadAllText(f) == "<collected/>");
     }

@@ -38,7 +38,8 @@ public sealed class PostgresDatabase : IDisposable
         Execute($"DROP DATABASE IF EXISTS {_name} WITH (FORCE)");
     }
 
-    private static void Execute(string sql)
+    /// <summary>Runs <paramref name="sql"/> on the server's postgres database.</summary>
+    public static void Execute(string sql)
     {
         using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(Server) { Database = "postgres" }.ToString());
         connection.Open();

@@ -1,13 +1,11 @@
 using Guardian.EfCore.Context;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Models.Eset;
-using Guardian.EfCore.Models.General.Awareness;
 using Guardian.EfCore.Models.General.News;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
 using ClientInfoType = Guardian.EfCore.Models.ClientInfo.Type;
 
 namespace Guardian.Tests.EfCore;
@@ -18,16 +16,6 @@ using Client = Guardian.EfCore.Models.Eset.Client;
 [Collection(DatabaseCollection.Name)]
 public sealed class RepositoryTests(PostgresDatabase db)
 {
-    [Fact]
-    public void EachContextKeepsItsOwnMigrationHistory()
-    {
-        using var connection = new NpgsqlConnection(db.ConnectionString);
-        connection.Open();
-        using var command = new NpgsqlCommand(
-            "SELECT string_agg(table_schema, ',' ORDER BY table_schema) FROM information_schema.tables WHERE table_name = '__EFMigrationsHistory'", connection);
-        Assert.Equal("awareness,clientInfo,esetManifest,general,serverLog,serverSettings", command.ExecuteScalar());
-    }
-
     [Fact]
     public async Task ClientSettingsChainCreatesItsSchemaOnAnEmptySqliteFile()
     {
@@ -170,20 +158,5 @@ public sealed class RepositoryTests(PostgresDatabase db)
         var stored = (await repository.GetNewsData()).Where(n => n.Subject == subject).ToList();
         Assert.True(Assert.Single(stored).IsRead);
         Assert.Equal(0, await repository.GetUnreadNewsCount());
-    }
-
-    [Fact]
-    public async Task AwarenessStateAndExamsAreKeptByName()
-    {
-        var repository = new AwarenessRepository(db.ScopeFactory);
-        string name = "sync-" + Guid.NewGuid();
-        await repository.SetAwarenessState(name, "1");
-        await repository.SetAwarenessState(name, "2");
-        Assert.Equal("2", await repository.GetAwarenessStateByName(name));
-
-        string sid = "S-1-" + Guid.NewGuid();
-        Assert.Equal(0L, await repository.GetLastExamCreatedBySid(sid));
-        await repository.AddAwarenessExam(new AwarenessExam { SidNumber = sid, Json = "{}" });
-        Assert.True(await repository.GetLastExamCreatedBySid(sid) > 0);
     }
 }

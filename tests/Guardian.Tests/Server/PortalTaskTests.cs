@@ -26,6 +26,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Quartz;
 using Quartz.Impl.Matchers;
+using static Guardian.Tests.Poll;
 
 namespace Guardian.Tests.Server;
 
@@ -116,19 +117,6 @@ public sealed class PortalTaskTests(PortalHost server) : IClassFixture<PortalHos
     {
         IScheduler scheduler = await Get<ISchedulerFactory>().GetScheduler();
         await scheduler.TriggerJob(TaskTriggerKeys.JobFor(task));
-    }
-
-    /// <summary>Reads until <paramref name="done"/> holds (the job runs in the background), at most 30 s.</summary>
-    private static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        T value = await read();
-        for (int i = 0; i < 300 && !done(value); i++)
-        {
-            await Task.Delay(100);
-            value = await read();
-        }
-        Assert.True(done(value), "the task's work did not show within 30 s");
-        return value;
     }
 
     /// <summary>The console's HTTP client over the admin pipe, connected the way the console connects.</summary>

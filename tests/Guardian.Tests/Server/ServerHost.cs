@@ -64,10 +64,7 @@ public sealed class ServerHost : IAsyncLifetime
         await App.DisposeAsync();
         Mirror.Dispose();
         NpgsqlConnection.ClearAllPools();
-        using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(PostgresDatabase.Server) { Database = "postgres" }.ToString());
-        connection.Open();
-        using var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS {_database} WITH (FORCE)", connection);
-        command.ExecuteNonQuery();
+        PostgresDatabase.Execute($"DROP DATABASE IF EXISTS {_database} WITH (FORCE)");
         Directory.Delete(_storeFolder, recursive: true);
     }
 }
