@@ -46,6 +46,10 @@ public sealed class PatchManagementContext : DbContext
         {
             // Indexed because rows are looked up by sync state.
             eb.HasIndex(h => h.is_synced);
+            // One row per result: Save's ON CONFLICT DO NOTHING drops a copy that was sent twice.
+            eb.HasIndex(h => new { h.hostname, h.packageid, h.timestamp })
+                .IsUnique()
+                .HasDatabaseName(ClientHistoryIdentityIndex);
         });
     }
 

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Patch.Management.Core.Models.Api.PackageDetails;
 using System.Text.Json;
-using Clients = Patch.Management.Core.Models.Api.Clients;
 using Command = Patch.Management.Core.Models.Api.Command;
 using Patch.Management.Core.Json;
 using Patch.Management.Core.Models.Api;
@@ -11,6 +10,9 @@ using Patch.Management.EFCore.Services.Interface;
 using Details = Patch.Management.Core.Models.Api.PackageDetails.Details;
 
 namespace Patch.Management.EFCore.Services;
+
+// Inside the namespace, so the alias is found before the namespace Patch.Management.EFCore.Clients.
+using Clients = Patch.Management.Core.Models.Api.Clients;
 
 /// <summary>
 /// Maps package rows to the API model and back. The details, archive contents, step lists and

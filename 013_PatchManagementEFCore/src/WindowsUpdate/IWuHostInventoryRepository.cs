@@ -18,10 +18,10 @@ namespace Patch.Management.EFCore.WindowsUpdate
         /// </summary>
         Task<IReadOnlyList<WuHostInventoryRecord>> GetPageAsync(string afterHostname, int limit, DateTimeOffset observedSince, CancellationToken ct = default);
         /// <summary>
-        /// Matches on hostname and ReportUid together, so only the report that was actually sent is
+        /// Matches on hostname and hash together, so only the inventory that was actually sent is
         /// marked synced.
         /// </summary>
-        Task<int> MarkSyncedAsync(IReadOnlyCollection<(string Hostname, string ReportUid)> sent, CancellationToken ct = default);
+        Task<int> MarkSyncedAsync(IReadOnlyCollection<(string hostname, string hash)> sent, CancellationToken ct = default);
         /// <summary>
         /// Returns the number of rows reset, so they are picked up again by GetUnsyncedAsync.
         /// </summary>

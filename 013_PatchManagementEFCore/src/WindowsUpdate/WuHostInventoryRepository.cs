@@ -45,7 +45,7 @@ public sealed class WuHostInventoryRepository : IWuHostInventoryRepository
                     updated_at = EXCLUDED.updated_at,
                     synced = ""WuHostInventory"".synced AND ""WuHostInventory"".hash = EXCLUDED.hash
                 WHERE EXCLUDED.observed_at >= ""WuHostInventory"".observed_at", ct);
-        return rows > 0 ? WuUpsertOutcome.Saved : WuUpsertOutcome.Stale;
+        return rows > 0 ? WuUpsertOutcome.Stored : WuUpsertOutcome.Stale;
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Patch.Management.Core.Models.Config;
 
 namespace Patch.Management.EFCore.WindowsUpdate;
 

@@ -4,8 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Patch.Management.EFCore.WindowsUpdate.Migrations;
-using Patch.Management.WindowsUpdate;
 
 namespace Patch.Management.EFCore.WindowsUpdate
 {

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Patch.Management.Core.WindowsUpdate;
 
 namespace Patch.Management.EFCore.WindowsUpdate;
 
