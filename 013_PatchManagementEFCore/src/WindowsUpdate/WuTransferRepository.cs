@@ -120,8 +120,8 @@ public sealed class WuTransferRepository : IWuTransferRepository
         using var scope = _services.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<WuDbContext>();
         var uids = reportUids.Select(u => (Guid?)u).ToArray();
-        // Reasons longer than 256 characters are cut to the first 256.
-        var cut = reason.Length <= 256 ? reason : reason[..256];
+        // Reasons longer than the 128-character column are cut to the first 128.
+        var cut = reason.Length <= 128 ? reason : reason[..128];
         return await context.TransferCounters
             .Where(t => uids.Contains(t.report_uid) && !t.synced && !t.dead_letter)
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.dead_letter, true).SetProperty(t => t.reject_reason, cut), ct);
