@@ -545,20 +545,10 @@ public sealed partial class ToolsViewModel : PageViewModel
     private async Task EditRangesAsync()
     {
         using var viewModel = new RangesToScanModalViewModel(discovery);
-        try
-        {
-            await viewModel.LoadAsync(Lifetime);
-            await dialogs.ShowAsync(new RangesToScanModal { DataContext = viewModel });
-            if (viewModel.IsSaved == true)
-            {
-                await viewModel.SaveAsync(Lifetime);
-                await LoadRangesAsync(Lifetime);
-            }
-        }
-        catch (Exception exception) when (exception is ServerUnreachableException or HttpRequestException or JsonException or TaskCanceledException)
-        {
-            toast.Show(exception is ServerUnreachableException ? exception.Message : "The server did not answer. The IP ranges were not changed.");
-        }
+        await dialogs.ShowAsync(new RangesToScanModal { DataContext = viewModel });
+        // The modal has saved the ranges itself; the page reads them again.
+        if (viewModel.IsSaved == true)
+            await RefreshAsync();
     }
 
     /// <summary>

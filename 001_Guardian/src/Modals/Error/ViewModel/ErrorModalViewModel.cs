@@ -68,6 +68,9 @@ public class ErrorModalViewModel : ViewModelBase
     /// <summary>Starts the service from the modal's button.</summary>
     public ICommand StartServiceCommand { get; }
 
+    /// <summary>Ends the console, as the tray's "Close console" does; the tray icon leaves on exit.</summary>
+    public ICommand QuitCommand { get; } = new ButtonCommandHandler(_ => System.Windows.Application.Current.Shutdown());
+
     public ErrorModalViewModel(ISnapshotStore snapshots)
     {
         _snapshots = snapshots;

@@ -1,8 +1,11 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.Json;
 using System.Windows.Input;
+using Guardian.Clients.GuardianServerService;
 using Guardian.Commands;
 using Guardian.Modals.RangesToScan.Models;
 using Guardian.Services.Interfaces;
@@ -16,6 +19,8 @@ public class RangesToScanModalViewModel : ViewModelBase, IDataErrorInfo
     private ObservableCollection<IpRange>? _customRanges;
     private string? _addIpRange;
     private readonly INetworkDiscoveryService? _discovery;
+    private string? _errorText;
+    private bool _loaded;
 
     public IEnumerable<IpRange>? FoundedRanges
     {
@@ -69,31 +74,65 @@ public class RangesToScanModalViewModel : ViewModelBase, IDataErrorInfo
     }
 
     /// <summary>
-    /// An editor over the server's ranges: LoadAsync reads them, SaveAsync sends the custom ones.
+    /// An editor over the server's ranges: it reads them at once, and Save sends the custom ones
+    /// before it closes.
     /// </summary>
     public RangesToScanModalViewModel(INetworkDiscoveryService discovery) : this()
     {
         _discovery = discovery;
+        SaveCommand = new ButtonCommandHandler(_ => _ = SaveAsync());
+        _ = LoadAsync();
     }
 
-    /// <summary>Reads the found and the custom ranges together.</summary>
-    public async Task LoadAsync(CancellationToken cancellationToken = default)
+    /// <summary>Shown when the server did not answer; the ranges were not read or not saved.</summary>
+    public string? ErrorText
     {
-        if (_discovery is null)
+        get => _errorText;
+        set
+        {
+            _errorText = value;
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>Reads the found and the custom ranges together. Until both are read, Save sends nothing.</summary>
+    private async Task LoadAsync()
+    {
+        try
+        {
+            var found = _discovery!.GetFoundRangesAsync();
+            var custom = _discovery.GetCustomRangesAsync();
+            FoundedRanges = await found;
+            CustomRanges = new ObservableCollection<IpRange>(await custom);
+            _loaded = true;
+        }
+        catch (Exception exception) when (IsServerError(exception))
+        {
+            ErrorText = "The server did not send the current ranges. Close this window and try again.";
+        }
+    }
+
+    /// <summary>Sends the whole list of custom ranges, which replaces the saved one, then closes as Save.</summary>
+    private async Task SaveAsync()
+    {
+        if (!_loaded)
         {
             return;
         }
 
-        var found = _discovery.GetFoundRangesAsync(cancellationToken);
-        var custom = _discovery.GetCustomRangesAsync(cancellationToken);
-        FoundedRanges = await found;
-        CustomRanges = new ObservableCollection<IpRange>(await custom);
+        try
+        {
+            await _discovery!.SaveCustomRangesAsync(CustomRanges?.ToList() ?? []);
+            SaveButton();
+        }
+        catch (Exception exception) when (IsServerError(exception))
+        {
+            ErrorText = "The server did not answer. The IP ranges were not changed.";
+        }
     }
 
-    /// <summary>Sends the whole list of custom ranges, which replaces the saved one.</summary>
-    public Task SaveAsync(CancellationToken cancellationToken = default) =>
-        _discovery?.SaveCustomRangesAsync(CustomRanges?.ToList() ?? [], cancellationToken) ?? Task.CompletedTask;
-
+    private static bool IsServerError(Exception exception) =>
+        exception is ServerUnreachableException or HttpRequestException or JsonException or TaskCanceledException;
 
     private void AddIpRangeButton()
     {
