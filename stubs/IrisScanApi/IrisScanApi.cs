@@ -5,7 +5,8 @@
 // Verdicts come from what it was sent: hashes it was given as clean or dirty, and uploaded files,
 // which are dirty when their bytes hold Signature. A fresh upload's scan stays pending for
 // PendingAnswers answers (the upload's own FILE_SCAN_PENDING, then HASH_CHECK_PENDING to later
-// checks and re-uploads of that hash) before its verdict is given.
+// checks and re-uploads of that hash) before its verdict is given. It counts the calls it answers
+// and keeps the file names the uploads give.
 namespace IRIS.Stubs
 {
     using System;
@@ -17,6 +18,7 @@ namespace IRIS.Stubs
     using System.Security.Cryptography;
     using System.Text;
     using System.Text.Json;
+    using System.Threading;
     using System.Threading.Tasks;
 
     public sealed class IrisScanApi : IDisposable
@@ -48,6 +50,14 @@ namespace IRIS.Stubs
         /// <summary>Answers given for a fresh upload before its verdict.</summary>
         public int PendingAnswers { get; set; } = 1;
 
+        /// <summary>The calls answered so far.</summary>
+        public int Calls => _calls;
+
+        /// <summary>The file names the uploads gave, in their order.</summary>
+        public List<string> FileNames { get; } = new();
+
+        private int _calls;
+
         /// <summary>Records a hash as already judged.</summary>
         public void Known(string hash, bool dirty)
         {
@@ -70,10 +80,11 @@ namespace IRIS.Stubs
 
         private void Answer(HttpListenerContext context)
         {
+            Interlocked.Increment(ref _calls);
             var path = context.Request.Url!.AbsolutePath;
             var (result, outcome) = context.Request.HttpMethod != "POST" ? (false, (string?)null)
                 : path.EndsWith("/check_hash") ? CheckHash(context.Request.InputStream)
-                : path.EndsWith("/scan_file") ? ScanFile(context.Request.InputStream)
+                : path.EndsWith("/scan_file") ? ScanFile(context.Request.InputStream, context.Request.QueryString["filename"])
                 : (false, null);
             if (outcome is null)
                 context.Response.StatusCode = 404;
@@ -95,8 +106,10 @@ namespace IRIS.Stubs
             return Verdict(hash.ToLowerInvariant());
         }
 
-        private (bool, string) ScanFile(Stream body)
+        private (bool, string) ScanFile(Stream body, string? name)
         {
+            lock (_scans)
+                FileNames.Add(name ?? "");
             var content = new MemoryStream();
             body.CopyTo(content);
             if (content.Length == 0)

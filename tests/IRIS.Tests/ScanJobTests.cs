@@ -14,6 +14,7 @@ namespace IRIS.Tests
     using IRIS.Services;
     using IRIS.Stubs;
     using IRIS.ViewModels;
+    using IRIS.Views;
     using Xunit;
 
     public class ScanJobTests : IDisposable
@@ -60,6 +61,59 @@ namespace IRIS.Tests
             // A hash check that finds the scan pending is repeated as well.
             await service.ScanFile(Request(clean));
             Assert.Equal("HASH_CHECKED_CLEAN", (await service.CheckHashRepeat(new CheckHashRequest { hash = Hash(clean) }, 10)).outcome);
+        }
+
+        [Fact]
+        public async Task AnswerNotPendingIsAskedForOnce()
+        {
+            using var api = new IrisScanApi { PendingAnswers = 3 };
+            UseApi(api);
+            var known = Write("known.txt", "known"u8.ToArray());
+            api.Known(Hash(known), dirty: false);
+            var service = new IrisService(new ApiClient(), null);
+
+            Assert.Equal("HASH_CHECKED_CLEAN", (await service.CheckHashRepeat(new CheckHashRequest { hash = Hash(known) }, 10)).outcome);
+            Assert.Equal("HASH_CHECKED_CLEAN", (await service.ScanFileRepeat(Request(known), 10)).outcome);
+            Assert.Equal(2, api.Calls);
+        }
+
+        [Fact]
+        public async Task UploadGivesTheWholeFileName()
+        {
+            using var api = new IrisScanApi();
+            UseApi(api);
+            var file = Write("x#y&z.txt", "name"u8.ToArray());
+
+            await new IrisService(new ApiClient(), null).ScanFile(Request(file));
+
+            Assert.Equal(new[] { "x#y&z.txt" }, api.FileNames);
+        }
+
+        [Fact]
+        public async Task AbortDuringAScanOpensTheReport()
+        {
+            using var api = new IrisScanApi();
+            UseApi(api);
+            var dirty = Write("dirty.bin", new byte[] { 1 });
+            api.Known(Hash(dirty), dirty: true);
+            var clean = Write("clean.bin", new byte[] { 2 });
+            api.Known(Hash(clean), dirty: false);
+            var viewModel = new MainWindowViewModel(new IrisService(new ApiClient(), null));
+
+            viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { dirty, clean, Write("next.bin", new byte[] { 3 }) }));
+            var rows = viewModel.FilesDropped.ToList();
+            for (var i = 0; i < 100 && !rows[1].IsFinished; i++)
+                await Task.Delay(20);
+            // The third file waits for its turn; Abort stops it there.
+            viewModel.AbortProcessesCommand.Execute(null);
+            ScanReport report = null;
+            for (var i = 0; i < 100 && (report = Application.Current.Windows.OfType<ScanReport>().SingleOrDefault()) is null; i++)
+                await Task.Delay(50);
+            Application.Current.Windows.Clear();
+
+            Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Clean, FileStatus.Cancelled }, rows.Select(r => r.Status));
+            var nl = Environment.NewLine;
+            Assert.Contains($"Scanned: 3{nl}Infected: 1{nl}Clean: 1{nl}{nl}Not Scanned: 1", ((ScanReportViewModel)report?.DataContext)?.ScanReport);
         }
 
         [Fact]

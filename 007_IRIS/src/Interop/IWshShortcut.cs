@@ -11,7 +11,7 @@ namespace IWshRuntimeLibrary
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IWshShortcut
     {
-        [DispId(1004)]
+        [DispId(1005)]
         string TargetPath { get; set; }
 
         [DispId(1007)]

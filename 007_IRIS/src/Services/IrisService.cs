@@ -54,9 +54,8 @@ namespace IRIS.Services
 
                 var currentRetry = 0;
                 var result = await CheckHash(request);
-                do
+                while (result != null && result.outcome == "HASH_CHECK_PENDING")
                 {
-
                     // A repeat of zero or less keeps the first result without retrying. A negative
                     // value never equals the counter, so the loop instead continues while the
                     // outcome is pending.
@@ -65,8 +64,7 @@ namespace IRIS.Services
                     currentRetry++;
                     await Task.Delay(delay);
                     result = await CheckHash(request);
-
-                } while (result != null && result.outcome == "HASH_CHECK_PENDING");
+                }
 
 
                 if (result != null)
@@ -84,7 +82,7 @@ namespace IRIS.Services
         {
             try
             {
-                var result = await _client.Upload<ScanFileResponse>($"/scan_file?filename={request.filename}", request.path);
+                var result = await _client.Upload<ScanFileResponse>($"/scan_file?filename={Uri.EscapeDataString(request.filename)}", request.path);
                 if (result == null)
                     return new ScanFileResponse { result = false, outcome = "RESPONSE_IS_NULL" };
 
@@ -110,7 +108,7 @@ namespace IRIS.Services
 
                 var currentRetry = 0;
                 var result = await ScanFile(request);
-                do
+                while (result != null && result.outcome == "HASH_CHECK_PENDING")
                 {
                     if (repeat == currentRetry)
                         break;
@@ -118,7 +116,6 @@ namespace IRIS.Services
                     await Task.Delay(delay);
                     result = await ScanFile(request);
                 }
-                while (result != null && result.outcome == "HASH_CHECK_PENDING");
 
                 if (result != null)
                     return result;

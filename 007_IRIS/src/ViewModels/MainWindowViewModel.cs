@@ -179,6 +179,8 @@ namespace IRIS.ViewModels
                     {
                         await Task.Delay(TimeSpan.FromSeconds(1));
                     } while (CurrentInProgressCount >= 5);
+                    if (IsAbortAll)
+                        break;
 
                     CurrentInProgressCount++;
                     UpdateStatus();
@@ -186,7 +188,7 @@ namespace IRIS.ViewModels
                     data.Status = FileStatus.Pending;
                     data.Progress = "Hash Checking";
 
-                    FileStream localFileStream = File.OpenRead(data.Path);
+                    using FileStream localFileStream = File.OpenRead(data.Path);
 
                     var localFileHash = CryptoHelper.CalcSHA256HashString(localFileStream);
                     var localFileSize = localFileStream.Length;
@@ -202,14 +204,14 @@ namespace IRIS.ViewModels
                         CurrentInProgressCount--;
                         continue;
                     }
-                    // Any abort check that returns ends the whole drop, so the in-flight counter
-                    // is not decremented for this row; AbortAllProcess resets it to zero instead.
+                    // Any abort check ends the whole drop, and the wait and the report still run; the
+                    // in-flight counter is not decremented for this row, AbortAllProcess resets it.
                     if (IsAbortAll)
-                        return;
+                        break;
 
                     var checkHash = await _irisService.CheckHashRepeat(new CheckHashRequest { hash = localFileHash }, 10);
                     if (IsAbortAll)
-                        return;
+                        break;
 
                     // Only an unknown hash is uploaded. Clean, dirty or error outcomes from the
                     // hash check become the final result.
@@ -217,9 +219,10 @@ namespace IRIS.ViewModels
                     {
                         data.Progress = "Uploading File";
 
-                        // Writes the row back at its RowId slot so the collection raises a change
-                        // for it. This relies on RowId still matching its index.
-                        FilesDropped[data.RowId] = data;
+                        // Writes the row back where it is now so the collection raises a change for
+                        // it; a row deleted meanwhile is not written.
+                        if (FilesDropped.IndexOf(data) is var index and >= 0)
+                            FilesDropped[index] = data;
 
                         scanFileResponse = await _irisService.ScanFile(new ScanFileRequest
                         {
@@ -229,14 +232,15 @@ namespace IRIS.ViewModels
                             path = localFileStream.Name
                         });
                         if (IsAbortAll)
-                            return;
+                            break;
 
                         if (GetFileStatusValue(scanFileResponse.outcome) == FileStatus.Pending)
                         {
                             data.Progress = "Rechecking hash";
-                            FilesDropped[data.RowId] = data;
+                            if (FilesDropped.IndexOf(data) is var indexNow and >= 0)
+                                FilesDropped[indexNow] = data;
                             if (IsAbortAll)
-                                return;
+                                break;
                             // Gives the service a fixed three minutes after upload before polling,
                             // in addition to the delay ScanFileRepeat adds between its retries.
                             await Task.Delay(TimeSpan.FromMinutes(3));
@@ -253,7 +257,7 @@ namespace IRIS.ViewModels
                         scanFileResponse.outcome = checkHash.outcome;
 
                     if (IsAbortAll)
-                        return;
+                        break;
 
                     data.IsFinished = true;
                     data.Progress = "Finished";
@@ -377,8 +381,8 @@ namespace IRIS.ViewModels
                 // false throws and is swallowed.
                 if (Boolean.Parse(parameter.ToString()))
                 {
-                    FilesDropped = new ObservableCollection<FileDropped>();
                     AbortAllProcess();
+                    FilesDropped = new ObservableCollection<FileDropped>();
                 }
                 else
                 {
