@@ -56,18 +56,21 @@ public sealed class PortalStandIn : IDisposable
 
     public PortalStandIn(string apiPath = "/endpoint/v4ng", int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        Port = port;
+        Port = port == 0 ? FreePort() : port;
         ApiPath = apiPath;
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();
         _ = Task.Run(Serve);
+    }
+
+    /// <summary>A 127.0.0.1 port no one listens on now.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public int Port { get; }
@@ -78,6 +81,9 @@ public sealed class PortalStandIn : IDisposable
     public SettingsPortalResponse? Settings { get; set; }
 
     public int LoginsRefused { get; private set; }
+
+    /// <summary>Raised with the route (such as /logs) for each upload taken whole.</summary>
+    public event Action<string, Upload>? Uploaded;
 
     public void GiveNews(NewsItem item)
     {
@@ -273,6 +279,7 @@ public sealed class PortalStandIn : IDisposable
                 return 400;
             if (!_received.TryGetValue(route, out var list)) _received[route] = list = new List<Upload>();
             list.Add(new Upload(form.GetValueOrDefault("filename") ?? "", form.GetValueOrDefault("hostname"), form.GetValueOrDefault("timeStamp"), whole));
+            Uploaded?.Invoke(route, list[^1]);
             return 200;
         }
     }

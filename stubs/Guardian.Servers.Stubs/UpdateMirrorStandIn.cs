@@ -1,6 +1,6 @@
 // Stands in for the antivirus update mirror (005 GuardianEndpoints.MirrorHost; the config store's
 // EsetUpdatesBaseUrl points the server at it). It serves the files of one folder over HTTP on
-// 127.0.0.1 and lists them with their real sizes and hashes:
+// 127.0.0.1 (a free port unless one is given) and lists them with their real sizes and hashes:
 //   GET /{mirrorVersion}/index.json        the daily mirror: every file under {folder}/{mirrorVersion}
 //                                          (filename relative to it, filesize, filedate, filecrc32)
 //   GET /weekly/manifest.json[?version=N]  the weekly chain: each {folder}/weekly/{signature_date}
@@ -11,7 +11,6 @@
 // credentials; without one it answers 401.
 using System.IO.Hashing;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Guardian.Core.Helpers;
@@ -28,15 +27,11 @@ public sealed class UpdateMirrorStandIn : IDisposable
     public string Url { get; }
     public string Folder => _folder;
 
-    public UpdateMirrorStandIn(string folder)
+    public UpdateMirrorStandIn(string folder, int port = 0)
     {
         _folder = Path.GetFullPath(folder);
         Directory.CreateDirectory(_folder);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}";
+        Url = $"http://127.0.0.1:{(port == 0 ? PortalStandIn.FreePort() : port)}";
         _listener.Prefixes.Add(Url + "/");
         _listener.Start();
         _ = ServeAsync();

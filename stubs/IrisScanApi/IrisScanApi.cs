@@ -1,5 +1,6 @@
 // Stands in for the remote IRIS scan API that 007_IRIS calls (the real service can't be had).
-// Serves on 127.0.0.1 the two calls IRIS makes, each answering JSON {result, outcome}:
+// Serves on 127.0.0.1 (a free port unless one is given) the two calls IRIS makes, each answering
+// JSON {result, outcome}:
 //   POST <endpoint>/check_hash {"hash": "<sha-256 hex>"}
 //   POST <endpoint>/scan_file?filename=<name> with the file's bytes as the body.
 // Verdicts come from what it was sent: hashes it was given as clean or dirty, and uploaded files,
@@ -32,12 +33,16 @@ namespace IRIS.Stubs
         private readonly Dictionary<string, Scan> _scans = new();
         private readonly HttpListener _listener = new();
 
-        public IrisScanApi()
+        public IrisScanApi(int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Port = port;
             _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
             _listener.Start();
             _ = Task.Run(Serve);
