@@ -1,10 +1,12 @@
 // Stands in for the endpoint-protection product on the machine (its RMM command-line tool, kernel
 // service and log collector), which Guardian.Core.ESETTools.EsetInformation drives on Windows.
 // Each answer is read from a JSON file in one folder, named after the RMM call (e.g.
-// "update-status.json"); a missing file answers null. Each action it is driven to do is appended
-// as one line "<action>\t<argument>" to "actions.log" in the same folder; the log collector's
-// output is a copy of the folder's "logcollector.xml".
+// "update-status.json"); a missing file answers null, and the logs answer only the entries from the
+// start date asked for. Each action it is driven to do is appended as one line
+// "<action>\t<argument>" to "actions.log" in the same folder; the log collector's output is a copy
+// of the folder's "logcollector.xml".
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Guardian.Core.ESETTools;
 using Guardian.Core.Helpers;
 using Guardian.Core.Models.Eset;
@@ -30,9 +32,8 @@ public class EndpointProductStandIn : IEsetInformation
     public Task<RMMStatusActivation?> GetStatusActivationAsync() => Answer<RMMStatusActivation>("activation-status");
     public Task<RMMStatusUpdate?> GetUpdateStatusAsync() => Answer<RMMStatusUpdate>("update-status");
 
-    /// <summary>The whole file: the start date is the product's filter, which this stand-in does not apply.</summary>
-    public Task<RMMLogAll?> GetLogsAllAsync(string startDate = "") => Answer<RMMLogAll>("logs");
-    public Task<RMMLogWarn?> GetWarnLogsAsync(string startDate = "") => Answer<RMMLogWarn>("logs-warnlog");
+    public Task<RMMLogAll?> GetLogsAllAsync(string startDate = "") => Task.FromResult(Logs<RMMLogAll>("logs", startDate));
+    public Task<RMMLogWarn?> GetWarnLogsAsync(string startDate = "") => Task.FromResult(Logs<RMMLogWarn>("logs-warnlog", startDate));
     public Task<RMMLogDeviceController?> GetDeviceControlLogsAsync() => Answer<RMMLogDeviceController>("logs-devctrllog");
     public Task<RMMLogScan?> GetScanLogsAsync() => Answer<RMMLogScan>("logs-scanlog");
 
@@ -76,6 +77,22 @@ public class EndpointProductStandIn : IEsetInformation
     }
 
     private Task<T?> Answer<T>(string call) where T : class => Task.FromResult(Read<T>(call));
+
+    /// <summary>
+    /// Like the product, only the entries of each log timed at or after <paramref name="startDate"/>
+    /// (local time in the RMM format); every entry when it is empty.
+    /// </summary>
+    private T? Logs<T>(string call, string startDate)
+    {
+        var file = Path.Combine(_folder, call + ".json");
+        if (!File.Exists(file)) return default;
+        var answer = JsonNode.Parse(File.ReadAllText(file), new JsonNodeOptions { PropertyNameCaseInsensitive = true });
+        if (RmmTime.Parse(startDate, TimeZoneInfo.Local) is { } from && answer?["result"] is JsonObject result)
+            foreach (var entries in result.Select(log => log.Value?["logs"]).OfType<JsonArray>())
+                foreach (var early in entries.Where(entry => !(RmmTime.Parse((string?)entry?["Time"], TimeZoneInfo.Local) >= from)).ToList())
+                    entries.Remove(early);
+        return answer.Deserialize<T>(JsonDefaults.CaseInsensitive);
+    }
 
     private T? Read<T>(string call)
     {

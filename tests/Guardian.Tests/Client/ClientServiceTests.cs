@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Guardian.Core.ESETTools;
 using Guardian.Core.Helpers;
 using Guardian.Core.Helpers.Path;
 using Guardian.Core.Options;
@@ -47,7 +48,7 @@ public sealed class ClientServiceTests(ClientServiceHost client)
     public async Task ProductLogsAreSavedThenSentToTheServerLogStore()
     {
         string threat = "Threat-" + Guid.NewGuid().ToString("N")[..8];
-        ProductAnswers("logs", new { id = 1, result = new { virlog = new { logs = new[] { new Dictionary<string, string> { ["Time"] = "2026-12-01 10-00-00", ["Threat Name"] = threat } } } } });
+        ProductAnswers("logs", new { id = 1, result = new { virlog = new { logs = new[] { new Dictionary<string, string> { ["Time"] = DateTime.Now.ToString(RmmTime.Format), ["Threat Name"] = threat } } } } });
 
         await client.RunJob("SaveEsetLogs");
         await client.RunJob("SendEsetLogs");
