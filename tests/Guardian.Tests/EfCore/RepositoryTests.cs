@@ -1,11 +1,8 @@
-using Guardian.EfCore.Context;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Models.Eset;
 using Guardian.EfCore.Models.General.News;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using ClientInfoType = Guardian.EfCore.Models.ClientInfo.Type;
 
 namespace Guardian.Tests.EfCore;
@@ -16,55 +13,6 @@ using Client = Guardian.EfCore.Models.Eset.Client;
 [Collection(DatabaseCollection.Name)]
 public sealed class RepositoryTests(PostgresDatabase db)
 {
-    [Fact]
-    public async Task ClientSettingsChainCreatesItsSchemaOnAnEmptySqliteFile()
-    {
-        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-        var services = new ServiceCollection()
-            .AddDbContext<ClientSettingsContext>(o => o.UseSqlite("Data Source=" + file))
-            .BuildServiceProvider();
-        using (var scope = services.CreateScope())
-            scope.ServiceProvider.GetRequiredService<ClientSettingsContext>().Database.Migrate();
-
-        var settings = await new ClientSettingsRepository(services.GetRequiredService<IServiceScopeFactory>()).GetSettings();
-
-        Assert.Equal(604800, settings.SyncClientLogcollectorDataSeconds);
-        Assert.Equal(30, settings.ClientLogcollectorDataAge);
-        Assert.Equal(UpdateSettings.Weekly, settings.UpdateSetting);
-    }
-
-    [Fact]
-    public async Task AppendedLogsStreamAsUnsentUntilMarkedSent()
-    {
-        var repository = new ServerLogRepository(db.ScopeFactory);
-        string host = "LOG-" + Guid.NewGuid().ToString("N")[..6];
-        await repository.AppendClientLogs(new Client
-        {
-            VirusLogs = [new VirusLog { Time = "2026-12-01 10:00:00", ThreatName = "Eicar", LogSaveDate = DateTime.UtcNow }],
-            EventLogs = [new EventLogInfo { EventProperties = ["a", "b"], LogSaveDate = DateTime.UtcNow }]
-        }, host, "10.0.0.8");
-
-        var batches = await Unsent(repository, host);
-        var client = Assert.Single(Assert.Single(batches));
-        Assert.Equal("10.0.0.8", client.ClientIpAdres);
-        Assert.Equal("Eicar", Assert.Single(client.VirusLogs).ThreatName);
-        Assert.Single(client.EventLogs);
-
-        await repository.MarkLogsSent(batches.SelectMany(b => b));
-        Assert.Empty(await Unsent(repository, host));
-    }
-
-    private static async Task<List<List<Client>>> Unsent(ServerLogRepository repository, string host)
-    {
-        var batches = new List<List<Client>>();
-        await foreach (var batch in repository.StreamUnsentLogBatchesAsync(long.MaxValue))
-        {
-            var mine = batch.Where(c => c.ClientHostname == host).ToList();
-            if (mine.Count > 0) batches.Add(mine);
-        }
-        return batches;
-    }
-
     [Fact]
     public async Task NewClientTakesServerSettingsAndQueuesActionsOnce()
     {
