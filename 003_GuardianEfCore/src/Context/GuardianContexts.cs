@@ -1,11 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 
 namespace Guardian.EfCore.Context;
 
 /// <summary>
 /// Registers the six PostgreSQL contexts of the server. Each keeps its migration history in its own
-/// schema, so resetting one context's history leaves the others alone.
+/// schema, first in its connection's search path, so resetting the history by its plain name
+/// leaves the other contexts' alone.
 /// </summary>
 public static class GuardianContexts
 {
@@ -20,7 +22,8 @@ public static class GuardianContexts
         return services;
 
         void Add<TContext>(string schema) where TContext : DbContext =>
-            services.AddDbContext<TContext>((sp, options) => options.UseNpgsql(connectionString(sp),
+            services.AddDbContext<TContext>((sp, options) => options.UseNpgsql(
+                new NpgsqlConnectionStringBuilder(connectionString(sp)) { SearchPath = $"\"{schema}\", public" }.ConnectionString,
                 npgsql => npgsql.MigrationsHistoryTable("__EFMigrationsHistory", schema)));
     }
 }

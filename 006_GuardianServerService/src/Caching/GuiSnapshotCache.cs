@@ -13,6 +13,7 @@ using Guardian.Server.Service.Jobs;
 using Guardian.Server.Service.Mapping;
 using Guardian.Server.Service.Models.Gui;
 using Guardian.Server.Service.Models.TaskManager;
+using Guardian.Server.Service.Processors.Interfaces;
 using Quartz;
 using ClientType = Guardian.EfCore.Models.ClientInfo.Type;
 using SettingsUpdate = Guardian.EfCore.Models.Settings.UpdateSettings;
@@ -36,6 +37,7 @@ public sealed class GuiSnapshotCache
     private readonly IEsetManifestRepository _manifest;
     private readonly IWritableOptions<CredentialOptions> _credentials;
     private readonly ISchedulerFactory _schedulers;
+    private readonly IEsetUpdateProcessor _updates;
 
     private readonly RefreshingValue<GuiEndpointState> _endpoint;
     private readonly RefreshingValue<GuiDatabaseState> _database;
@@ -43,7 +45,7 @@ public sealed class GuiSnapshotCache
 
     public GuiSnapshotCache(IEsetInformation eset, IClientInfoRepository clients, IServerSettingsRepository settings,
         IServerLogRepository logs, IAcknowledgementRepository acknowledgements, IEsetManifestRepository manifest,
-        IWritableOptions<CredentialOptions> credentials, ISchedulerFactory schedulers)
+        IWritableOptions<CredentialOptions> credentials, ISchedulerFactory schedulers, IEsetUpdateProcessor updates)
     {
         _eset = eset;
         _clients = clients;
@@ -53,6 +55,7 @@ public sealed class GuiSnapshotCache
         _manifest = manifest;
         _credentials = credentials;
         _schedulers = schedulers;
+        _updates = updates;
         _endpoint = Part("endpoint", BuildEndpointAsync);
         _database = Part("database", BuildDatabaseAsync);
         _detections = Part("detections", BuildDetectionsAsync);
@@ -195,7 +198,7 @@ public sealed class GuiSnapshotCache
                 Protected = installed.Count(c => GuiComputerStatus.Evaluate(c, updateSetting, now).Status == GuiStatus.Ok),
             },
             UnknownDevices = await _clients.CountUnknownDevices(),
-            LastUpdateUtc = trigger?.GetPreviousFireTimeUtc()?.UtcDateTime,
+            LastUpdateUtc = _updates.GetTaskInformation().LastFinished?.UtcDateTime,
             NextUpdateUtc = trigger?.GetNextFireTimeUtc()?.UtcDateTime,
         };
     }

@@ -38,13 +38,16 @@ public static class ConsoleTasks
         return true;
     }
 
-    /// <summary>The last and next run of a task's trigger, and whether it runs now; nulls when it is not scheduled.</summary>
-    public static async Task<(DateTimeOffset? Last, DateTimeOffset? Next, bool Running)> StateAsync(ISchedulerFactory schedulers, TaskEnum task)
+    /// <summary>
+    /// The last run's start and finish as the task's processor recorded them, its trigger's next
+    /// run (null when it is not scheduled), and whether it runs now.
+    /// </summary>
+    public static async Task<(DateTimeOffset? Started, DateTimeOffset? Finished, DateTimeOffset? Next, bool Running)> StateAsync(ISchedulerFactory schedulers, TaskInformation task)
     {
         IScheduler scheduler = await schedulers.GetScheduler();
-        ITrigger? trigger = TaskTriggerKeys.For(task) is { } key ? await scheduler.GetTrigger(key) : null;
-        bool running = (await scheduler.GetCurrentlyExecutingJobs()).Any(j => j.JobDetail.Key.Equals(TaskTriggerKeys.JobFor(task)));
-        return (trigger?.GetPreviousFireTimeUtc(), trigger?.GetNextFireTimeUtc(), running);
+        ITrigger? trigger = TaskTriggerKeys.For(task.TaskName) is { } key ? await scheduler.GetTrigger(key) : null;
+        bool running = (await scheduler.GetCurrentlyExecutingJobs()).Any(j => j.JobDetail.Key.Equals(TaskTriggerKeys.JobFor(task.TaskName)));
+        return (task.LastStarted, task.LastFinished, trigger?.GetNextFireTimeUtc(), running);
     }
 
     private sealed class RunEnded(string name) : JobListenerSupport

@@ -25,11 +25,11 @@ public class NetworkScanController(IClientInfoRepository clients, INetworkScanPr
     [HttpGet]
     public async Task<object> GetNetworkScanView()
     {
-        var (last, next, running) = await ConsoleTasks.StateAsync(schedulers, TaskEnum.NetworkScan);
+        var (started, finished, next, running) = await ConsoleTasks.StateAsync(schedulers, scans.GetTaskInformation());
         return new
         {
-            NetworkScanStarted = last,
-            NetworkScanFinished = running ? null : last,
+            NetworkScanStarted = started,
+            NetworkScanFinished = running ? null : finished,
             NextTimeNetworkScan = next,
             NetworkScanClients = (await clients.GetClientInfosExcludingType(ClientType.CustomRange)).OrderBy(c => c.Hostname).ToList(),
         };
@@ -38,7 +38,7 @@ public class NetworkScanController(IClientInfoRepository clients, INetworkScanPr
     [HttpGet]
     public async Task<object> GetNetworkScanState()
     {
-        var (_, _, running) = await ConsoleTasks.StateAsync(schedulers, TaskEnum.NetworkScan);
+        var (_, _, _, running) = await ConsoleTasks.StateAsync(schedulers, scans.GetTaskInformation());
         return new { NetworkScanStarted = running };
     }
 

@@ -23,7 +23,8 @@ public abstract class PendingXmlController(ICryptoHelper crypto, string folderSt
     public IActionResult Acknowledge()
     {
         if (Hostname is not { } host) return BadRequest();
-        System.IO.File.Delete(Path.Combine(Folder(folderStructure), host + ".xml"));
+        string path = Path.Combine(Folder(folderStructure), host + ".xml");
+        if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
         return Ok();
     }
 }

@@ -1,13 +1,18 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Guardian.Core.Clients.GaldaTroApiClient.Interfaces;
+using Guardian.Core.Discovery;
 using Guardian.Core.Options;
 using Guardian.Core.Options.Writable.Interfaces;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Caching;
+using Guardian.Server.Service.Helpers;
 using Guardian.Server.Service.Mapping;
 using Guardian.Server.Service.Models.Dashboard;
 using Guardian.Server.Service.Models.Gui;
+using Guardian.Server.Service.Processors.Interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -25,6 +30,7 @@ public class StartupGuiController(
     IClientInfoRepository clients,
     IServerSettingsRepository settings,
     GuiSnapshotCache snapshots,
+    IEsetUpdateProcessor updates,
     IConfiguration config) : ControllerBase
 {
     [HttpGet]
@@ -71,7 +77,10 @@ public class StartupGuiController(
         InstallType = "Server",
     };
 
-    /// <summary>The tray's notices: the endpoint product, its licence, old engines and unknown devices on board.</summary>
+    /// <summary>
+    /// The tray's notices: the endpoint product, its licence, old engines, unknown devices on board
+    /// and a weekly update set that waits for the console's allowance (20 MB or more).
+    /// </summary>
     [HttpGet]
     public async Task<MessageBalloonData> GetMessageBalloonData(CancellationToken cancellationToken)
     {
@@ -87,11 +96,50 @@ public class StartupGuiController(
             ShowNoLicenseMessage = endpoint.LicenseFileMissing,
             NodeOutOfDate = installed.Any(c => GuiComputerStatus.EngineOutOfDate(c, updateSetting, now)),
             RogueNodesPresent = rogue.Any(c => !c.Trusted && !c.Suppressed && !c.Hidden),
+            NewUpdates = updates.DownloadHeldBack
+                ? $"An update of {updates.GetDownloadState().TotalDownloadSize / 1048576.0:0.0} MB waits for your permission to download." : null,
         };
     }
 
-    /// <summary>The Guardian servers known on this network: this one, by its address.</summary>
+    /// <summary>
+    /// The Guardian servers on this network, this one included: each address that answers within
+    /// two seconds the discovery probe, sent as the client service sends it (a broadcast on the
+    /// discovery port, or to Server:DiscoveryProbeAddress), and to this server's own address where
+    /// it listens on one address only.
+    /// </summary>
     [HttpGet]
-    public List<ServerDetails> GetMultipleServerInstalledDetails()
-        => [new ServerDetails { IpAddress = config.GetValue("Server:Address", "0.0.0.0") }];
+    public async Task<List<ServerDetails>> GetMultipleServerInstalledDetails()
+    {
+        using UdpClient udp = new(0) { EnableBroadcast = true };
+        byte[] probe = Encoding.ASCII.GetBytes(UdpDiscoveryResponder.Probe);
+        string[] targets = [config.GetValue("Server:Address", "0.0.0.0")!, config.GetValue("Server:DiscoveryProbeAddress", "255.255.255.255")!];
+        foreach (string target in targets.Where(address => address != "0.0.0.0").Distinct())
+        {
+            try
+            {
+                await udp.SendAsync(probe, new IPEndPoint(IPAddress.Parse(target), config.GetValue("Server:DiscoveryPort", 8015)));
+            }
+            catch (SocketException)
+            {
+                // No route to it: nobody there answers.
+            }
+        }
+
+        HashSet<string> found = [];
+        using CancellationTokenSource window = new(TimeSpan.FromSeconds(2));
+        while (!window.IsCancellationRequested)
+        {
+            try
+            {
+                UdpReceiveResult answer = await udp.ReceiveAsync(window.Token);
+                if (UdpDiscoveryProtocol.ResponseMatchesProduct(answer.Buffer, answer.Buffer.Length))
+                    found.Add(answer.RemoteEndPoint.Address.ToString());
+            }
+            catch (Exception ex) when (ex is OperationCanceledException or SocketException)
+            {
+                // The window ended, or a probe was refused (ICMP), which ends no wait for the others.
+            }
+        }
+        return [.. found.Select(address => new ServerDetails { IpAddress = address })];
+    }
 }

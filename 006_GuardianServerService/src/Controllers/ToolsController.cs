@@ -46,7 +46,7 @@ public class ToolsController(IGaldaTroApiClient portal) : ControllerBase
                 AdditionalInfo = reply.Status is IPStatus.Success or IPStatus.TtlExpired ? reply.RoundtripTime + " ms" : null,
             };
         }
-        catch (PingException ex)
+        catch (Exception ex) when (ex is PingException or ArgumentException)
         {
             return new PingTest { Status = IPStatus.Unknown, AdditionalInfo = ex.InnerException?.Message ?? ex.Message };
         }

@@ -252,7 +252,7 @@ namespace Guardian.Server.Service.Database
             // Dropping the history table makes the next Migrate treat every migration as unapplied
             // and run them all again. If one of them fails against objects that already exist,
             // Migrate throws and the whole bootstrap attempt is retried.
-            ctx.Database.ExecuteSqlRaw($"DROP TABLE IF EXISTS \"{schemaName}\".\"__EFMigrationsHistory\"");
+            ctx.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS \"__EFMigrationsHistory\"");
 
             ctx.Database.Migrate();
 

@@ -84,6 +84,9 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     /// <inheritdoc/>
     public bool LargeDownloadAllowed { get; set; }
 
+    /// <inheritdoc/>
+    public bool DownloadHeldBack => _downloadHeldBack;
+
     private sealed record DownloadSet(List<string> Files, long Size)
     {
         public static readonly DownloadSet None = new([], 0);
@@ -186,7 +189,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     /// </summary>
     private async Task DownloadWeeklyAsync()
     {
-        string? json = await GetUpdateManifest(null, "Update download");
+        string? json = await GetUpdateManifest(null, "Update download", failTask: true);
         if (string.IsNullOrEmpty(json))
             return;
         EsetUpdateManifest? manifest = JsonSerializer.Deserialize<EsetUpdateManifest>(json, JsonDefaults.CaseInsensitive);
@@ -240,12 +243,17 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
 
     /// <summary>
     /// The mirror's weekly manifest from <paramref name="fromVersion"/> on (the whole chain for
-    /// null); null when the mirror gives none. A whole chain sets where the chain starts.
+    /// null); null when the mirror gives none, or with <paramref name="failTask"/> the task's run
+    /// fails (transient when the mirror is unreachable). A whole chain sets where the chain starts.
     /// </summary>
-    private async Task<string?> GetUpdateManifest(long? fromVersion, string reason)
+    private async Task<string?> GetUpdateManifest(long? fromVersion, string reason, bool failTask = false)
     {
         string url = GuardianEndpoints.MirrorHost(_configStore) + ManifestPath + (fromVersion.HasValue ? "?version=" + fromVersion : string.Empty);
         using HttpResponseMessage? response = await _apiClient.GetAsync(url);
+        if (failTask && response == null)
+            throw new TransientSyncException($"{reason}: the update mirror did not answer {url}");
+        if (failTask && !response!.IsSuccessStatusCode)
+            throw new HttpRequestException($"{reason}: the update mirror answered {url} with {(int)response.StatusCode}", null, response.StatusCode);
         if (response == null || !response.IsSuccessStatusCode)
         {
             _logger.Warning("{Reason}: no update manifest from the mirror ({Status})", reason, response?.StatusCode.ToString() ?? "unreachable");

@@ -47,7 +47,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                 .DefaultIfEmpty()
                 .Min();
 
-            string? nextManifest = await GetUpdateManifest(chain, "Weekly update check");
+            string? nextManifest = await GetUpdateManifest(chain, "Weekly update check", failTask: true);
             if (string.IsNullOrEmpty(nextManifest))
                 return;
             

@@ -37,9 +37,16 @@ public sealed class SettingsProcessor(
 
     private static readonly ILogger Logger = Log.ForContext<SettingsProcessor>();
 
-    /// <summary>Copies the portal's changes onto the stored settings, leaving what it left null.</summary>
+    /// <summary>
+    /// Copies the portal's changes onto the stored settings, leaving what it left null. The condition
+    /// sees the value already converted to the stored type: a null list stays null, and a null
+    /// number or update method converts to the stored value.
+    /// </summary>
     private static readonly IMapper Changes = new MapperConfiguration(cfg =>
     {
+        cfg.AllowNullCollections = true;
+        cfg.CreateMap<int?, int>().ConvertUsing((value, stored) => value ?? stored);
+        cfg.CreateMap<UpdateSettings?, UpdateSettings>().ConvertUsing((value, stored) => value ?? stored);
         cfg.CreateMap<Server_Changes, ServerSettings>().ForAllMembers(o => o.Condition((_, _, value) => value is not null));
         cfg.CreateMap<Client_Changes, ClientSettings>().ForAllMembers(o => o.Condition((_, _, value) => value is not null));
     }).CreateMapper();

@@ -148,6 +148,12 @@ public sealed class PortalTaskTests(PortalHost server) : IClassFixture<PortalHos
         Assert.True(found.Pingable);
         Assert.Equal(ClientType.Rogue, found.Type);
         Assert.NotNull(found.LastSeenDate);
+
+        // The console's view shows the run's start and finish, as the scan recorded them.
+        TaskInformation run = await Eventually(() => Task.FromResult(Get<INetworkScanProcessor>().GetTaskInformation()), i => i.LastFinished >= i.LastStarted);
+        using HttpClient console = Console();
+        var view = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(await console.GetStringAsync("NetworkScan/GetNetworkScanView"));
+        Assert.Equal((run.LastStarted, run.LastFinished), (view["networkScanStarted"].Deserialize<DateTimeOffset?>(), view["networkScanFinished"].Deserialize<DateTimeOffset?>()));
     }
 
     [Fact]
@@ -247,9 +253,11 @@ public sealed class PortalTaskTests(PortalHost server) : IClassFixture<PortalHos
         await Run(TaskEnum.GetSettings);
 
         var news = await Eventually(Get<IGeneralRepository>().GetNewsData, n => n.Any(item => item.Subject == "News for " + _host));
-        Assert.Equal(1234, (await settings.GetSettings()).SendLogDataToApiIntervalSeconds);
+        // What the portal left out stays as stored (the update method: the database's Weekly).
+        ServerSettings server = await settings.GetSettings();
+        Assert.Equal((1234, UpdateSettings.Weekly), (server.SendLogDataToApiIntervalSeconds, server.UpdateSetting));
         SettingsClient client = await settings.GetSettingsClientByHostname(_host);
-        Assert.Equal(77, client.ClientSettings.SyncClientEsetXml);
+        Assert.Equal((77, 60), (client.ClientSettings.SyncClientEsetXml, client.ClientSettings.SyncClientSettingsIntervalSeconds));
         Assert.Equal(ClientActions.ClientActionsEnum.StartEsetScan, Assert.Single(client.ClientActions).Action);
     }
 

@@ -35,8 +35,8 @@ public sealed class ServerHost : IAsyncLifetime
 
     /// <summary>
     /// The host, its update mirror setting pointed at <paramref name="mirrorUrl"/> on loopback (by
-    /// default a port nobody answers) and its portal setting at a port nobody answers, so no task
-    /// reaches the addresses the code names.
+    /// default a port nobody answers), its portal setting at a port nobody answers and its discovery
+    /// probe at its own address, so nothing reaches the addresses the code names.
     /// </summary>
     public static WebApplication Build(string address, string adminPipe, string connectionString, string storeFolder,
         string mirrorUrl = "http://127.0.0.1:9")
@@ -47,6 +47,7 @@ public sealed class ServerHost : IAsyncLifetime
         return Program.BuildHost([
             "--Db:ConnectionString=" + connectionString,
             "--Server:Address=" + address,
+            "--Server:DiscoveryProbeAddress=" + address,
             "--Server:AdminPipe=" + adminPipe,
             "--Server:StoreFolder=" + storeFolder,
         ]);

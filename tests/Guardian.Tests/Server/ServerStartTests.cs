@@ -4,11 +4,16 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text;
+using System.Text.Json;
 using Guardian.Client.Service.Processors.Services;
 using Guardian.Core.Discovery;
+using Guardian.Core.Helpers;
 using Guardian.Server.Service.Database;
+using Guardian.Server.Service.Helpers;
 using Guardian.Server.Service.Jobs;
+using Guardian.Server.Service.Models.Dashboard;
 using Guardian.Tests.EfCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Quartz;
@@ -59,6 +64,16 @@ public sealed class ServerStartTests(ServerHost host)
         {
             string version = await console.GetStringAsync("StartupGui/GetVersion");
             Assert.StartsWith(typeof(Guardian.Server.Service.Program).Assembly.GetName().Version!.ToString(3), version);
+
+            // The console's check for a second server lists who answers the discovery probe: this
+            // server and another one's discovery answer, the probe pointed at it.
+            string other = $"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(0, 255)}.{Random.Shared.Next(2, 255)}";
+            using var stop = new CancellationTokenSource();
+            _ = new UdpDiscoveryResponder(new IPEndPoint(IPAddress.Parse(other), UdpDiscoveryProtocol.ProbePort)).RunAsync(stop.Token);
+            host.Services.GetRequiredService<IConfiguration>()["Server:DiscoveryProbeAddress"] = other;
+            var servers = JsonSerializer.Deserialize<List<ServerDetails>>(await console.GetStringAsync("StartupGui/GetMultipleServerInstalledDetails"), JsonDefaults.CaseInsensitive);
+            host.Services.GetRequiredService<IConfiguration>()["Server:DiscoveryProbeAddress"] = host.Address;
+            Assert.Equal(new[] { host.Address, other }.Order(), servers.Select(s => s.IpAddress).Order());
         }
 
         // A client route over TCP 8016, through the client service's own HTTP client; the console

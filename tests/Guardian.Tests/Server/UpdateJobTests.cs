@@ -15,7 +15,10 @@ using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Models.Eset;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories.Interfaces;
+using Guardian.Server.Service.Caching;
+using Guardian.Server.Service.Controllers;
 using Guardian.Server.Service.Jobs;
+using Guardian.Server.Service.Models.Dashboard;
 using Guardian.Server.Service.Models.EsetUpdate;
 using Guardian.Server.Service.Models.TaskManager;
 using Guardian.Server.Service.Processors;
@@ -49,10 +52,17 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
     {
         await WithSet(async () =>
         {
+            // Without a login the mirror refuses (401): the run fails, so the job is retried.
+            Get<IWritableOptions<CredentialOptions>>().Update(o => (o.Username, o.Password) = (null, null));
+            Assert.IsType<HttpRequestException>((await Fire(TaskEnum.EsetUpdate))?.GetBaseException());
+
             await Run(TaskEnum.EsetUpdate);
 
             Assert.Equal("sixty-four", File.ReadAllText(Path.Combine(LocalSet, "x64", "em001.nup")));
             Assert.Equal(_setVersion.ToString(), File.ReadAllText(Path.Combine(LocalSet, "version.txt")));
+            // The console's dashboard shows when that run finished.
+            Get<GuiSnapshotCache>().Invalidate();
+            Assert.Equal(Get<IEsetUpdateProcessor>().GetTaskInformation().LastFinished?.UtcDateTime, (await Get<GuiSnapshotCache>().GetAsync(default)).LastUpdateUtc);
             var stored = Assert.Single(await Get<IEsetManifestRepository>().GetUpdateManifests(), u => u.signature_date == _date);
             Assert.Equal((_setVersion, $"weekly/{_date}/x64/em001.nup"), (stored.version, Assert.Single(stored.files.x64).filename));
         });
@@ -71,12 +81,13 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
             DownloadState held = updates.GetDownloadState();
             Assert.Equal((2, 0, EsetUpdatesProcessor.LargeDownloadBytes + 10), (held.TotalDownloadFiles, held.AlreadyDownloadedFiles, held.TotalDownloadSize));
             Assert.False(Directory.Exists(LocalSet));
+            Assert.Contains($"{20.0:0.0} MB", (await Notices()).NewUpdates);
 
             updates.LargeDownloadAllowed = true; // as the console's PostLatestDownloads?allowBiggerThen20Mb=true
             await Run(TaskEnum.EsetUpdate);
 
             Assert.Equal(EsetUpdatesProcessor.LargeDownloadBytes, new FileInfo(Path.Combine(LocalSet, "x64", "em002.nup")).Length);
-            Assert.Equal((0, false), (updates.GetDownloadState().TotalDownloadFiles, updates.LargeDownloadAllowed));
+            Assert.Equal((0, false, null), (updates.GetDownloadState().TotalDownloadFiles, updates.LargeDownloadAllowed, (await Notices()).NewUpdates));
         });
     }
 
@@ -179,6 +190,10 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
         }
     }
 
+    /// <summary>The console's notices, as its route answers them.</summary>
+    private Task<MessageBalloonData> Notices()
+        => ActivatorUtilities.CreateInstance<StartupGuiController>(server.Services).GetMessageBalloonData(default);
+
     /// <summary>The action with the server settings' update method set to <paramref name="method"/>, then set back.</summary>
     private async Task WithUpdateSetting(UpdateSettings method, Func<Task> act)
     {
@@ -221,20 +236,25 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
     }
 
     /// <summary>
-    /// Fires the task's job as the scheduler does and waits for that run to end; fails on its error.
-    /// The mirror wants the update login: it is stored first, as a portal login stores it.
+    /// Runs the task's job, failing on its error. The mirror wants the update login: it is stored
+    /// first, as a portal login stores it.
     /// </summary>
     private async Task Run(TaskEnum task)
     {
         Get<IWritableOptions<CredentialOptions>>().Update(o => (o.Username, o.Password) = ("vessel", "secret"));
+        Assert.Null(await Fire(task));
+    }
+
+    /// <summary>Fires the task's job as the scheduler does and waits for that run to end; its error.</summary>
+    private async Task<JobExecutionException> Fire(TaskEnum task)
+    {
         IScheduler scheduler = await Get<ISchedulerFactory>().GetScheduler();
         var run = new RunListener(TaskTriggerKeys.JobFor(task), DateTimeOffset.UtcNow);
         scheduler.ListenerManager.AddJobListener(run, KeyMatcher<JobKey>.KeyEquals(run.Job));
         try
         {
             await scheduler.TriggerJob(run.Job);
-            JobExecutionException error = await run.Ended.Task.WaitAsync(TimeSpan.FromSeconds(90));
-            Assert.Null(error);
+            return await run.Ended.Task.WaitAsync(TimeSpan.FromSeconds(90));
         }
         finally
         {

@@ -20,6 +20,9 @@ public interface IEsetUpdateProcessor
     /// <summary>The console's allowance for the next update run: a weekly set over 20 MB may be fetched.</summary>
     bool LargeDownloadAllowed { get; set; }
 
+    /// <summary>True while a weekly set waits for that allowance; the download state holds its totals.</summary>
+    bool DownloadHeldBack { get; }
+
     /// <summary>When the update mailbox was last reached, and whether the sign-in worked.</summary>
     EmailUpdateViewModel GetEmailUpdateInformation();
 
