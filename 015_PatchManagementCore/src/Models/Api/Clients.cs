@@ -8,10 +8,11 @@ public class Clients
     public Host? remove { get; set; }
 }
 
-/// <summary>
-/// The clients one list applies to. Its fields are read by the client's eligibility check, which is
-/// not in the build yet.
-/// </summary>
+/// <summary>The kinds of Windows one list applies to; a list applies to none unless it names them.</summary>
 public class Host
 {
+    /// <summary>Workstation Windows.</summary>
+    public bool client { get; set; }
+    /// <summary>Windows Server.</summary>
+    public bool server { get; set; }
 }

@@ -9,4 +9,10 @@ public class Command
     public string? file { get; set; }
     public string? service { get; set; }
     public string? attributes { get; set; }
+    /// <summary>Exit codes that count as success; when a step lists none, 0 is its success.</summary>
+    public List<int>? successExitCodes { get; set; }
+    /// <summary>Exit codes that mean the step succeeded and a restart is needed.</summary>
+    public List<int>? rebootExitCodes { get; set; }
+    /// <summary>How long the step's process may run, e.g. "30m", "90s", "500ms".</summary>
+    public string? timeout { get; set; }
 }

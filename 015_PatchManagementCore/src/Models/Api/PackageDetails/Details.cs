@@ -9,6 +9,12 @@ public class Details
     public bool AllowDowngrade { get; set; }
     public List<string> EligibleVersions { get; set; } = new();
     public List<CompletionCheck>? CompletionChecks { get; set; }
+    /// <summary>Each program a step starts must carry a signature the agent package policy accepts.</summary>
+    public bool RequireSignature { get; set; }
+    /// <summary>A failed step ends the list; otherwise the later steps still run.</summary>
+    public bool StopOnFailure { get; set; }
+    /// <summary>How long a step's process may run when the step gives no timeout, e.g. "30m".</summary>
+    public string? StepTimeout { get; set; }
 }
 
 /// <summary>One check that a run reached its goal: a registry value, or a file's version.</summary>
