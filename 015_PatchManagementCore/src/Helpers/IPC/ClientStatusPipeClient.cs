@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
@@ -12,7 +13,7 @@ namespace Patch.Management.Core.Helpers.IPC;
 /// <summary>
 /// The tray's side of the client service's status pipe: one request line out, one JSON answer in
 /// (the service closes its end after the answer). Every call gives null when the service does not
-/// answer, refuses, or answers with something that does not parse.
+/// answer, refuses, is not the service, or answers with something that does not parse.
 /// </summary>
 public static class ClientStatusPipeClient
 {
@@ -73,6 +74,11 @@ public static class ClientStatusPipeClient
             using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut,
                 PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
             await pipe.ConnectAsync(ConnectTimeoutMs, budget.Token).ConfigureAwait(false);
+            // The service runs in session 0, where no user can start a program: an instance held
+            // from any other session is a program squatting on the name, and is not trusted.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT
+                && (!GetNamedPipeServerSessionId(pipe.SafePipeHandle, out var session) || session != 0))
+                return null;
 
             var request = Encoding.UTF8.GetBytes(line + "\n");
             await pipe.WriteAsync(request, 0, request.Length, budget.Token).ConfigureAwait(false);
@@ -98,4 +104,7 @@ public static class ClientStatusPipeClient
             return null;
         }
     }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetNamedPipeServerSessionId(Microsoft.Win32.SafeHandles.SafePipeHandle pipe, out uint sessionId);
 }
