@@ -7,8 +7,8 @@ public sealed class ProcessOutcome
     public bool StartFailed { get; init; }
     /// <summary>The program ran past its time and was ended.</summary>
     public bool TimedOut { get; init; }
-    /// <summary>The exit code; null when the program did not start or was ended.</summary>
-    public int? ExitCode { get; init; }
+    /// <summary>The exit code; 0 when the program did not start or was ended.</summary>
+    public int ExitCode { get; init; }
     /// <summary>The last part of standard output.</summary>
     public string? StdoutTail { get; init; }
     /// <summary>Output was cut to the tail, or not all of it could be read.</summary>

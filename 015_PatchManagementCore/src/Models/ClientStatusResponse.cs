@@ -1,5 +1,6 @@
 using Patch.Management.Core.Backup;
 using Patch.Management.Core.Helpers.IPC;
+using Patch.Management.Core.Reboot;
 
 namespace Patch.Management.Core.Models;
 
