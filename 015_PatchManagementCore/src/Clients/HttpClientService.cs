@@ -19,18 +19,27 @@ public class HttpClientService : IHttpClientService
     public const string VersionHeader = "X-PM-Version";
     public const string HostnameHeader = "X-PM-Hostname";
 
+    // What the platform last said about the credentials. Shared by every instance: typed HTTP clients
+    // are made per use, while the platform's word holds for the whole process.
+    private static volatile bool _authorized;
+    private static volatile bool _apiAccess;
+
     private readonly HttpClient _http;
 
     public HttpClientService(HttpClient http) => _http = http;
 
+    public bool AuthorizationIsValid() => _authorized;
+
+    public bool GetApiAccessFlag() => _apiAccess;
+
     public Task<HttpResponseMessage> GetAsync(string url, Credentials? credentials) =>
-        _http.SendAsync(Request(HttpMethod.Get, url, credentials));
+        SendObservedAsync(Request(HttpMethod.Get, url, credentials), default);
 
     public Task<HttpResponseMessage> PostAsync(string url, HttpContent content, Credentials? credentials)
     {
         var request = Request(HttpMethod.Post, url, credentials);
         request.Content = content;
-        return _http.SendAsync(request);
+        return SendObservedAsync(request, default);
     }
 
     public Task<HttpResponseMessage> SendAsync(CloudRequest cloudRequest, Credentials? credentials, CancellationToken ct = default)
@@ -42,7 +51,7 @@ public class HttpClientService : IHttpClientService
             if (cloudRequest.ContentType is not null)
                 request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(cloudRequest.ContentType);
         }
-        return _http.SendAsync(request, ct);
+        return SendObservedAsync(request, ct);
     }
 
     public async Task<T?> GetTAsync<T>(string url, Credentials? credentials, string version, string hostname)
@@ -97,6 +106,33 @@ public class HttpClientService : IHttpClientService
     }
 
     /// <summary>
+    /// Sends, and takes note of what the platform answered to a request carrying credentials: 401
+    /// withdraws the authorization, 403 the API access, a success or redirect gives both.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendObservedAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var response = await _http.SendAsync(request, ct);
+        if (request.Headers.Authorization is not null)
+        {
+            switch (response.StatusCode)
+            {
+                case HttpStatusCode.Unauthorized:
+                    _authorized = false;
+                    break;
+                case HttpStatusCode.Forbidden:
+                    _authorized = true;
+                    _apiAccess = false;
+                    break;
+                case < HttpStatusCode.BadRequest:
+                    _authorized = true;
+                    _apiAccess = true;
+                    break;
+            }
+        }
+        return response;
+    }
+
+    /// <summary>
     /// Sends and sorts the failures: no answer is a link failure, 401 and 403 are refused credentials,
     /// any other error status throws <see cref="HttpRequestException"/>. 304 passes.
     /// </summary>
@@ -105,7 +141,7 @@ public class HttpClientService : IHttpClientService
         HttpResponseMessage response;
         try
         {
-            response = await _http.SendAsync(request);
+            response = await SendObservedAsync(request, default);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {

@@ -31,4 +31,16 @@ public interface IHttpClientService
 
     /// <summary>Downloads <paramref name="url"/> to <paramref name="filePath"/>.</summary>
     Task<FileDownloadResult> DownloadFileWithStatusAsync(string url, string filePath);
+
+    /// <summary>
+    /// True once the platform has taken this server's credentials, until it answers a request that
+    /// carries them with 401.
+    /// </summary>
+    bool AuthorizationIsValid();
+
+    /// <summary>
+    /// True once the platform has served a request that carries the credentials, until it refuses one
+    /// with 403 (authorized, but without access to the API).
+    /// </summary>
+    bool GetApiAccessFlag();
 }

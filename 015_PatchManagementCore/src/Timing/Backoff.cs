@@ -1,0 +1,45 @@
+namespace Patch.Management.Core.Timing;
+
+/// <summary>
+/// An exponential backoff: step <c>n</c> may wait up to <see cref="Base"/> doubled <c>n</c> times,
+/// never more than <see cref="Max"/>.
+/// </summary>
+public sealed class Backoff
+{
+    public Backoff(TimeSpan @base, TimeSpan max)
+    {
+        if (@base <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(@base));
+        if (max < @base) throw new ArgumentOutOfRangeException(nameof(max));
+        Base = @base;
+        Max = max;
+    }
+
+    /// <summary>The wait of the first step.</summary>
+    public TimeSpan Base { get; }
+
+    /// <summary>The longest wait of any step.</summary>
+    public TimeSpan Max { get; }
+
+    /// <summary>The longest wait of step <paramref name="step"/> (0 = the first): Base·2^step, at most Max.</summary>
+    public TimeSpan Ceiling(int step)
+    {
+        if (step <= 0) return Base;
+        // Doubling past Max stops early, so a large step neither overflows nor loops long.
+        var ticks = Base.Ticks;
+        for (var i = 0; i < step && ticks < Max.Ticks; i++)
+            ticks *= 2;
+        return TimeSpan.FromTicks(Math.Min(ticks, Max.Ticks));
+    }
+
+    /// <summary>
+    /// A spread wait for step <paramref name="step"/>: between half the ceiling and the ceiling, never
+    /// below Base, so callers that fail together do not come back together.
+    /// </summary>
+    public TimeSpan Next(int step, Random? random)
+    {
+        var ceiling = Ceiling(step);
+        var half = ceiling.Ticks / 2;
+        var ticks = half + (long)((random ?? Random.Shared).NextDouble() * (ceiling.Ticks - half));
+        return TimeSpan.FromTicks(Math.Clamp(ticks, Base.Ticks, Max.Ticks));
+    }
+}
