@@ -97,7 +97,7 @@ public sealed class BackupAuditLog
             var line = new AuditLine
             {
                 Seq = seq + 1,
-                At = _time.GetUtcNow().ToString("O"),
+                At = _time.GetUtcNow().UtcDateTime.ToString("O"),
                 Sid = record.Sid,
                 Name = record.Name,
                 Source = record.Source,

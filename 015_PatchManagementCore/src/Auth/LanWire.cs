@@ -52,9 +52,10 @@ public sealed class LanWire
         }).ToList()
     };
 
-    // Printable ASCII without spaces, so the value stays one token of a discovery line.
+    // Letters, digits and . _ - :, so the value stays one token of a discovery line or a signature header.
     private static bool IsToken(string? value) =>
-        value is { Length: > 0 and <= MaxTokenLength } && value.All(c => c is > ' ' and < (char)127);
+        value is { Length: > 0 and <= MaxTokenLength }
+        && value.All(c => c is >= 'a' and <= 'z' or >= 'A' and <= 'Z' or >= '0' and <= '9' or '.' or '_' or '-' or ':');
 }
 
 public sealed class LanWireKey

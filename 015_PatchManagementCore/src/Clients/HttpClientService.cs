@@ -106,13 +106,16 @@ public class HttpClientService : IHttpClientService
     }
 
     /// <summary>
-    /// Sends, and takes note of what the platform answered to a request carrying credentials: 401
-    /// withdraws the authorization, 403 the API access, a success or redirect gives both.
+    /// Sends, and takes note of what the main API (<see cref="PmEndpoints.ApiBase"/>) answered to a
+    /// request carrying credentials: 401 withdraws the authorization, 403 the API access, a success or
+    /// redirect gives both. A plane with an address of its own has its own authorization and is not noted.
     /// </summary>
     private async Task<HttpResponseMessage> SendObservedAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var response = await _http.SendAsync(request, ct);
-        if (request.Headers.Authorization is not null)
+        var apiBase = PmEndpoints.ApiBase;
+        if (request.Headers.Authorization is not null
+            && (apiBase.Length == 0 || request.RequestUri?.OriginalString.StartsWith(apiBase, StringComparison.OrdinalIgnoreCase) == true))
         {
             switch (response.StatusCode)
             {
