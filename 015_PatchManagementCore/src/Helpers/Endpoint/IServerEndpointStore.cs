@@ -42,11 +42,9 @@ public sealed class RegistryServerEndpointStore : IServerEndpointStore
 
     public string GetServerIp() => (_registry.GetString(_key, ServerIpValue) ?? string.Empty).Trim();
 
-    public void SetServerIp(string serverIp)
-    {
-        if (!_registry.SetRegistryValue(_key + "\\" + ServerIpValue, serverIp ?? string.Empty))
-            throw new UnauthorizedAccessException($"HKLM\\{_key}\\{ServerIpValue} could not be written");
-    }
+    // The discovered address is a cache: when it cannot be written, the next resolution discovers again.
+    public void SetServerIp(string serverIp) =>
+        _registry.SetRegistryValue(_key + "\\" + ServerIpValue, serverIp ?? string.Empty);
 
     public void ClearServerIp() => SetServerIp(string.Empty);
 }

@@ -19,10 +19,10 @@ public sealed class AuthenticodeVerifier : IAuthenticodeVerifier
     public SignatureResult Verify(string? path, string? expectedSha256, SignerPolicy policy)
     {
         ArgumentNullException.ThrowIfNull(policy);
-        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return new SignatureResult(SignatureStatus.NotFound, Detail: path);
+        if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return new SignatureResult(SignatureStatus.NotFound, Detail: path);
         if (!string.IsNullOrEmpty(expectedSha256))
         {
-            using var stream = File.OpenRead(path);
+            using var stream = System.IO.File.OpenRead(path);
             var actual = Convert.ToHexString(SHA256.HashData(stream));
             if (!string.Equals(actual, expectedSha256, StringComparison.OrdinalIgnoreCase))
                 return new SignatureResult(SignatureStatus.HashMismatch, Detail: actual.ToLowerInvariant());

@@ -15,10 +15,10 @@ public sealed class InstallFolderGuard : IInstallFolderGuard
     public void Ensure(string? path)
     {
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("No install folder given.", nameof(path));
-        var full = Path.GetFullPath(path);
+        var full = System.IO.Path.GetFullPath(path);
         var dir = new DirectoryInfo(full);
         if (dir.Exists && dir.LinkTarget is not null)
             throw new IOException($"{full} is a link; nothing is written into it");
-        Directory.CreateDirectory(full);
+        System.IO.Directory.CreateDirectory(full);
     }
 }

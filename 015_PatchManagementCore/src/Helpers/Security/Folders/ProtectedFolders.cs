@@ -13,14 +13,14 @@ public static class ProtectedFolders
         ArgumentNullException.ThrowIfNull(security);
         try
         {
-            var full = Path.GetFullPath(path);
+            var full = System.IO.Path.GetFullPath(path);
             var info = new DirectoryInfo(full);
             if (info.Exists && info.LinkTarget is not null)
             {
                 reason = $"{full} is a link";
                 return false;
             }
-            if (!info.Exists) Directory.CreateDirectory(full);
+            if (!info.Exists) System.IO.Directory.CreateDirectory(full);
             if (!security.IsProtected(full, out _))
                 security.Protect(full);
             return security.IsProtected(full, out reason);
