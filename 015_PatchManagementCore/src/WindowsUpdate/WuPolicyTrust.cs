@@ -88,7 +88,7 @@ public sealed class WuPolicyTrust
         }
         foreach (var (name, value) in body)
         {
-            if (Transport.Contains(name) || effective.ContainsKey(name)) continue;
+            if (Transport.Contains(name) || effective.ContainsKey(name) || (unsignedHalt && name == "global_disabled")) continue;
             if (Informational.Contains(name)) effective[name] = value?.DeepClone();
             else dropped.Add(name + ": not signed");
         }
