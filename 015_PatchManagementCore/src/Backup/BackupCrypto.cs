@@ -14,7 +14,7 @@ public static class BackupCrypto
     public const string Scheme = "PM-BKP-HMAC-SHA256";
 
     /// <summary>Longest request target a signature may cover.</summary>
-    public const int MaxTargetLength = 2048;
+    private const int MaxTargetLength = 2048;
 
     /// <summary>
     /// Splits <c>&lt;scheme&gt; &lt;device id&gt;:&lt;signature&gt;</c>. True only for the expected scheme, a
@@ -89,8 +89,7 @@ public static class BackupCrypto
                 Encoding.ASCII.GetBytes("pm3:backup-store:v1|key-id"))));
     }
 
-    internal static string Base64Url(byte[] data)
-        => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    internal static string Base64Url(byte[] data) => System.Buffers.Text.Base64Url.EncodeToString(data);
 
     internal static bool IsBase64Url(string text)
     {

@@ -8,8 +8,8 @@ namespace Patch.Management.Core.Backup;
 /// </summary>
 public static class BackupPathRules
 {
-    public const int MaxPathLength = 32000;
-    public const int MaxSegmentLength = 255;
+    private const int MaxPathLength = 32000;
+    private const int MaxSegmentLength = 255;
 
     private static readonly string[] DeviceNames =
     [

@@ -18,8 +18,8 @@ namespace Patch.Management.Core.Backup;
 /// </summary>
 public static class BackupTrayContract
 {
-    public const string Prefix = "BK_";
-    public const int MaxLineLength = 256;
+    private const string Prefix = "BK_";
+    private const int MaxLineLength = 256;
 
     /// <summary>True for a line meant for the backup commands, valid or not.</summary>
     public static bool IsBackupRequest(string? line) => line is not null && line.StartsWith(Prefix, StringComparison.Ordinal);

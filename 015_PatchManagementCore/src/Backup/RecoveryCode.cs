@@ -7,9 +7,9 @@ namespace Patch.Management.Core.Backup;
 /// </summary>
 public static class RecoveryCode
 {
-    public const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
-    public const int Groups = 8;
-    public const int GroupLength = 5;
+    private const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
+    private const int Groups = 8;
+    private const int GroupLength = 5;
 
     /// <summary>True only for the canonical text: right length, hyphens in place, alphabet symbols only.</summary>
     public static bool IsCanonical(string? code)
