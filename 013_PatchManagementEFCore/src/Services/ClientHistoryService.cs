@@ -43,8 +43,7 @@ public class ClientHistoryService : IClientHistoryService
                 packagename = client.PackageName,
                 result_id = client.ResultId
             };
-            await _clientHistoryRepository.Save(clientHistory);
-            return true;
+            return await _clientHistoryRepository.Save(clientHistory);
         }
         catch (Exception ex)
         {

@@ -268,7 +268,7 @@ public sealed class PostgresBootstrapper
                 await Task.Delay(1000);
             }
         }
-        throw new TimeoutException($"Postgres did not accept connections on {Host}:{Port} within {timeout.TotalSeconds}s.");
+        throw new System.TimeoutException($"Postgres did not accept connections on {Host}:{Port} within {timeout.TotalSeconds}s.");
     }
 
     private async Task EnsureRoleAsync(NpgsqlConnection super)
