@@ -27,7 +27,8 @@ public sealed class PostgresStandIn(string connectionString, ILogger<PostgresSta
             {
                 break;
             }
-            catch (NpgsqlException ex) when (DateTime.UtcNow < deadline)
+            // Only an unreachable server is waited for; a refused login fails the attempt at once.
+            catch (NpgsqlException ex) when (ex is not PostgresException && DateTime.UtcNow < deadline)
             {
                 logger.LogInformation("PostgreSQL at {Host}:{Port} not reachable yet: {Message}", target.Host, target.Port, ex.Message);
                 await Task.Delay(1000);

@@ -58,7 +58,7 @@ public sealed class PmDatabase : IDisposable
     }
 
     /// <summary>Runs <paramref name="sql"/> on the server's postgres database.</summary>
-    private static void Execute(string sql)
+    public static void Execute(string sql)
     {
         using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(Server) { Database = "postgres" }.ToString());
         connection.Open();
@@ -67,9 +67,12 @@ public sealed class PmDatabase : IDisposable
     }
 
     /// <summary>The first column of each row of <paramref name="sql"/> on this database.</summary>
-    public List<T> Query<T>(string sql)
+    public List<T> Query<T>(string sql) => Query<T>(ConnectionString, sql);
+
+    /// <summary>The first column of each row of <paramref name="sql"/> on the database of <paramref name="connectionString"/>.</summary>
+    public static List<T> Query<T>(string connectionString, string sql)
     {
-        using var connection = new NpgsqlConnection(ConnectionString);
+        using var connection = new NpgsqlConnection(connectionString);
         connection.Open();
         using var command = new NpgsqlCommand(sql, connection);
         using var reader = command.ExecuteReader();
