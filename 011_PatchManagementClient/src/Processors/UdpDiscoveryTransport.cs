@@ -17,10 +17,17 @@ public interface IDiscoveryTransport
 	IAsyncEnumerable<DiscoveryAnswer> BroadcastAsync(byte[] probe, TimeSpan window, CancellationToken ct);
 }
 
-// The production transport: one UDP socket per broadcast, sent to the broadcast address on Port. It holds no state between broadcasts.
+// The production transport: one UDP socket per broadcast, sent to the broadcast address (or the one address a setting names) on Port. It holds no state between broadcasts.
 public sealed class UdpDiscoveryTransport : IDiscoveryTransport
 {
 	public const int Port = 8815;
+
+	private readonly IPAddress _target;
+
+	public UdpDiscoveryTransport(IPAddress target = null)
+	{
+		_target = target ?? IPAddress.Broadcast;
+	}
 
 	public async IAsyncEnumerable<DiscoveryAnswer> BroadcastAsync(byte[] probe, TimeSpan window, [EnumeratorCancellation] CancellationToken ct)
 	{
@@ -35,7 +42,7 @@ public sealed class UdpDiscoveryTransport : IDiscoveryTransport
 		cts.CancelAfter(window);
 		// The send uses the linked token, so a send that is still pending when the window lapses
 		// is cancelled and throws, rather than returning an empty stream.
-		await udpClient.SendAsync(probe, new IPEndPoint(IPAddress.Broadcast, UdpDiscoveryTransport.Port), cts.Token);
+		await udpClient.SendAsync(probe, new IPEndPoint(_target, UdpDiscoveryTransport.Port), cts.Token);
 		while (true)
 		{
 			var rsp = await ReceiveAsync(udpClient, cts.Token);

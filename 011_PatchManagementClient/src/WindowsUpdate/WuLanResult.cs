@@ -11,10 +11,10 @@ public sealed class WuLanResult
     /// </summary>
     public WuLanOutcome Outcome { get; init; }
 
-    public WuLanInventoryResponse? Response { get; init; }
+    public WuLanInventoryResponse? Response { get; set; }
 
     /// <summary>The server's own wu_configured answer.</summary>
-    public bool ServerAdvertisesWu { get; init; }
+    public bool ServerAdvertisesWu { get; set; }
 
     /// <summary>A Retry-After hold-off on the inventory request.</summary>
     public TimeSpan? RetryAfter { get; init; }

@@ -2,7 +2,7 @@ namespace Patch.Management.Core.Timing;
 
 /// <summary>
 /// An exponential backoff: step <c>n</c> may wait up to <see cref="Base"/> doubled <c>n</c> times,
-/// never more than <see cref="Max"/>.
+/// never more than <see cref="Cap"/>.
 /// </summary>
 public sealed class Backoff
 {
@@ -11,24 +11,24 @@ public sealed class Backoff
         if (@base <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(@base));
         if (max < @base) throw new ArgumentOutOfRangeException(nameof(max));
         Base = @base;
-        Max = max;
+        Cap = max;
     }
 
     /// <summary>The wait of the first step.</summary>
     public TimeSpan Base { get; }
 
     /// <summary>The longest wait of any step.</summary>
-    public TimeSpan Max { get; }
+    public TimeSpan Cap { get; }
 
-    /// <summary>The longest wait of step <paramref name="step"/> (0 = the first): Base·2^step, at most Max.</summary>
+    /// <summary>The longest wait of step <paramref name="step"/> (0 = the first): Base·2^step, at most Cap.</summary>
     public TimeSpan Ceiling(int step)
     {
         if (step <= 0) return Base;
-        // Doubling past Max stops early, so a large step neither overflows nor loops long.
+        // Doubling past Cap stops early, so a large step neither overflows nor loops long.
         var ticks = Base.Ticks;
-        for (var i = 0; i < step && ticks < Max.Ticks; i++)
+        for (var i = 0; i < step && ticks < Cap.Ticks; i++)
             ticks *= 2;
-        return TimeSpan.FromTicks(Math.Min(ticks, Max.Ticks));
+        return TimeSpan.FromTicks(Math.Min(ticks, Cap.Ticks));
     }
 
     /// <summary>
@@ -40,6 +40,6 @@ public sealed class Backoff
         var ceiling = Ceiling(step);
         var half = ceiling.Ticks / 2;
         var ticks = half + (long)((random ?? Random.Shared).NextDouble() * (ceiling.Ticks - half));
-        return TimeSpan.FromTicks(Math.Clamp(ticks, Base.Ticks, Max.Ticks));
+        return TimeSpan.FromTicks(Math.Clamp(ticks, Base.Ticks, Cap.Ticks));
     }
 }

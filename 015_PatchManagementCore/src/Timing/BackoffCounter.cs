@@ -22,14 +22,14 @@ public sealed class BackoffCounter
     /// <summary>
     /// Counts a failure and returns the wait before the next try. A wait the other side asked for
     /// (<paramref name="asked"/>, e.g. Retry-After) is kept when it is longer than the step's; the
-    /// result stays within the backoff's Base and Max.
+    /// result stays within the backoff's Base and Cap.
     /// </summary>
     public TimeSpan Fail(TimeSpan? asked = null)
     {
         var wait = _backoff.Next(_failures, _random);
         if (_failures < int.MaxValue) _failures++;
         if (asked is { } a && a > wait) wait = a;
-        return wait < _backoff.Base ? _backoff.Base : wait > _backoff.Max ? _backoff.Max : wait;
+        return wait < _backoff.Base ? _backoff.Base : wait > _backoff.Cap ? _backoff.Cap : wait;
     }
 
     public void Reset() => _failures = 0;

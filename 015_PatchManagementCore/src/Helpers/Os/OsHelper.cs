@@ -1,5 +1,5 @@
-using System.Runtime.Versioning;
 using Patch.Management.Core.Enums;
+using Patch.Management.Core.Helpers.Registry;
 using Patch.Management.Core.Models.Api;
 
 namespace Patch.Management.Core.Helpers.Os;
@@ -9,21 +9,21 @@ public static class OsHelper
 {
     private const string ProductOptionsKey = @"SYSTEM\CurrentControlSet\Control\ProductOptions";
 
+    /// <summary>The registry the product type is read from: Windows' own unless the start sets its stand-in.</summary>
+    public static IRegistryHelper Registry { get; set; } = new RegistryHelper();
+
     /// <summary>
     /// From the product type Windows records: "WinNT" is a workstation; "ServerNT" and "LanmanNT"
     /// (a domain controller) are servers.
     /// </summary>
-    [SupportedOSPlatform("windows")]
     public static OsType GetOsType()
     {
-        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ProductOptionsKey);
-        var productType = key?.GetValue("ProductType") as string
+        var productType = Registry.GetString(ProductOptionsKey, "ProductType")
             ?? throw new InvalidOperationException($@"HKLM\{ProductOptionsKey}\ProductType cannot be read");
         return string.Equals(productType, "WinNT", StringComparison.OrdinalIgnoreCase) ? OsType.OsClient : OsType.OsServer;
     }
 
     /// <summary>Whether the list's Windows kinds include this client's, with the reason for the log.</summary>
-    [SupportedOSPlatform("windows")]
     public static Tuple<bool, string> IsClientAllowedForPackage(Host? clients, PackagePurpose purpose)
     {
         var purposeText = purpose.ToString().ToUpper();
