@@ -8,28 +8,25 @@ using Patch.Management.Core.Helpers.Endpoint;
 
 namespace PatchManagement.Tests.Server;
 
-/// <summary>The UDP discovery answer on :8815, to the datagrams 011's ServerApiClient sends.</summary>
+/// <summary>The UDP discovery answer on :8815, found by 011's ServerApiClient.</summary>
 [Collection(PmServerCollection.Name)]
 public sealed class DiscoveryTests(PmServerHost host)
 {
     [Fact]
-    public async Task KeylessProbeIsAnsweredWithTheBrandAndProductAndAKeyedProbeWithTheSiteKeyProof()
+    public async Task AClientWithoutKeysAndThenAKeyedClientDiscoverTheServer()
     {
-        // Keyless, as a client without LAN keys sends it: the answer carries this brand and the product.
-        var keyless = await AskAsync(DiscoveryBrand.Tagged("Client data", PmServerHost.Product));
-        Assert.True(DiscoveryBrand.IsOwnOrUntagged(keyless));
-        Assert.Equal(PmServerHost.Product, DiscoveryBrand.ProductOf(keyless));
-        Assert.Null(await AskAsync(DiscoveryBrand.Tagged("Client data", null).Replace("Albetro", "OtherBrand")));
+        // Keyless: the answer carries this brand and the client's own product.
+        Assert.Equal(host.Address, await PmClient.For(host, out var store).ResolveServerIpAsync());
+        Assert.Equal(host.Address, store.ServerIp);
+        Assert.Null(await AskAsync("Client data|OtherBrand"));
 
-        // Keyed: no answer while the server holds no key, then the proof the client verifies.
+        // Keyed: no answer while the server holds no key, then the site-key proof the client verifies.
         var nonce = PmAuthEncoding.NewNonce();
-        var store = host.Services.GetRequiredService<ILanKeyStore>();
         Assert.Null(await AskAsync(LanDiscoveryProof.Probe(nonce)));
         var keys = new LanKeySet(1, "discovery", "site-1", [new LanKey("k1", RandomNumberGenerator.GetBytes(32), null, null)]);
-        store.Save(keys);
-        var keyed = await AskAsync(LanDiscoveryProof.Probe(nonce));
-        Assert.True(LanDiscoveryProof.Verify(keyed, keys, nonce, DateTimeOffset.UtcNow));
-        Assert.False(LanDiscoveryProof.Verify(keyed, keys, PmAuthEncoding.NewNonce(), DateTimeOffset.UtcNow));
+        host.Services.GetRequiredService<ILanKeyStore>().Save(keys);
+        var keyed = PmClient.For(host, out _, new PmClient.MemoryKeyStore { Keys = keys });
+        Assert.Equal(host.Address, await keyed.ResolveServerIpAsync());
     }
 
     /// <summary>The answer to one datagram, or null when none comes within a second.</summary>

@@ -1,11 +1,12 @@
 using System.IO.Hashing;
 using System.Net;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Patch.Management.Client.WindowsUpdate;
 using Patch.Management.Core.Clients;
 using Patch.Management.Core.Enums;
+using Patch.Management.Core.Helpers.Endpoint;
 using Patch.Management.Core.Json;
 using Patch.Management.Core.Models;
 using Patch.Management.Core.Models.Api;
@@ -16,8 +17,8 @@ using Patch.Management.EFCore.Services.Interface;
 namespace PatchManagement.Tests.Server;
 
 /// <summary>
-/// The client LAN API, driven with the requests 011 sends (ServerApiClient, PackageFileSyncClient,
-/// HttpClientService.PostStatusAsync, WuServerClient) and read as 011 reads the answers.
+/// The client LAN API, driven through 011's own clients (ServerApiClient with its PackageFileSyncClient,
+/// HttpClientService's download, WuServerClient).
 /// </summary>
 [Collection(PmServerCollection.Name)]
 public sealed class LanApiTests(PmServerHost host)
@@ -34,31 +35,28 @@ public sealed class LanApiTests(PmServerHost host)
     public async Task PackagesAndDetailsComeFromTheCatalogueAndTheCheckInIsStored()
     {
         var id = "pkg-" + Guid.NewGuid().ToString("N")[..8];
-        var packages = host.Services.GetRequiredService<IPackagesService>();
-        Assert.True(await packages.Upsert(Package(id)));
-        using var http = host.Client();
+        Assert.True(await host.Services.GetRequiredService<IPackagesService>().Upsert(Package(id)));
+        var client = PmClient.For(host, out _);
 
-        var listed = await Json<List<PackageManifest>>(http, "/configuration/getpackages?isClientOs=True&bitVersion=x64&clientName=" + id);
-        Assert.Contains(listed, p => p.Id == id && p.Name == "Tool " + id);
-
-        using var raw = await http.GetAsync("/configuration/getpackageDetails?packageId=" + id);
-        var text = await raw.Content.ReadAsStringAsync();
-        Assert.DoesNotContain("secret", text);
-        var details = JsonSerializer.Deserialize<PackageServerDetails>(text, JsonOptions.Default)!;
-        Assert.True(details.IsActive);
+        Assert.Contains(await client.GetPackagesAsync(), p => p.Id == id && p.Name == "Tool " + id);
+        var details = await client.GetPackageDetailsAsync(id);
+        Assert.True(details!.IsActive);
         Assert.Equal("start msiexec", Assert.Single(details.Install_Steps!).action);
         Assert.Equal("setup.msi", Assert.Single(details.Archive_Contents).filename);
         Assert.True(details.Clients.install!.client);
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/configuration/getpackageDetails?packageId=none")).StatusCode);
+        Assert.Null(await client.GetPackageDetailsAsync("none"));
+        using (var http = host.Client())
+            Assert.DoesNotContain("secret", await http.GetStringAsync("/configuration/getpackageDetails?packageId=" + id));
 
-        // The check-in lands in the client catalogue through the ingest queue.
-        for (var i = 0; i < 50 && host.Query<string>($"SELECT \"Architecture\" FROM \"ClientDatas\" WHERE \"Hostname\" = '{id}'").Count == 0; i++)
+        // The request is the client's check-in: it lands in the client catalogue through the ingest queue.
+        var sql = $"SELECT \"Architecture\" FROM \"ClientDatas\" WHERE \"Hostname\" = '{Dns.GetHostName()}'";
+        for (var i = 0; i < 50 && host.Query<string>(sql).Count == 0; i++)
             await Task.Delay(100);
-        Assert.Equal("x64", Assert.Single(host.Query<string>($"SELECT \"Architecture\" FROM \"ClientDatas\" WHERE \"Hostname\" = '{id}'")));
+        Assert.Equal("x64", Assert.Single(host.Query<string>(sql)));
     }
 
     [Fact]
-    public async Task SyncFilesServesThePackageFilesAndNamesTheProgramsAClientLacks()
+    public async Task PackageFilesAndTheProgramsAClientLacksAreDownloaded()
     {
         var id = "pkg-" + Guid.NewGuid().ToString("N")[..8];
         Assert.True(await host.Services.GetRequiredService<IPackagesService>().Upsert(Package(id)));
@@ -67,28 +65,25 @@ public sealed class LanApiTests(PmServerHost host)
         await File.WriteAllTextAsync(Path.Combine(folder, "setup.msi"), "msi");
         await File.WriteAllTextAsync(Path.Combine(folder, "bin", "app.exe"), "app v2");
         await File.WriteAllTextAsync(Path.Combine(folder, "bin", "same.exe"), "same");
-        using var http = host.Client();
+        var client = PmClient.For(host, out _);
+        var details = (await client.GetPackageDetailsAsync(id))!;
+        var install = Path.Combine(host.StoreFolder, "client-" + id);
+        details.Details.InstallFolder = install;
 
-        Assert.Equal("msi", await http.GetStringAsync($"/SyncFiles/setup.msi?packageId={id}"));
-        Assert.Equal("app v2", await http.GetStringAsync($"/SyncFiles/app.exe?packageId={id}"));
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"/SyncFiles/missing.msi?packageId={id}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/SyncFiles/setup.msi?packageId=none")).StatusCode);
+        // An archive file, as ClientSyncFilesProcessor downloads it, and one the server does not have.
+        var files = new HttpClientService(new HttpClient());
+        Directory.CreateDirectory(install);
+        Assert.True((await files.DownloadFileWithStatusAsync(string.Format(details.ServerRootDownloadUrl, "setup.msi"), Path.Combine(install, "setup.msi"))).Ok);
+        Assert.Equal("msi", await File.ReadAllTextAsync(Path.Combine(install, "setup.msi")));
+        Assert.True((await files.DownloadFileWithStatusAsync(string.Format(details.ServerRootDownloadUrl, "missing.msi"), Path.Combine(install, "m"))).NotFound);
 
-        // The client's manifest holds same.exe as the server has it and app.exe in another build.
-        var request = new
-        {
-            Hostname = "pc-1",
-            PackageId = id,
-            Manifest = new[] { Live("same.exe", "same"), Live("app.exe", "app v1") }
-        };
-        using var compare = await http.PostAsync("/SyncFiles/CompareManifest",
-            new StringContent(JsonSerializer.Serialize(request, JsonOptions.Default), System.Text.Encoding.UTF8, "application/json"));
-        compare.EnsureSuccessStatusCode();
-        var answer = JsonDocument.Parse(await compare.Content.ReadAsStringAsync()).RootElement.GetProperty("filesToDownload")
-            .Deserialize<List<SendFileMessage>>(JsonOptions.Default)!;
-        var file = Assert.Single(answer);
-        Assert.Equal(("app.exe", "bin"), (file.FileName, file.FileLocation));
-        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData("app v2"u8)), file.FileHash);
+        // The "sync update" step: the client's manifest holds same.exe as the server has it and
+        // app.exe in another build, so only app.exe is fetched (and checked against its SHA-256).
+        var manifest = Path.Combine(install, "syncFilesUpdate.json");
+        await File.WriteAllTextAsync(manifest, JsonSerializer.Serialize(new[] { Live("same.exe", "same"), Live("app.exe", "app v1") }, JsonOptions.Default));
+        Assert.True(await client.SyncPackageFilesAsync(id, manifest, details));
+        Assert.Equal("app v2", await File.ReadAllTextAsync(Path.Combine(install, "bin", "app.exe")));
+        Assert.False(File.Exists(Path.Combine(install, "bin", "same.exe")));
     }
 
     [Fact]
@@ -103,10 +98,10 @@ public sealed class LanApiTests(PmServerHost host)
                 new() { Id = "p2", Hostname = host1, PackageName = "P2", Result = StatusResult.Fail, Reason = "exit 1603", TimeStamp = DateTime.UtcNow, ResultId = Guid.NewGuid() },
             ]
         };
-        var client = new HttpClientService(new HttpClient());
+        var client = PmClient.For(host, out _);
 
-        Assert.True(await client.PostStatusAsync(host.BaseUrl + "/StatusReport/Send", report));
-        Assert.True(await client.PostStatusAsync(host.BaseUrl + "/StatusReport/Send", report));   // a resend
+        Assert.True(await client.SendStatusResponseAsync(report));
+        Assert.True(await client.SendStatusResponseAsync(report));   // a resend
         Assert.Equal(["p1", "p2"], host.Query<string>($"SELECT packageid FROM \"ClientHistories\" WHERE hostname = '{host1}' ORDER BY packageid"));
     }
 
@@ -115,17 +110,13 @@ public sealed class LanApiTests(PmServerHost host)
     {
         var name = "wu-" + Guid.NewGuid().ToString("N")[..8];
         var inventory = new WuHostInventory { Hostname = name + ".fleet.local", ObservedAt = DateTimeOffset.UtcNow, CurrentBuild = 26100, AgentVersion = "3.0.1" };
-        using var http = host.Client();
-        using var answer = await http.PostAsync("/Wu/Inventory",
-            new StringContent(JsonSerializer.Serialize(inventory, JsonOptions.Default), System.Text.Encoding.UTF8, "application/json"));
+        var client = new WuServerClient(PmClient.Http, new ServerEndpoint(), NullLogger<WuServerClient>.Instance);
 
-        // What WuServerClient reads: 503 with wu_policy_pending (PolicyPending), the WU header, and no
-        // wu-* capability, since the self-check suppressed wu-inventory-v1 (policy_root_mismatch).
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, answer.StatusCode);
-        Assert.Equal("wu_policy_pending", JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
-        Assert.NotNull(answer.Headers.RetryAfter?.Delta);
-        Assert.Equal("1", Assert.Single(answer.Headers.GetValues("AlbetroPmWu")));
-        Assert.DoesNotContain("wu-", string.Join(",", answer.Headers.GetValues("AlbetroPmCapabilities")));
+        // The self-check suppressed wu-inventory-v1 (policy_root_mismatch), so no policy is ever pulled.
+        var answer = await client.PostInventoryAsync(host.Address, inventory, CancellationToken.None);
+        Assert.Equal(WuLanOutcome.PolicyPending, answer.Outcome);
+        Assert.False(answer.ServerAdvertisesWu);
+        Assert.NotNull(answer.RetryAfter);
         Assert.Equal("3.0.1", Assert.Single(host.Query<string>($"SELECT version FROM \"WuHostInventory\" WHERE hostname = '{name.ToUpperInvariant()}'")));
     }
 
@@ -148,9 +139,6 @@ public sealed class LanApiTests(PmServerHost host)
             File.Delete(Path.Combine(folder, name));
         }
     }
-
-    private static async Task<T> Json<T>(HttpClient http, string url) =>
-        JsonSerializer.Deserialize<T>(await http.GetStringAsync(url), JsonOptions.Default)!;
 
     private static LiveFileManifest Live(string name, string content)
     {

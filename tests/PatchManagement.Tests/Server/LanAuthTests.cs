@@ -11,7 +11,7 @@ namespace PatchManagement.Tests.Server;
 public sealed class LanAuthTests
 {
     private static readonly LanKey Key = new("k1", RandomNumberGenerator.GetBytes(32), null, null);
-    private readonly KeyStore _keys = new() { Keys = new LanKeySet(1, "enforce", "site-1", [Key]) };
+    private readonly PmClient.MemoryKeyStore _keys = new() { Keys = new LanKeySet(1, "enforce", "site-1", [Key]) };
     private readonly LanNonceCache _nonces = new();
 
     [Fact]
@@ -65,17 +65,4 @@ public sealed class LanAuthTests
     }
 
     private sealed class NonceOwner : ILanNonceOwner;
-
-    private sealed class KeyStore : ILanKeyStore
-    {
-        public LanKeySet? Keys { get; set; }
-
-        public LanKeySet? Load(out AuthFileStatus status)
-        {
-            status = Keys is null ? AuthFileStatus.Absent : AuthFileStatus.Ok;
-            return Keys;
-        }
-
-        public void Save(LanKeySet keys) => Keys = keys;
-    }
 }
