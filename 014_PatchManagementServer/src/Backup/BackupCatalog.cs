@@ -26,7 +26,7 @@ public sealed partial class BackupCatalog : IBackupCatalog
                 .Where(x => x.u.state == "open"
                             && x.c.needed == true
                             && x.c.received_at == null)
-                .SumAsync(x => x.c.len, this.ct);
+                .SumAsync(x => (long)x.c.len, this.ct);
         }
     }
 }

@@ -100,7 +100,7 @@ public sealed class BackupDeviceAuthMiddleware : IMiddleware
         }
 
         DateTimeOffset now = _time.GetUtcNow();
-        if (route.Kind == BackupRouteKind.PreAuth)
+        if (route.Kind == BackupAuthKind.SiteOnly)
         {
             // Bootstrap: the LAN signature is the authentication here, so only its nonce is spent,
             // in the pre-auth bucket of its key.

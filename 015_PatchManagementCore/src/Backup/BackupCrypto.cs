@@ -85,7 +85,7 @@ public static class BackupCrypto
         return new BackupStoreKeys(
             HKDF.DeriveKey(HashAlgorithmName.SHA256, smk, 32, salt, Encoding.ASCII.GetBytes("pm3:backup-store:v1|data")),
             HKDF.DeriveKey(HashAlgorithmName.SHA256, smk, 32, salt, Encoding.ASCII.GetBytes("pm3:backup-store:v1|index")),
-            Convert.ToHexStringLower(HKDF.DeriveKey(HashAlgorithmName.SHA256, smk, 16, salt,
+            Convert.ToHexStringLower(HKDF.DeriveKey(HashAlgorithmName.SHA256, smk, 8, salt,
                 Encoding.ASCII.GetBytes("pm3:backup-store:v1|key-id"))));
     }
 

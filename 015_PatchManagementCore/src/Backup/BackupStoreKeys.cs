@@ -19,7 +19,7 @@ public sealed class BackupStoreKeys : IDisposable
         KeyId = keyId;
     }
 
-    /// <summary>32 lowercase hex characters.</summary>
+    /// <summary>16 lowercase hex characters, as the catalogue's <c>key_id</c> column holds it.</summary>
     public string KeyId { get; }
 
     public ReadOnlySpan<byte> DataKey => _data;
