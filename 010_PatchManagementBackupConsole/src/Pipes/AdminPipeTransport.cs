@@ -87,7 +87,10 @@ public sealed class AdminPipeTransport : IAdminTransport
         {
             // Message read mode is set after the identity check, so the per-message boundary read
             // below is in force before any data moves.
-            pipe.ReadMode = PipeTransmissionMode.Message;
+            // Where .NET's pipes are Unix sockets there is no message mode: the answer is what comes
+            // before the server closes.
+            if (OperatingSystem.IsWindows())
+                pipe.ReadMode = PipeTransmissionMode.Message;
             await pipe.WriteAsync(request, budget.Token);
             await pipe.FlushAsync(budget.Token);
 
@@ -136,7 +139,7 @@ public sealed class AdminPipeTransport : IAdminTransport
                     throw new PipeTransportException(PipeFailure.BadAnswer,
                         "The admin answer is over the limit.");
                 }
-            } while (!pipe.IsMessageComplete);
+            } while (!OperatingSystem.IsWindows() || !pipe.IsMessageComplete);
 
             if (length == 0)
             {
