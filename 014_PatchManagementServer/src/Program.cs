@@ -25,6 +25,8 @@ using Patch.Management.EFCore.Services;
 using Patch.Management.EFCore.Services.Interface;
 using Patch.Management.EFCore.WindowsUpdate;
 using Patch.Management.Server.Auth;
+using Patch.Management.Server.Backup;
+using Patch.Management.Server.Backup.Admin;
 using Patch.Management.Server.Database;
 using Patch.Management.Server.Jobs;
 using Patch.Management.Server.Processors;
@@ -44,6 +46,19 @@ public static class Program
 
     public static async Task Main(string[] args)
     {
+        // The maintenance switches run instead of the service.
+        if (OperatingSystem.IsWindows() && BackupServiceRestartCommand.Requested(args))
+        {
+            Environment.ExitCode = BackupServiceRestartCommand.RunOnWindows(args);
+            return;
+        }
+        if (BackupDeviceCommand.Requested(args))
+        {
+            Environment.ExitCode = OperatingSystem.IsWindows()
+                ? BackupDeviceCommand.RunOnWindows(args)
+                : UnixBackupDeviceCommand.Run(args, Console.Out, Console.Error);
+            return;
+        }
         await using var app = BuildHost(args);
         await app.RunAsync();
     }
@@ -89,8 +104,12 @@ public static class Program
         services.AddSingleton<IWuSchemaMigrator, WuSchemaMigrator>();
         services.AddHostedService<DbBootstrapHostedService>();
 
-        // The WU capability, less what the self-check suppresses.
-        services.AddSingleton<ICapabilityProvider>(new CapabilityProvider([PmCapabilities.WuInventory]));
+        // The backup service: device routes, store, admin pipe.
+        var backup = services.AddBackupService(config, storeFolder);
+
+        // The WU capability (and backup's while the module is on), less what the checks suppress.
+        services.AddSingleton<ICapabilityProvider>(new CapabilityProvider(
+            backup.Enabled ? [PmCapabilities.WuInventory, PmCapabilities.Backup] : [PmCapabilities.WuInventory]));
         services.AddSingleton<WuAgentSelfCheck>();
         services.AddHostedService<WuAgentSelfCheckStartup>();
 
@@ -147,6 +166,7 @@ public static class Program
             await next(context);
         });
         app.UseMiddleware<LanAuthMiddleware>();
+        app.UseMiddleware<BackupDeviceAuthMiddleware>();
         app.MapControllers();
         return app;
     }

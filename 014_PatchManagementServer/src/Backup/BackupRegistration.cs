@@ -27,7 +27,7 @@ public static class BackupRegistration
     /// <summary>
     /// The backup service: its settings (on Windows the PM Config registry key, else
     /// <c>&lt;store folder&gt;/backup-config.json</c>), the catalogue bootstrap, the store (folder
-    /// <c>Backup:StoreFolder</c>), the device routes and their auth middleware (the routes are left out
+    /// <c>Backup:StoreFolder</c>; off Windows by default <c>&lt;store folder&gt;/backup-store</c>), the device routes and their auth middleware (the routes are left out
     /// while the module is off), and the admin pipe (<c>Backup:AdminPipe</c>), which serves either way.
     /// </summary>
     public static IBackupFeature AddBackupService(this IServiceCollection services, IConfiguration config, string storeFolder)
@@ -46,7 +46,8 @@ public static class BackupRegistration
         services.AddSingleton<BackupDbReadyState>();
         services.AddSingleton<IBackupSchemaMigrator, BackupSchemaMigrator>();
         services.AddSingleton<BackupServerState>();
-        services.AddSingleton(new BackupStorePaths(config["Backup:StoreFolder"]));
+        services.AddSingleton(new BackupStorePaths(config["Backup:StoreFolder"]
+            ?? (OperatingSystem.IsWindows() ? null : Path.Combine(storeFolder, "backup-store"))));
         services.AddSingleton<BackupStoreGuard>();
         services.AddSingleton<BackupStoreKeyService>();
         services.AddSingleton<IBackupDisk, BackupDisk>();

@@ -37,6 +37,7 @@ public sealed class BackupSchemaMigrator(IServiceScopeFactory scopes) : IBackupS
         await using var scope = scopes.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<BackupDbContext>();
         db.Database.SetCommandTimeout(Database.DbBootstrapHostedService.MigrationCommandTimeout);
+        await Database.MigrationHistoryTable.EnsureAsync(db, ct);
         await db.Database.MigrateAsync(ct);
     }
 }

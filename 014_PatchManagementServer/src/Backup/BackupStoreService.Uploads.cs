@@ -9,7 +9,7 @@ namespace Patch.Management.Server.Backup;
 // yet (per device, by content), and commits it as the file's next revision.
 public sealed partial class BackupStoreService
 {
-    internal const int ChunkBytes = 4 * 1024 * 1024;
+    public const int ChunkBytes = 4 * 1024 * 1024;
     private static readonly TimeSpan UploadLifetime = TimeSpan.FromHours(24);
     private static readonly TimeSpan FullRetry = TimeSpan.FromHours(1);
 

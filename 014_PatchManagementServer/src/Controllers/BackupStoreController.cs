@@ -25,7 +25,7 @@ namespace Patch.Management.Server.Controllers;
 //   GET    Backup/v1/uploads/{uploadId}                                 -> 200 BackupUploadStatusResponse
 //   DELETE Backup/v1/uploads/{uploadId}                                 -> 204
 //   POST   Backup/v1/reports                                 BackupReportsRequest -> 200 BackupReportsResponse
-//   GET    Backup/v1/revisions/{revisionId}/manifest                    -> 200 BackupRevisionManifestResponse
+//   GET    Backup/v1/revisions/{revisionId}                             -> 200 BackupRevisionManifestResponse
 //   GET    Backup/v1/revisions/{revisionId}/chunks/{i}                  -> 200 the chunk's bytes
 //   GET    Backup/v1/files/{fileId}/revisions?cursor=<0|next>           -> 200 BackupRevisionsResponse
 //   GET    Backup/v1/roots/{rootId}/deleted?cursor=<0|next>             -> 200 BackupDeletedResponse
@@ -117,7 +117,7 @@ public sealed class BackupStoreController : ControllerBase
     public Task<IActionResult> Reports(CancellationToken ct)
         => Gate<BackupReportsRequest>((caller, body) => _store.ReportsAsync(caller.DeviceId, body, ct), ct);
 
-    [HttpGet("revisions/{revisionId:long}/manifest")]
+    [HttpGet("revisions/{revisionId:long}")]
     [BackupRoute(BackupAuthKind.Device)]
     [LanRequestSizeLimit(0)]
     public Task<IActionResult> Manifest(long revisionId, CancellationToken ct)
