@@ -38,6 +38,8 @@ public sealed class PmServerHost : IAsyncLifetime
             "--Server:Product=" + Product,
             "--ConnectionStrings:Default=" + connectionString,
             "--PmEndpoints:ApiBase=http://127.0.0.1:9",
+            // The admin pipe (a Unix socket in the temp folder) of each host has a name of its own.
+            "--Backup:AdminPipe=pm-admin-" + Guid.NewGuid().ToString("N")[..12],
             .. more,
         ]);
 
