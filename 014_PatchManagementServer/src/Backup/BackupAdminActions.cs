@@ -33,7 +33,7 @@ public sealed class BackupAdminActions
             BackupDeviceRecord.StatusRevoked, Now, ct), "revoked", deviceId);
 
     public async Task<string> AdoptAsync(Guid pendingId, Guid oldId, CancellationToken ct)
-        => Done(await _devices.AdoptAsync(pendingId, oldId, Now, ct), "adopted into " + oldId.ToString("D") + " by", pendingId);
+        => Done(await _devices.AdoptAsync(pendingId, oldId, Now, ct), "device " + oldId.ToString("D") + " adopted the key of", pendingId);
 
     /// <summary>Releases (applies the held deletions) or rejects (keeps the files) one open hold.</summary>
     public async Task<string> DecideHoldAsync(Guid holdId, bool release, CancellationToken ct)

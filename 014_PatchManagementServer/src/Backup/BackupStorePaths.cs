@@ -47,7 +47,9 @@ public sealed class BackupDisk : IBackupDisk
     {
         try
         {
-            return what(new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path)) ?? path));
+            // Windows names a volume by its root; elsewhere any path names the file system it lies on.
+            var full = Path.GetFullPath(path);
+            return what(new DriveInfo(OperatingSystem.IsWindows() ? Path.GetPathRoot(full) ?? full : full));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
         {

@@ -94,9 +94,19 @@ public sealed class BackupAdminPipeServer : BackgroundService
         timeout.CancelAfter(ReadTimeout);
         var request = await ReadRequestAsync(pipe, timeout.Token);
         var (sid, name) = _host.Caller(pipe);
-        var answer = request is null
-            ? new BackupAdminResponse { Code = "invalid_request" }
-            : await _dispatcher.HandleAsync(request, sid, name, stoppingToken);
+        BackupAdminResponse answer;
+        try
+        {
+            answer = request is null
+                ? new BackupAdminResponse { Code = "invalid_request" }
+                : await _dispatcher.HandleAsync(request, sid, name, stoppingToken);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            // One failed request (the database away, say) is answered; the pipe serves on.
+            _logger.LogError(e, "Backup admin request {Op} failed", request!.Op);
+            answer = new BackupAdminResponse { Code = "failed" };
+        }
         var bytes = BackupJson.Serialize(answer);
         if (bytes.Length > MaxAnswer)
             bytes = BackupJson.Serialize(new BackupAdminResponse { Code = "answer_too_large" });
