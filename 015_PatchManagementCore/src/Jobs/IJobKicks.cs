@@ -7,9 +7,10 @@ public interface IJobKicks
 {
     /// <summary>
     /// Runs <paramref name="job"/> now, or at <paramref name="notBefore"/> when given. The reason is
-    /// logged; a job the scheduler does not know is ignored.
+    /// logged; a job the scheduler does not know is ignored. The answer is when the job will run, null
+    /// when it was not kicked.
     /// </summary>
-    Task RequestAsync(JobKey job, string reason, DateTimeOffset? notBefore = null);
+    Task<DateTimeOffset?> RequestAsync(JobKey job, string reason, DateTimeOffset? notBefore = null);
 }
 
 /// <summary>Kicks nothing: jobs run on their own intervals only.</summary>
@@ -21,5 +22,5 @@ public sealed class NullJobKicks : IJobKicks
     {
     }
 
-    public Task RequestAsync(JobKey job, string reason, DateTimeOffset? notBefore = null) => Task.CompletedTask;
+    public Task<DateTimeOffset?> RequestAsync(JobKey job, string reason, DateTimeOffset? notBefore = null) => Task.FromResult<DateTimeOffset?>(null);
 }

@@ -19,7 +19,7 @@ public sealed class SchedulerJobKicks : IJobKicks
         _logger = (ILogger?)logger ?? NullLogger.Instance;
     }
 
-    public async Task RequestAsync(JobKey job, string reason, DateTimeOffset? notBefore = null)
+    public async Task<DateTimeOffset?> RequestAsync(JobKey job, string reason, DateTimeOffset? notBefore = null)
     {
         ArgumentNullException.ThrowIfNull(job);
         try
@@ -28,17 +28,19 @@ public sealed class SchedulerJobKicks : IJobKicks
             if (scheduler.IsShutdown || !await scheduler.CheckExists(job).ConfigureAwait(false))
             {
                 _logger.LogDebug("Job {Job} not kicked ({Reason}): the scheduler does not hold it", job, reason);
-                return;
+                return null;
             }
             var trigger = TriggerBuilder.Create().ForJob(job);
             trigger = notBefore is { } at && at > DateTimeOffset.UtcNow ? trigger.StartAt(at) : trigger.StartNow();
-            await scheduler.ScheduleJob(trigger.Build()).ConfigureAwait(false);
+            var runAt = await scheduler.ScheduleJob(trigger.Build()).ConfigureAwait(false);
             _logger.LogDebug("Job {Job} kicked for {At}: {Reason}", job, notBefore?.ToString("u") ?? "now", reason);
+            return runAt;
         }
         catch (SchedulerException ex)
         {
             // A kick only brings a run forward; the job still runs on its own schedule.
             _logger.LogWarning("Job {Job} could not be kicked ({Reason}): {Message}", job, reason, ex.Message);
+            return null;
         }
     }
 }

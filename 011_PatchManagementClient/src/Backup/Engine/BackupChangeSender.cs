@@ -117,19 +117,20 @@ public sealed class BackupChangeSender
         {
             var detected = _time.GetUtcNow().ToUnixTimeMilliseconds();
             var gone = db.Entries.Where(e => e.root_id == root.root_id && e.state == "absent");
-            // The uploads are loaded into memory before the bulk deletes below remove them.
-            foreach (var upload in db.Uploads.Where(u => gone.Any(e => u.entry_id == e.entry_id)).ToList())
+            // The absent entries are loaded into memory before the bulk deletes below remove them.
+            foreach (var entry in gone.ToList())
             {
                 db.Tombstones.Add(new BackupTombstoneRow
                 {
                     root_id = root.root_id,
-                    rel_path = upload.rel_path,
-                    object_id = upload.object_id,
-                    server_file_id = upload.server_file_id,
-                    snapshot = upload.snapshot,
-                    absent_since_ms = upload.absent_since_ms ?? detected,
+                    rel_path = entry.rel_path,
+                    server_file_id = entry.server_file_id,
+                    absent_since_ms = entry.absent_since_ms ?? detected,
+                    state = "queued",
+                    created_ms = detected,
                 });
             }
+            await db.SaveChangesAsync(token);
             // This is the same order as in acknowledgement: uploads go while the absent entries
             // still exist to select them.
             await db.Uploads.Where(u => gone.Any(e => u.entry_id == e.entry_id)).ExecuteDeleteAsync(token);

@@ -1008,7 +1008,7 @@ public sealed class BackupCoordinator
         {
             RunId = runId, Kind = kind == BackupRunKind.Reconcile ? "reconcile" : "run", StartedMs = started,
             EndedMs = ended, Outcome = outcome, FilesScanned = run.Counters.FilesScanned,
-            FilesUploaded = run.Uploads.Count, BytesSent = run.Counters.BytesSent, Locked = run.Counters.Locked,
+            FilesUploaded = run.Counters.FilesUploaded, BytesSent = run.Counters.BytesSent, Locked = run.Counters.Locked,
             Unreadable = run.Counters.Unreadable, HardLinked = run.Counters.HardLinked, Errors = run.Counters.Errors,
         };
 
@@ -1032,6 +1032,7 @@ public sealed class BackupCoordinator
             return 0;
         }, ct).ConfigureAwait(false);
 
+        _outbox.Add(report);
         // A dormant stop means the server has no backup routes, so reports are not sent and stay
         // in the outbox.
         if (run.Stop != BackupTransferStop.Dormant)
@@ -1084,7 +1085,7 @@ public sealed class BackupCoordinator
         var entries = db.Entries.AsNoTracking().Where(e => !e.is_dir);
         var pendingCount = await entries.CountAsync(e => e.state == "pending" || e.state == "changing", ct).ConfigureAwait(false);
         // SumAsync over a nullable size gives null when nothing is pending, which becomes 0.
-        var pendingBytes = await entries.Where(e => e.state == "pending" || e.state == "changing").SumAsync(e => e.size, ct).ConfigureAwait(false) ?? 0;
+        var pendingBytes = await entries.Where(e => e.state == "pending" || e.state == "changing").SumAsync(e => (long?)e.size, ct).ConfigureAwait(false) ?? 0;
         var locked = await entries.CountAsync(e => e.state == "locked", ct).ConfigureAwait(false);
         // Hard-linked files are shown together with unreadable ones.
         var unreadable = await entries.CountAsync(e => e.state == "unreadable" || e.state == "hard_linked", ct).ConfigureAwait(false);

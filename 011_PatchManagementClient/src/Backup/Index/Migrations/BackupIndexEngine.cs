@@ -1,12 +1,200 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace Patch.Management.Client.Backup.Index.Migrations
 {
+    [DbContext(typeof(BackupIndexContext))]
+    [Migration("20261008120000_BackupIndexEngine")]
     public partial class BackupIndexEngine : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The first schema of the index: the tables of BuildTargetModel below, keyed and indexed
+            // as it declares, with no foreign keys.
+            migrationBuilder.CreateTable(
+                name: "entries",
+                columns: table => new
+                {
+                    entry_id = table.Column<long>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    root_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    parent_id = table.Column<long>(type: "INTEGER", nullable: false),
+                    name = table.Column<string>(type: "TEXT", maxLength: 255, nullable: false),
+                    name_key = table.Column<string>(type: "TEXT", maxLength: 255, nullable: false),
+                    rel_path = table.Column<string>(type: "TEXT", maxLength: 4096, nullable: false),
+                    is_dir = table.Column<bool>(type: "INTEGER", nullable: false),
+                    size = table.Column<long>(type: "INTEGER", nullable: false),
+                    mtime_ticks = table.Column<long>(type: "INTEGER", nullable: false),
+                    ctime_ticks = table.Column<long>(type: "INTEGER", nullable: false),
+                    attrs = table.Column<int>(type: "INTEGER", nullable: false),
+                    file_ref = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                    state = table.Column<string>(type: "TEXT", maxLength: 24, nullable: false),
+                    content_sha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                    server_file_id = table.Column<long>(type: "INTEGER", nullable: true),
+                    synced_revision_id = table.Column<long>(type: "INTEGER", nullable: true),
+                    synced_sha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                    synced_size = table.Column<long>(type: "INTEGER", nullable: true),
+                    synced_mtime_ticks = table.Column<long>(type: "INTEGER", nullable: true),
+                    synced_attrs = table.Column<int>(type: "INTEGER", nullable: true),
+                    attempts = table.Column<int>(type: "INTEGER", nullable: false),
+                    next_attempt_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    last_error = table.Column<string>(type: "TEXT", maxLength: 48, nullable: true),
+                    absent_since_ms = table.Column<long>(type: "INTEGER", nullable: true)
+                },
+                constraints: table => table.PrimaryKey("PK_entries", x => x.entry_id));
+
+            migrationBuilder.CreateTable(
+                name: "kv",
+                columns: table => new
+                {
+                    key = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                    value = table.Column<string>(type: "TEXT", nullable: false),
+                    updated_ms = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_kv", x => x.key));
+
+            migrationBuilder.CreateTable(
+                name: "restores",
+                columns: table => new
+                {
+                    restore_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    revision_id = table.Column<long>(type: "INTEGER", nullable: false),
+                    entry_id = table.Column<long>(type: "INTEGER", nullable: true),
+                    mode = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
+                    requested_by_sid = table.Column<string>(type: "TEXT", maxLength: 184, nullable: true),
+                    state = table.Column<string>(type: "TEXT", maxLength: 24, nullable: false),
+                    error_code = table.Column<string>(type: "TEXT", maxLength: 48, nullable: true),
+                    bytes_done = table.Column<long>(type: "INTEGER", nullable: false),
+                    bytes_total = table.Column<long>(type: "INTEGER", nullable: false),
+                    created_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    updated_ms = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_restores", x => x.restore_id));
+
+            migrationBuilder.CreateTable(
+                name: "roots",
+                columns: table => new
+                {
+                    root_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    root_key = table.Column<string>(type: "TEXT", maxLength: 600, nullable: false),
+                    kind = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
+                    policy_hint = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                    owner_sid = table.Column<string>(type: "TEXT", maxLength: 184, nullable: true),
+                    local_path = table.Column<string>(type: "TEXT", maxLength: 2048, nullable: true),
+                    identity = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    fs = table.Column<string>(type: "TEXT", maxLength: 16, nullable: true),
+                    state = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                    server_generation = table.Column<long>(type: "INTEGER", nullable: false),
+                    reconciled_generation = table.Column<long>(type: "INTEGER", nullable: false),
+                    registered = table.Column<bool>(type: "INTEGER", nullable: false),
+                    last_scan_ms = table.Column<long>(type: "INTEGER", nullable: true),
+                    last_complete_scan_ms = table.Column<long>(type: "INTEGER", nullable: true),
+                    last_success_ms = table.Column<long>(type: "INTEGER", nullable: true),
+                    hold_reason = table.Column<string>(type: "TEXT", maxLength: 32, nullable: true),
+                    created_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    updated_ms = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_roots", x => x.root_id));
+
+            migrationBuilder.CreateTable(
+                name: "runs",
+                columns: table => new
+                {
+                    run_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    kind = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
+                    started_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    ended_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    outcome = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
+                    files_scanned = table.Column<long>(type: "INTEGER", nullable: false),
+                    files_uploaded = table.Column<long>(type: "INTEGER", nullable: false),
+                    bytes_sent = table.Column<long>(type: "INTEGER", nullable: false),
+                    locked = table.Column<long>(type: "INTEGER", nullable: false),
+                    unreadable = table.Column<long>(type: "INTEGER", nullable: false),
+                    hard_linked = table.Column<long>(type: "INTEGER", nullable: false),
+                    errors = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_runs", x => x.run_id));
+
+            migrationBuilder.CreateTable(
+                name: "tombstones",
+                columns: table => new
+                {
+                    tombstone_id = table.Column<long>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    root_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    entry_id = table.Column<long>(type: "INTEGER", nullable: true),
+                    rel_path = table.Column<string>(type: "TEXT", maxLength: 4096, nullable: false),
+                    server_file_id = table.Column<long>(type: "INTEGER", nullable: true),
+                    absent_since_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    batch_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: true),
+                    hold_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: true),
+                    state = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
+                    created_ms = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_tombstones", x => x.tombstone_id));
+
+            migrationBuilder.CreateTable(
+                name: "uploads",
+                columns: table => new
+                {
+                    upload_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    entry_id = table.Column<long>(type: "INTEGER", nullable: false),
+                    plan_sha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                    file_sha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                    size = table.Column<long>(type: "INTEGER", nullable: false),
+                    chunk_count = table.Column<int>(type: "INTEGER", nullable: false),
+                    sent_bitmap = table.Column<byte[]>(type: "BLOB", nullable: false),
+                    created_ms = table.Column<long>(type: "INTEGER", nullable: false),
+                    expires_ms = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_uploads", x => x.upload_id));
+
+            migrationBuilder.CreateTable(
+                name: "user_rules",
+                columns: table => new
+                {
+                    rule_id = table.Column<long>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    root_id = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    entry_id = table.Column<long>(type: "INTEGER", nullable: true),
+                    glob = table.Column<string>(type: "TEXT", maxLength: 260, nullable: true),
+                    action = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
+                    created_by_sid = table.Column<string>(type: "TEXT", maxLength: 184, nullable: true),
+                    created_ms = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("PK_user_rules", x => x.rule_id));
+
+            migrationBuilder.CreateIndex(name: "IX_entries_file_ref", table: "entries", column: "file_ref");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_entries_root_id_parent_id_name_key",
+                table: "entries",
+                columns: new[] { "root_id", "parent_id", "name_key" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_entries_root_id_state_next_attempt_ms",
+                table: "entries",
+                columns: new[] { "root_id", "state", "next_attempt_ms" });
+
+            migrationBuilder.CreateIndex(name: "IX_roots_root_key", table: "roots", column: "root_key", unique: true);
+
+            migrationBuilder.CreateIndex(name: "IX_runs_started_ms", table: "runs", column: "started_ms");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_tombstones_root_id_state",
+                table: "tombstones",
+                columns: new[] { "root_id", "state" });
+
+            migrationBuilder.CreateIndex(name: "IX_uploads_entry_id", table: "uploads", column: "entry_id", unique: true);
+
+            migrationBuilder.CreateIndex(name: "IX_user_rules_root_id", table: "user_rules", column: "root_id");
+        }
+
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
