@@ -1,5 +1,10 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Patch.Management.Client.Backup.Engine;
+using Patch.Management.Core.Auth;
+using Patch.Management.Core.Helpers.Endpoint;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.Core.Backup;
 using Patch.Management.Server.Backup;
@@ -11,30 +16,35 @@ public sealed class BackupServerTests(BackupServerHost server) : IClassFixture<B
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    /// <summary>A device enrolls over the LAN, is approved through the console's admin pipe transport, then
-    /// reads itself sealed; the data routes refuse it while the site holds no backup entitlement.</summary>
+    /// <summary>A device enrolls through the PM client's own backup client (011), is approved through the
+    /// console's admin pipe transport (010), then reads itself sealed; the data routes refuse it while the
+    /// site holds no backup entitlement.</summary>
     [Fact]
     public async Task EnrollApproveOverTheAdminPipeThenTheLicenceGateRefuses()
     {
-        var device = new TestDevice(server);
-        var enroll = await device.SendAsync(HttpMethod.Post, "enroll", device.EnrollRequest());
-        Assert.Equal(201, enroll.Status);
-        var enrolled = TestDevice.Read<BackupEnrollResponse>(enroll.Body);
-        Assert.Equal("pending", enrolled.Status);
-        device.Enrolled(enrolled);
-        Assert.Equal(403, (await device.SendAsync(HttpMethod.Get, "me")).Status);
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        var client = new BackupServerClient(http, new ServerEndpoint(), server.Get<ILanKeyStore>(), TimeProvider.System,
+            NullLogger<BackupServerClient>.Instance);
+        var ip = server.Host.Address;
+        Assert.Equal((BackupAnswerKind.PreAuth, 200), Answer(await client.HelloAsync(ip, None)));
+        using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var enroll = await client.EnrollAsync(ip, Enrollment(key), None);
+        Assert.Equal((BackupAnswerKind.PreAuth, 201), Answer(enroll));
+        var enrolled = enroll.Read<BackupEnrollResponse>()!;
+        using var session = new BackupDeviceIdentity
+        {
+            DeviceId = enrolled.DeviceId, KxPrivate = key.ExportPkcs8PrivateKey(), ServerKxPub = enrolled.ServerKxPub
+        }.OpenSession()!;
+        Assert.Equal("bkp_device_pending", (await client.MeAsync(ip, session, None)).Error);
 
         var pipe = new AdminPipeTransport(server.Host.App.Configuration["Backup:AdminPipe"]!, _ => true);
         var answer = BackupJson.Deserialize<BackupAdminResponse>(await pipe.ExchangeAsync(
-            BackupJson.Serialize(new BackupAdminRequest { Op = "approve", DeviceId = device.Id }), None))!;
+            BackupJson.Serialize(new BackupAdminRequest { Op = "approve", DeviceId = enrolled.DeviceId }), None))!;
         Assert.True(answer.Ok, answer.Code);
 
-        var me = await device.SendAsync(HttpMethod.Get, "me");
-        Assert.True(me.DeviceSigned);
-        Assert.Equal("active", TestDevice.Read<BackupMeResponse>(me.Body).Status);
-        var policy = await device.SendAsync(HttpMethod.Get, "policy");
-        Assert.True(policy.DeviceSigned);
-        Assert.Equal((403, "not_licensed"), (policy.Status, TestDevice.Read<BackupError>(policy.Body).Error));
+        Assert.Equal("active", (await client.MeAsync(ip, session, None)).Body?.Status);
+        var policy = await client.PolicyAsync(ip, session, null, None);
+        Assert.Equal((BackupAnswerKind.Sealed, 403, "not_licensed"), (policy.Kind, policy.Status, policy.Error));
     }
 
     /// <summary>Below the licence gate, the host's own store: a two-chunk file goes up, a bad chunk is
@@ -96,7 +106,8 @@ public sealed class BackupServerTests(BackupServerHost server) : IClassFixture<B
     [Fact]
     public async Task CliApprovesAPendingDevice()
     {
-        var enrolled = await server.Get<BackupEnrollmentService>().EnrollAsync(new TestDevice(server).EnrollRequest(), null, None);
+        using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var enrolled = await server.Get<BackupEnrollmentService>().EnrollAsync(Enrollment(key), null, None);
         var id = enrolled.Response!.DeviceId;
         var output = new StringWriter();
         var error = new StringWriter();
@@ -107,6 +118,14 @@ public sealed class BackupServerTests(BackupServerHost server) : IClassFixture<B
         Assert.Equal("active", server.Host.Query<string>($"SELECT status FROM \"BackupDevice\" WHERE device_id = '{id}'").Single());
         Assert.Contains("ADM_DEVICE_APPROVE", File.ReadAllText(Path.Combine(server.Host.StoreFolder, "auth", "backup-audit", "backup-audit.log")));
     }
+
+    private static BackupEnrollRequest Enrollment(ECDiffieHellman key) => new()
+    {
+        KxPub = key.PublicKey.ExportSubjectPublicKeyInfo(), MachineUid = Guid.NewGuid().ToString("D"),
+        MachineFingerprint = BackupCrypto.Sha256Hex(Guid.NewGuid().ToByteArray()), Hostname = "vessel-pc-1", AgentVersion = "1.0"
+    };
+
+    private static (BackupAnswerKind, int) Answer(BackupLanReply reply) => (reply.Kind, reply.Status);
 
     private static List<BackupFileItem> Files(BackupStoreResult result) => ((BackupFilesResponse)result.Body!).Items!;
 }
