@@ -164,7 +164,8 @@ public sealed partial class BackupStoreService
         IReadOnlyList<long> revisions, string? operatorSid, string? operatorName, CancellationToken ct)
         => WithDbAsync(async db =>
         {
-            if (string.IsNullOrWhiteSpace(reason) || reason.Length > 500 || revisions is not { Count: > 0 and <= 1000 })
+            // As the device takes a request: a displayable reason, at most 100 revisions.
+            if (!BackupPathRules.IsDisplayText(reason, 500) || revisions is not { Count: > 0 and <= 100 })
                 return Invalid();
             var wanted = revisions.Distinct().ToList();
             var found = await db.Revisions.Where(r => r.device_id == deviceId && wanted.Contains(r.revision_id))

@@ -101,6 +101,21 @@ public sealed class BackupServerTests(BackupServerHost server) : IClassFixture<B
         Assert.Equal(2, ((await store.ChangesAsync(deviceId, gone, None)).Body as BackupChangesResponse)!.Generation);
     }
 
+    /// <summary>The same key sent again from its machine is answered its device; from another machine it is a conflict.</summary>
+    [Fact]
+    public async Task EnrollmentReplayAndConflict()
+    {
+        var enrollment = server.Get<BackupEnrollmentService>();
+        using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var request = Enrollment(key);
+        var first = await enrollment.EnrollAsync(request, null, None);
+        var again = await enrollment.EnrollAsync(request, null, None);
+        Assert.Equal((BackupEnrollOutcome.Created, BackupEnrollOutcome.Replayed), (first.Outcome, again.Outcome));
+        Assert.Equal(first.Response!.DeviceId, again.Response!.DeviceId);
+        request.MachineUid = Guid.NewGuid().ToString("D");
+        Assert.Equal(BackupEnrollOutcome.Conflict, (await enrollment.EnrollAsync(request, null, None)).Outcome);
+    }
+
     /// <summary>The --backup-approve switch, as the server's start runs it off Windows, approves a pending
     /// device in the host's database and audits it.</summary>
     [Fact]
