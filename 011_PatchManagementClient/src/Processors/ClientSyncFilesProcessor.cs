@@ -550,7 +550,7 @@ namespace Patch.Management.Client.Processors
 
             try
             {
-                var downloadPath = _pathHelper.GetResourcePath("\\data") + "\\" + package.Id;
+                var downloadPath = _pathHelper.GetResourcePath("\\data\\" + package.Id);
 
                 // The current version comes first from a registry check whose key contains
                 // "Version". Only when that yields "0" or nothing are the files named by the
@@ -678,7 +678,7 @@ namespace Patch.Management.Client.Processors
                             var service = new ServiceInfo() { FileExeName = step.file, Name = step.service };
                             currentStep = step.action;
 
-                            string downloadedFile = _pathHelper.GetResourcePath("\\data\\" + run.PackageId) + @"\" + step.file;
+                            string downloadedFile = _pathHelper.GetResourcePath("\\data\\" + run.PackageId + "\\" + step.file);
                             _logger.LogInformation($"Executing Step {step.order} - {step.action}");
 
                             // step.file is server data: never join it to the package folder unchecked.
@@ -1216,7 +1216,7 @@ namespace Patch.Management.Client.Processors
                 throw new InvalidDataException($"Archive file name {fileName} names a file outside the package folder");
             // The download root is a format string whose {0} is replaced by the file name.
             var serverRootDownloadUrl = string.Format(downloadRootUrl, fileName);
-            var packageFiles = _pathHelper.GetResourcePath("\\data") + @"\" + run.PackageId;
+            var packageFiles = _pathHelper.GetResourcePath("\\data\\" + run.PackageId);
             var directoryInfo = new DirectoryInfo(packageFiles);
 
             if (!directoryInfo.Exists)
@@ -1224,7 +1224,7 @@ namespace Patch.Management.Client.Processors
                 Directory.CreateDirectory(packageFiles);
             }
 
-            var filePath = packageFiles + @"\" + fileName;
+            var filePath = Path.Combine(packageFiles, fileName);
             var outcome = await _httpClientService.DownloadFileWithStatusAsync(serverRootDownloadUrl, filePath);
 
             // A failed transfer and a missing file both report Ok = false. The NotFound flag from
