@@ -11,6 +11,7 @@ using Patch.Management.Client.Processors.Service;
 using Patch.Management.Client.Stubs;
 using Patch.Management.Client.Timing;
 using Patch.Management.Client.WindowsUpdate;
+using PatchManagement.Server.Stubs;
 using Patch.Management.Core.Auth;
 using Patch.Management.Core.Clients;
 using Patch.Management.Core.Clients.Interface;
@@ -140,9 +141,9 @@ public static class Program
         var registry = new FileRegistry(Path.Combine(store, "registry.json"));
         OsHelper.Registry = registry;
         services.AddSingleton<IRegistryHelper>(registry);
-        services.AddSingleton<IAuthenticodeVerifier, AuthenticodeStandIn>();
-        services.AddSingleton<IFolderSecurity, FolderSecurityStandIn>();
-        services.AddSingleton<ISecretProtector>(new SecretProtectorStandIn(store));
+        services.AddSingleton<IAuthenticodeVerifier, NoAuthenticodeVerifier>();
+        services.AddSingleton<IFolderSecurity, OwnerOnlyFolderSecurity>();
+        services.AddSingleton<ISecretProtector, PlainSecretProtector>();
         services.AddSingleton<IStepProcessRunner>(new StepRunnerStandIn(store));
         services.AddSingleton(sp => new SystemTrayLauncher(sp.GetRequiredService<IOptions<AppSettings>>(),
             sp.GetRequiredService<ILogger<SystemTrayLauncher>>(), sp.GetRequiredService<TimeProvider>(),
