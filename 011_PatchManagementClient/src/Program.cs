@@ -5,6 +5,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Patch.Management.Client.Jobs;
+using Patch.Management.Client.Pipes;
 using Patch.Management.Client.Processors;
 using Patch.Management.Client.Processors.Interfaces;
 using Patch.Management.Client.Processors.Service;
@@ -133,6 +134,7 @@ public static class Program
             services.AddSingleton<IFolderSecurity, WindowsFolderSecurity>();
             services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
             services.AddSingleton<IStepProcessRunner, StepProcessRunner>();
+            services.AddSingleton<IPipeCallerIdentity, PipeCallerIdentity>();
             services.AddSingleton<SystemTrayLauncher>();
             return;
         }
@@ -145,6 +147,7 @@ public static class Program
         services.AddSingleton<IFolderSecurity, OwnerOnlyFolderSecurity>();
         services.AddSingleton<ISecretProtector, PlainSecretProtector>();
         services.AddSingleton<IStepProcessRunner>(new StepRunnerStandIn(store));
+        services.AddSingleton<IPipeCallerIdentity, PipeCallerStandIn>();
         services.AddSingleton(sp => new SystemTrayLauncher(sp.GetRequiredService<IOptions<AppSettings>>(),
             sp.GetRequiredService<ILogger<SystemTrayLauncher>>(), sp.GetRequiredService<TimeProvider>(),
             UserSessionStandIn.HasActiveUserSession, UserSessionStandIn.StartProcessAsCurrentSession,

@@ -242,8 +242,9 @@ public sealed class ClientStatusPipeService : BackgroundService
 
                 // Distinguish "buffered" from "delivered": WriteAsync/FlushAsync return as soon as the
                 // bytes are accepted into the pipe buffer, not when the caller has read them. Drain
-                // runs off-thread and is awaited only up to the write timeout.
-                var drain = Task.Run(server.WaitForPipeDrain);
+                // runs off-thread and is awaited only up to the write timeout. A Unix socket (off
+                // Windows) has no drain to wait for.
+                var drain = OperatingSystem.IsWindows() ? Task.Run(server.WaitForPipeDrain) : Task.CompletedTask;
                 // A pending drain on a disconnected pipe can fault later and would otherwise surface as an
                 // unobserved task exception in the app host. Observe it here.
                 _ = drain.ContinueWith(static t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
@@ -370,6 +371,10 @@ public sealed class ClientStatusPipeService : BackgroundService
     /// </summary>
     private static NamedPipeServerStream CreatePipeServer(bool firstInstance)
     {
+        // Off Windows the pipe is a Unix socket, which takes no ACL.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("Albetro.PatchManagement.ClientTray", PipeDirection.InOut, MaxInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (firstInstance ? PipeOptions.FirstPipeInstance : 0), 4096, 4096);
         // SYSTEM full control; local users may connect and exchange status only.
         var security = new PipeSecurity();
         var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);

@@ -54,6 +54,21 @@ public sealed class DiscoveryTests(PmClientHost client) : IDisposable
     }
 
     [Fact]
+    public async Task SilentCachedServerIsReplacedOnlyByOneThatAnsweredDiscoveryForTheWholeWait()
+    {
+        client.Addresses("", Nobody);
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var api = Link(new ServerDiscoveryState(clock));
+
+        Assert.Null(await api.ResolveServerIpAsync());
+        Assert.Equal(Nobody, Cached);
+
+        clock.Advance(ServerDiscoveryState.SwitchAfter);
+        Assert.Equal(client.Server.Address, await api.ResolveServerIpAsync());
+        Assert.Equal(client.Server.Address, Cached);
+    }
+
+    [Fact]
     public async Task KeyedClientTakesOnlyTheServerThatProvesItsSiteKey()
     {
         var site = Keys("site-1");
