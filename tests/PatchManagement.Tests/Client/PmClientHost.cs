@@ -102,7 +102,8 @@ public sealed class PmClientHost : IAsyncLifetime
     }
 }
 
-[CollectionDefinition(Name)]
+/// <summary>Run apart from the other tests: the kind of Windows is read from one registry per process (OsHelper.Registry).</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class PmClientCollection : ICollectionFixture<PmClientHost>
 {
     public const string Name = "pm-client";
