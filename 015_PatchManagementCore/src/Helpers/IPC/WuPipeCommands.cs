@@ -10,6 +10,10 @@ namespace Patch.Management.Core.Helpers.IPC;
 public static class WuPipeCommands
 {
     public const string Prefix = "WU_";
+    /// <summary>Restart now to finish the cycle named by the marker.</summary>
+    public const string RestartNow = "WU_RESTART_NOW:";
+    /// <summary>Put the cycle's restart off by one deferral.</summary>
+    public const string Defer = "WU_DEFER:";
 
     private static readonly Regex Line = new(@"\AWU_[A-Z]+(?:_[A-Z]+)*(?::[A-Za-z0-9._-]{1,128})?\z",
         RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
