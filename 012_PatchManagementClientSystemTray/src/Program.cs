@@ -31,7 +31,7 @@ internal class Program
             return 0;
         }
         // Recorded before the message loop starts, so a second launch sees it straight away.
-        key?.SetValue("TrayAgentProcessId", System.Diagnostics.Process.GetCurrentProcess().Id,
+        key?.SetValue("TrayAgentProcessId", System.Diagnostics.Process.GetCurrentProcess().Id.ToString(),
             Microsoft.Win32.RegistryValueKind.String);
         key?.Dispose();
         userKey.Dispose();

@@ -39,3 +39,48 @@ namespace System
         }
     }
 }
+
+// For the PM tray (012): Environment.TickCount64 and ProcessStartInfo.ArgumentList.
+namespace System
+{
+    internal static class Net48CompatTray
+    {
+        extension(Environment)
+        {
+            /// <summary>Milliseconds of a clock that does not wrap (the system's monotonic counter).</summary>
+            public static long TickCount64 =>
+                Diagnostics.Stopwatch.GetTimestamp() / (Diagnostics.Stopwatch.Frequency / 1000);
+        }
+
+        extension(ProcessStartInfo info)
+        {
+            /// <summary>Arguments added one by one, each quoted into <see cref="ProcessStartInfo.Arguments"/>.</summary>
+            public Collections.ObjectModel.Collection<string> ArgumentList => new ArgumentAppender(info);
+        }
+
+        private sealed class ArgumentAppender(ProcessStartInfo info) : Collections.ObjectModel.Collection<string>
+        {
+            protected override void InsertItem(int index, string item)
+            {
+                base.InsertItem(index, item);
+                info.Arguments = (info.Arguments.Length > 0 ? info.Arguments + " " : "") + Quote(item);
+            }
+
+            // The Windows command-line rules: quotes around an argument with blanks or quotes; a quote inside
+            // gets a backslash, and backslashes before a quote (or the closing one) are doubled.
+            private static string Quote(string argument)
+            {
+                if (argument.Length > 0 && argument.IndexOfAny([' ', '\t', '"']) < 0) return argument;
+                var text = new Text.StringBuilder("\"");
+                var slashes = 0;
+                foreach (var c in argument)
+                {
+                    if (c == '\\') { slashes++; continue; }
+                    text.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+                    slashes = 0;
+                }
+                return text.Append('\\', slashes * 2).Append('"').ToString();
+            }
+        }
+    }
+}
