@@ -103,8 +103,7 @@ public static class Program
         services.AddSingleton<IClientEligibility, OsClientEligibility>();
         services.AddSingleton<IClientSyncFilesProcessor, ClientSyncFilesProcessor>();
 
-        // The tray's status pipe answers its WU part as off until this service runs Windows Update.
-        services.AddSingleton<IWuTrayCommands, WuTrayCommandsOff>();
+        WuStart.AddWu(services, config, installFolder);
 
         services.AddSingleton<IJobKicks, SchedulerJobKicks>();
         var packages = ClientTimings.Packages(config.GetValue("AppSettings:ClientSettings:SyncFilesJobsInterval", 0));
@@ -118,8 +117,10 @@ public static class Program
             q.AddJob<SystemTrayJob>(ClientTimings.SystemTrayJob, job => job.StoreDurably());
             q.AddTrigger(t => t.ForJob(ClientTimings.SystemTrayJob).StartAt(DateTimeOffset.UtcNow + ClientTimings.SystemTray)
                 .WithSimpleSchedule(s => s.WithInterval(ClientTimings.SystemTray).RepeatForever()));
+            WuStart.AddJobs(q);
         });
         services.AddHostedService<ClientService>();
+        services.AddHostedService<ClientStatusPipeService>();
 
         return builder.Build();
     }

@@ -45,7 +45,14 @@ public sealed class FileRegistry(string file) : IRegistryHelper
         return wow is not null && Value(wow, name) is { } value32 ? new RegistryValueRead(Text(value32), true) : default;
     }
 
-    public bool SetRegistryValue(string key, string value)
+    public bool SetRegistryValue(string key, string value) => Write(key, value ?? string.Empty);
+
+    public bool SetDword(string key, int value) => Write(key, value);
+
+    public bool DeleteValue(string key) => Write(key, null);
+
+    // Sets the value, or removes it when there is none to set.
+    private bool Write(string key, JsonNode? value)
     {
         if (!Split(key, out var path, out var name)) return false;
         lock (_lock)
@@ -54,7 +61,7 @@ public sealed class FileRegistry(string file) : IRegistryHelper
             var stored = root.FirstOrDefault(k => Same(k.Key, path)).Key ?? path;
             var values = root[stored] as JsonObject ?? new JsonObject();
             values.Remove(values.FirstOrDefault(v => Same(v.Key, name)).Key ?? name);
-            values[name] = value ?? string.Empty;
+            if (value is not null) values[name] = value;
             root[stored] = values;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
             File.WriteAllText(file, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));

@@ -36,11 +36,19 @@ public static class ClientTimings
     /// <summary>How often a server that is not capable of Windows Update is asked again.</summary>
     public static readonly TimeSpan WuServerNotCapableProbe = TimeSpan.FromHours(6);
 
+    /// <summary>How often the Windows Update run (inventory, policy, install) goes.</summary>
+    public static readonly TimeSpan Wu = TimeSpan.FromHours(1);
+
+    /// <summary>How often the restarts (the operator's requests, the install's cycle) are driven.</summary>
+    public static readonly TimeSpan WuReboot = TimeSpan.FromMinutes(1);
+
     public static readonly JobKey PackageSyncJob = new("PackageSync", "client");
     public static readonly JobKey SystemTrayJob = new("SystemTray", "client");
     public static readonly JobKey BackupRunJob = new("BackupRun", "client");
     public static readonly JobKey BackupProbeJob = new("BackupProbe", "client");
     public static readonly JobKey BackupRestoreJob = new("BackupRestore", "client");
+    public static readonly JobKey WuJob = new("WindowsUpdate", "client");
+    public static readonly JobKey WuRebootJob = new("WindowsUpdateReboot", "client");
 
     /// <summary>The package sync interval: the settings' seconds, or <see cref="DefaultPackages"/> when they give none.</summary>
     public static TimeSpan Packages(int seconds) => seconds > 0 ? TimeSpan.FromSeconds(seconds) : DefaultPackages;

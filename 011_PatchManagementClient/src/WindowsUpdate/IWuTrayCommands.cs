@@ -12,12 +12,3 @@ public interface IWuTrayCommands
     /// <summary>Runs one WU_ command of a caller the pipe identified.</summary>
     Task<WuCommandResponse> HandleAsync(string action, string? markerId, WuPipeCaller caller, CancellationToken ct);
 }
-
-/// <summary>Windows Update where this service has none: no status, and every command refused.</summary>
-public sealed class WuTrayCommandsOff : IWuTrayCommands
-{
-    public WuTrayStatus? Status() => null;
-
-    public Task<WuCommandResponse> HandleAsync(string action, string? markerId, WuPipeCaller caller, CancellationToken ct) =>
-        Task.FromResult(WuCommandResponse.Refused("wu_unavailable"));
-}

@@ -10,6 +10,10 @@ namespace Patch.Management.Core.Helpers.IPC;
 public static class WuPipeCommands
 {
     public const string Prefix = "WU_";
+    /// <summary>Restart now for the Windows Update restart the marker names.</summary>
+    public const string RebootNow = "WU_REBOOT_NOW:";
+    /// <summary>Put that restart off by the policy's deferral.</summary>
+    public const string Defer = "WU_DEFER:";
 
     private static readonly Regex Line = new(@"\AWU_[A-Z]+(?:_[A-Z]+)*(?::[A-Za-z0-9._-]{1,128})?\z",
         RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));

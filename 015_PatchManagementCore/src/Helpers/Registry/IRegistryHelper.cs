@@ -31,4 +31,10 @@ public interface IRegistryHelper
 
     /// <summary>Writes text to the value named by the last part of <paramref name="key"/>; false when it could not.</summary>
     bool SetRegistryValue(string key, string value);
+
+    /// <summary>Writes a DWORD to the value named by the last part of <paramref name="key"/>; false when it could not.</summary>
+    bool SetDword(string key, int value);
+
+    /// <summary>Removes the value named by the last part of <paramref name="key"/>; true when it is gone.</summary>
+    bool DeleteValue(string key);
 }

@@ -33,7 +33,27 @@ public class RegistryHelper : IRegistryHelper
         return value is null ? default : new RegistryValueRead(Text(value), true);
     }
 
-    public bool SetRegistryValue(string key, string value)
+    public bool SetRegistryValue(string key, string value) => Write(key, value ?? string.Empty, RegistryValueKind.String);
+
+    public bool SetDword(string key, int value) => Write(key, value, RegistryValueKind.DWord);
+
+    public bool DeleteValue(string key)
+    {
+        if (!Split(key, out var path, out var name)) return false;
+        try
+        {
+            using var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var subKey = root.OpenSubKey(path, true);
+            subKey?.DeleteValue(name, throwOnMissingValue: false);
+            return true;
+        }
+        catch (Exception e) when (Expected(e))
+        {
+            return false;
+        }
+    }
+
+    private static bool Write(string key, object value, RegistryValueKind kind)
     {
         if (!Split(key, out var path, out var name)) return false;
         try
@@ -41,7 +61,7 @@ public class RegistryHelper : IRegistryHelper
             using var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             using var subKey = root.CreateSubKey(path, true);
             if (subKey is null) return false;
-            subKey.SetValue(name, value ?? string.Empty, RegistryValueKind.String);
+            subKey.SetValue(name, value, kind);
             return true;
         }
         catch (Exception e) when (Expected(e))
