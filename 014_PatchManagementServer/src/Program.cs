@@ -149,6 +149,7 @@ public static class Program
         }));
         services.AddSingleton<IJobFactory, ServerJobFactory>();
         services.AddSingleton<IServerScheduler, ServerScheduler>();
+        services.AddCloudJobs(storeFolder);
         services.AddHostedService<ServerService>();
 
         var app = builder.Build();

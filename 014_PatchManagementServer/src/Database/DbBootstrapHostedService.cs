@@ -46,6 +46,7 @@ public sealed class DbBootstrapHostedService(
             catch (Exception ex)
             {
                 logger.LogError(ex, "Database bootstrap attempt {Attempt} failed; retrying in {Delay}s", attempt, delay.TotalSeconds);
+                if (ready.IsReady) wuReady.MarkFailed();
             }
 
             try

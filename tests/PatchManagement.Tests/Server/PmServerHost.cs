@@ -12,7 +12,7 @@ namespace PatchManagement.Tests.Server;
 /// UDP 8815, the ports the clients name), with a store folder of its own and a database that does not
 /// exist yet; it is waited for until the database and the WU schema are ready.
 /// </summary>
-public sealed class PmServerHost : IAsyncLifetime
+public class PmServerHost : IAsyncLifetime
 {
     /// <summary>The product the host names in discovery and in X-PM-Product.</summary>
     public const string Product = "TESTPRODUCT";
@@ -43,9 +43,12 @@ public sealed class PmServerHost : IAsyncLifetime
             .. more,
         ]);
 
+    /// <summary>More settings of the host (a derived fixture's).</summary>
+    protected virtual string[] Settings => [];
+
     public async Task InitializeAsync()
     {
-        App = Build(Address, StoreFolder, ConnectionString);
+        App = Build(Address, StoreFolder, ConnectionString, Settings);
         await App.StartAsync();
         using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(90));
         await App.Services.GetRequiredService<DbReadyState>().WaitAsync(wait.Token);
@@ -57,7 +60,7 @@ public sealed class PmServerHost : IAsyncLifetime
     /// <summary>The first column of each row of <paramref name="sql"/> on the host's database.</summary>
     public List<T> Query<T>(string sql) => PmDatabase.Query<T>(ConnectionString, sql);
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         await App.StopAsync();
         await App.DisposeAsync();
