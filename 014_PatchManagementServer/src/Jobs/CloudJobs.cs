@@ -44,7 +44,8 @@ public sealed class PackageSyncJob(IApiWebClientService api, IPackagesService pa
 {
     protected override async Task RunAsync(CancellationToken ct)
     {
-        var listed = (await api.GetPackages() ?? throw new CloudJobException("the cloud's package catalogue could not be read")).data ?? [];
+        // An answer without a list is no catalogue: nothing is removed on it.
+        var listed = (await api.GetPackages())?.data ?? throw new CloudJobException("the cloud's package catalogue could not be read");
         var incomplete = new List<string>();
         foreach (var id in listed.Select(p => p.id).OfType<string>().Distinct())
         {
