@@ -62,7 +62,7 @@ internal sealed class TrayFlyout : Form
 
         _wuTag = Caption(_fonts.Strong);
         _wuText = Caption(null);
-        _wuRestart = Command("Restart now", () => Wu(WuPipeCommands.RestartNow));
+        _wuRestart = Command("Restart now", () => Wu(WuPipeCommands.RebootNow));
         _wuDefer = Command("Later", () => Wu(WuPipeCommands.Defer));
         _wu = Section(_wuTag, _wuText, Row(_wuRestart, _wuDefer));
 
@@ -291,13 +291,13 @@ internal sealed class TrayFlyout : Form
     {
         var marker = _host.Model.Wu.Marker;
         if (string.IsNullOrEmpty(marker)) return;
-        if (action == WuPipeCommands.RestartNow && !Confirm("Restart Windows now to finish the updates?")) return;
+        if (action == WuPipeCommands.RebootNow && !Confirm("Restart Windows now to finish the updates?")) return;
         Run(async () =>
         {
             var answer = await _host.SendWuAsync(action + marker);
             return answer is null ? "The PM service did not answer."
                 : !answer.Ok ? "Not done: " + Refusal(answer.Code)
-                : action == WuPipeCommands.RestartNow ? "Windows restarts now."
+                : action == WuPipeCommands.RebootNow ? "Windows restarts now."
                 : "The restart is put off.";
         });
     }
@@ -320,6 +320,8 @@ internal sealed class TrayFlyout : Form
         "not_allowed" => "not allowed.",
         "no_request" => "there is no restart request.",
         "postpone_limit" => "no postpones left.",
+        "defer_limit" => "the restart cannot be put off again.",
+        "stale" => "that restart is no longer pending.",
         "invalid_minutes" => "that is longer than the postpone left.",
         "wu_unavailable" => "Windows updates are not managed here.",
         _ => (code ?? "refused").Replace('_', ' ') + "."

@@ -6,13 +6,18 @@ namespace Patch.Management.Core.Tray;
 public static class WuTrayView
 {
     /// <summary>
-    /// True when the status has just come to a restart or a failure the user should hear of: a new
-    /// state, cycle or update since the last status.
+    /// True when the status has just come to something the user should hear of: a restart pending (a new
+    /// one, or a new due time), an install that failed, or one that finished.
     /// </summary>
-    public static bool ShowBalloon(WuTrayStatus? previous, WuTrayStatus? current) =>
-        current is { State: "restart_required" or "failed" }
-        && (previous is null || previous.State != current.State || previous.Cycle != current.Cycle
-            || previous.Kb != current.Kb);
+    public static bool ShowBalloon(WuTrayStatus? previous, WuTrayStatus? current)
+    {
+        if (current is null) return false;
+        if (current.RebootPending)
+            return previous is not { RebootPending: true } || previous.Marker != current.Marker
+                || previous.RebootDueUtc != current.RebootDueUtc;
+        return current.Phase != previous?.Phase
+            && (current.Phase == "failed" || current.Phase == "installed" && previous is not null);
+    }
 
     public static string Headline(WuTrayStatus? wu) => Headline(wu, DateTimeOffset.UtcNow);
 
@@ -20,16 +25,20 @@ public static class WuTrayView
     {
         if (wu is null) return "Windows updates are not managed here.";
         var update = string.IsNullOrEmpty(wu.Kb) ? "Updates" : wu.Kb!;
-        return wu.State switch
+        if (wu.RebootPending)
+            return wu.RebootDueUtc is { } due ? update + " installed. Windows restarts at " + TrayFlyoutView.At(due, now) + "."
+                : wu.DeferredUntilUtc is { } until ? update + " installed. Restart put off until " + TrayFlyoutView.At(until, now) + "."
+                : update + " installed. Restart to finish.";
+        return wu.Phase switch
         {
             "idle" => "Windows is up to date.",
-            "downloading" => update + ": downloading.",
-            "installing" => update + ": installing.",
-            "restart_required" => wu.DueUtc is { } due
-                ? update + " installed. Windows restarts at " + TrayFlyoutView.At(due, now) + "."
-                : update + " installed. Restart to finish.",
+            "staging" => update + ": preparing.",
+            "installing" or "pending_reboot" => update + ": installing.",
+            "verifying" => update + ": checking the install.",
+            "installed" => update + " installed.",
+            "blocked" => update + ": waiting.",
             "failed" => update + " did not install.",
-            _ => update + ": " + (wu.State ?? "unknown").Replace('_', ' ') + "."
+            _ => update + ": " + Words(wu.Phase) + "."
         };
     }
 
@@ -39,22 +48,27 @@ public static class WuTrayView
         return new TrayWuSection
         {
             Visible = true,
-            Tag = wu.State switch
-            {
-                "idle" => new TrayTag { Text = "Up to date", Tone = TrayTone.Ok },
-                "downloading" or "installing" => new TrayTag { Text = "Installing", Tone = TrayTone.Busy },
-                "restart_required" => new TrayTag { Text = "Restart needed", Tone = TrayTone.Warning },
-                "failed" => new TrayTag { Text = "Failed", Tone = TrayTone.Error },
-                _ => new TrayTag { Text = (wu.State ?? "unknown").Replace('_', ' ') }
-            },
+            Tag = wu.RebootPending ? new TrayTag { Text = "Restart needed", Tone = TrayTone.Warning }
+                : wu.Phase switch
+                {
+                    "idle" or "installed" => new TrayTag { Text = "Up to date", Tone = TrayTone.Ok },
+                    "staging" or "installing" or "pending_reboot" or "verifying" =>
+                        new TrayTag { Text = "Installing", Tone = TrayTone.Busy },
+                    "blocked" => new TrayTag { Text = "Waiting" },
+                    "failed" => new TrayTag { Text = "Failed", Tone = TrayTone.Error },
+                    _ => new TrayTag { Text = Words(wu.Phase) }
+                },
             Headline = Headline(wu, now),
-            HeadlineVisible = wu.State != "idle",
-            Detail = wu.State == "failed" ? wu.Error
-                : wu.CanDefer && wu.DeferralsLeft > 0 ? "You can put the restart off " + TrayFlyoutView.Times(wu.DeferralsLeft) + "."
+            HeadlineVisible = wu.RebootPending || wu.Phase != "idle",
+            Detail = wu.RebootPending && wu.CanDefer && wu.DeferralsLeft > 0
+                ? "You can put the restart off " + TrayFlyoutView.Times(wu.DeferralsLeft) + "."
+                : wu.Phase is "blocked" or "failed" && !string.IsNullOrEmpty(wu.Reason) ? "Reason: " + Words(wu.Reason) + "."
                 : null,
-            Marker = wu.Cycle,
-            CanRestartNow = wu.CanRestartNow && !string.IsNullOrEmpty(wu.Cycle),
-            CanDefer = wu.CanDefer && !string.IsNullOrEmpty(wu.Cycle)
+            Marker = wu.Marker,
+            CanRestartNow = wu.CanRebootNow && !string.IsNullOrEmpty(wu.Marker),
+            CanDefer = wu.CanDefer && !string.IsNullOrEmpty(wu.Marker)
         };
     }
+
+    static string Words(string? code) => (code ?? "unknown").Replace('_', ' ');
 }

@@ -1,26 +1,26 @@
 namespace Patch.Management.Core.Helpers.IPC;
 
 /// <summary>
-/// The Windows Update part of the tray's status, filled by the client's Windows Update tray handler
-/// and shown by the tray (<c>Core.Tray.WuTrayView</c>). Plain setters: the net48 tray reads it too.
+/// The Windows Update part of the tray's status: the install phase of the release this host works
+/// on, and the restart it waits for, with what the user may do about it. <see cref="Marker"/> names
+/// the restart the tray shows; a WU command carries it back, so an answer never reaches a newer one.
 /// </summary>
 public class WuTrayStatus
 {
-    /// <summary>idle, downloading, installing, restart_required or failed.</summary>
-    public string? State { get; set; }
-    /// <summary>The update the state is about (e.g. "KB5034441"); null when none.</summary>
+    /// <summary>idle, staging, installing, pending_reboot, verifying, installed, blocked or failed.</summary>
+    public string? Phase { get; set; }
     public string? Kb { get; set; }
-    /// <summary>The reboot cycle the state belongs to: the marker a WU_ command names back.</summary>
-    public string? Cycle { get; set; }
-    /// <summary>While a restart is required: notify, prompt, scheduled or force_at_deadline.</summary>
+    /// <summary>Why the phase is blocked or failed, as a code.</summary>
+    public string? Reason { get; set; }
+    /// <summary>A restart finishes the install.</summary>
+    public bool RebootPending { get; set; }
+    /// <summary>The restart mode in effect: none, notify, prompt, scheduled or force_at_deadline.</summary>
     public string? RebootMode { get; set; }
-    /// <summary>When Windows restarts by itself; null while the restart waits for the user.</summary>
-    public DateTimeOffset? DueUtc { get; set; }
-    /// <summary>The service takes <see cref="WuPipeCommands.RestartNow"/> for this cycle.</summary>
-    public bool CanRestartNow { get; set; }
-    /// <summary>The service takes <see cref="WuPipeCommands.Defer"/> for this cycle.</summary>
+    /// <summary>When the restart happens, once it is counting down.</summary>
+    public DateTimeOffset? RebootDueUtc { get; set; }
+    public DateTimeOffset? DeferredUntilUtc { get; set; }
+    public string? Marker { get; set; }
+    public bool CanRebootNow { get; set; }
     public bool CanDefer { get; set; }
     public int DeferralsLeft { get; set; }
-    /// <summary>Why the last install failed; null otherwise.</summary>
-    public string? Error { get; set; }
 }
