@@ -18,6 +18,7 @@ namespace Patch.Management.Core.Helpers.IPC
         private readonly System.IO.Pipes.NamedPipeClientStream? _pipe;
         private readonly string? _socketPath;
         private Stream? _stream;
+        private Socket? _socket;
 
         public NamedPipeClientStream(string serverName, string pipeName, PipeDirection direction,
             PipeOptions options, TokenImpersonationLevel impersonationLevel)
@@ -29,9 +30,9 @@ namespace Patch.Management.Core.Helpers.IPC
                 _socketPath = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName);
         }
 
-        /// <summary>The pipe's handle; there is none for a socket.</summary>
+        /// <summary>The pipe's handle; off Windows the socket's, as .NET gives it there.</summary>
         public SafePipeHandle SafePipeHandle =>
-            _pipe?.SafePipeHandle ?? throw new PlatformNotSupportedException("A Unix socket has no pipe handle.");
+            _pipe?.SafePipeHandle ?? new SafePipeHandle(_socket?.Handle ?? IntPtr.Zero, ownsHandle: false);
 
         /// <summary>Connects; no socket to connect to reads as no server within the timeout.</summary>
         public async Task ConnectAsync(int timeout, CancellationToken cancellationToken)
@@ -48,6 +49,7 @@ namespace Patch.Management.Core.Helpers.IPC
                 await Task.Factory.FromAsync(socket.BeginConnect, socket.EndConnect,
                     new UnixSocketEndPoint(_socketPath!), null).ConfigureAwait(false);
                 _stream = new NetworkStream(socket, ownsSocket: true);
+                _socket = socket;
             }
             catch (SocketException e)
             {
