@@ -83,6 +83,8 @@ public sealed class PmClientHost : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        // The scheduler's log provider is one per process; it must not stay on this host's disposed loggers.
+        Quartz.Logging.LogContext.SetCurrentLogProvider(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
         await Server.DisposeAsync();
         Directory.Delete(Folder, recursive: true);
     }
