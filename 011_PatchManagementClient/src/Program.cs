@@ -104,6 +104,7 @@ public static class Program
         // The tray's status pipe answers its WU part as off until this service runs Windows Update.
         services.AddSingleton<IWuTrayCommands, WuTrayCommandsOff>();
 
+        Backup.BackupStart.AddBackup(services, config, installFolder);
         services.AddSingleton<IJobKicks, SchedulerJobKicks>();
         var packages = ClientTimings.Packages(config.GetValue("AppSettings:ClientSettings:SyncFilesJobsInterval", 0));
         services.AddQuartz(q =>
@@ -113,6 +114,7 @@ public static class Program
             q.UseDefaultThreadPool(pool => pool.MaxConcurrency = 4);
             q.AddJob<PackageSyncJob>(ClientTimings.PackageSyncJob, job => job.StoreDurably());
             q.AddTrigger(t => t.ForJob(ClientTimings.PackageSyncJob).StartNow().WithSimpleSchedule(s => s.WithInterval(packages).RepeatForever()));
+            Backup.BackupStart.AddJobs(q);
             q.AddJob<SystemTrayJob>(ClientTimings.SystemTrayJob, job => job.StoreDurably());
             q.AddTrigger(t => t.ForJob(ClientTimings.SystemTrayJob).StartAt(DateTimeOffset.UtcNow + ClientTimings.SystemTray)
                 .WithSimpleSchedule(s => s.WithInterval(ClientTimings.SystemTray).RepeatForever()));
