@@ -19,7 +19,8 @@ namespace Patch.Management.Client.Backup;
 /// <summary>
 /// The backup's part of the client's start: the engine, the restores and the tray's BK_ commands, with
 /// the index in Backup:Folder (<c>backup</c> in the install folder by default), and its three jobs.
-/// Off Windows the file system, the host and the sessions are the stand-ins of stubs/.
+/// Off Windows the file system, the host (its people from Backup:Accounts, <c>/etc/passwd</c> by default)
+/// and the sessions are the stand-ins of stubs/.
 /// </summary>
 public static class BackupStart
 {
@@ -35,7 +36,8 @@ public static class BackupStart
         else
         {
             services.AddSingleton<IBackupFileSystem, BackupFileSystemStandIn>();
-            services.AddSingleton<IBackupHost>(sp => new BackupHostStandIn(sp.GetRequiredService<IRegistryHelper>()));
+            services.AddSingleton<IBackupHost>(sp => new BackupHostStandIn(sp.GetRequiredService<IRegistryHelper>(),
+                config.GetValue("Backup:Accounts", "/etc/passwd")!));
             services.AddSingleton<IBackupSessionFinder>(new BackupSessionStandIn());
         }
         // The licence in force: nothing is allowed until a verified document offers an entitlement.

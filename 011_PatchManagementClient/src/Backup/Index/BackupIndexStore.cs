@@ -80,7 +80,7 @@ public sealed class BackupReconcileRow
 
     public string path_key { get; init; } = default!;
 
-    /// <summary>The revision the server took last for this file; 0 when the index holds no upload of it.</summary>
+    /// <summary>The root generation the index holds this file's upload at (the root's server generation for a synced file); 0 when it holds none.</summary>
     public long last_uploaded_generation { get; init; }
 }
 
@@ -97,15 +97,19 @@ public static class BackupIndexQueries
         return [.. ids.Chunk(Chunk)];
     }
 
-    /// <summary>One file: its path and the upload the index holds for it (a synced row's revision).</summary>
+    /// <summary>One file: its path and the generation the index holds its upload at.</summary>
     public static async Task<BackupReconcileRow?> GetAsync(this BackupIndexContext db, long entryId, CancellationToken ct)
     {
         var row = await db.Entries.AsNoTracking().SingleOrDefaultAsync(e => e.entry_id == entryId, ct).ConfigureAwait(false);
-        return row is null ? null : new BackupReconcileRow
+        if (row is null)
+            return null;
+        var generation = await db.Roots.AsNoTracking().Where(r => r.root_id == row.root_id).Select(r => r.server_generation)
+            .SingleOrDefaultAsync(ct).ConfigureAwait(false);
+        return new BackupReconcileRow
         {
             path = row.rel_path,
             path_key = BackupPathRules.KeyForm(row.rel_path),
-            last_uploaded_generation = row.state == "synced" && row.server_file_id is not null ? row.synced_revision_id ?? 0 : 0,
+            last_uploaded_generation = row.state == "synced" && row.server_file_id is not null ? generation : 0,
         };
     }
 

@@ -1,0 +1,156 @@
+using System.Reflection;
+using Microsoft.EntityFrameworkCore;
+using Patch.Management.BackupConsole.Pipes;
+using Patch.Management.Client.Backup;
+using Patch.Management.Client.Backup.Engine;
+using Patch.Management.Client.Backup.Index;
+using Patch.Management.Client.Backup.Restore;
+using Patch.Management.Client.Pipes;
+using Patch.Management.Core.Backup;
+using Patch.Management.Server.Backup;
+using PatchManagement.Tests.BackupServer;
+
+namespace PatchManagement.Tests.BackupClient;
+
+public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<BackupServerHost>
+{
+    private static readonly CancellationToken None = CancellationToken.None;
+
+    /// <summary>
+    /// The client enrolls over the LAN and, once approved, is active; its own backup run stops at the
+    /// server's licence gate (no policy), and its BK_ commands, as the status pipe hands them on, at its
+    /// own: only the status and the diagnostics answer.
+    /// </summary>
+    [Fact]
+    public async Task EnrollsOverTheLanThenTheLicenceGatesRefuse()
+    {
+        using var client = new BackupClientHost(server);
+        await EnrollAsync(client);
+        Assert.Equal("idle", client.Get<BackupEnrollment>().State);
+
+        var coordinator = client.Get<BackupCoordinator>();
+        Assert.Equal(BackupRunStatus.NotReady, await coordinator.RunAsync(BackupRunKind.Run, kicked: true, None));
+        Assert.Equal("no_policy", coordinator.Snapshot.State);
+
+        var commands = client.Get<IBackupTrayCommands>();
+        var caller = new WuPipeCaller { ProcessId = 1, SessionId = 1001, UserSid = BackupClientHost.Sid };
+        async Task<BackupTrayResponse> Send(string line)
+        {
+            Assert.True(BackupTrayContract.TryParse(line, out var request), line);
+            return await commands.HandleAsync(request, caller, None);
+        }
+        var status = await Send(TrayRequests.Status());
+        Assert.Equal(("not_licensed", false), (status.Status!.State, status.Status.Licensed));
+        Assert.Equal("not_licensed", (await Send(TrayRequests.List(Guid.NewGuid().ToString("D"), 0))).Code);
+        Assert.Equal("not_licensed", (await Send(TrayRequests.Restore(7, "copy"))).Code);
+        var diag = (await Send("BK_DIAG")).Diag!;
+        Assert.Equal(("active", "idle", false, true), (diag.Activation, diag.Enrollment, diag.License!.Licensed, diag.IndexReady));
+    }
+
+    /// <summary>
+    /// Below both licence gates, the coordinator's run as it goes on after its check, against the real
+    /// server's store: the Documents go up and the index holds them synced; a changed file goes up again
+    /// as a second revision; a deleted one is sent as a tombstone; the first revision restores byte for byte.
+    /// </summary>
+    [Fact]
+    public async Task ARunUploadsTheFolderThenAChangeAndADeletionAndARevisionRestores()
+    {
+        using var client = new BackupClientHost(server);
+        await EnrollAsync(client);
+        var bridge = new StoreBelowTheGate(server);
+        var wire = client.Create<BackupServerClient>((IHttpClientFactory)bridge);
+        var coordinator = client.Create<BackupCoordinator>(wire, client.Create<BackupUploadEngine>(wire),
+            client.Create<BackupChangeSender>(wire), client.Create<BackupIndexReconciler>(wire));
+        Directory.CreateDirectory(Path.Combine(client.Documents, "sub"));
+        await File.WriteAllTextAsync(Path.Combine(client.Documents, "a.txt"), "first");
+        await File.WriteAllTextAsync(Path.Combine(client.Documents, "sub", "b.txt"), "beta");
+
+        var first = await RunBelowTheGateAsync(client, coordinator);
+        Assert.Equal(("ok", 2L), (first.Outcome, first.Run.Counters.FilesUploaded));
+        var index = client.Get<BackupIndexStore>();
+        string rootId;
+        await using (var db = index.CreateContext())
+        {
+            rootId = (await db.Roots.SingleAsync(r => r.policy_hint == "documents")).root_id;
+            Assert.Equal(["a.txt", @"sub\b.txt"], await db.Entries.Where(e => !e.is_dir && e.state == "synced" && e.server_file_id != null)
+                .OrderBy(e => e.rel_path).Select(e => e.rel_path).ToListAsync());
+            Assert.Equal("ok", (await db.Runs.SingleAsync()).outcome);
+        }
+        Assert.Equal(0, client.Get<BackupReportOutbox>().Count);
+        Assert.Equal(["a.txt", @"sub\b.txt"], await ServerPathsAsync(client, rootId));
+
+        await File.WriteAllTextAsync(Path.Combine(client.Documents, "a.txt"), "second, longer");
+        File.Delete(Path.Combine(client.Documents, "sub", "b.txt"));
+        var second = await RunBelowTheGateAsync(client, coordinator);
+        Assert.Equal(("ok", 1L), (second.Outcome, second.Run.Counters.FilesUploaded));
+        Assert.Equal(["a.txt"], await ServerPathsAsync(client, rootId));
+        var store = server.Get<BackupStoreService>();
+        var deleted = (BackupDeletedResponse)(await store.DeletedAsync(DeviceId(client), rootId, "0", None)).Body!;
+        Assert.Equal(@"sub\b.txt", Assert.Single(deleted.Items!).Path);
+
+        long fileId;
+        await using (var db = index.CreateContext())
+            fileId = (await db.Entries.SingleAsync(e => e.rel_path == "a.txt")).server_file_id!.Value;
+        var versions = (BackupRevisionsResponse)(await store.FileRevisionsAsync(DeviceId(client), fileId, "0", None)).Body!;
+        Assert.Equal(2, versions.Items!.Count);
+
+        // The older revision, fetched and proven as a restore does, written back by the client's writer.
+        var (ip, session) = Connect(client);
+        var manifest = (await wire.ManifestAsync(ip, session, versions.Items[1].RevisionId, None)).Read<BackupRevisionManifestResponse>()!;
+        var staging = Path.Combine(client.Folder, "restore.part");
+        await using (var part = File.Create(staging))
+            foreach (var chunk in manifest.Chunks!)
+                await part.WriteAsync((await wire.RevisionChunkAsync(ip, session, manifest.RevisionId, chunk.I, None)).Body);
+        Assert.Equal(manifest.Sha256, BackupCrypto.Sha256Hex(await File.ReadAllBytesAsync(staging)));
+        var written = await client.Get<IBackupRestoreWriter>().WriteAsync(new BackupRestoreWrite
+        {
+            RestoreId = Guid.NewGuid().ToString("D"), Mode = "copy", BasePath = Path.Combine(client.Folder, "home"), StagingPath = staging,
+            Size = manifest.Size, MtimeTicks = DateTimeOffset.FromUnixTimeMilliseconds(manifest.MtimeMs).UtcDateTime.ToFileTimeUtc(),
+            Segments = ["Restored (Backup)", "a.txt"],
+        }, None);
+        Assert.Null(written.Error);
+        Assert.Equal("first", await File.ReadAllTextAsync(written.TargetPath!));
+    }
+
+    /// <summary>Enrolls the client through its probe (hello, enroll), has the administrator approve it, and probes again (me).</summary>
+    private async Task EnrollAsync(BackupClientHost client)
+    {
+        var enrollment = client.Get<BackupEnrollment>();
+        await enrollment.ProbeAsync(server.Host.Address, None);
+        Assert.Equal((BackupActivationState.Active, "pending"), (client.Get<BackupActivation>().State, enrollment.State));
+        Assert.Equal(BackupAdminActions.Accepted, await server.Get<BackupAdminActions>().ApproveAsync(DeviceId(client), None));
+        await enrollment.ProbeAsync(server.Host.Address, None);
+    }
+
+    /// <summary>What RunLockedAsync does once its licence check has passed: the roots, then the closing of the run.</summary>
+    private async Task<(string Outcome, BackupRunContext Run)> RunBelowTheGateAsync(BackupClientHost client, BackupCoordinator coordinator)
+    {
+        Assert.True(await coordinator.EnsureIndexAsync(None));
+        var policy = client.Get<BackupPolicyCheck>().Apply(((BackupPolicyResponse)server.Get<BackupStoreService>().PolicyFor(null).Body!).Policy);
+        var (ip, session) = Connect(client);
+        var run = new BackupRunContext(ip, session, policy, new BackupTransferBudget(TimeProvider.System, policy, null));
+        var started = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var outcome = await Call<Task<string>>(coordinator, "RunRootsAsync", BackupRunKind.Run, true, new BackupMeResponse { StoreState = "ok" }, policy, run, None);
+        await Call<Task>(coordinator, "FinishAsync", Guid.NewGuid().ToString("D"), BackupRunKind.Run, started, outcome, run, policy, None);
+        return (outcome, run);
+    }
+
+    private static T Call<T>(object target, string method, params object[] args)
+        => (T)target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args)!;
+
+    private static (string Ip, BackupDeviceSession Session) Connect(BackupClientHost client)
+    {
+        client.Get<BackupDeviceStore>().Load(out var identity);
+        return ("127.0.0.1", identity!.OpenSession()!);
+    }
+
+    private static Guid DeviceId(BackupClientHost client)
+    {
+        client.Get<BackupDeviceStore>().Load(out var identity);
+        return Guid.Parse(identity!.DeviceId!);
+    }
+
+    private async Task<List<string>> ServerPathsAsync(BackupClientHost client, string rootId)
+        => [.. ((BackupFilesResponse)(await server.Get<BackupStoreService>().FilesAsync(DeviceId(client), rootId, 0, 1000, None)).Body!)
+            .Items!.Select(i => i.Path!).Order(StringComparer.Ordinal)];
+}
