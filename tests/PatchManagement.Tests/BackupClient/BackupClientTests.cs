@@ -18,8 +18,8 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
 
     /// <summary>
     /// The client enrolls over the LAN and, once approved, is active; its own backup run stops at the
-    /// server's licence gate (no policy), and its BK_ commands, as the status pipe hands them on, at its
-    /// own: only the status and the diagnostics answer.
+    /// server's licence gate (no policy), a queued restore waits at its own, and so do its BK_ commands,
+    /// as the status pipe hands them on: only the status and the diagnostics answer.
     /// </summary>
     [Fact]
     public async Task EnrollsOverTheLanThenTheLicenceGatesRefuse()
@@ -31,6 +31,11 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
         var coordinator = client.Get<BackupCoordinator>();
         Assert.Equal(BackupRunStatus.NotReady, await coordinator.RunAsync(BackupRunKind.Run, kicked: true, None));
         Assert.Equal("no_policy", coordinator.Snapshot.State);
+        var restores = client.Get<BackupRestoreEngine>();
+        var (code, queued) = await restores.QueueAsync(new BackupRestoreTicket(7, null, Guid.NewGuid().ToString("D"), "copy",
+            BackupClientHost.Sid, 1001, false), None);
+        await restores.RunQueuedAsync(None);
+        Assert.Equal(("accepted", "queued"), (code, (await restores.FindAsync(queued!.restore_id, None))!.state));
 
         var commands = client.Get<IBackupTrayCommands>();
         var caller = new WuPipeCaller { ProcessId = 1, SessionId = 1001, UserSid = BackupClientHost.Sid };
@@ -110,6 +115,79 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
         }, None);
         Assert.Null(written.Error);
         Assert.Equal("first", await File.ReadAllTextAsync(written.TargetPath!));
+    }
+
+    /// <summary>
+    /// Answers nobody signed for the device are not believed: an unsigned hello does not turn the backup
+    /// on, a plain 404 (a server without backup routes) turns it off, and a run meeting either stops as
+    /// a transport or dormant stop.
+    /// </summary>
+    [Fact]
+    public async Task UnsignedAnswersAreNotBelieved()
+    {
+        using var client = new BackupClientHost(server);
+        var answer = new Unsigned { Status = System.Net.HttpStatusCode.OK };
+        var wire = client.Create<BackupServerClient>((IHttpClientFactory)answer);
+        var activation = client.Get<BackupActivation>();
+        var enrollment = client.Create<BackupEnrollment>(wire);
+        await enrollment.ProbeAsync(server.Host.Address, None);
+        Assert.Equal(BackupActivationState.Dormant, activation.State);
+        var reply = await wire.HelloAsync(server.Host.Address, None);
+        Assert.Equal(BackupAnswerKind.Decoy, reply.Kind);
+        var policy = new BackupEffectivePolicy();
+        var run = new BackupRunContext(server.Host.Address, new BackupDeviceSession(Guid.NewGuid().ToString("D"), null!), policy,
+            new BackupTransferBudget(TimeProvider.System, policy, null));
+        Assert.True(run.StopOnNonAnswer(reply));
+        Assert.Equal(BackupTransferStop.Transport, run.Stop);
+
+        activation.Activate();
+        answer.Status = System.Net.HttpStatusCode.NotFound;
+        await enrollment.ProbeAsync(server.Host.Address, None);
+        Assert.Equal(BackupActivationState.Dormant, activation.State);
+    }
+
+    /// <summary>
+    /// The policy becomes this machine's roots: each person's known folders, a fixed folder only inside
+    /// a folder this machine's administrator allows and never around the system's own; values kept
+    /// within the device's limits.
+    /// </summary>
+    [Fact]
+    public void ThePolicyKeepsToTheMachinesRules()
+    {
+        using var client = new BackupClientHost(server);
+        var allowed = Path.Combine(client.Folder, "data");
+        File.WriteAllText(Path.Combine(client.Folder, "registry.json"),
+            $$$"""{"SOFTWARE\\GaldaTro\\PatchManagement\\Config\\Backup": {"AllowedRoots": ["{{{allowed}}}", "/usr"]}}""");
+        var policy = client.Get<BackupPolicyCheck>().Apply(new BackupPolicy
+        {
+            Roots =
+            [
+                new BackupPolicyRoot { Kind = "known_folder", Folder = "documents" },
+                new BackupPolicyRoot { Kind = "known_folder", Folder = "music" },
+                new BackupPolicyRoot { Kind = "fixed", Path = Path.Combine(allowed, "logs") },
+                new BackupPolicyRoot { Kind = "fixed", Path = Path.Combine(client.Folder, "elsewhere") },
+                new BackupPolicyRoot { Kind = "fixed", Path = "/usr/share" },
+            ],
+            IntervalS = 1, RunMaxMin = 100_000, RestoreModes = ["copy", "erase"],
+        });
+        Assert.Equal(new (string, string?, string)[] { ("known_folder", BackupClientHost.Sid, client.Documents), ("fixed", null, Path.Combine(allowed, "logs")) },
+            policy.Roots.Select(r => (r.Kind, r.OwnerSid, r.Path)));
+        Assert.Equal(3, policy.RefusedRoots);
+        Assert.Equal((TimeSpan.FromMinutes(5), TimeSpan.FromDays(1), "copy"), (policy.Interval, policy.RunMax, Assert.Single(policy.RestoreModes)));
+    }
+
+    /// <summary>An answer signed by nobody, with a status the test sets.</summary>
+    private sealed class Unsigned : HttpMessageHandler, IHttpClientFactory
+    {
+        public System.Net.HttpStatusCode Status { get; set; }
+
+        public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(Status)
+            {
+                Content = new ByteArrayContent(BackupJson.Serialize(new BackupHelloResponse { ServerKeyId = "k" }))
+            });
     }
 
     /// <summary>Enrolls the client through its probe (hello, enroll), has the administrator approve it, and probes again (me).</summary>

@@ -45,18 +45,6 @@ public enum BackupTransferStop
     Budget,
 }
 
-/// <summary>What one run counted, for its report.</summary>
-public sealed class BackupRunCounters
-{
-    public long FilesScanned { get; set; }
-    public long FilesUploaded { get; set; }
-    public long BytesSent { get; set; }
-    public long Locked { get; set; }
-    public long Unreadable { get; set; }
-    public long HardLinked { get; set; }
-    public long Errors { get; set; }
-}
-
 /// <summary>
 /// One run's conversation with the server: where, as whom, under which policy and budget, what it
 /// counted, and the first reason its transfers stopped.
@@ -67,7 +55,8 @@ public sealed class BackupRunContext(string serverIp, BackupDeviceSession sessio
     public BackupDeviceSession Session { get; } = session ?? throw new ArgumentNullException(nameof(session));
     public BackupEffectivePolicy Policy { get; } = policy ?? throw new ArgumentNullException(nameof(policy));
     public BackupTransferBudget Budget { get; } = budget ?? throw new ArgumentNullException(nameof(budget));
-    public BackupRunCounters Counters { get; } = new();
+    /// <summary>What the run counted, in the form of its report.</summary>
+    public BackupRunReport Counters { get; } = new();
 
     public BackupTransferStop Stop { get; private set; }
 
