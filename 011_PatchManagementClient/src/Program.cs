@@ -5,12 +5,14 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Patch.Management.Client.Jobs;
+using Patch.Management.Client.Pipes;
 using Patch.Management.Client.Processors;
 using Patch.Management.Client.Processors.Interfaces;
 using Patch.Management.Client.Processors.Service;
 using Patch.Management.Client.Stubs;
 using Patch.Management.Client.Timing;
 using Patch.Management.Client.WindowsUpdate;
+using PatchManagement.Server.Stubs;
 using Patch.Management.Core.Auth;
 using Patch.Management.Core.Clients;
 using Patch.Management.Core.Clients.Interface;
@@ -134,6 +136,7 @@ public static class Program
             services.AddSingleton<IFolderSecurity, WindowsFolderSecurity>();
             services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
             services.AddSingleton<IStepProcessRunner, StepProcessRunner>();
+            services.AddSingleton<IPipeCallerIdentity, PipeCallerIdentity>();
             services.AddSingleton<SystemTrayLauncher>();
             return;
         }
@@ -142,10 +145,11 @@ public static class Program
         var registry = new FileRegistry(Path.Combine(store, "registry.json"));
         OsHelper.Registry = registry;
         services.AddSingleton<IRegistryHelper>(registry);
-        services.AddSingleton<IAuthenticodeVerifier, AuthenticodeStandIn>();
-        services.AddSingleton<IFolderSecurity, FolderSecurityStandIn>();
-        services.AddSingleton<ISecretProtector>(new SecretProtectorStandIn(store));
+        services.AddSingleton<IAuthenticodeVerifier, NoAuthenticodeVerifier>();
+        services.AddSingleton<IFolderSecurity, OwnerOnlyFolderSecurity>();
+        services.AddSingleton<ISecretProtector, PlainSecretProtector>();
         services.AddSingleton<IStepProcessRunner>(new StepRunnerStandIn(store));
+        services.AddSingleton<IPipeCallerIdentity, PipeCallerStandIn>();
         services.AddSingleton(sp => new SystemTrayLauncher(sp.GetRequiredService<IOptions<AppSettings>>(),
             sp.GetRequiredService<ILogger<SystemTrayLauncher>>(), sp.GetRequiredService<TimeProvider>(),
             UserSessionStandIn.HasActiveUserSession, UserSessionStandIn.StartProcessAsCurrentSession,
