@@ -42,9 +42,18 @@ public sealed class BackupClientHost : IDisposable
     public void Dispose()
     {
         Host.Dispose();
+        // The scheduler's log provider is one per process; it must not stay on this host's disposed loggers.
+        Quartz.Logging.LogContext.SetCurrentLogProvider(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(Folder, recursive: true);
     }
+}
+
+/// <summary>Apart from the other tests: the client's start sets the registry the kind of Windows is read from, one per process.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class BackupClientCollection
+{
+    public const string Name = "pm-backup-client";
 }
 
 /// <summary>

@@ -12,6 +12,7 @@ using PatchManagement.Tests.BackupServer;
 
 namespace PatchManagement.Tests.BackupClient;
 
+[Collection(BackupClientCollection.Name)]
 public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<BackupServerHost>
 {
     private static readonly CancellationToken None = CancellationToken.None;
