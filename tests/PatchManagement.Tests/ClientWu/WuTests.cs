@@ -48,6 +48,8 @@ public sealed class WuTests(PmClientHost client)
         Assert.True(status.ServiceRunning);
         Assert.NotNull(status.Version);
         Assert.Equal(Install.Phase, status.Wu!.Phase);
+        // The backup's lines go to its own commands (this server has no backup routes).
+        Assert.Equal("backup_unavailable", (await ClientStatusPipeClient.SendBackupAsync("BK_STATUS"))!.Code);
     }
 
     [Fact]
