@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
@@ -373,8 +374,11 @@ public sealed class ClientStatusPipeService : BackgroundService
     {
         // Off Windows the pipe is a Unix socket, which takes no ACL.
         if (!OperatingSystem.IsWindows())
+        {
+            if (firstInstance) RemoveStaleSocket("Albetro.PatchManagement.ClientTray");
             return new NamedPipeServerStream("Albetro.PatchManagement.ClientTray", PipeDirection.InOut, MaxInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (firstInstance ? PipeOptions.FirstPipeInstance : 0), 4096, 4096);
+        }
         // SYSTEM full control; local users may connect and exchange status only.
         var security = new PipeSecurity();
         var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
@@ -413,6 +417,25 @@ public sealed class ClientStatusPipeService : BackgroundService
             inBufferSize: 4096,
             outBufferSize: 4096,
             security);
+    }
+
+    /// <summary>
+    /// A Unix socket's file outlives its server: one that no server answers on any more is removed, so it
+    /// does not read as the pipe of another process.
+    /// </summary>
+    private static void RemoveStaleSocket(string pipeName)
+    {
+        var path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName);
+        if (!File.Exists(path)) return;
+        using var probe = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        try
+        {
+            probe.Connect(new UnixDomainSocketEndPoint(path));
+        }
+        catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionRefused)
+        {
+            File.Delete(path);
+        }
     }
 
     /// <summary>
