@@ -97,7 +97,7 @@ internal sealed class MainForm : Form
     {
         Dock = DockStyle.Top,
         Height = 0,
-        ForeColor = Colour(Tone.Bad),
+        ForeColor = Colour(Tone.Error),
         AutoEllipsis = true
     };
 
@@ -180,7 +180,7 @@ internal sealed class MainForm : Form
             OwnFilesOnly = true
         };
 
-        _shell = new ShellViewModel(context, ConsoleMode.Self, null);
+        _shell = new ShellViewModel(context, ConsoleMode.MyFiles, null);
         // Null unless the shell opens on the files page; HookFiles picks the page up later.
         _files = _shell.CurrentPage as MyFilesPageViewModel;
 
@@ -938,8 +938,8 @@ internal sealed class MainForm : Form
             {
                 Tone.Ok => Color.FromArgb(108, 203, 148),
                 Tone.Warn => Color.FromArgb(232, 179, 104),
-                Tone.Bad => Color.FromArgb(255, 153, 164),
-                Tone.Accent or Tone.Muted => Color.FromArgb(76, 194, 255),
+                Tone.Error => Color.FromArgb(255, 153, 164),
+                Tone.Accent or Tone.Info => Color.FromArgb(76, 194, 255),
                 _ => SystemColors.ControlText
             };
         }
@@ -948,8 +948,8 @@ internal sealed class MainForm : Form
         {
             Tone.Ok => Color.ForestGreen,
             Tone.Warn => Color.DarkGoldenrod,
-            Tone.Bad => Color.Firebrick,
-            Tone.Accent or Tone.Muted => Color.SteelBlue,
+            Tone.Error => Color.Firebrick,
+            Tone.Accent or Tone.Info => Color.SteelBlue,
             _ => SystemColors.ControlText
         };
     }
@@ -966,7 +966,7 @@ internal sealed class MainForm : Form
             {
                 Tone.Ok => Color.FromArgb(30, 51, 38),
                 Tone.Warn => Color.FromArgb(51, 41, 26),
-                Tone.Bad => Color.FromArgb(68, 39, 38),
+                Tone.Error => Color.FromArgb(68, 39, 38),
                 _ => Color.FromArgb(32, 49, 58)
             };
         }
@@ -975,7 +975,7 @@ internal sealed class MainForm : Form
         {
             Tone.Ok => Color.FromArgb(232, 245, 233),
             Tone.Warn => Color.FromArgb(255, 248, 225),
-            Tone.Bad => Color.FromArgb(253, 236, 234),
+            Tone.Error => Color.FromArgb(253, 236, 234),
             _ => Color.FromArgb(232, 240, 250)
         };
     }

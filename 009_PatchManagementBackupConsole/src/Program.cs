@@ -29,7 +29,7 @@ public static class Program
 		{
 			Elevation.RemoveInjectionVariables();
 		}
-		var mode = elevated ? ConsoleMode.Server : ConsoleMode.UserBackup;
+		var mode = elevated ? ConsoleMode.Server : ConsoleMode.MyFiles;
 		// True when the elevated start passed --server; at user level it is only passed on to the
 		// window, and in Server mode it is forced false.
 		var startup = args.Contains(Elevation.AdminArgument, StringComparer.OrdinalIgnoreCase);

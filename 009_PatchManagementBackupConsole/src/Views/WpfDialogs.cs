@@ -18,7 +18,7 @@ public sealed class WpfDialogs : IConsoleDialogs
 	public WpfDialogs(Func<Window?> owner) => _owner = owner;
 
 	public bool Confirm(string title, string body, string confirmText, bool danger = false) =>
-		Choose(title, body, [new DialogOption("yes", confirmText, accent: !danger, danger: danger)]) == "yes";
+		Choose(title, body, [new DialogOption("yes", confirmText, Accent: !danger, Danger: danger)]) == "yes";
 
 	public string? Choose(string title, string body, IReadOnlyList<DialogOption> options)
 	{

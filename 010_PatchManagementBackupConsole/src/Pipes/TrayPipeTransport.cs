@@ -14,6 +14,21 @@ public sealed class TrayPipeTransport : ITrayTransport
 
     private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(35);
 
+    private readonly string _pipeName;
+    private readonly Func<NamedPipeClientStream, bool> _check;
+
+
+    public TrayPipeTransport() : this("Albetro.PatchManagement.ClientTray", null) { }
+
+
+    // As the admin transport: the injected check lets tests reach a client host's own pipe.
+    internal TrayPipeTransport(string pipeName, Func<NamedPipeClientStream, bool>? check)
+    {
+        _pipeName = pipeName;
+        _check = check
+            ?? (pipe => PipeServerCheck.IsServiceProcess(pipe.SafePipeHandle, ConsoleBrand.ClientServiceNames));
+    }
+
 
     public async Task<byte[]> ExchangeAsync(string line,
         CancellationToken ct)
@@ -27,7 +42,7 @@ public sealed class TrayPipeTransport : ITrayTransport
                 "The request line is empty or over the limit.", nameof(line));
         }
 
-        using var pipe = new NamedPipeClientStream(".", "Albetro.PatchManagement.ClientTray",
+        using var pipe = new NamedPipeClientStream(".", _pipeName,
             PipeDirection.InOut, PipeOptions.Asynchronous,
             TokenImpersonationLevel.Identification);
 
@@ -54,8 +69,7 @@ public sealed class TrayPipeTransport : ITrayTransport
         // Identity of the instance holding the name: the answer must come
         // from the installed client service. A name squatter running as the
         // user is refused before any data moves.
-        if (!PipeServerCheck.IsServiceProcess(pipe.SafePipeHandle,
-            ConsoleBrand.ClientServiceNames))
+        if (!_check(pipe))
         {
             throw new PipeTransportException(PipeFailure.UntrustedServer,
                 "The status pipe is not held by the PM client service.");
