@@ -17,12 +17,6 @@ public sealed record ExplorerRoot(string RootId, string Name, string? Kind, stri
 /// <summary>A folder of a root; entry 0 is the root's top level.</summary>
 public sealed record ExplorerFolder(string RootId, long EntryId, string Path, string Name);
 
-/// <summary>What a fetch brought: the value, or the user text of why not (and the service's code).</summary>
-public sealed record Fetched<T>(T? Value, string? Error = null, string? Code = null)
-{
-    public bool Ok => Error is null;
-}
-
 /// <summary>A request the service refused or could not be asked; the message is the user text.</summary>
 public sealed class ConsoleRequestException(string message, string? code) : Exception(message)
 {

@@ -1,5 +1,6 @@
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.Core.Backup;
+using Patch.Management.Core.Models;
 
 namespace Patch.Management.BackupConsole.ViewModels;
 

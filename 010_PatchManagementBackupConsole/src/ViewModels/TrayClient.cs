@@ -1,6 +1,7 @@
 using System.Globalization;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.Core.Backup;
+using Patch.Management.Core.Models;
 
 namespace Patch.Management.BackupConsole.ViewModels;
 
