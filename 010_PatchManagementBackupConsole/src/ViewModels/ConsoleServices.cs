@@ -35,7 +35,7 @@ public interface IConsoleDialogs
     void ShowRecoveryCode(string title, string code);
 
     /// <summary>
-    /// Returns the edited limits, or current unchanged when the user cancels.
+    /// Returns the edited limits, or null when the user cancels.
     /// </summary>
-    CloudLimits EditCloudLimits(CloudLimits current);
+    CloudLimits? EditCloudLimits(CloudLimits current);
 }

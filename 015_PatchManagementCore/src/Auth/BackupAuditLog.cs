@@ -119,6 +119,36 @@ public sealed class BackupAuditLog
         }
     }
 
+    /// <summary>The newest <paramref name="count"/> records, newest first, with their time and sequence number;
+    /// a line that does not read is left out.</summary>
+    public List<(long Seq, string? At, BackupAuditRecord Record)> Tail(int count)
+    {
+        lock (_gate)
+        {
+            if (!File.Exists(LogPath)) return [];
+            using var file = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var lines = new Queue<string>();
+            using var reader = new StreamReader(file);
+            while (reader.ReadLine() is { } text)
+            {
+                if (text.Length == 0) continue;
+                lines.Enqueue(text);
+                if (lines.Count > count) lines.Dequeue();
+            }
+            var records = new List<(long, string?, BackupAuditRecord)>();
+            foreach (var text in lines.Reverse())
+            {
+                AuditLine? line;
+                try { line = JsonSerializer.Deserialize<AuditLine>(text, LineOptions); }
+                catch (JsonException) { continue; }
+                if (line is null) continue;
+                records.Add((line.Seq, line.At, new BackupAuditRecord(line.Sid, line.Name, line.Source ?? "", line.Action ?? "",
+                    line.Target ?? "", line.Client, line.Result ?? "", line.Detail)));
+            }
+            return records;
+        }
+    }
+
     private (long Seq, string? Hash) ReadAnchor()
     {
         var status = _anchors.TryRead(AnchorFile, AnchorPurpose, out var bytes, out var problem);

@@ -10,7 +10,8 @@ namespace Patch.Management.Core.Backup;
 /// <c>holds</c>, <c>hold_release</c> / <c>hold_reject</c> (<see cref="HoldId"/>), <c>config</c>,
 /// <c>config_set</c> (<see cref="Name"/> with <see cref="Number"/> or <see cref="Text"/>, neither: back to the
 /// default), <c>restart</c>, <c>operator_restore</c> (<see cref="DeviceId"/>, <see cref="Mode"/> copy or replace,
-/// <see cref="Reason"/>, <see cref="Revisions"/>).
+/// <see cref="Reason"/>, <see cref="Revisions"/>), <c>audit</c> (the newest records of the audit log). A change's
+/// <see cref="Reason"/> goes into its audit record.
 /// </summary>
 public sealed class BackupAdminRequest
 {
@@ -36,6 +37,20 @@ public sealed class BackupAdminResponse
     public List<BackupAdminConfigValue>? Config { get; set; }
     public bool? RestartRequired { get; set; }
     public BackupOperatorRestore? Restore { get; set; }
+    public List<BackupAdminAuditEntry>? Audit { get; set; }
+}
+
+/// <summary>One record of the backup audit log: who did what, to what, how it went, and why.</summary>
+public sealed class BackupAdminAuditEntry
+{
+    public long Seq { get; set; }
+    public string? At { get; set; }
+    public string? Name { get; set; }
+    public string Source { get; set; } = string.Empty;
+    public string Action { get; set; } = string.Empty;
+    public string Target { get; set; } = string.Empty;
+    public string Result { get; set; } = string.Empty;
+    public string? Detail { get; set; }
 }
 
 public sealed class BackupAdminDevice

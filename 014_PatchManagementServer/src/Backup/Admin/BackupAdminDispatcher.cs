@@ -13,6 +13,9 @@ namespace Patch.Management.Server.Backup.Admin;
 /// </summary>
 public sealed class BackupAdminDispatcher
 {
+    /// <summary>The audit records one <c>audit</c> answer holds, newest first.</summary>
+    private const int AuditAnswerRecords = 200;
+
     private readonly BackupAdminActions _actions;
     private readonly IBackupDeviceRepository _devices;
     private readonly IBackupCatalog _catalog;
@@ -51,6 +54,15 @@ public sealed class BackupAdminDispatcher
                 {
                     Ok = true, Code = BackupAdminActions.Accepted, Config = [.. _config.Values()], RestartRequired = _config.RestartRequired
                 };
+            case "audit":
+                return new BackupAdminResponse
+                {
+                    Ok = true, Code = BackupAdminActions.Accepted, Audit = [.. _audit.Tail(AuditAnswerRecords).Select(r => new BackupAdminAuditEntry
+                    {
+                        Seq = r.Seq, At = r.At, Name = r.Record.Name, Source = r.Record.Source, Action = r.Record.Action,
+                        Target = r.Record.Target, Result = r.Record.Result, Detail = r.Record.Detail
+                    })]
+                };
         }
 
         // Everything below changes something: never unaudited.
@@ -67,7 +79,7 @@ public sealed class BackupAdminDispatcher
         try
         {
             _audit.Append(new BackupAuditRecord(sid, name, "pipe", action, target, null,
-                response.Ok ? "ok" : response.Code, null));
+                response.Ok ? "ok" : response.Code, string.IsNullOrWhiteSpace(request.Reason) ? null : request.Reason.Trim()));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

@@ -1,0 +1,161 @@
+using System.Security.Cryptography;
+using Microsoft.Extensions.Configuration;
+using Patch.Management.BackupConsole.Pipes;
+using Patch.Management.BackupConsole.States;
+using Patch.Management.BackupConsole.ViewModels;
+using Patch.Management.Core.Backup;
+using Patch.Management.Server.Backup;
+using PatchManagement.Tests.BackupServer;
+
+namespace PatchManagement.Tests.BackupConsole;
+
+/// <summary>
+/// The server-mode pages of the backup console (010's view models, as 009's window composes them) over
+/// 010's admin pipe transport, answered by the running PM server with its backup module on; the
+/// administrator's dialogs answer from a script.
+/// </summary>
+public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<BackupServerHost>
+{
+    private static readonly CancellationToken None = CancellationToken.None;
+    private readonly ScriptedDialogs _dialogs = new();
+
+    /// <summary>Devices, Device and Overview: two enrolled devices wait; one is approved, the other adopts
+    /// into it (a reinstalled PC), then it is revoked from its own page.</summary>
+    [Fact]
+    public async Task DevicesApprovedAdoptedAndRevokedThroughTheirPages()
+    {
+        var console = Console();
+        var (first, second) = (await EnrollAsync("vessel-a"), await EnrollAsync("vessel-b"));
+        await console.OpenAsync(AdminPage.Overview);
+        Assert.True(console.Overview.HasPending, console.Overview.Error);
+        await console.OpenAsync(console.Devices);
+        DeviceRow Row(string id) => console.Devices.Devices.Single(d => d.Id == id);
+        Assert.True(Row(first).IsPending && Row(second).IsPending);
+
+        _dialogs.Reasons.Enqueue("Key checked on the bridge PC");
+        await console.Devices.ApproveCommand.ExecuteAsync(Row(first));
+        Assert.Equal(("Approved", Tone.Ok), (Row(first).State.Text, console.Shell.FootTone));
+        var newKey = Row(second).Thumbprint;
+        _dialogs.Choice = options => options.Single(o => o.Key == first).Key;
+        _dialogs.Reasons.Enqueue("Reinstalled");
+        await console.Devices.AdoptCommand.ExecuteAsync(Row(second));
+        Assert.DoesNotContain(console.Devices.Devices, d => d.Id == second);
+        Assert.Equal(newKey, Row(first).Thumbprint);
+
+        await console.OpenDeviceAsync(Row(first));
+        Assert.Same(console.Device, console.Current);
+        _dialogs.Reasons.Enqueue("Left the fleet");
+        await console.Device.RevokeCommand.ExecuteAsync(null);
+        Assert.Equal("Revoked", console.Device.Row!.State.Text);
+        Assert.False(console.Device.RevokeCommand.CanExecute(null));
+    }
+
+    /// <summary>Holds: a deletion held while a backed-up folder is missing shows with its device; the
+    /// rejection keeps the file.</summary>
+    [Fact]
+    public async Task AHeldDeletionRejectedThroughTheHoldsPage()
+    {
+        var device = Guid.Parse(await EnrollAsync("vessel-h"));
+        var (store, rootId) = (server.Get<BackupStoreService>(), Guid.NewGuid().ToString("D"));
+        await store.RootsAsync(device, new BackupRootsRequest
+        {
+            Roots = [new BackupRootRegistration { RootId = rootId, Kind = "known_folder", DisplayName = "Documents" }]
+        }, None);
+        var content = RandomNumberGenerator.GetBytes(1000);
+        var request = new BackupUploadRequest
+        {
+            RootId = rootId, Path = "log.txt", Size = content.Length, MtimeMs = 1_700_000_000_000, ChunkBytes = BackupStoreService.ChunkBytes,
+            FileSha256 = BackupCrypto.Sha256Hex(content), Chunks = [new BackupChunkInfo { I = 0, Len = content.Length, Sha256 = BackupCrypto.Sha256Hex(content) }]
+        };
+        var upload = ((BackupUploadOpenedResponse)(await store.OpenUploadAsync(device, request, None)).Body!).UploadId!;
+        await store.PutChunkAsync(device, upload, 0, content, None);
+        var file = ((BackupCommitResponse)(await store.CommitAsync(device, upload,
+            new BackupCommitRequest { FileSha256 = request.FileSha256, Size = content.Length }, None)).Body!).FileId;
+        await store.ChangesAsync(device, new BackupChangesRequest
+        {
+            RootId = rootId, BatchId = Guid.NewGuid().ToString("D"), RootState = "missing",
+            Tombstones = [new BackupTombstone { FileId = file, AbsentSinceMs = 1 }]
+        }, None);
+
+        var console = Console();
+        await console.OpenAsync(console.Holds);
+        var hold = console.Holds.Holds.Single(h => h.Hold.DeviceId == device.ToString("D"));
+        Assert.Equal(("vessel-h", "A backed-up folder is missing"), (hold.Device, hold.Kind.Text));
+        _dialogs.Reasons.Enqueue("The folder moved to another disk");
+        await console.Holds.RejectCommand.ExecuteAsync(hold);
+        Assert.DoesNotContain(console.Holds.Holds, h => h.Hold.HoldId == hold.Hold.HoldId);
+        Assert.Single(((BackupFilesResponse)(await store.FilesAsync(device, rootId, 0, 10, None)).Body!).Items!);
+    }
+
+    /// <summary>Settings, Store, Cloud and Audit: a flag is turned on and waits for a restart, the cloud
+    /// limits are stored from their dialog, and the audit log shows the change with its reason.</summary>
+    [Fact]
+    public async Task SettingsStoredThenShownInTheAuditLog()
+    {
+        var console = Console();
+        await console.OpenAsync(console.Settings);
+        SettingRow Row(SettingsPageViewModel page, string name) => page.Settings.Single(s => s.Name == name);
+        Assert.Equal("Off", Row(console.Settings, "AllowUserExclusions").EffectiveText);
+        _dialogs.Reasons.Enqueue("Crew asked to leave out media");
+        await console.Settings.ToggleCommand.ExecuteAsync(Row(console.Settings, "AllowUserExclusions"));
+        Assert.True(Row(console.Settings, "AllowUserExclusions") is { IsOn: true, RestartRequired: true }, console.Shell.FootText);
+        Assert.True(console.Settings.RestartRequired);
+
+        await console.OpenAsync(console.Store);
+        Assert.Equal(["BackupRetentionDryRun", "BackupRetentionPaused"], console.Store.Settings.Select(s => s.Name));
+        await console.OpenAsync(console.Cloud);
+        _dialogs.Limits = new CloudLimits(512, null, 20_000, "22:00-06:00");
+        await console.Cloud.EditLimitsCommand.ExecuteAsync(null);
+        Assert.Equal((512L, "22:00-06:00"), (Row(console.Cloud, "CloudMaxKbps").StoredNumber, Row(console.Cloud, "CloudWindow").StoredText));
+        Assert.Equal(20_000L, Row(console.Cloud, "CloudMonthlyMb").StoredNumber);
+
+        await console.OpenAsync(console.Audit);
+        var record = console.Audit.Records.First(r => r.Target == "setting AllowUserExclusions");
+        Assert.Equal(("ADM_CONFIG_SET", "Crew asked to leave out media", "Done"), (record.Action, record.Reason, record.Result.Text));
+    }
+
+    /// <summary>What the console refuses to send, as the server would refuse it.</summary>
+    [Fact]
+    public void RequestsOutsideTheContractAreNotBuilt()
+    {
+        Assert.NotNull(AdminRequests.ConfigSet("CloudWindow", null, "22:00-22:00", null).Error);
+        Assert.NotNull(AdminRequests.ConfigSet("CloudMaxKbps", 63, null, null).Error);
+        Assert.NotNull(AdminRequests.ConfigSet("AllowUserReplace", null, "1", null).Error);
+        Assert.True(AdminRequests.ConfigSet("CloudWindow", null, "22:00-06:00", null).Ok);
+        Assert.Equal("A reason is required.", AdminRequests.CheckReason("  ", required: true));
+        Assert.Null(AdminRequests.CheckReason("", required: false));
+        Assert.NotNull(AdminRequests.CheckReason("two\nlines", required: false));
+        Assert.NotNull(AdminRequests.OperatorRestore(Guid.NewGuid().ToString("D"), false, "asked", []).Error);
+    }
+
+    private AdminConsoleViewModel Console() => new(new ShellViewModel(new ConsoleContext
+    {
+        Admin = new AdminPipeTransport(server.Host.App.Configuration["Backup:AdminPipe"]!, _ => true),
+        Dialogs = _dialogs
+    }, ConsoleMode.Server, null));
+
+    private async Task<string> EnrollAsync(string hostname)
+    {
+        using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var enrolled = await server.Get<BackupEnrollmentService>().EnrollAsync(new BackupEnrollRequest
+        {
+            KxPub = key.PublicKey.ExportSubjectPublicKeyInfo(), MachineUid = Guid.NewGuid().ToString("D"),
+            MachineFingerprint = BackupCrypto.Sha256Hex(Guid.NewGuid().ToByteArray()), Hostname = hostname, AgentVersion = "1.0"
+        }, null, None);
+        return enrolled.Response!.DeviceId;
+    }
+
+    /// <summary>The administrator's answers: reasons in turn, a choice, the cloud limits typed.</summary>
+    private sealed class ScriptedDialogs : IConsoleDialogs
+    {
+        public Queue<string?> Reasons { get; } = new();
+        public Func<IReadOnlyList<DialogOption>, string?> Choice { get; set; } = _ => null;
+        public CloudLimits? Limits { get; set; }
+
+        public bool Confirm(string title, string body, string confirmText, bool danger = false) => true;
+        public string? Choose(string title, string body, IReadOnlyList<DialogOption> options) => Choice(options);
+        public string? AskReason(string title, string body, string confirmText, bool required, bool danger = false) => Reasons.Dequeue();
+        public void ShowRecoveryCode(string title, string code) { }
+        public CloudLimits? EditCloudLimits(CloudLimits current) => Limits;
+    }
+}
