@@ -84,3 +84,21 @@ namespace System
         }
     }
 }
+
+// For the backup console library (010) and client (008): OperatingSystem.IsWindows and char.IsAsciiLetter.
+namespace System
+{
+    internal static class Net48CompatBackup
+    {
+        extension(OperatingSystem)
+        {
+            /// <summary>True on Windows; false under Mono on Linux.</summary>
+            public static bool IsWindows() => Environment.OSVersion.Platform == PlatformID.Win32NT;
+        }
+
+        extension(char)
+        {
+            public static bool IsAsciiLetter(char c) => (uint)((c | 0x20) - 'a') <= 'z' - 'a';
+        }
+    }
+}

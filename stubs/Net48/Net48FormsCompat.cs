@@ -51,3 +51,28 @@ namespace System.Windows.Forms
         private static extern bool SetProcessDpiAwarenessContext(IntPtr value);
     }
 }
+
+// For the backup client (008): the .NET 9 colour mode. WinForms on .NET Framework draws no dark mode, so
+// setting the mode changes nothing and the windows are never dark.
+namespace System.Windows.Forms
+{
+    /// <summary>The .NET 9 colour modes.</summary>
+    internal enum SystemColorMode
+    {
+        Classic,
+        System,
+        Dark
+    }
+
+    internal static class Net48FormsCompatBackup
+    {
+        extension(Application)
+        {
+            public static void SetColorMode(SystemColorMode mode)
+            {
+            }
+
+            public static bool IsDarkModeEnabled => false;
+        }
+    }
+}

@@ -14,21 +14,6 @@ public sealed class TrayPipeTransport : ITrayTransport
 
     private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(35);
 
-    private readonly string _pipeName;
-    private readonly Func<NamedPipeClientStream, bool> _check;
-
-
-    public TrayPipeTransport() : this("Albetro.PatchManagement.ClientTray", null) { }
-
-
-    // As the admin transport: the injected check lets tests reach a client host's own pipe.
-    internal TrayPipeTransport(string pipeName, Func<NamedPipeClientStream, bool>? check)
-    {
-        _pipeName = pipeName;
-        _check = check
-            ?? (pipe => PipeServerCheck.IsServiceProcess(pipe.SafePipeHandle, ConsoleBrand.ClientServiceNames));
-    }
-
 
     public async Task<byte[]> ExchangeAsync(string line,
         CancellationToken ct)
@@ -42,7 +27,7 @@ public sealed class TrayPipeTransport : ITrayTransport
                 "The request line is empty or over the limit.", nameof(line));
         }
 
-        using var pipe = new NamedPipeClientStream(".", _pipeName,
+        using var pipe = new NamedPipeClientStream(".", "Albetro.PatchManagement.ClientTray",
             PipeDirection.InOut, PipeOptions.Asynchronous,
             TokenImpersonationLevel.Identification);
 
@@ -68,8 +53,10 @@ public sealed class TrayPipeTransport : ITrayTransport
 
         // Identity of the instance holding the name: the answer must come
         // from the installed client service. A name squatter running as the
-        // user is refused before any data moves.
-        if (!_check(pipe))
+        // user is refused before any data moves. Off Windows the pipe is a
+        // Unix socket and there is no service control manager to ask.
+        if (OperatingSystem.IsWindows() && !PipeServerCheck.IsServiceProcess(pipe.SafePipeHandle,
+            ConsoleBrand.ClientServiceNames))
         {
             throw new PipeTransportException(PipeFailure.UntrustedServer,
                 "The status pipe is not held by the PM client service.");

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.States;
 
 namespace Patch.Management.BackupConsole.ViewModels;
@@ -27,10 +25,10 @@ public sealed class ExplorerViewModel : ObservableObject
     {
         Source = source;
         _dialogs = dialogs;
-        UpCommand = new AsyncRelayCommand(() => OpenAsync(_path.Take(_path.Count - 1).ToList()),
-            () => _path.Count > 1 && _deletedRoot is null);
-        CopyCommand = new AsyncRelayCommand(() => RestoreAsync(false), () => HasFile && _version is not null);
-        ReplaceCommand = new AsyncRelayCommand(() => RestoreAsync(true), () => HasFile && _version is not null && Source.CanReplace);
+        UpCommand = new AsyncCommand(_ => OpenAsync(_path.Take(_path.Count - 1).ToList()),
+            _ => _path.Count > 1 && _deletedRoot is null);
+        CopyCommand = new AsyncCommand(_ => RestoreAsync(false), _ => HasFile && _version is not null);
+        ReplaceCommand = new AsyncCommand(_ => RestoreAsync(true), _ => HasFile && _version is not null && Source.CanReplace);
     }
 
     public ExplorerSource Source { get; }
@@ -38,9 +36,9 @@ public sealed class ExplorerViewModel : ObservableObject
     public ObservableCollection<EntryRow> Entries { get; } = [];
     public ObservableCollection<DeletedRow> Deleted { get; } = [];
     public ObservableCollection<VersionRow> Versions { get; } = [];
-    public IAsyncRelayCommand UpCommand { get; }
-    public IAsyncRelayCommand CopyCommand { get; }
-    public IAsyncRelayCommand ReplaceCommand { get; }
+    public AsyncCommand UpCommand { get; }
+    public AsyncCommand CopyCommand { get; }
+    public AsyncCommand ReplaceCommand { get; }
 
     public bool IsBusy { get; private set; }
     public string? Error { get; private set; }
@@ -357,7 +355,7 @@ public sealed class DeletedRow(ExplorerDeleted item, Func<ExplorerDeleted, Task>
     public string Folder => Item.Path.Length > Name.Length ? Item.Path.Substring(0, Item.Path.Length - Name.Length - 1) : string.Empty;
     public string DeletedText => ConsoleText.When(Item.DeletedMs);
     public string Size => ConsoleText.Size(Item.Size);
-    public IAsyncRelayCommand RestoreCommand { get; } = new AsyncRelayCommand(() => restore(item));
+    public AsyncCommand RestoreCommand { get; } = new(_ => restore(item));
 
     /// <summary>The last segment of a path the service gives (backslashes, as on Windows).</summary>
     public static string NameOf(string path) => path.Substring(path.LastIndexOfAny(['\\', '/']) + 1);

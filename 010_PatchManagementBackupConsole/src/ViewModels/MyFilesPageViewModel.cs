@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.Core.Backup;
@@ -22,24 +21,24 @@ public sealed class MyFilesPageViewModel : PageViewModel
         var tray = shell.Context.Tray!;
         _source = new SelfExplorerSource(tray, shell.Context, shell.Track);
         Explorer = new ExplorerViewModel(_source, shell.Context.Dialogs);
-        SyncNowCommand = new AsyncRelayCommand(() => SendAsync(TrayRequests.SyncNow(),
+        SyncNowCommand = new AsyncCommand(_ => SendAsync(TrayRequests.SyncNow(),
             answer => answer.RunAtMs is { } at && at > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000
-                ? "The backup starts at " + ConsoleText.When(at) + "." : "The backup starts now."), () => ShowsBackUpNow);
-        PauseCommand = new AsyncRelayCommand<int>(minutes => SendAsync(TrayRequests.Pause(minutes),
+                ? "The backup starts at " + ConsoleText.When(at) + "." : "The backup starts now."), _ => ShowsBackUpNow);
+        PauseCommand = new AsyncCommand(minutes => SendAsync(TrayRequests.Pause((int)minutes!),
             answer => "The backup is paused until " + ConsoleText.When(answer.PausedUntilMs ?? 0) + "."),
-            minutes => ShowsPause && !IsPaused && PauseChoices.Contains(minutes));
-        ResumeCommand = new AsyncRelayCommand(() => SendAsync(TrayRequests.Resume(), _ => "The backup goes on."), () => IsPaused);
-        ExcludeCommand = new AsyncRelayCommand<EntryRow>(ExcludeAsync, row => ShowsExclusions && row is { Excluded: false });
-        IncludeCommand = new AsyncRelayCommand<EntryRow>(row => RuleAsync(TrayRequests.Include(row!.Entry.EntryId),
-            row.Name + " is backed up again from the next backup."), row => ShowsExclusions && row is { Excluded: true });
+            minutes => ShowsPause && !IsPaused && minutes is int chosen && PauseChoices.Contains(chosen));
+        ResumeCommand = new AsyncCommand(_ => SendAsync(TrayRequests.Resume(), _ => "The backup goes on."), _ => IsPaused);
+        ExcludeCommand = new AsyncCommand(row => ExcludeAsync((EntryRow)row!), row => ShowsExclusions && row is EntryRow { Excluded: false });
+        IncludeCommand = new AsyncCommand(row => RuleAsync(TrayRequests.Include(((EntryRow)row!).Entry.EntryId),
+            ((EntryRow)row).Name + " is backed up again from the next backup."), row => ShowsExclusions && row is EntryRow { Excluded: true });
     }
 
     public ExplorerViewModel Explorer { get; }
-    public IAsyncRelayCommand SyncNowCommand { get; }
-    public IAsyncRelayCommand<int> PauseCommand { get; }
-    public IAsyncRelayCommand ResumeCommand { get; }
-    public IAsyncRelayCommand<EntryRow> ExcludeCommand { get; }
-    public IAsyncRelayCommand<EntryRow> IncludeCommand { get; }
+    public AsyncCommand SyncNowCommand { get; }
+    public AsyncCommand PauseCommand { get; }
+    public AsyncCommand ResumeCommand { get; }
+    public AsyncCommand ExcludeCommand { get; }
+    public AsyncCommand IncludeCommand { get; }
 
     public ToneText State { get; private set; } = new(null);
     public string? BackedUpText { get; private set; }
@@ -102,9 +101,9 @@ public sealed class MyFilesPageViewModel : PageViewModel
         IncludeCommand.NotifyCanExecuteChanged();
     }
 
-    private Task ExcludeAsync(EntryRow? row)
+    private Task ExcludeAsync(EntryRow row)
     {
-        if (!Shell.Context.Dialogs.Confirm("Leave out of backup", row!.Name + " is left out of the next backups. "
+        if (!Shell.Context.Dialogs.Confirm("Leave out of backup", row.Name + " is left out of the next backups. "
                 + "Its versions backed up so far stay.", "Leave out"))
             return Task.CompletedTask;
         return RuleAsync(TrayRequests.Exclude(row.Entry.EntryId), row.Name + " is left out from the next backup.");

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.Core.Backup;
@@ -50,7 +48,7 @@ public sealed class NoticeRow(BackupTrayNotice notice, Func<NoticeRow, Task> ack
     public IReadOnlyList<NoticeFileRow> Files { get; } = [.. (notice.Restores ?? []).OfType<BackupTrayRestore>()
         .Select(r => new NoticeFileRow(r))];
 
-    public IAsyncRelayCommand AcknowledgeCommand => field ??= new AsyncRelayCommand(() => acknowledge(this), () => Unread);
+    public AsyncCommand AcknowledgeCommand => field ??= new(_ => acknowledge(this), _ => Unread);
 }
 
 /// <summary>One file of an administrator's restore.</summary>

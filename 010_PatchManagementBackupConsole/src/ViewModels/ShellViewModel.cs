@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.Core.Backup;
@@ -177,7 +175,7 @@ public sealed class ShellViewModel : ObservableObject
         if (replaces is not null)
             Bands.Remove(replaces);
         // The band's button puts it away.
-        band = band with { Action = new RelayCommand(() => Bands.Remove(band)) };
+        band = band with { Action = new AsyncCommand(_ => Task.FromResult(Bands.Remove(band))) };
         Bands.Add(band);
         return band;
     }

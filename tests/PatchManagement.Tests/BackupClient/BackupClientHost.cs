@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Patch.Management.Client.Backup.Engine;
 using Patch.Management.Core.Auth;
 using Patch.Management.Core.Backup;
 using Patch.Management.Server.Backup;
@@ -35,6 +36,26 @@ public sealed class BackupClientHost : IDisposable
     public IHost Host { get; }
 
     public T Get<T>() where T : notnull => Host.Services.GetRequiredService<T>();
+
+    /// <summary>The device's id, as its store keeps it once it has enrolled.</summary>
+    public Guid DeviceId
+    {
+        get
+        {
+            Get<BackupDeviceStore>().Load(out var identity);
+            return Guid.Parse(identity!.DeviceId!);
+        }
+    }
+
+    /// <summary>Enrolls with the server over the LAN, has the administrator approve it, and probes again: active and idle.</summary>
+    public async Task EnrollAsync(BackupServerHost server)
+    {
+        var enrollment = Get<BackupEnrollment>();
+        await enrollment.ProbeAsync(server.Host.Address, CancellationToken.None);
+        Assert.Equal((BackupActivationState.Active, "pending"), (Get<BackupActivation>().State, enrollment.State));
+        Assert.Equal(BackupAdminActions.Accepted, await server.Get<BackupAdminActions>().ApproveAsync(DeviceId, CancellationToken.None));
+        await enrollment.ProbeAsync(server.Host.Address, CancellationToken.None);
+    }
 
     /// <summary>One of the client's own classes, composed from its services, with <paramref name="given"/> in place of theirs.</summary>
     public T Create<T>(params object[] given) => ActivatorUtilities.CreateInstance<T>(Host.Services, given);

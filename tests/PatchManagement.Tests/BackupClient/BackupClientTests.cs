@@ -26,7 +26,7 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
     public async Task EnrollsOverTheLanThenTheLicenceGatesRefuse()
     {
         using var client = new BackupClientHost(server);
-        await EnrollAsync(client);
+        await client.EnrollAsync(server);
         Assert.Equal("idle", client.Get<BackupEnrollment>().State);
 
         var coordinator = client.Get<BackupCoordinator>();
@@ -62,7 +62,7 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
     public async Task ARunUploadsTheFolderThenAChangeAndADeletionAndARevisionRestores()
     {
         using var client = new BackupClientHost(server);
-        await EnrollAsync(client);
+        await client.EnrollAsync(server);
         var bridge = new StoreBelowTheGate(server);
         var wire = client.Create<BackupServerClient>((IHttpClientFactory)bridge);
         var coordinator = client.Create<BackupCoordinator>(wire, client.Create<BackupUploadEngine>(wire),
@@ -91,13 +91,13 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
         Assert.Equal(("ok", 1L), (second.Outcome, second.Run.Counters.FilesUploaded));
         Assert.Equal(["a.txt"], await ServerPathsAsync(client, rootId));
         var store = server.Get<BackupStoreService>();
-        var deleted = (BackupDeletedResponse)(await store.DeletedAsync(DeviceId(client), rootId, "0", None)).Body!;
+        var deleted = (BackupDeletedResponse)(await store.DeletedAsync(client.DeviceId, rootId, "0", None)).Body!;
         Assert.Equal(@"sub\b.txt", Assert.Single(deleted.Items!).Path);
 
         long fileId;
         await using (var db = index.CreateContext())
             fileId = (await db.Entries.SingleAsync(e => e.rel_path == "a.txt")).server_file_id!.Value;
-        var versions = (BackupRevisionsResponse)(await store.FileRevisionsAsync(DeviceId(client), fileId, "0", None)).Body!;
+        var versions = (BackupRevisionsResponse)(await store.FileRevisionsAsync(client.DeviceId, fileId, "0", None)).Body!;
         Assert.Equal(2, versions.Items!.Count);
 
         // The older revision, fetched and proven as a restore does, written back by the client's writer.
@@ -192,15 +192,6 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
     }
 
     /// <summary>Enrolls the client through its probe (hello, enroll), has the administrator approve it, and probes again (me).</summary>
-    private async Task EnrollAsync(BackupClientHost client)
-    {
-        var enrollment = client.Get<BackupEnrollment>();
-        await enrollment.ProbeAsync(server.Host.Address, None);
-        Assert.Equal((BackupActivationState.Active, "pending"), (client.Get<BackupActivation>().State, enrollment.State));
-        Assert.Equal(BackupAdminActions.Accepted, await server.Get<BackupAdminActions>().ApproveAsync(DeviceId(client), None));
-        await enrollment.ProbeAsync(server.Host.Address, None);
-    }
-
     /// <summary>What RunLockedAsync does once its licence check has passed: the roots, then the closing of the run.</summary>
     private async Task<(string Outcome, BackupRunContext Run)> RunBelowTheGateAsync(BackupClientHost client, BackupCoordinator coordinator)
     {
@@ -223,13 +214,7 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
         return ("127.0.0.1", identity!.OpenSession()!);
     }
 
-    private static Guid DeviceId(BackupClientHost client)
-    {
-        client.Get<BackupDeviceStore>().Load(out var identity);
-        return Guid.Parse(identity!.DeviceId!);
-    }
-
     private async Task<List<string>> ServerPathsAsync(BackupClientHost client, string rootId)
-        => [.. ((BackupFilesResponse)(await server.Get<BackupStoreService>().FilesAsync(DeviceId(client), rootId, 0, 1000, None)).Body!)
+        => [.. ((BackupFilesResponse)(await server.Get<BackupStoreService>().FilesAsync(client.DeviceId, rootId, 0, 1000, None)).Body!)
             .Items!.Select(i => i.Path!).Order(StringComparer.Ordinal)];
 }
