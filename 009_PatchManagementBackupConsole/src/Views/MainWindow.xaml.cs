@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
@@ -62,29 +61,29 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 			Shell.PropertyChanged += (_, e) => Shown(e.PropertyName);
 			Title = "PM Backup — " + context.UserName + " on " + context.MachineName;
 		}
-		SwitchCommand = new RelayCommand(SwitchMode);
-		RefreshCommand = new AsyncRelayCommand(RefreshAsync);
-		RailCommand = new RelayCommand(() =>
+		SwitchCommand = new AsyncCommand(_ => Done(SwitchMode));
+		RefreshCommand = new AsyncCommand(_ => RefreshAsync());
+		RailCommand = new AsyncCommand(_ => Done(() =>
 		{
 			_preferences.RailExpanded = !_preferences.RailExpanded;
 			Changed(nameof(RailExpanded));
-		});
-		AppearanceCommand = new RelayCommand<string>(name =>
+		}));
+		AppearanceCommand = new AsyncCommand(name => Done(() =>
 		{
-			if (Enum.TryParse(name, out Appearance appearance))
+			if (Enum.TryParse(name as string, out Appearance appearance))
 				_preferences.Appearance = appearance;
 			ApplyAppearance();
-		});
+		}));
 		if (askedForServer)
 		{
 			Band? band = null;
 			band = new Band(Tone.Info, "Server console",
 				"The backup administration of the PM server needs an administrator's rights.",
-				"Open as administrator", new RelayCommand(() =>
+				"Open as administrator", new AsyncCommand(_ => Done(() =>
 				{
 					Shell.Bands.Remove(band!);
 					SwitchMode();
-				}));
+				})));
 			Shell.Bands.Add(band);
 		}
 		ApplyAppearance();
@@ -121,10 +120,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 	public string SwitchHint => Admin is null
 		? "Opens the backup administration of this PM server, as an administrator."
 		: "Opens the console of your own backup, at your own account's level.";
-	public RelayCommand SwitchCommand { get; }
-	public AsyncRelayCommand RefreshCommand { get; }
-	public RelayCommand RailCommand { get; }
-	public RelayCommand<string> AppearanceCommand { get; }
+	public AsyncCommand SwitchCommand { get; }
+	public AsyncCommand RefreshCommand { get; }
+	public AsyncCommand RailCommand { get; }
+	public AsyncCommand AppearanceCommand { get; }
 
 	/// <summary>The page on show.</summary>
 	public object? Current => Admin is not null ? Admin.Current : Shell.CurrentPage;
@@ -241,6 +240,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 		AdminPage.Audit => "\uE9D9",
 		_ => "\uE713",
 	};
+
+	// A command's work that ends at once.
+	private static Task Done(Action work)
+	{
+		work();
+		return Task.CompletedTask;
+	}
 
 	private void Changed(params string[] names)
 	{

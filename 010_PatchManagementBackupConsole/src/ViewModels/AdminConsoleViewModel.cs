@@ -1,5 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 
@@ -28,7 +26,7 @@ public sealed class AdminConsoleViewModel : ObservableObject
         Settings = new SettingsPageViewModel(this, AdminPage.Settings, "Settings", SettingsPageViewModel.SettingsNames);
         Rail = [Overview, Devices, Holds, Store, Cloud, Audit, Settings];
         _current = Overview;
-        RestartCommand = new AsyncRelayCommand(RestartAsync);
+        RestartCommand = new AsyncCommand(_ => RestartAsync());
     }
 
     public ShellViewModel Shell { get; }
@@ -59,7 +57,7 @@ public sealed class AdminConsoleViewModel : ObservableObject
     }
 
     /// <summary>Restarts the PM server service, which reads the backup settings only at its start.</summary>
-    public IAsyncRelayCommand RestartCommand { get; }
+    public AsyncCommand RestartCommand { get; }
 
     public Task StartAsync() => _current.RefreshAsync();
 

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.States;
 
 namespace Patch.Management.BackupConsole.ViewModels;
@@ -11,23 +10,23 @@ public sealed class DevicePageViewModel : AdminPageViewModel
 
     public DevicePageViewModel(AdminConsoleViewModel console) : base(console, AdminPage.Device, "Device")
     {
-        ApproveCommand = new AsyncRelayCommand(() => Console.Devices.ApproveAsync(Row!, this), () => Row is { IsPending: true });
-        RevokeCommand = new AsyncRelayCommand(() => Console.Devices.RevokeAsync(Row!, this), () => Row is { IsRevoked: false });
-        AdoptCommand = new AsyncRelayCommand(() => Console.Devices.AdoptAsync(Row!, this), () => Row is { IsPending: true });
-        ReleaseCommand = new AsyncRelayCommand<HoldRow>(row => Console.Holds.DecideAsync(row!, true, this), row => row is not null);
-        RejectCommand = new AsyncRelayCommand<HoldRow>(row => Console.Holds.DecideAsync(row!, false, this), row => row is not null);
-        BackCommand = new AsyncRelayCommand(() => Console.OpenAsync(Console.Devices));
+        ApproveCommand = new AsyncCommand(_ => Console.Devices.ApproveAsync(Row!, this), _ => Row is { IsPending: true });
+        RevokeCommand = new AsyncCommand(_ => Console.Devices.RevokeAsync(Row!, this), _ => Row is { IsRevoked: false });
+        AdoptCommand = new AsyncCommand(_ => Console.Devices.AdoptAsync(Row!, this), _ => Row is { IsPending: true });
+        ReleaseCommand = new AsyncCommand(row => Console.Holds.DecideAsync((HoldRow)row!, true, this), row => row is HoldRow);
+        RejectCommand = new AsyncCommand(row => Console.Holds.DecideAsync((HoldRow)row!, false, this), row => row is HoldRow);
+        BackCommand = new AsyncCommand(_ => Console.OpenAsync(Console.Devices));
     }
 
     /// <summary>The device as last read; null once the server no longer holds it.</summary>
     public DeviceRow? Row { get; private set; }
     public ObservableCollection<HoldRow> Holds { get; } = [];
-    public IAsyncRelayCommand ApproveCommand { get; }
-    public IAsyncRelayCommand RevokeCommand { get; }
-    public IAsyncRelayCommand AdoptCommand { get; }
-    public IAsyncRelayCommand<HoldRow> ReleaseCommand { get; }
-    public IAsyncRelayCommand<HoldRow> RejectCommand { get; }
-    public IAsyncRelayCommand BackCommand { get; }
+    public AsyncCommand ApproveCommand { get; }
+    public AsyncCommand RevokeCommand { get; }
+    public AsyncCommand AdoptCommand { get; }
+    public AsyncCommand ReleaseCommand { get; }
+    public AsyncCommand RejectCommand { get; }
+    public AsyncCommand BackCommand { get; }
 
     /// <summary>The device the page is about, as the list showed it.</summary>
     public void Show(DeviceRow row)

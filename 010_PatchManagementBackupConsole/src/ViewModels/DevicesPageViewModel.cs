@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.Core.Backup;
@@ -14,17 +13,17 @@ public sealed class DevicesPageViewModel : AdminPageViewModel
 {
     public DevicesPageViewModel(AdminConsoleViewModel console) : base(console, AdminPage.Devices, "Devices")
     {
-        ApproveCommand = new AsyncRelayCommand<DeviceRow>(row => ApproveAsync(row!), row => row is { IsPending: true });
-        RevokeCommand = new AsyncRelayCommand<DeviceRow>(row => RevokeAsync(row!), row => row is { IsRevoked: false });
-        AdoptCommand = new AsyncRelayCommand<DeviceRow>(row => AdoptAsync(row!), row => row is { IsPending: true });
-        OpenCommand = new AsyncRelayCommand<DeviceRow>(row => Console.OpenDeviceAsync(row!), row => row is not null);
+        ApproveCommand = new AsyncCommand(row => ApproveAsync((DeviceRow)row!), row => row is DeviceRow { IsPending: true });
+        RevokeCommand = new AsyncCommand(row => RevokeAsync((DeviceRow)row!), row => row is DeviceRow { IsRevoked: false });
+        AdoptCommand = new AsyncCommand(row => AdoptAsync((DeviceRow)row!), row => row is DeviceRow { IsPending: true });
+        OpenCommand = new AsyncCommand(row => Console.OpenDeviceAsync((DeviceRow)row!), row => row is DeviceRow);
     }
 
     public ObservableCollection<DeviceRow> Devices { get; } = [];
-    public IAsyncRelayCommand<DeviceRow> ApproveCommand { get; }
-    public IAsyncRelayCommand<DeviceRow> RevokeCommand { get; }
-    public IAsyncRelayCommand<DeviceRow> AdoptCommand { get; }
-    public IAsyncRelayCommand<DeviceRow> OpenCommand { get; }
+    public AsyncCommand ApproveCommand { get; }
+    public AsyncCommand RevokeCommand { get; }
+    public AsyncCommand AdoptCommand { get; }
+    public AsyncCommand OpenCommand { get; }
     public string CountText => Devices.Count + (Devices.Count == 1 ? " device" : " devices");
 
     public override Task RefreshAsync() => ReadAsync(async () =>

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.Core.Backup;
@@ -15,13 +14,13 @@ public sealed class HoldsPageViewModel : AdminPageViewModel
 {
     public HoldsPageViewModel(AdminConsoleViewModel console) : base(console, AdminPage.Holds, "Holds")
     {
-        ReleaseCommand = new AsyncRelayCommand<HoldRow>(row => DecideAsync(row!, true), row => row is not null);
-        RejectCommand = new AsyncRelayCommand<HoldRow>(row => DecideAsync(row!, false), row => row is not null);
+        ReleaseCommand = new AsyncCommand(row => DecideAsync((HoldRow)row!, true), row => row is HoldRow);
+        RejectCommand = new AsyncCommand(row => DecideAsync((HoldRow)row!, false), row => row is HoldRow);
     }
 
     public ObservableCollection<HoldRow> Holds { get; } = [];
-    public IAsyncRelayCommand<HoldRow> ReleaseCommand { get; }
-    public IAsyncRelayCommand<HoldRow> RejectCommand { get; }
+    public AsyncCommand ReleaseCommand { get; }
+    public AsyncCommand RejectCommand { get; }
     public bool IsEmpty => Holds.Count == 0 && !IsBusy && !HasError;
 
     public override Task RefreshAsync() => ReadAsync(async () =>

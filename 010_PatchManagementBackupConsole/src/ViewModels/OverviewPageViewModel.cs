@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 
@@ -12,13 +11,13 @@ public sealed class OverviewPageViewModel : AdminPageViewModel
 {
     public OverviewPageViewModel(AdminConsoleViewModel console) : base(console, AdminPage.Overview, "Overview")
     {
-        OpenDevicesCommand = new AsyncRelayCommand(() => Console.OpenAsync(Console.Devices));
-        OpenHoldsCommand = new AsyncRelayCommand(() => Console.OpenAsync(Console.Holds));
+        OpenDevicesCommand = new AsyncCommand(_ => Console.OpenAsync(Console.Devices));
+        OpenHoldsCommand = new AsyncCommand(_ => Console.OpenAsync(Console.Holds));
     }
 
-    public IAsyncRelayCommand OpenDevicesCommand { get; }
-    public IAsyncRelayCommand OpenHoldsCommand { get; }
-    public IAsyncRelayCommand RestartCommand => Console.RestartCommand;
+    public AsyncCommand OpenDevicesCommand { get; }
+    public AsyncCommand OpenHoldsCommand { get; }
+    public AsyncCommand RestartCommand => Console.RestartCommand;
 
     public ToneText Module { get; private set; } = new(null);
     public string? DevicesText { get; private set; }

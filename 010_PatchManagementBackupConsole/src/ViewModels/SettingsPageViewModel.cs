@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text.Json;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.Core.Backup;
@@ -26,17 +24,17 @@ public class SettingsPageViewModel : AdminPageViewModel
         : base(console, page, title)
     {
         _names = names;
-        ToggleCommand = new AsyncRelayCommand<SettingRow>(row => SetAsync(row!, row!.IsOn ? 0 : 1, null),
-            row => row is { IsFlag: true });
-        SaveCommand = new AsyncRelayCommand<SettingRow>(SaveAsync, row => row is { IsFlag: false });
-        DefaultCommand = new AsyncRelayCommand<SettingRow>(row => SetAsync(row!, null, null), row => row is { Value.Stored: not null });
+        ToggleCommand = new AsyncCommand(row => SetAsync((SettingRow)row!, ((SettingRow)row!).IsOn ? 0 : 1, null),
+            row => row is SettingRow { IsFlag: true });
+        SaveCommand = new AsyncCommand(row => SaveAsync((SettingRow)row!), row => row is SettingRow { IsFlag: false });
+        DefaultCommand = new AsyncCommand(row => SetAsync((SettingRow)row!, null, null), row => row is SettingRow { Value.Stored: not null });
     }
 
     public ObservableCollection<SettingRow> Settings { get; } = [];
-    public IAsyncRelayCommand<SettingRow> ToggleCommand { get; }
-    public IAsyncRelayCommand<SettingRow> SaveCommand { get; }
-    public IAsyncRelayCommand<SettingRow> DefaultCommand { get; }
-    public IAsyncRelayCommand RestartCommand => Console.RestartCommand;
+    public AsyncCommand ToggleCommand { get; }
+    public AsyncCommand SaveCommand { get; }
+    public AsyncCommand DefaultCommand { get; }
+    public AsyncCommand RestartCommand => Console.RestartCommand;
     public bool RestartRequired { get; private set; }
 
     public override Task RefreshAsync() => ReadAsync(async () =>
@@ -51,9 +49,9 @@ public class SettingsPageViewModel : AdminPageViewModel
     });
 
     /// <summary>Stores the number or window typed into the row; an empty field puts the default back.</summary>
-    private Task SaveAsync(SettingRow? row)
+    private Task SaveAsync(SettingRow row)
     {
-        var text = row!.Edit?.Trim();
+        var text = row.Edit?.Trim();
         if (string.IsNullOrEmpty(text))
             return SetAsync(row, null, null);
         if (row.IsWindow)
@@ -87,9 +85,9 @@ public class SettingsPageViewModel : AdminPageViewModel
 public sealed class CloudPageViewModel : SettingsPageViewModel
 {
     public CloudPageViewModel(AdminConsoleViewModel console) : base(console, AdminPage.Cloud, "Cloud", CloudNames) =>
-        EditLimitsCommand = new AsyncRelayCommand(EditLimitsAsync, () => Settings.Count == CloudNames.Length);
+        EditLimitsCommand = new AsyncCommand(_ => EditLimitsAsync(), _ => Settings.Count == CloudNames.Length);
 
-    public IAsyncRelayCommand EditLimitsCommand { get; }
+    public AsyncCommand EditLimitsCommand { get; }
 
     public override async Task RefreshAsync()
     {
