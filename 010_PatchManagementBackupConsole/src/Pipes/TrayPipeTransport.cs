@@ -53,8 +53,9 @@ public sealed class TrayPipeTransport : ITrayTransport
 
         // Identity of the instance holding the name: the answer must come
         // from the installed client service. A name squatter running as the
-        // user is refused before any data moves.
-        if (!PipeServerCheck.IsServiceProcess(pipe.SafePipeHandle,
+        // user is refused before any data moves. Off Windows the pipe is a
+        // Unix socket and there is no service control manager to ask.
+        if (OperatingSystem.IsWindows() && !PipeServerCheck.IsServiceProcess(pipe.SafePipeHandle,
             ConsoleBrand.ClientServiceNames))
         {
             throw new PipeTransportException(PipeFailure.UntrustedServer,
