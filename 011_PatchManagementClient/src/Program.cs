@@ -105,6 +105,7 @@ public static class Program
 
         WuStart.AddWu(services, config, installFolder);
 
+        Backup.BackupStart.AddBackup(services, config, installFolder);
         services.AddSingleton<IJobKicks, SchedulerJobKicks>();
         var packages = ClientTimings.Packages(config.GetValue("AppSettings:ClientSettings:SyncFilesJobsInterval", 0));
         services.AddQuartz(q =>
@@ -114,6 +115,7 @@ public static class Program
             q.UseDefaultThreadPool(pool => pool.MaxConcurrency = 4);
             q.AddJob<PackageSyncJob>(ClientTimings.PackageSyncJob, job => job.StoreDurably());
             q.AddTrigger(t => t.ForJob(ClientTimings.PackageSyncJob).StartNow().WithSimpleSchedule(s => s.WithInterval(packages).RepeatForever()));
+            Backup.BackupStart.AddJobs(q);
             q.AddJob<SystemTrayJob>(ClientTimings.SystemTrayJob, job => job.StoreDurably());
             q.AddTrigger(t => t.ForJob(ClientTimings.SystemTrayJob).StartAt(DateTimeOffset.UtcNow + ClientTimings.SystemTray)
                 .WithSimpleSchedule(s => s.WithInterval(ClientTimings.SystemTray).RepeatForever()));
