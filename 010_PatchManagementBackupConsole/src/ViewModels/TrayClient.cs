@@ -73,8 +73,7 @@ internal static class ConsoleText
     public static string When(long ms)
     {
         var local = DateTimeOffset.FromUnixTimeMilliseconds(ms).ToLocalTime();
-        return local.Date == DateTime.Today
-            ? local.ToString("t", CultureInfo.CurrentCulture)
-            : local.ToString("d MMM yyyy, t", CultureInfo.CurrentCulture);
+        var time = local.ToString("t", CultureInfo.CurrentCulture);
+        return local.Date == DateTime.Today ? time : local.ToString("d MMM yyyy", CultureInfo.CurrentCulture) + ", " + time;
     }
 }
