@@ -45,7 +45,7 @@ public sealed class ShellViewModel : ObservableObject
     private readonly RestoresPageViewModel _restores;
     private Band? _noticeBand;
     private int? _unreadSeen;
-    private bool _statusFailed;
+    private bool _statusFailed, _ticking;
 
     public ShellViewModel(ConsoleContext context, ConsoleMode mode, IConsolePreferences? preferences)
     {
@@ -78,7 +78,21 @@ public sealed class ShellViewModel : ObservableObject
             await CurrentPage.RefreshAsync();
     }
 
-    public Task TickAsync() => RefreshSharedAsync();
+    /// <summary>The timer's refresh; a tick while the last one still waits for the service is skipped.</summary>
+    public async Task TickAsync()
+    {
+        if (_ticking)
+            return;
+        _ticking = true;
+        try
+        {
+            await RefreshSharedAsync();
+        }
+        finally
+        {
+            _ticking = false;
+        }
+    }
 
     /// <summary>Shows the page "files" or "restores".</summary>
     public void NavigateTo(string page)
@@ -99,6 +113,7 @@ public sealed class ShellViewModel : ObservableObject
             return;
         var fetched = await tray.SendAsync(TrayRequests.Status());
         CrewStatus = fetched.Value?.Status;
+        OnPropertyChanged(nameof(CrewStatus));
         if (CrewStatus is null)
         {
             _statusFailed = true;
@@ -121,7 +136,6 @@ public sealed class ShellViewModel : ObservableObject
         }
         if (CrewStatus.Licensed && CrewStatus.NoticesUnread != _unreadSeen)
             await RefreshNoticesAsync();
-        OnPropertyChanged(nameof(CrewStatus));
     }
 
     /// <summary>The administrator's restore notices for this person.</summary>
