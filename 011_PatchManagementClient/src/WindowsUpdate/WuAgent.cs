@@ -65,9 +65,8 @@ public sealed class WuAgent(IServerApiClient serverApi, IWuServerClient server, 
     }
 
     /// <summary>
-    /// The signed policy's check of the assignment. An answer that carries no signed policy goes on
-    /// unverified (only the lab and canary rings install on it, and it restarts nothing by itself); one
-    /// whose policy fails its check is refused.
+    /// The signed policy's check of the assignment. The roots are pinned, so an answer without a signed
+    /// policy is refused as well as one whose policy fails its check.
     /// </summary>
     private async Task<bool> VerifyAsync(WuAssignmentResponse assignment, string? serverIp, string hostname, CancellationToken ct)
     {
@@ -79,12 +78,7 @@ public sealed class WuAgent(IServerApiClient serverApi, IWuServerClient server, 
             var pmServer = WuInventoryCollector.RunsPmServer(registry, probe, serverIp);
             if (!policy.Apply(assignment, hostname, facts, pmServer, state.ServerSiteRef, out var problem))
             {
-                if (problem == "unsigned")
-                {
-                    logger.LogInformation("WU assignment carries no signed policy; it stays unverified (ring {Ring})", assignment.Ring);
-                    return true;
-                }
-                logger.LogWarning("WU assignment refused: its signed policy failed the check ({Problem})", problem);
+                logger.LogWarning("WU assignment refused: its signed policy is missing or failed the check ({Problem})", problem);
                 return false;
             }
             if (assignment.SignedPolicyVerified && assignment.SiteRef is { } site && state.ServerSiteRef != site)

@@ -12,8 +12,8 @@ namespace PatchManagement.Tests.ClientWu;
 /// <summary>
 /// The client's Windows Update as its start composes it, in the running client host against the running
 /// server: the inventory job, the status pipe answering the tray (GET_STATUS, REBOOT_ and WU_ lines), the
-/// operator's restart countdown, and below the signed-policy gate (which no policy passes here: the
-/// pinned roots hold none) an unsigned lab-ring release installed on the host stand-in and restarted.
+/// operator's restart countdown, and below the signed-policy gate (which no answer passes here: the
+/// pinned roots hold none) a lab-ring release installed on the host stand-in and restarted.
 /// </summary>
 [Collection(PmClientCollection.Name)]
 public sealed class WuTests(PmClientHost client)
@@ -98,16 +98,15 @@ public sealed class WuTests(PmClientHost client)
     public async Task LabReleaseInstallsOnTheHostStandInAndIsRestartedFromTheTray()
     {
         NextBoot();
-        var agent = client.Get<WuAgent>();
         var release = Stage(out var file);
         // The line's signed rule comes before DISM's own: this code blocks the install.
         HostState(new { systemFreeBytes = 50_000_000_000L, exitCodes = new { dism = unchecked((int)0x800F0922) } }, ubr: 4000);
-        await agent.ActAsync(Assignment(release, file), null, Dns.GetHostName(), CancellationToken.None);
+        await BehindTheGate(Assignment(release, file));
         Assert.Equal(("blocked", "system_reserved_full", "0x800F0922"), (Install.Phase, Install.Reason, Install.Code));
 
         // DISM's 3010: installed, waiting for a restart, which the unverified policy leaves to the user.
         HostState(new { systemFreeBytes = 50_000_000_000L, exitCodes = new { dism = 3010 } }, ubr: 4000);
-        await agent.ActAsync(Assignment(release, file), null, Dns.GetHostName(), CancellationToken.None);
+        await BehindTheGate(Assignment(release, file));
         Assert.Equal(("pending_reboot", "0x00000BC2"), (Install.Phase, Install.Code));
         Assert.Equal(2, Actions().Count(line => line.StartsWith("dism /Online /Add-Package /PackagePath:" + Path.Combine(Content, file.FileName!))));
         var wu = (await ClientStatusPipeClient.GetStatusAsync())!.Wu!;
@@ -120,13 +119,13 @@ public sealed class WuTests(PmClientHost client)
         // The next boot is on the target UBR.
         NextBoot();
         client.Registry.SetDword(CurrentVersion + @"\UBR", 4100);
-        await agent.ActAsync(null, null, Dns.GetHostName(), CancellationToken.None);
+        await BehindTheGate(null);
         Assert.Equal("installed", Install.Phase);
         Assert.False((await ClientStatusPipeClient.GetStatusAsync())!.Wu!.RebootPending);
     }
 
     [Fact]
-    public async Task NothingInstallsWithoutTheSignedPolicyOutsideTheLabRings()
+    public async Task NothingInstallsWithoutTheSignedPolicy()
     {
         var agent = client.Get<WuAgent>();
         var release = Stage(out var file);
@@ -142,13 +141,18 @@ public sealed class WuTests(PmClientHost client)
         Assert.Equal("signer_cert", problem);
         await agent.ActAsync(signed, null, Dns.GetHostName(), CancellationToken.None);
 
-        // An unsigned answer for a ring that waits for the signed policy.
-        var unsigned = Assignment(release, file);
-        unsigned.Ring = "broad";
-        await agent.ActAsync(unsigned, null, Dns.GetHostName(), CancellationToken.None);
+        // An unsigned answer, even for the lab ring: the roots are pinned.
+        await agent.ActAsync(Assignment(release, file), null, Dns.GetHostName(), CancellationToken.None);
 
         Assert.Equal(runs, Actions().Length);
         Assert.NotEqual(release, Install.ReleaseId);
+    }
+
+    // What the WU run does with an assignment its signed-policy check let through.
+    private async Task BehindTheGate(WuAssignmentResponse? assignment)
+    {
+        await client.Get<WuInstallEngine>().RunAsync(assignment, CancellationToken.None);
+        await client.Get<WuRebootCoordinator>().RunAsync(null, assignment, CancellationToken.None);
     }
 
     // The host as the stand-ins give it: the WU host state file, Windows 11 24H2 at the given UBR.
