@@ -43,7 +43,7 @@ public static class AdminRequests
     public static AdminRequest DecideHold(string holdId, bool release, string? reason) =>
         !BackupObjectKey.IsUuid(holdId)
             ? Refused("The hold is not valid.")
-            : Reasoned(new BackupAdminRequest { Op = release ? "hold_release" : "hold_reject", HoldId = holdId }, reason, false);
+            : Reasoned(new BackupAdminRequest { Op = release ? "hold_release" : "hold_reject", HoldId = holdId }, reason);
 
     /// <summary>
     /// Stores one setting: <paramref name="number"/> for a flag or number, <paramref name="text"/> for a
@@ -66,24 +66,11 @@ public static class AdminRequests
                 : "The value is not in its range (" + spec.Min + " to " + spec.Max + ").");
         }
         return Reasoned(new BackupAdminRequest { Op = "config_set", Name = name, Number = number, Text = text?.Trim() },
-            reason, false);
+            reason);
     }
 
     /// <summary>Restarts the PM server service, which reads the settings at its start.</summary>
-    public static AdminRequest Restart(string? reason) => Reasoned(new BackupAdminRequest { Op = "restart" }, reason, false);
-
-    /// <summary>
-    /// Sends backed-up versions of the device's files back to it: a copy beside the file, or the file
-    /// replaced. The reason is required; the device shows it to its user.
-    /// </summary>
-    public static AdminRequest OperatorRestore(string deviceId, bool replace, string reason, IReadOnlyList<long> revisions) =>
-        revisions is not { Count: > 0 and <= 100 }
-            ? Refused("Choose between 1 and 100 versions.")
-            : Device("operator_restore", deviceId, reason, r =>
-            {
-                r.Mode = replace ? "replace" : "copy";
-                r.Revisions = [.. revisions];
-            }, required: true);
+    public static AdminRequest Restart(string? reason) => Reasoned(new BackupAdminRequest { Op = "restart" }, reason);
 
     /// <summary>
     /// What is wrong with a reason, or null when it can be sent: at most <see cref="MaxReason"/>
@@ -101,18 +88,18 @@ public static class AdminRequests
     }
 
     private static AdminRequest Device(string op, string deviceId, string? reason,
-        Action<BackupAdminRequest>? more = null, bool required = false)
+        Action<BackupAdminRequest>? more = null)
     {
         if (!BackupObjectKey.IsUuid(deviceId))
             return Refused("The device is not valid.");
         var request = new BackupAdminRequest { Op = op, DeviceId = deviceId };
         more?.Invoke(request);
-        return Reasoned(request, reason, required);
+        return Reasoned(request, reason);
     }
 
-    private static AdminRequest Reasoned(BackupAdminRequest request, string? reason, bool required)
+    private static AdminRequest Reasoned(BackupAdminRequest request, string? reason)
     {
-        if (CheckReason(reason, required) is { } problem)
+        if (CheckReason(reason, required: false) is { } problem)
             return Refused(problem);
         request.Reason = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
         return Build(request);

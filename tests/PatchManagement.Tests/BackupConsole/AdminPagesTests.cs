@@ -125,7 +125,6 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         Assert.Equal("A reason is required.", AdminRequests.CheckReason("  ", required: true));
         Assert.Null(AdminRequests.CheckReason("", required: false));
         Assert.NotNull(AdminRequests.CheckReason("two\nlines", required: false));
-        Assert.NotNull(AdminRequests.OperatorRestore(Guid.NewGuid().ToString("D"), false, "asked", []).Error);
     }
 
     private AdminConsoleViewModel Console() => new(new ShellViewModel(new ConsoleContext
