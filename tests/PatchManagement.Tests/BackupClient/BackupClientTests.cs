@@ -191,7 +191,6 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
             });
     }
 
-    /// <summary>Enrolls the client through its probe (hello, enroll), has the administrator approve it, and probes again (me).</summary>
     /// <summary>What RunLockedAsync does once its licence check has passed: the roots, then the closing of the run.</summary>
     private async Task<(string Outcome, BackupRunContext Run)> RunBelowTheGateAsync(BackupClientHost client, BackupCoordinator coordinator)
     {
