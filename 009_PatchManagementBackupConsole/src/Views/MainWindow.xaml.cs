@@ -33,7 +33,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 	/// <param name="askedForServer">Started at user level with the server argument: the server console is offered.</param>
 	public MainWindow(ConsoleMode mode, bool askedForServer)
 	{
-		Mode = mode;
 		var server = mode == ConsoleMode.Server;
 		var context = new ConsoleContext
 		{
@@ -108,7 +107,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
 	public event PropertyChangedEventHandler? PropertyChanged;
 
-	public ConsoleMode Mode { get; }
 	public ShellViewModel Shell { get; }
 
 	/// <summary>The server mode's pages; null in the user's mode.</summary>

@@ -50,16 +50,12 @@ public sealed class ShellViewModel : ObservableObject
     public ShellViewModel(ConsoleContext context, ConsoleMode mode, IConsolePreferences? preferences)
     {
         Context = context;
-        Mode = mode;
-        Preferences = preferences;
         _files = new MyFilesPageViewModel(this);
         _restores = new RestoresPageViewModel(this);
         CurrentPage = _files;
     }
 
     public ConsoleContext Context { get; }
-    public ConsoleMode Mode { get; }
-    public IConsolePreferences? Preferences { get; }
     public PageViewModel? CurrentPage { get; private set; }
     public ObservableCollection<Band> Bands { get; } = [];
     public ObservableCollection<CrewRestoreRow> Restores { get; } = [];
