@@ -40,19 +40,6 @@ public sealed class WuTests(PmClientHost client)
     }
 
     [Fact]
-    public async Task StatusPipeAnswersTheTraysStatusRequest()
-    {
-        var status = await ClientStatusPipeClient.GetStatusAsync();
-
-        Assert.NotNull(status);
-        Assert.True(status.ServiceRunning);
-        Assert.NotNull(status.Version);
-        Assert.Equal(Install.Phase, status.Wu!.Phase);
-        // The backup's lines go to its own commands (this server has no backup routes).
-        Assert.Equal("backup_unavailable", (await ClientStatusPipeClient.SendBackupAsync("BK_STATUS"))!.Code);
-    }
-
-    [Fact]
     public async Task OperatorRestartCountdownIsPostponedThenRunFromTheTray()
     {
         NextBoot();

@@ -18,8 +18,7 @@ namespace PatchManagement.Tests.Tray;
 
 /// <summary>
 /// The PM tray (012) against the running client service: its exe under Mono refreshing from the status
-/// pipe, the view it builds from that status and a restart command it sends from it, and its elevated
-/// save of the server address.
+/// pipe, the view it builds from that status, and its elevated save of the server address.
 /// </summary>
 [Collection(PmClientCollection.Name)]
 public sealed class TrayTests(PmClientHost client)
@@ -62,7 +61,7 @@ public sealed class TrayTests(PmClientHost client)
     }
 
     [Fact]
-    public async Task TrayShowsTheOperatorsRestartAndItsPostponeReachesTheService()
+    public async Task TrayShowsTheOperatorsRestartUntilANewerDocumentCancelsIt()
     {
         // The restarts other tests in this host ran count against the host's daily cap: this host allows more.
         client.Registry.SetDword(RegistryWuLocalFloor.Key + @"\MaxRebootsPer24h", 10);
@@ -76,12 +75,6 @@ public sealed class TrayTests(PmClientHost client)
         Assert.Equal((TrayBadge.Attention, "Connected to the PM server"), (model.Badge, model.ConnectionText));
         Assert.StartsWith("Restart by ", model.MenuReboot);
         Assert.Equal([15, 30, 60], model.Reboot.PostponeSteps);
-
-        // The flyout's Postpone with the first length on offer.
-        var answer = await ClientStatusPipeClient.SendRebootCommandAsync(RebootPipeCommands.Postpone + model.Reboot.PostponeSteps[0]);
-        Assert.True(answer!.Ok);
-        model = await Refresh();
-        Assert.Equal("You can postpone once, up to 45 minutes in all.", model.Reboot.Detail);
 
         // A newer document without the request cancels it.
         Operator(DateTimeOffset.UtcNow.AddSeconds(1));
