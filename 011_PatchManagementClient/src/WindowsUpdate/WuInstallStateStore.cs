@@ -10,10 +10,7 @@ namespace Patch.Management.Client.WindowsUpdate;
 public sealed class WuInstallStateStore : WuJsonStore<WuInstallState>
 {
     public WuInstallStateStore(IAssemblyPathHelper assemblyPath, ILogger<WuInstallStateStore> logger)
-        : this(Path.Combine(assemblyPath.GetAssemblyDirectoryPath(), "json", "wu"), logger) { }
-
-    internal WuInstallStateStore(string directory, ILogger<WuInstallStateStore> logger)
-        : base(directory, "wu-install.json", logger) { }
+        : base(Path.Combine(assemblyPath.GetAssemblyDirectoryPath(), "json", "wu"), "wu-install.json", logger) { }
 }
 
 /// <summary>One release's install: its phase and counters, and the boot it waits past.</summary>
