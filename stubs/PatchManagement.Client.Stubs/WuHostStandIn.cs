@@ -63,14 +63,13 @@ public sealed class WuHostStandIn(string store) : IWuSystemProbe, IWuServicing
 
     public Task<ProcessOutcome> RunAsync(string tool, IReadOnlyList<string> arguments, TimeSpan timeout, CancellationToken ct)
     {
-        lock (Log)
-            File.AppendAllText(ActionsLog, tool + " " + string.Join(" ", arguments) + "\n");
+        Record(ActionsLog, tool + " " + string.Join(" ", arguments));
         return Task.FromResult(new ProcessOutcome { ExitCode = State().ExitCodes?.GetValueOrDefault(tool) ?? 0 });
     }
 
     public bool Busy() => State().ServicingBusy;
 
-    /// <summary>Records a restart (the reboot stand-in's line in the same log).</summary>
+    /// <summary>Adds a line to the actions log: a servicing run, or the reboot stand-in's restart.</summary>
     internal static void Record(string log, string line)
     {
         lock (Log)
