@@ -66,7 +66,6 @@ public static class Program
         services.Configure<AppSettings>(config.GetSection("AppSettings"));
         services.AddSingleton(TimeProvider.System);
         services.AddHttpClient();
-        services.AddHttpClient("PackageFileSyncClient");
 
         AddHostFacilities(services, config, installFolder);
         services.AddSingleton<IAssemblyPathHelper>(new InstallFolder(installFolder));
