@@ -246,8 +246,7 @@ public sealed class SystemTrayContext : System.Windows.Forms.ApplicationContext,
             return;
         }
         // Clicking the icon closes the flyout by deactivation, and the same click would then
-        // reopen it. Clicks within 500 ms of a shown flyout closing are ignored (compared without a
-        // subtraction from MinValue, which would overflow).
+        // reopen it. Clicks within 500 ms of a shown flyout closing are ignored.
         if (Environment.TickCount64 - ReopenGuardMs < _flyoutClosedAt) return;
         ShowFlyout(false);
     }
