@@ -1,6 +1,5 @@
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
-using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.Client.Backup;
 using Patch.Management.Client.Backup.Engine;
 using Patch.Management.Client.Backup.Index;
@@ -19,8 +18,8 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
 
     /// <summary>
     /// The client enrolls over the LAN and, once approved, is active; its own backup run stops at the
-    /// server's licence gate (no policy), a queued restore waits at its own, and so do its BK_ commands,
-    /// as the status pipe hands them on: only the status and the diagnostics answer.
+    /// server's licence gate (no policy), a queued restore waits at its own, and the diagnostics answer
+    /// beside that gate (the other BK_ commands' refusals: BackupConsoleTests).
     /// </summary>
     [Fact]
     public async Task EnrollsOverTheLanThenTheLicenceGatesRefuse()
@@ -45,10 +44,6 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
             Assert.True(BackupTrayContract.TryParse(line, out var request), line);
             return await commands.HandleAsync(request, caller, None);
         }
-        var status = await Send(TrayRequests.Status());
-        Assert.Equal(("not_licensed", false), (status.Status!.State, status.Status.Licensed));
-        Assert.Equal("not_licensed", (await Send(TrayRequests.List(Guid.NewGuid().ToString("D"), 0))).Code);
-        Assert.Equal("not_licensed", (await Send(TrayRequests.Restore(7, "copy"))).Code);
         var diag = (await Send("BK_DIAG")).Diag!;
         Assert.Equal(("active", "idle", false, true), (diag.Activation, diag.Enrollment, diag.License!.Licensed, diag.IndexReady));
     }
