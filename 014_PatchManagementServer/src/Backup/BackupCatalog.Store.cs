@@ -77,12 +77,6 @@ public sealed partial class BackupCatalog(IServiceScopeFactory scopes)
         return await work(scope.ServiceProvider.GetRequiredService<BackupDbContext>());
     }
 
-    private async Task WithAsync(Func<BackupDbContext, Task> work)
-    {
-        await using var scope = scopes.CreateAsyncScope();
-        await work(scope.ServiceProvider.GetRequiredService<BackupDbContext>());
-    }
-
     private sealed partial class PendingUploadBytesQuery
     {
         private readonly CancellationToken ct;

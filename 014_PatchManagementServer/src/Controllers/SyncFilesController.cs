@@ -61,7 +61,6 @@ public sealed class SyncFilesController(IPackagesService packages, PackageFileSt
 
     public sealed class CompareManifestRequest
     {
-        public string? Hostname { get; set; }
         public string? PackageId { get; set; }
         public List<LiveFileManifest>? Manifest { get; set; }
     }

@@ -13,8 +13,6 @@ public interface IWuApiClient
     Task<WuApiResult> PostContentStateAsync(WuContentStateRequest request, CancellationToken ct);
 
     Task<WuApiResult> PostEventsAsync(WuEventsRequest request, CancellationToken ct);
-
-    Task<WuApiResult> PostSignatureResultAsync(long contentId, WuSignatureReport report, CancellationToken ct);
 }
 
 /// <summary>How a WU cloud call ended.</summary>

@@ -9,12 +9,10 @@ public sealed class BackupError
     public string Error { get; set; } = string.Empty;
 }
 
-/// <summary>The <c>quota_exceeded</c> body: the device's quota and what it already holds.</summary>
+/// <summary>The <c>quota_exceeded</c> body.</summary>
 public sealed class BackupQuotaError
 {
     public string Error { get; set; } = "quota_exceeded";
-    public long? QuotaBytes { get; set; }
-    public long UsedBytes { get; set; }
 }
 
 /// <summary>The <c>upload_incomplete</c> body of a commit: the chunk indexes the server still lacks.</summary>

@@ -7,7 +7,6 @@ namespace Patch.Management.Core.Capabilities;
 public static class PmCapabilities
 {
     public const string WuInventory = "wu-inventory-v1";
-    public const string WuCache = "wu-cache-v1";
     public const string Backup = "backup-v1";
 
     /// <summary>The ids of a header value, trimmed, lower-case, without blanks or repeats, in order.</summary>

@@ -22,6 +22,5 @@ public interface IPmLicense
 public sealed record PmLicenseSnapshot(
     bool Licensed,
     IReadOnlyList<string> Features,
-    string? SiteRef,
     DateTimeOffset? ExpiresAt,
     string? Source);

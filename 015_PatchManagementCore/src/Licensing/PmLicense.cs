@@ -23,8 +23,8 @@ public sealed class PmLicense : IPmLicense
     {
         var current = InForce(out var source);
         return current is null
-            ? new PmLicenseSnapshot(false, [], null, null, null)
-            : new PmLicenseSnapshot(current.Features.Count > 0, current.Features, current.SiteRef, current.ExpiresAt, source);
+            ? new PmLicenseSnapshot(false, [], null, null)
+            : new PmLicenseSnapshot(current.Features.Count > 0, current.Features, current.ExpiresAt, source);
     }
 
     public void Offer(PmEntitlementWire? entitlement, string source, string? siteRef)

@@ -16,9 +16,6 @@ public sealed class BackoffCounter
         _random = random;
     }
 
-    /// <summary>Failures counted since the last reset.</summary>
-    public int Failures => _failures;
-
     /// <summary>
     /// Counts a failure and returns the wait before the next try. A wait the other side asked for
     /// (<paramref name="asked"/>, e.g. Retry-After) is kept when it is longer than the step's; the

@@ -15,9 +15,9 @@ public static class Jitter
     }
 
     /// <summary>A wait taken evenly between <paramref name="min"/> and <paramref name="max"/>.</summary>
-    public static TimeSpan Between(TimeSpan min, TimeSpan max, Random? random = null)
+    public static TimeSpan Between(TimeSpan min, TimeSpan max)
     {
         if (max <= min) return min;
-        return min + TimeSpan.FromTicks((long)((random ?? Random.Shared).NextDouble() * (max - min).Ticks));
+        return min + TimeSpan.FromTicks((long)(Random.Shared.NextDouble() * (max - min).Ticks));
     }
 }

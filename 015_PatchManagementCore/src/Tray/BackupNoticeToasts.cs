@@ -5,7 +5,6 @@ namespace Patch.Management.Core.Tray;
 /// <summary>A notice about a restore an operator ran, as the tray's balloon and flyout show it.</summary>
 public sealed class BackupNoticeToast
 {
-    public string NoticeId { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
     public string Text { get; set; } = string.Empty;
 
@@ -23,7 +22,6 @@ public sealed class BackupNoticeToast
         };
         return new BackupNoticeToast
         {
-            NoticeId = notice.NoticeId,
             Title = notice.State is "failed" or "partial" ? "Restore not complete" : "Files restored",
             Text = string.IsNullOrEmpty(notice.Reason) ? text : text + " Reason: " + notice.Reason
         };

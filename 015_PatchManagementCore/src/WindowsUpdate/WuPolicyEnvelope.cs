@@ -216,7 +216,6 @@ public sealed class WuPolicyEnvelope
 /// </summary>
 public sealed class WuEnvelopeHostGroup
 {
-    public string? Name { get; init; }
     /// <summary>Glob patterns over the host name, compared without case.</summary>
     public IReadOnlyList<string> Patterns { get; init; } = [];
     /// <summary>office, crew, server or ot_nav.</summary>
@@ -236,7 +235,6 @@ public sealed class WuEnvelopeHostGroup
         var reboot = WuJson.Get(group, "reboot", JsonValueKind.Object);
         return new WuEnvelopeHostGroup
         {
-            Name = WuJson.String(group, "name"),
             Patterns = WuJson.Strings(group, "patterns", 64),
             HostClass = WuJson.String(group, "host_class"),
             WuMode = WuJson.String(group, "wu_mode"),

@@ -35,13 +35,8 @@ public sealed class WuPolicyTrust
     private static readonly HashSet<string> Informational = new(StringComparer.Ordinal) { "server_time", "policy_etag", "site_ref" };
 
     private readonly WuPolicyTrustStore _store;
-    private readonly TimeProvider _time;
 
-    public WuPolicyTrust(WuPolicyTrustStore store, TimeProvider? time = null)
-    {
-        _store = store ?? throw new ArgumentNullException(nameof(store));
-        _time = time ?? TimeProvider.System;
-    }
+    public WuPolicyTrust(WuPolicyTrustStore store) => _store = store ?? throw new ArgumentNullException(nameof(store));
 
     /// <summary>The check against the pinned store.</summary>
     public static WuPolicyTrust Default { get; } = new(WuPolicyTrustStore.Pinned);
@@ -56,7 +51,7 @@ public sealed class WuPolicyTrust
         if (root is null) return Refused("not_a_json_object");
 
         var check = WuPolicyEnvelopeVerifier.Verify(_store, Text(root, "envelope"), Text(root, "envelope_sig"), Text(root, "key_id"),
-            Text(root, "signer_cert"), _time.GetUtcNow());
+            Text(root, "signer_cert"), DateTimeOffset.UtcNow);
         var halt = root["global_disabled"] is JsonValue value && value.GetValueKind() == JsonValueKind.True;
         switch (check.Status)
         {

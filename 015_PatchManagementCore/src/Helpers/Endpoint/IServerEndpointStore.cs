@@ -30,21 +30,17 @@ public sealed class RegistryServerEndpointStore : IServerEndpointStore
     public const string ServerIpValue = "ServerIp";
 
     private readonly IRegistryHelper _registry;
-    private readonly string _key;
 
-    public RegistryServerEndpointStore(IRegistryHelper registry, string key = ConfigKey)
-    {
+    public RegistryServerEndpointStore(IRegistryHelper registry) =>
         _registry = registry ?? throw new ArgumentNullException(nameof(registry));
-        _key = key;
-    }
 
-    public string GetNetworkIp() => (_registry.GetString(_key, ServerPin.ValueName) ?? string.Empty).Trim();
+    public string GetNetworkIp() => (_registry.GetString(ConfigKey, ServerPin.ValueName) ?? string.Empty).Trim();
 
-    public string GetServerIp() => (_registry.GetString(_key, ServerIpValue) ?? string.Empty).Trim();
+    public string GetServerIp() => (_registry.GetString(ConfigKey, ServerIpValue) ?? string.Empty).Trim();
 
     // The discovered address is a cache: when it cannot be written, the next resolution discovers again.
     public void SetServerIp(string serverIp) =>
-        _registry.SetRegistryValue(_key + "\\" + ServerIpValue, serverIp ?? string.Empty);
+        _registry.SetRegistryValue(ConfigKey + "\\" + ServerIpValue, serverIp ?? string.Empty);
 
     public void ClearServerIp() => SetServerIp(string.Empty);
 }

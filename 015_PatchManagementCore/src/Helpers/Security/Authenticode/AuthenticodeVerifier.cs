@@ -44,15 +44,13 @@ public sealed class AuthenticodeVerifier : IAuthenticodeVerifier
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             chain.Build(certificate);
             var root = chain.ChainElements.Count > 0 ? chain.ChainElements[^1].Certificate.Thumbprint : null;
-            signer = new SignerInfo(certificate.Subject, Organization(certificate.SubjectName), certificate.Thumbprint, root);
+            signer = new SignerInfo(Organization(certificate.SubjectName), root);
         }
         catch (CryptographicException e)
         {
             return new SignatureResult(SignatureStatus.Untrusted, Detail: e.Message);
         }
-        return policy.Refusal(signer) is { } refusal
-            ? new SignatureResult(SignatureStatus.Untrusted, signer, refusal)
-            : new SignatureResult(SignatureStatus.Verified, signer);
+        return new SignatureResult(SignatureStatus.Verified, signer);
     }
 
     // The organization (O=) of a distinguished name.

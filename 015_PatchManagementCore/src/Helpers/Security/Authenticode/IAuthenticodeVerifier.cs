@@ -15,7 +15,7 @@ public enum SignatureStatus
     Verified,
     /// <summary>The file carries no signature.</summary>
     Unsigned,
-    /// <summary>The signature does not verify, its chain is not trusted or revoked, or the policy refuses the signer.</summary>
+    /// <summary>The signature does not verify, or its chain is not trusted or revoked.</summary>
     Untrusted,
     /// <summary>The file's content is not the expected one.</summary>
     HashMismatch,
@@ -24,8 +24,8 @@ public enum SignatureStatus
     NotSupported
 }
 
-/// <summary>Who signed a file.</summary>
-public sealed record SignerInfo(string Subject, string? Organization, string Thumbprint, string? RootThumbprint);
+/// <summary>Who signed a file: the signer's organization and the root its chain ends in.</summary>
+public sealed record SignerInfo(string? Organization, string? RootThumbprint);
 
 /// <summary>The outcome of a signature check; <see cref="ToString"/> gives its code and detail for logs.</summary>
 public sealed record SignatureResult(SignatureStatus Status, SignerInfo? Signer = null, string? Detail = null)
@@ -47,34 +47,8 @@ public sealed record SignatureResult(SignatureStatus Status, SignerInfo? Signer 
     }
 }
 
-/// <summary>
-/// Which signers a kind of file may come from: a signature valid under the system's trusted roots,
-/// and, when the lists are not empty, a signer of one of <see cref="Organizations"/> and a chain to one of
-/// <see cref="RootThumbprints"/>.
-/// </summary>
-public sealed class SignerPolicy
-{
-    public SignerPolicy(string name, IReadOnlyList<string>? organizations = null, IReadOnlyList<string>? rootThumbprints = null)
-    {
-        Name = name;
-        Organizations = organizations ?? [];
-        RootThumbprints = rootThumbprints ?? [];
-    }
-
-    public string Name { get; }
-    public IReadOnlyList<string> Organizations { get; }
-    public IReadOnlyList<string> RootThumbprints { get; }
-
-    /// <summary>Null when <paramref name="signer"/> is acceptable, else why not.</summary>
-    public string? Refusal(SignerInfo signer)
-    {
-        if (Organizations.Count > 0 && !Organizations.Contains(signer.Organization ?? string.Empty, StringComparer.Ordinal))
-            return $"signer {signer.Organization ?? signer.Subject} is not allowed by {Name}";
-        if (RootThumbprints.Count > 0 && !RootThumbprints.Contains(signer.RootThumbprint ?? string.Empty, StringComparer.OrdinalIgnoreCase))
-            return $"root {signer.RootThumbprint ?? "unknown"} is not pinned by {Name}";
-        return null;
-    }
-}
+/// <summary>Which signers a kind of file may come from.</summary>
+public sealed class SignerPolicy;
 
 public static class SignerPolicies
 {
@@ -82,5 +56,5 @@ public static class SignerPolicies
     /// Installers and programs the agent runs from packages, and the agent's own files: any signer
     /// whose signature is valid and chains to a root the system trusts, not revoked.
     /// </summary>
-    public static readonly SignerPolicy AgentPackages = new("agent-packages");
+    public static readonly SignerPolicy AgentPackages = new();
 }
