@@ -1,6 +1,6 @@
 // Stand-in for the Windows ACLs of the protected folders (Core WindowsFolderSecurity: SYSTEM and
-// Administrators only) on Linux: a folder is protected when it belongs to the service's own user and
-// only that user may enter it (mode 0700).
+// Administrators only) on Linux: a folder is protected when no one but its owner may enter it (mode
+// 0700); its owner is not checked.
 using Patch.Management.Core.Helpers.Security.Folders;
 
 namespace PatchManagement.Server.Stubs;
