@@ -297,32 +297,10 @@ public sealed partial class BackupStoreService
         => text is null ? null : Seal(keys, purpose, Encoding.UTF8.GetBytes(text));
 
     private static byte[] Seal(BackupStoreKeys keys, string purpose, byte[] plaintext)
-    {
-        var output = new byte[12 + plaintext.Length + 16];
-        RandomNumberGenerator.Fill(output.AsSpan(0, 12));
-        using var gcm = new AesGcm(keys.DataKey, 16);
-        gcm.Encrypt(output.AsSpan(0, 12), plaintext, output.AsSpan(12, plaintext.Length), output.AsSpan(12 + plaintext.Length),
-            Encoding.UTF8.GetBytes(purpose));
-        return output;
-    }
+        => BackupCrypto.Seal(keys.DataKey, plaintext, Encoding.UTF8.GetBytes(purpose));
 
     private static byte[]? Open(BackupStoreKeys keys, string purpose, byte[] sealedBytes)
-    {
-        if (sealedBytes.Length < 28)
-            return null;
-        var plaintext = new byte[sealedBytes.Length - 28];
-        try
-        {
-            using var gcm = new AesGcm(keys.DataKey, 16);
-            gcm.Decrypt(sealedBytes.AsSpan(0, 12), sealedBytes.AsSpan(12, plaintext.Length), sealedBytes.AsSpan(12 + plaintext.Length),
-                plaintext, Encoding.UTF8.GetBytes(purpose));
-            return plaintext;
-        }
-        catch (CryptographicException)
-        {
-            return null;
-        }
-    }
+        => BackupCrypto.Open(keys.DataKey, sealedBytes, Encoding.UTF8.GetBytes(purpose));
 
     private static long Ms(DateTime utc) => new DateTimeOffset(DateTime.SpecifyKind(utc, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
 

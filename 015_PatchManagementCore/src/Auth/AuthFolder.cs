@@ -74,7 +74,7 @@ public sealed class AuthFolder
     }
 
     /// <summary>Creates the folder with its protected rules; throws when it cannot be made safe.</summary>
-    internal void EnsureRoot()
+    public void EnsureRoot()
     {
         if (!ProtectedFolders.TryEnsureChild(_security, Root, out var reason))
             throw new UnauthorizedAccessException($"The auth folder {Root} is not protected: {reason}");

@@ -16,6 +16,9 @@ public static class BackupCrypto
     /// <summary>Longest request target a signature may cover.</summary>
     private const int MaxTargetLength = 2048;
 
+    private const int IvBytes = 12;
+    private const int TagBytes = 16;
+
     /// <summary>
     /// Splits <c>&lt;scheme&gt; &lt;device id&gt;:&lt;signature&gt;</c>. True only for the expected scheme, a
     /// lowercase canonical UUID (so <c>Guid.ParseExact(id, "D")</c> succeeds) and a signature of 43
@@ -87,6 +90,42 @@ public static class BackupCrypto
             HKDF.DeriveKey(HashAlgorithmName.SHA256, smk, 32, salt, Encoding.ASCII.GetBytes("pm3:backup-store:v1|index")),
             Convert.ToHexStringLower(HKDF.DeriveKey(HashAlgorithmName.SHA256, smk, 8, salt,
                 Encoding.ASCII.GetBytes("pm3:backup-store:v1|key-id"))));
+    }
+
+    /// <summary>
+    /// <paramref name="plaintext"/> sealed under <paramref name="key"/> and bound to <paramref name="associated"/>:
+    /// a 12-byte IV, the AES-256-GCM ciphertext and a 16-byte tag.
+    /// </summary>
+    public static byte[] Seal(ReadOnlySpan<byte> key, byte[] plaintext, byte[] associated)
+    {
+        ArgumentNullException.ThrowIfNull(plaintext);
+        var output = new byte[IvBytes + plaintext.Length + TagBytes];
+        var iv = output.AsSpan(0, IvBytes);
+        RandomNumberGenerator.Fill(iv);
+        using var gcm = new AesGcm(key, TagBytes);
+        gcm.Encrypt(iv, plaintext, output.AsSpan(IvBytes, plaintext.Length),
+            output.AsSpan(IvBytes + plaintext.Length), associated);
+        return output;
+    }
+
+    /// <summary>The plaintext of a <see cref="Seal"/>ed blob; null when it was not sealed under that key and associated data.</summary>
+    public static byte[]? Open(ReadOnlySpan<byte> key, byte[]? sealedBytes, byte[] associated)
+    {
+        if (sealedBytes is null || sealedBytes.Length < IvBytes + TagBytes)
+            return null;
+        var length = sealedBytes.Length - IvBytes - TagBytes;
+        var plaintext = new byte[length];
+        try
+        {
+            using var gcm = new AesGcm(key, TagBytes);
+            gcm.Decrypt(sealedBytes.AsSpan(0, IvBytes), sealedBytes.AsSpan(IvBytes, length),
+                sealedBytes.AsSpan(IvBytes + length), plaintext, associated);
+            return plaintext;
+        }
+        catch (CryptographicException)
+        {
+            return null;
+        }
     }
 
     internal static string Base64Url(byte[] data) => System.Buffers.Text.Base64Url.EncodeToString(data);

@@ -17,9 +17,6 @@ namespace Patch.Management.Core.Backup;
 /// </summary>
 public sealed class BackupLanCodec
 {
-    private const int IvBytes = 12;
-    private const int TagBytes = 16;
-
     private readonly string _deviceId;
     private readonly BackupLanKeys _keys;
 
@@ -95,36 +92,12 @@ public sealed class BackupLanCodec
         => Encoding.UTF8.GetBytes(string.Join("\n", "PM-BKP-SEAL-RESP", _deviceId,
             status.ToString(CultureInfo.InvariantCulture), nonce));
 
-    private byte[] Seal(byte[] plaintext, byte[] associated)
-    {
-        ArgumentNullException.ThrowIfNull(plaintext);
-        var output = new byte[IvBytes + plaintext.Length + TagBytes];
-        var iv = output.AsSpan(0, IvBytes);
-        RandomNumberGenerator.Fill(iv);
-        using var gcm = new AesGcm(_keys.SealKey, TagBytes);
-        gcm.Encrypt(iv, plaintext, output.AsSpan(IvBytes, plaintext.Length),
-            output.AsSpan(IvBytes + plaintext.Length), associated);
-        return output;
-    }
+    private byte[] Seal(byte[] plaintext, byte[] associated) => BackupCrypto.Seal(_keys.SealKey, plaintext, associated);
 
     private bool TryOpen(byte[] sealedBody, byte[] associated, out byte[] plaintext)
     {
-        plaintext = [];
-        if (sealedBody is null || sealedBody.Length < IvBytes + TagBytes)
-            return false;
-        var length = sealedBody.Length - IvBytes - TagBytes;
-        var opened = new byte[length];
-        try
-        {
-            using var gcm = new AesGcm(_keys.SealKey, TagBytes);
-            gcm.Decrypt(sealedBody.AsSpan(0, IvBytes), sealedBody.AsSpan(IvBytes, length),
-                sealedBody.AsSpan(IvBytes + length), opened, associated);
-        }
-        catch (CryptographicException)
-        {
-            return false;
-        }
-        plaintext = opened;
-        return true;
+        var opened = BackupCrypto.Open(_keys.SealKey, sealedBody, associated);
+        plaintext = opened ?? [];
+        return opened is not null;
     }
 }
