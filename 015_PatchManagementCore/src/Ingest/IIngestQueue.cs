@@ -19,12 +19,8 @@ public sealed class IngestQueue<T> : IIngestQueue<T>
 
     private readonly Channel<T> _channel;
 
-    public IngestQueue() : this(DefaultCapacity)
-    {
-    }
-
-    public IngestQueue(int capacity) =>
-        _channel = Channel.CreateBounded<T>(new BoundedChannelOptions(capacity)
+    public IngestQueue() =>
+        _channel = Channel.CreateBounded<T>(new BoundedChannelOptions(DefaultCapacity)
         {
             FullMode = BoundedChannelFullMode.Wait,
             SingleReader = true
