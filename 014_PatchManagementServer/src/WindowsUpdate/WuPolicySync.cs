@@ -100,10 +100,9 @@ public sealed class WuPolicySync
                         document.Etag, string.Join(", ", acceptance.Differences.Take(20)));
                 if (acceptance.UnsignedHalt)
                     _logger.LogWarning("WU policy: took an unsigned global halt");
-                // The policy carries an entitlement (or none); like the policy, it is taken from what the
-                // trust check vouched for, so an unsigned body grants nothing.
+                // The policy carries an entitlement (or none) in the same body.
                 _license?.Offer(
-                    PmEntitlementWire.FromBody(acceptance.EffectiveJson),
+                    PmEntitlementWire.FromBody(result.Body),
                     "wu_policy",
                     document.SiteRef);
                 // Offset = cloud − local.

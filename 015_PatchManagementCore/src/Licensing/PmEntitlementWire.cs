@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using Patch.Management.Core.WindowsUpdate;
 
 namespace Patch.Management.Core.Licensing;
 
@@ -14,10 +15,18 @@ public sealed class PmEntitlementWire
     public DateTimeOffset? ExpiresAt { get; init; }
 
     /// <summary>
-    /// The entitlement of a JSON document, or null when the document carries none or one that is
-    /// not well formed (no site, no features, or an expiry that is not a time).
+    /// The entitlement of a policy body as far as its signed envelope vouches for it (the pinned
+    /// trust check; an unsigned body, even one the check takes as a halt, grants nothing), or null
+    /// when it carries none or one that is not well formed (no site, no features, or an expiry that
+    /// is not a time).
     /// </summary>
     public static PmEntitlementWire? FromBody(string? body)
+    {
+        var acceptance = WuPolicyTrust.Default.Accept(body, null);
+        return acceptance.Accepted ? Read(acceptance.EffectiveJson) : null;
+    }
+
+    private static PmEntitlementWire? Read(string? body)
     {
         if (string.IsNullOrWhiteSpace(body)) return null;
         try
