@@ -372,12 +372,18 @@ public sealed class ClientStatusPipeService : BackgroundService
     /// </summary>
     private static NamedPipeServerStream CreatePipeServer(bool firstInstance)
     {
-        // Off Windows the pipe is a Unix socket, which takes no ACL.
+        // Off Windows the pipe is a Unix socket, which takes no ACL: local users may connect, as the
+        // DACL below lets them, through the socket file's mode.
         if (!OperatingSystem.IsWindows())
         {
             if (firstInstance) RemoveStaleSocket("Albetro.PatchManagement.ClientTray");
-            return new NamedPipeServerStream("Albetro.PatchManagement.ClientTray", PipeDirection.InOut, MaxInstances,
+            var socket = new NamedPipeServerStream("Albetro.PatchManagement.ClientTray", PipeDirection.InOut, MaxInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (firstInstance ? PipeOptions.FirstPipeInstance : 0), 4096, 4096);
+            if (firstInstance)
+                File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_Albetro.PatchManagement.ClientTray"),
+                    UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite
+                    | UnixFileMode.OtherRead | UnixFileMode.OtherWrite);
+            return socket;
         }
         // SYSTEM full control; local users may connect and exchange status only.
         var security = new PipeSecurity();
