@@ -6,8 +6,9 @@ namespace Patch.Management.Server.Controllers;
 
 /// <summary>
 /// <c>POST /StatusReport/Send</c>: the clients' package results, stored as client history (a resent
-/// result is dropped by its id). A result that could not be stored fails the report, so the client
-/// keeps it queued.
+/// result is dropped by the table's unique index over host, package and time). A result without a
+/// host or package is refused (400) and nothing of the report is stored; a result that could not be
+/// stored fails the report, so the client keeps it queued.
 /// </summary>
 [ApiController]
 [Route("StatusReport")]
@@ -16,6 +17,8 @@ public sealed class StatusReportController(IClientHistoryService history) : Cont
     [HttpPost("Send")]
     public async Task<IActionResult> Send(StatusRequest request)
     {
+        if ((request.ClientResults ?? []).Any(r => string.IsNullOrWhiteSpace(r.Hostname) || string.IsNullOrWhiteSpace(r.Id)))
+            return BadRequest(false);
         var failed = 0;
         foreach (var result in request.ClientResults ?? [])
         {

@@ -103,6 +103,12 @@ public sealed class LanApiTests(PmServerHost host)
         Assert.True(await client.SendStatusResponseAsync(report));
         Assert.True(await client.SendStatusResponseAsync(report));   // a resend
         Assert.Equal(["p1", "p2"], host.Query<string>($"SELECT packageid FROM \"ClientHistories\" WHERE hostname = '{host1}' ORDER BY packageid"));
+
+        // A result without a host is refused, and nothing of its report is stored.
+        var id = Guid.NewGuid().ToString("N");
+        report.ClientResults = [new() { Id = id, Hostname = host1, TimeStamp = DateTime.UtcNow }, new() { Id = id, Hostname = " ", TimeStamp = DateTime.UtcNow }];
+        Assert.False(await client.SendStatusResponseAsync(report));
+        Assert.Empty(host.Query<string>($"SELECT packageid FROM \"ClientHistories\" WHERE packageid = '{id}'"));
     }
 
     [Fact]

@@ -90,6 +90,7 @@ public sealed class TrayTests(PmClientHost client)
         {
             Assert.Equal(0, Save(registry, "10.1.2.3"));
             Assert.Equal(2, Save(registry, "10.1.2.300"));
+            Assert.Equal(2, Save(registry));   // no address: the pin stays
             var values = File.ReadAllText(Path.Combine(registry, "LocalMachine", "software", "albetro", "patchmanagement", "config", "values.xml"));
             Assert.Contains("<value name=\"NetworkIp\"\ntype=\"string\">10.1.2.3</value>", values);
         }
@@ -117,9 +118,9 @@ public sealed class TrayTests(PmClientHost client)
     }
 
     // The elevated copy the tray starts when its own write is refused; Mono keeps HKLM in MONO_REGISTRY_PATH.
-    private static int Save(string registry, string address)
+    private static int Save(string registry, params string[] address)
     {
-        var info = new ProcessStartInfo("mono", [Path.Combine(TrayDir, "Patch.Management.ClientSystemTray.exe"), "--save-server-address", address]);
+        var info = new ProcessStartInfo("mono", [Path.Combine(TrayDir, "Patch.Management.ClientSystemTray.exe"), "--save-server-address", .. address]);
         info.Environment["MONO_REGISTRY_PATH"] = info.Environment["HOME"] = registry;
         using var save = Process.Start(info)!;
         save.WaitForExit();

@@ -74,11 +74,14 @@ public static class ServerPinElevatedSave
         return Switch + " \"" + normal + "\"";
     }
 
-    /// <summary>Writes the address named after <see cref="Switch"/> and returns the exit code.</summary>
+    /// <summary>
+    /// Writes the address named after <see cref="Switch"/> and returns the exit code; with no address
+    /// named nothing is written (an empty one, as <see cref="Arguments"/> gives it, removes the pin).
+    /// </summary>
     public static int Run(string[] args, IRegistryHelper registry, string key)
     {
-        var address = args is { Length: > 1 } ? args[1] : string.Empty;
-        return ServerPin.Write(registry, key, address) switch
+        if (args is not { Length: > 1 }) return ExitInvalidAddress;
+        return ServerPin.Write(registry, key, args[1]) switch
         {
             ServerPinResult.Saved => ExitSaved,
             ServerPinResult.InvalidAddress => ExitInvalidAddress,

@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace Patch.Management.Core.Helpers.Registry;
 
 /// <summary>HKEY_LOCAL_MACHINE through the Windows registry, in its 64-bit view unless said otherwise.</summary>
-public class RegistryHelper : IRegistryHelper
+public partial class RegistryHelper : IRegistryHelper
 {
     public string? GetString(string key, string name) => Value(key, name, RegistryView.Registry64) as string;
 
@@ -61,6 +61,9 @@ public class RegistryHelper : IRegistryHelper
             using var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             using var subKey = root.CreateSubKey(path, true);
             if (subKey is null) return false;
+            var writable = true;
+            CanWrite(subKey, ref writable);
+            if (!writable) return false;
             subKey.SetValue(name, value, kind);
             return true;
         }
@@ -69,6 +72,12 @@ public class RegistryHelper : IRegistryHelper
             return false;
         }
     }
+
+    /// <summary>
+    /// Where the registry refuses a write only later (Mono's, stubs/Net48/MonoRegistry.cs), clears
+    /// <paramref name="writable"/> for a key this user cannot write; Windows refuses SetValue itself.
+    /// </summary>
+    static partial void CanWrite(RegistryKey key, ref bool writable);
 
     private static object? Value(string key, string name, RegistryView view) =>
         Open(key, view, k => k.GetValue(name));
