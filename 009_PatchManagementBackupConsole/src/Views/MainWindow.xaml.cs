@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -39,10 +38,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 			Admin = server ? new AdminPipeTransport() : null,
 			Tray = server ? null : new TrayClient(new TrayPipeTransport()),
 			Dialogs = new WpfDialogs(() => this),
-			ConsoleVersion = Assembly.GetExecutingAssembly()
-				.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "-",
-			// The console is installed with the PM server.
-			ServerOnThisPc = true,
 			OwnFilesOnly = !server,
 		};
 		Shell = new ShellViewModel(context, mode, _preferences);

@@ -72,6 +72,30 @@ public static class AdminRequests
     /// <summary>Restarts the PM server service, which reads the settings at its start.</summary>
     public static AdminRequest Restart(string? reason) => Reasoned(new BackupAdminRequest { Op = "restart" }, reason);
 
+    /// <summary>The device's backed-up folders.</summary>
+    public static AdminRequest DeviceRoots(string deviceId) => Device("roots", deviceId, null);
+
+    /// <summary>One page of a root's files, those after file <paramref name="after"/>, as the device route pages them.</summary>
+    public static AdminRequest DeviceFiles(string deviceId, string rootId, long after) =>
+        Root("files", deviceId, rootId, r => r.After = after);
+
+    /// <summary>One page of a file's revisions, newest first (<paramref name="cursor"/> null: the first).</summary>
+    public static AdminRequest FileRevisions(string deviceId, long fileId, string? cursor) =>
+        Device("revisions", deviceId, null, r => (r.FileId, r.Cursor) = (fileId, cursor));
+
+    /// <summary>One page of a root's deleted files.</summary>
+    public static AdminRequest DeletedFiles(string deviceId, string rootId, string? cursor) =>
+        Root("deleted", deviceId, rootId, r => r.Cursor = cursor);
+
+    /// <summary>
+    /// The device restores <paramref name="revisions"/> at its next contact, as a copy beside the file or in
+    /// its place; the device shows the reason, so one is required.
+    /// </summary>
+    public static AdminRequest OperatorRestore(string deviceId, bool replace, IReadOnlyList<long> revisions, string? reason) =>
+        CheckReason(reason, required: true) is { } problem
+            ? Refused(problem)
+            : Device("operator_restore", deviceId, reason, r => (r.Mode, r.Revisions) = (replace ? "replace" : "copy", [.. revisions]));
+
     /// <summary>
     /// What is wrong with a reason, or null when it can be sent: at most <see cref="MaxReason"/>
     /// characters that can be shown on one line; empty only where it is optional.
@@ -96,6 +120,11 @@ public static class AdminRequests
         more?.Invoke(request);
         return Reasoned(request, reason);
     }
+
+    private static AdminRequest Root(string op, string deviceId, string rootId, Action<BackupAdminRequest> more) =>
+        BackupObjectKey.IsUuid(rootId)
+            ? Device(op, deviceId, null, r => { r.RootId = rootId; more(r); })
+            : Refused("The folder is not valid.");
 
     private static AdminRequest Reasoned(BackupAdminRequest request, string? reason)
     {

@@ -3,7 +3,7 @@ using Patch.Management.BackupConsole.States;
 
 namespace Patch.Management.BackupConsole.ViewModels;
 
-/// <summary>One device: what the server knows of it, its controls and its held deletions.</summary>
+/// <summary>One device: what the server knows of it, its controls, its held deletions and its backed-up files.</summary>
 public sealed class DevicePageViewModel : AdminPageViewModel
 {
     private string? _deviceId;
@@ -21,6 +21,9 @@ public sealed class DevicePageViewModel : AdminPageViewModel
     /// <summary>The device as last read; null once the server no longer holds it.</summary>
     public DeviceRow? Row { get; private set; }
     public ObservableCollection<HoldRow> Holds { get; } = [];
+
+    /// <summary>The device's backed-up files, restored to it by the administrator (the operator build).</summary>
+    public ExplorerViewModel? Explorer { get; private set; }
     public AsyncCommand ApproveCommand { get; }
     public AsyncCommand RevokeCommand { get; }
     public AsyncCommand AdoptCommand { get; }
@@ -32,6 +35,7 @@ public sealed class DevicePageViewModel : AdminPageViewModel
     public void Show(DeviceRow row)
     {
         (_deviceId, Row) = (row.Id, row);
+        Explorer = new ExplorerViewModel(new AdminExplorerSource(Client, row, Dialogs, said => Shell.Say(said, Tone.Ok)), Dialogs);
         Holds.Clear();
         Changed();
     }
@@ -49,6 +53,7 @@ public sealed class DevicePageViewModel : AdminPageViewModel
         foreach (var hold in await Console.Holds.ListAsync(_deviceId))
             Holds.Add(hold);
         Changed();
+        await Explorer!.RefreshAsync();
     });
 
     private void Changed()

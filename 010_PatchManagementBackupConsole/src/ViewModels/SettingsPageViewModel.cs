@@ -95,7 +95,8 @@ public sealed class CloudPageViewModel : SettingsPageViewModel
         EditLimitsCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>The limits in the dialog; each changed one is stored (an emptied one goes back to no limit).</summary>
+    /// <summary>The limits in the dialog; each changed one is stored (an emptied one goes back to no limit), with
+    /// the one reason asked for them.</summary>
     private async Task EditLimitsAsync()
     {
         var rows = Settings.ToDictionary(s => s.Name);
@@ -103,6 +104,10 @@ public sealed class CloudPageViewModel : SettingsPageViewModel
             rows["CloudMonthlyMb"].StoredNumber, rows["CloudWindow"].StoredText);
         var edited = Dialogs.EditCloudLimits(current);
         if (edited is null || edited == current)
+            return;
+        var reason = Dialogs.AskReason("Change the limits of the cloud copy",
+            "The service uses the new limits from its next start.", "Save", required: false);
+        if (reason is null)
             return;
         (string Name, long? Number, string? Text)[] values =
         [
@@ -113,7 +118,7 @@ public sealed class CloudPageViewModel : SettingsPageViewModel
         {
             foreach (var (name, number, text) in values)
                 if (number != rows[name].StoredNumber || text != rows[name].StoredText)
-                    await Client.RequireAsync(AdminRequests.ConfigSet(name, number, text, null));
+                    await Client.RequireAsync(AdminRequests.ConfigSet(name, number, text, reason));
             Shell.Say("The limits of the cloud copy are saved. The service uses them from its next start.", Tone.Ok);
         });
         await RefreshAsync();

@@ -97,6 +97,19 @@ public sealed partial class BackupStoreService
             return BackupStoreResult.Ok(answer);
         });
 
+    /// <summary>The device's roots as the catalogue holds them, their names opened (the admin pipe's <c>roots</c>).</summary>
+    public Task<BackupStoreResult> DeviceRootsAsync(Guid deviceId, CancellationToken ct)
+        => WithStoreAsync(async (db, keys) =>
+        {
+            var roots = await db.Roots.AsNoTracking().Where(r => r.device_id == deviceId).OrderBy(r => r.created_at).ToListAsync(ct);
+            return BackupStoreResult.Ok(roots.Select(r => new BackupAdminRoot
+            {
+                RootId = r.root_id.ToString("D"), Kind = r.kind,
+                DisplayName = OpenText(keys, "root|" + deviceId + "|" + r.root_id, r.display_name_enc),
+                OwnerName = OpenText(keys, "owner|" + deviceId + "|" + r.root_id, r.owner_name_enc)
+            }).ToList());
+        });
+
     /// <summary>One page of the live files the server holds of a root, by file id.</summary>
     public Task<BackupStoreResult> FilesAsync(Guid deviceId, string rootId, long after, int limit, CancellationToken ct)
         => WithStoreAsync(async (db, keys) =>
@@ -108,12 +121,16 @@ public sealed partial class BackupStoreService
             var files = await db.Files.AsNoTracking()
                 .Where(f => f.device_id == deviceId && f.root_id == root.root_id && f.deleted_at == null
                             && f.current_revision_id != null && f.file_id > after)
-                .OrderBy(f => f.file_id).Take(limit).ToListAsync(ct);
+                .Join(db.Revisions, f => f.current_revision_id, r => r.revision_id, (f, r) => new { f, r })
+                .OrderBy(x => x.f.file_id).Take(limit).ToListAsync(ct);
             return BackupStoreResult.Ok(new BackupFilesResponse
             {
                 Generation = root.generation,
-                Items = files.Select(f => new BackupFileItem { Path = OpenPath(keys, f) }).ToList(),
-                NextAfter = files.Count == limit ? files[^1].file_id : null
+                Items = files.Select(x => new BackupFileItem
+                {
+                    FileId = x.f.file_id, Path = OpenPath(keys, x.f), Size = x.r.size, MtimeMs = x.r.mtime_ms
+                }).ToList(),
+                NextAfter = files.Count == limit ? files[^1].f.file_id : null
             });
         });
 
@@ -295,6 +312,9 @@ public sealed partial class BackupStoreService
 
     private static byte[]? SealText(BackupStoreKeys keys, string purpose, string? text)
         => text is null ? null : Seal(keys, purpose, Encoding.UTF8.GetBytes(text));
+
+    private static string? OpenText(BackupStoreKeys keys, string purpose, byte[]? sealedText)
+        => sealedText is null || Open(keys, purpose, sealedText) is not { } plain ? null : Encoding.UTF8.GetString(plain);
 
     private static byte[] Seal(BackupStoreKeys keys, string purpose, byte[] plaintext)
         => BackupCrypto.Seal(keys.DataKey, plaintext, Encoding.UTF8.GetBytes(purpose));

@@ -11,7 +11,10 @@ namespace Patch.Management.Core.Backup;
 /// <c>config_set</c> (<see cref="Name"/> with <see cref="Number"/> or <see cref="Text"/>, neither: back to the
 /// default), <c>restart</c>, <c>operator_restore</c> (<see cref="DeviceId"/>, <see cref="Mode"/> copy or replace,
 /// <see cref="Reason"/>, <see cref="Revisions"/>), <c>audit</c> (the newest records of the audit log). A change's
-/// <see cref="Reason"/> goes into its audit record.
+/// <see cref="Reason"/> goes into its audit record. One device's backup is read (<see cref="DeviceId"/>) as its own
+/// routes read it: <c>roots</c>, <c>files</c> (<see cref="RootId"/>, paged by <see cref="After"/> and
+/// <see cref="Limit"/>), <c>revisions</c> (<see cref="FileId"/>, paged by <see cref="Cursor"/>), <c>deleted</c>
+/// (<see cref="RootId"/>, <see cref="Cursor"/>).
 /// </summary>
 public sealed class BackupAdminRequest
 {
@@ -25,6 +28,11 @@ public sealed class BackupAdminRequest
     public string? Mode { get; set; }
     public string? Reason { get; set; }
     public List<long>? Revisions { get; set; }
+    public string? RootId { get; set; }
+    public long? FileId { get; set; }
+    public long? After { get; set; }
+    public int? Limit { get; set; }
+    public string? Cursor { get; set; }
 }
 
 /// <summary>The answer: <see cref="Ok"/> with <c>accepted</c>, or the code of the refusal, and what was asked for.</summary>
@@ -38,6 +46,24 @@ public sealed class BackupAdminResponse
     public bool? RestartRequired { get; set; }
     public BackupOperatorRestore? Restore { get; set; }
     public List<BackupAdminAuditEntry>? Audit { get; set; }
+    public List<BackupAdminRoot>? Roots { get; set; }
+    public List<BackupFileItem>? Files { get; set; }
+    /// <summary>The <c>after</c> of the next page of <see cref="Files"/>; null on the last.</summary>
+    public long? NextAfter { get; set; }
+    public List<BackupRevisionItem>? Revisions { get; set; }
+    public List<BackupDeletedItem>? Deleted { get; set; }
+    /// <summary>The cursor of the next page of <see cref="Revisions"/> or <see cref="Deleted"/>; null on the last.</summary>
+    public string? Next { get; set; }
+}
+
+/// <summary>A backed-up folder of one device, its names opened from the store.</summary>
+public sealed class BackupAdminRoot
+{
+    public string RootId { get; set; } = string.Empty;
+    /// <summary><c>fixed</c> or <c>known_folder</c>.</summary>
+    public string Kind { get; set; } = string.Empty;
+    public string? DisplayName { get; set; }
+    public string? OwnerName { get; set; }
 }
 
 /// <summary>One record of the backup audit log: who did what, to what, how it went, and why.</summary>

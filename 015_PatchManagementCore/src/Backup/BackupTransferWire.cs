@@ -40,7 +40,11 @@ public sealed class BackupFilesResponse
 
 public sealed class BackupFileItem
 {
+    public long FileId { get; set; }
     public string? Path { get; set; }
+    /// <summary>The size and modified time of the file's current revision.</summary>
+    public long Size { get; set; }
+    public long MtimeMs { get; set; }
     /// <summary>The root generation the file was last stored at; 0 when the page generation applies.</summary>
     public long ServerGeneration { get; set; }
 }

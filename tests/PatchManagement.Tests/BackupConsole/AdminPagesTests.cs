@@ -1,9 +1,12 @@
 using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Extensions.Configuration;
+using Patch.Management.Client.Backup.Engine;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.BackupConsole.States;
 using Patch.Management.BackupConsole.ViewModels;
 using Patch.Management.Core.Backup;
+using Patch.Management.Core.Licensing;
 using Patch.Management.Server.Backup;
 using PatchManagement.Tests.BackupServer;
 
@@ -56,21 +59,8 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
     public async Task AHeldDeletionRejectedThroughTheHoldsPage()
     {
         var device = Guid.Parse(await EnrollAsync("vessel-h"));
-        var (store, rootId) = (server.Get<BackupStoreService>(), Guid.NewGuid().ToString("D"));
-        await store.RootsAsync(device, new BackupRootsRequest
-        {
-            Roots = [new BackupRootRegistration { RootId = rootId, Kind = "known_folder", DisplayName = "Documents" }]
-        }, None);
-        var content = RandomNumberGenerator.GetBytes(1000);
-        var request = new BackupUploadRequest
-        {
-            RootId = rootId, Path = "log.txt", Size = content.Length, MtimeMs = 1_700_000_000_000, ChunkBytes = BackupStoreService.ChunkBytes,
-            FileSha256 = BackupCrypto.Sha256Hex(content), Chunks = [new BackupChunkInfo { I = 0, Len = content.Length, Sha256 = BackupCrypto.Sha256Hex(content) }]
-        };
-        var upload = ((BackupUploadOpenedResponse)(await store.OpenUploadAsync(device, request, None)).Body!).UploadId!;
-        await store.PutChunkAsync(device, upload, 0, content, None);
-        var file = ((BackupCommitResponse)(await store.CommitAsync(device, upload,
-            new BackupCommitRequest { FileSha256 = request.FileSha256, Size = content.Length }, None)).Body!).FileId;
+        var (store, rootId) = (server.Get<BackupStoreService>(), await RootAsync(device, null));
+        var file = (await UploadAsync(device, rootId, "log.txt", RandomNumberGenerator.GetBytes(1000))).FileId;
         await store.ChangesAsync(device, new BackupChangesRequest
         {
             RootId = rootId, BatchId = Guid.NewGuid().ToString("D"), RootState = "missing",
@@ -85,6 +75,65 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         await console.Holds.RejectCommand.ExecuteAsync(hold);
         Assert.DoesNotContain(console.Holds.Holds, h => h.Hold.HoldId == hold.Hold.HoldId);
         Assert.Single(((BackupFilesResponse)(await store.FilesAsync(device, rootId, 0, 10, None)).Body!).Items!);
+    }
+
+    /// <summary>Device, its files (the operator Explorer over the admin pipe): a folder, a file's versions and a
+    /// deleted file; a restore sent with the administrator's reason reaches the device's own route, behind the
+    /// licence this test grants; a cancelled reason sends nothing.</summary>
+    [Fact]
+    public async Task ADevicesFilesListedAndRestoredThroughTheOperatorExplorer()
+    {
+        server.Get<IPmLicense>().Offer(new PmEntitlementWire { SiteRef = "site-1", Features = ["backup"] }, "test", "site-1");
+        var session = await SessionAsync("vessel-f");
+        var device = Guid.Parse(session.DeviceId);
+        var rootId = await RootAsync(device, "bosun");
+        var first = await UploadAsync(device, rootId, @"Reports\voyage.txt", "first"u8.ToArray());
+        await UploadAsync(device, rootId, @"Reports\voyage.txt", "second"u8.ToArray());
+        var gone = await UploadAsync(device, rootId, "log.txt", "log"u8.ToArray());
+        await server.Get<BackupStoreService>().ChangesAsync(device, new BackupChangesRequest
+        {
+            RootId = rootId, Tombstones = [new BackupTombstone { FileId = gone.FileId }]
+        }, None);
+
+        var console = Console();
+        await console.Client.RequireAsync(AdminRequests.Approve(session.DeviceId, null));
+        await console.OpenAsync(console.Devices);
+        await console.OpenDeviceAsync(console.Devices.Devices.Single(d => d.Id == session.DeviceId));
+        var explorer = console.Device.Explorer!;
+        Assert.Equal(["Documents (bosun)", "Reports", "Deleted files"], explorer.Tree.Select(n => n.Name));
+        var folder = Assert.Single(explorer.Entries).Entry;
+        Assert.Equal(("Reports", true, 1L), (folder.Name, folder.Dir, folder.Files));
+        var file = Assert.Single((await explorer.Source.ListAsync(ExplorerSource.Child(new ExplorerFolder(rootId, 0, "", "Documents"), folder))).Value!);
+        Assert.Equal(("voyage.txt", 6L), (file.Name, file.Size));
+        var versions = (await explorer.Source.VersionsAsync(file)).Value!;
+        Assert.Equal(2, versions.Count);
+        var deleted = Assert.Single((await explorer.Source.DeletedAsync(rootId)).Value!);
+        Assert.Equal(("log.txt", gone.RevisionId), (deleted.Path, deleted.RevisionId));
+
+        _dialogs.Reasons.Enqueue("The report was overwritten by mistake");
+        await explorer.Source.RestoreAsync(file, versions.Single(v => v.RevisionId == first.RevisionId), replace: false);
+        Assert.Equal(Tone.Ok, console.Shell.FootTone);
+        _dialogs.Reasons.Enqueue(null);
+        await explorer.Source.RestoreDeletedAsync(deleted);
+        var sent = (await server.DeviceClient().OperatorRestoresAsync(server.Host.Address, session, None)).Read<BackupOperatorRestoresResponse>();
+        var restore = Assert.Single(sent!.Items!);
+        Assert.Equal(("copy", "The report was overwritten by mistake"), (restore.Mode, restore.Reason));
+        Assert.Equal([first.RevisionId], restore.Revisions!);
+    }
+
+    /// <summary>Reads the admin pipe refuses: an unknown device (through the operator Explorer), a malformed
+    /// folder id, a request with no op.</summary>
+    [Fact]
+    public async Task ReadsOfAnUnknownDeviceOrMalformedRequestsAreRefused()
+    {
+        var console = Console();
+        var unknown = Guid.NewGuid().ToString("D");
+        var roots = await new AdminExplorerSource(console.Client, new DeviceRow(new BackupAdminDevice { DeviceId = unknown }), _dialogs, _ => { })
+            .RootsAsync();
+        Assert.Equal(("not_found", AdminClient.Refusal("not_found")), (roots.Code, roots.Error));
+        var pipe = new AdminPipeTransport(server.Host.App.Configuration["Backup:AdminPipe"]!, _ => true);
+        foreach (var request in new[] { $$"""{"op":"files","device_id":"{{unknown}}","root_id":"Documents"}""", """{"op":null}""" })
+            Assert.Equal("invalid_request", BackupJson.Deserialize<BackupAdminResponse>(await pipe.ExchangeAsync(Encoding.UTF8.GetBytes(request), None))!.Code);
     }
 
     /// <summary>Settings, Store, Cloud and Audit: a flag is turned on and waits for a restart, the cloud
@@ -105,6 +154,7 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         Assert.Equal(["BackupRetentionDryRun", "BackupRetentionPaused"], console.Store.Settings.Select(s => s.Name));
         await console.OpenAsync(console.Cloud);
         _dialogs.Limits = new CloudLimits(512, null, 20_000, "22:00-06:00");
+        _dialogs.Reasons.Enqueue("Satellite plan changed");
         await console.Cloud.EditLimitsCommand.ExecuteAsync(null);
         Assert.Equal((512L, "22:00-06:00"), (Row(console.Cloud, "CloudMaxKbps").StoredNumber, Row(console.Cloud, "CloudWindow").StoredText));
         Assert.Equal(20_000L, Row(console.Cloud, "CloudMonthlyMb").StoredNumber);
@@ -112,6 +162,7 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         await console.OpenAsync(console.Audit);
         var record = console.Audit.Records.First(r => r.Target == "setting AllowUserExclusions");
         Assert.Equal(("ADM_CONFIG_SET", "Crew asked to leave out media", "Done"), (record.Action, record.Reason, record.Result.Text));
+        Assert.Equal("Satellite plan changed", console.Audit.Records.First(r => r.Target == "setting CloudWindow").Reason);
     }
 
     /// <summary>What the console refuses to send, as the server would refuse it.</summary>
@@ -133,15 +184,47 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         Dialogs = _dialogs
     }, ConsoleMode.Server, null));
 
-    private async Task<string> EnrollAsync(string hostname)
+    private async Task<string> EnrollAsync(string hostname) => (await SessionAsync(hostname)).DeviceId;
+
+    /// <summary>A device enrolled with the server, in the session its own routes are called in.</summary>
+    private async Task<BackupDeviceSession> SessionAsync(string hostname)
     {
         using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var enrolled = await server.Get<BackupEnrollmentService>().EnrollAsync(new BackupEnrollRequest
+        var enrolled = (await server.Get<BackupEnrollmentService>().EnrollAsync(new BackupEnrollRequest
         {
             KxPub = key.PublicKey.ExportSubjectPublicKeyInfo(), MachineUid = Guid.NewGuid().ToString("D"),
             MachineFingerprint = BackupCrypto.Sha256Hex(Guid.NewGuid().ToByteArray()), Hostname = hostname, AgentVersion = "1.0"
-        }, null, None);
-        return enrolled.Response!.DeviceId;
+        }, null, None)).Response!;
+        return new BackupDeviceIdentity
+        {
+            DeviceId = enrolled.DeviceId, KxPrivate = key.ExportPkcs8PrivateKey(), ServerKxPub = enrolled.ServerKxPub
+        }.OpenSession()!;
+    }
+
+    /// <summary>The device's Documents, registered in the host's store as the device registers it.</summary>
+    private async Task<string> RootAsync(Guid device, string? owner)
+    {
+        var rootId = Guid.NewGuid().ToString("D");
+        await server.Get<BackupStoreService>().RootsAsync(device, new BackupRootsRequest
+        {
+            Roots = [new BackupRootRegistration { RootId = rootId, Kind = "known_folder", DisplayName = "Documents", OwnerName = owner }]
+        }, None);
+        return rootId;
+    }
+
+    /// <summary>One file of one chunk put in the host's store as the device's upload puts it.</summary>
+    private async Task<BackupCommitResponse> UploadAsync(Guid device, string rootId, string path, byte[] content)
+    {
+        var store = server.Get<BackupStoreService>();
+        var request = new BackupUploadRequest
+        {
+            RootId = rootId, Path = path, Size = content.Length, MtimeMs = 1_700_000_000_000, ChunkBytes = BackupStoreService.ChunkBytes,
+            FileSha256 = BackupCrypto.Sha256Hex(content), Chunks = [new BackupChunkInfo { I = 0, Len = content.Length, Sha256 = BackupCrypto.Sha256Hex(content) }]
+        };
+        var upload = ((BackupUploadOpenedResponse)(await store.OpenUploadAsync(device, request, None)).Body!).UploadId!;
+        await store.PutChunkAsync(device, upload, 0, content, None);
+        return (BackupCommitResponse)(await store.CommitAsync(device, upload,
+            new BackupCommitRequest { FileSha256 = request.FileSha256, Size = content.Length }, None)).Body!;
     }
 
     /// <summary>The administrator's answers: reasons in turn, a choice, the cloud limits typed.</summary>

@@ -1,7 +1,10 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Patch.Management.Client.Backup.Engine;
 using Patch.Management.Core.Auth;
 using Patch.Management.Core.Backup;
+using Patch.Management.Core.Helpers.Endpoint;
 using Patch.Management.Server.Backup;
 using PatchManagement.Tests.Server;
 
@@ -15,6 +18,11 @@ public sealed class BackupServerHost : IAsyncLifetime
     public LanKey Lan { get; } = new("site-k1", RandomNumberGenerator.GetBytes(32), null, null);
 
     public T Get<T>() where T : notnull => Host.Services.GetRequiredService<T>();
+
+    /// <summary>The PM client's own backup client (011), signing with the site's LAN keys.</summary>
+    public BackupServerClient DeviceClient() => new(
+        new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>(),
+        new ServerEndpoint(), Get<ILanKeyStore>(), TimeProvider.System, NullLogger<BackupServerClient>.Instance);
 
     public async Task InitializeAsync()
     {

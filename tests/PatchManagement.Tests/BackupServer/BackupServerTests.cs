@@ -1,10 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Patch.Management.Client.Backup.Engine;
-using Patch.Management.Core.Auth;
-using Patch.Management.Core.Helpers.Endpoint;
 using Patch.Management.BackupConsole.Pipes;
 using Patch.Management.Core.Backup;
 using Patch.Management.Server.Backup;
@@ -22,9 +18,7 @@ public sealed class BackupServerTests(BackupServerHost server) : IClassFixture<B
     [Fact]
     public async Task EnrollApproveOverTheAdminPipeThenTheLicenceGateRefuses()
     {
-        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        var client = new BackupServerClient(http, new ServerEndpoint(), server.Get<ILanKeyStore>(), TimeProvider.System,
-            NullLogger<BackupServerClient>.Instance);
+        var client = server.DeviceClient();
         var ip = server.Host.Address;
         Assert.Equal((BackupAnswerKind.PreAuth, 200), Answer(await client.HelloAsync(ip, None)));
         using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);

@@ -63,6 +63,8 @@ public sealed class BackupAdminDispatcher
                         Target = r.Record.Target, Result = r.Record.Result, Detail = r.Record.Detail
                     })]
                 };
+            case "roots" or "files" or "revisions" or "deleted":
+                return await ReadDeviceAsync(request, ct);
         }
 
         // Everything below changes something: never unaudited.
@@ -116,9 +118,46 @@ public sealed class BackupAdminDispatcher
                     ? new BackupAdminResponse { Ok = true, Code = BackupAdminActions.Accepted, Restore = restore }
                     : new BackupAdminResponse { Code = result.Error ?? "invalid_request" });
             default:
-                return ("ADM_" + (request.Op.Length is > 0 and <= 32 ? request.Op.ToUpperInvariant() : "UNKNOWN"), "-",
+                return ("ADM_" + (request.Op?.Length is > 0 and <= 32 ? request.Op.ToUpperInvariant() : "UNKNOWN"), "-",
                     new BackupAdminResponse { Code = "invalid_request" });
         }
+    }
+
+    /// <summary>One device's backup as its own routes read it, from the same store calls: a malformed id is
+    /// <c>invalid_request</c>, an unknown device or root <c>not_found</c>.</summary>
+    private async Task<BackupAdminResponse> ReadDeviceAsync(BackupAdminRequest request, CancellationToken ct)
+    {
+        if (Id(request.DeviceId) is not { } device || (request.Op is "files" or "deleted" && Id(request.RootId) is null)
+            || (request.Op == "revisions" && request.FileId is null))
+            return new BackupAdminResponse { Code = "invalid_request" };
+        if (await _devices.FindAsync(device, ct) is null)
+            return new BackupAdminResponse { Code = "not_found" };
+        var result = request.Op switch
+        {
+            "roots" => await _store.DeviceRootsAsync(device, ct),
+            "files" => await _store.FilesAsync(device, request.RootId!, request.After ?? 0, request.Limit ?? 1000, ct),
+            "revisions" => await _store.FileRevisionsAsync(device, request.FileId!.Value, request.Cursor ?? "0", ct),
+            _ => await _store.DeletedAsync(device, request.RootId!, request.Cursor ?? "0", ct)
+        };
+        var answer = result.Error is { } error
+            ? new BackupAdminResponse { Code = error == "invalid_root" ? "not_found" : error }
+            : new BackupAdminResponse { Ok = true, Code = BackupAdminActions.Accepted };
+        switch (result.Body)
+        {
+            case List<BackupAdminRoot> roots:
+                answer.Roots = roots;
+                break;
+            case BackupFilesResponse files:
+                (answer.Files, answer.NextAfter) = (files.Items, files.NextAfter);
+                break;
+            case BackupRevisionsResponse revisions:
+                (answer.Revisions, answer.Next) = (revisions.Items, revisions.Next);
+                break;
+            case BackupDeletedResponse deleted:
+                (answer.Deleted, answer.Next) = (deleted.Items, deleted.Next);
+                break;
+        }
+        return answer;
     }
 
     /// <summary>Stores a setting within its contract: a flag 0 or 1, a number in its range, a window that
