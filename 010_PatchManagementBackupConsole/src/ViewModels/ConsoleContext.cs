@@ -13,6 +13,10 @@ public sealed class ConsoleContext
 
     public IConsoleDialogs Dialogs { get; init; } = null!;
 
+    public string ConsoleVersion { get; init; } = "-";
+
+    public bool ServerOnThisPc { get; init; }
+
     /// <summary>Only the person's own folders: the machine's fixed folders are left out of the tree.</summary>
     public bool OwnFilesOnly { get; init; }
 

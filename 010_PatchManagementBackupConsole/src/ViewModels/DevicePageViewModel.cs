@@ -21,7 +21,6 @@ public sealed class DevicePageViewModel : AdminPageViewModel
     /// <summary>The device as last read; null once the server no longer holds it.</summary>
     public DeviceRow? Row { get; private set; }
     public ObservableCollection<HoldRow> Holds { get; } = [];
-
     /// <summary>The device's backed-up files, restored to it by the administrator (the operator build).</summary>
     public ExplorerViewModel? Explorer { get; private set; }
     public AsyncCommand ApproveCommand { get; }
