@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Patch.Management.Core.Auth;
 using Patch.Management.Core.Backup;
 using Patch.Management.Core.Helpers.Endpoint;
+using Patch.Management.Core.Helpers.Security.Folders;
 
 namespace Patch.Management.Client.Backup.Engine;
 
@@ -93,15 +94,21 @@ public sealed class BackupServerClient
     private readonly ILanKeyStore _lanKeys;
     private readonly TimeProvider _time;
     private readonly ILogger<BackupServerClient> _logger;
+    private readonly AuthFolder? _authFolder;
+    private readonly IFolderSecurity? _folderSecurity;
+    private string? _refusal;
 
+    /// <summary><paramref name="authFolder"/> and <paramref name="folderSecurity"/> tell why LAN keys that are there do not open.</summary>
     public BackupServerClient(IHttpClientFactory http, IServerEndpoint endpoint, ILanKeyStore lanKeys, TimeProvider time,
-        ILogger<BackupServerClient> logger)
+        ILogger<BackupServerClient> logger, AuthFolder? authFolder = null, IFolderSecurity? folderSecurity = null)
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
         _endpoint = endpoint ?? throw new ArgumentNullException(nameof(endpoint));
         _lanKeys = lanKeys ?? throw new ArgumentNullException(nameof(lanKeys));
         _time = time ?? throw new ArgumentNullException(nameof(time));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _authFolder = authFolder;
+        _folderSecurity = folderSecurity;
     }
 
     // ---- before enrollment: signed with the site key only ----
@@ -174,21 +181,32 @@ public sealed class BackupServerClient
     {
         var now = _time.GetUtcNow();
         LanKeySet? keys;
+        string refusal;
         try
         {
-            keys = _lanKeys.Load(out _);
+            keys = _lanKeys.Load(out var found);
+            refusal = found == AuthFileStatus.Absent ? "the auth folder holds none"
+                : found == AuthFileStatus.Ok ? "none of them is valid now"
+                : _authFolder is not null && _folderSecurity?.IsProtected(_authFolder.Root, out var open) == false
+                    ? $"{_authFolder.Root} is not protected: {open}" : "they do not open";
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             keys = null;
+            refusal = e.Message;
         }
         var key = keys?.SigningKey(now);
         if (key is null)
         {
-            // The backup routes take only requests signed with the site's LAN key.
-            _logger.LogDebug("Backup {Method} {Route}: no LAN key to sign with", method, route);
+            // The backup routes take only requests signed with the site's LAN key: the device cannot
+            // enroll or back up; why is told once, until it changes.
+            if (Interlocked.Exchange(ref _refusal, refusal) != refusal)
+                _logger.LogWarning("Backup: no LAN key to sign with ({Reason}); the device stays off the PM server's backup", refusal);
+            else
+                _logger.LogDebug("Backup {Method} {Route}: no LAN key to sign with", method, route);
             return BackupLanReply.NoAnswer;
         }
+        _refusal = null;
 
         var uri = new Uri(_endpoint.Url(serverIp, Base + route));
         var target = uri.PathAndQuery;
