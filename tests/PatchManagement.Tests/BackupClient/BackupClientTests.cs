@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Patch.Management.Client.Backup;
 using Patch.Management.Client.Backup.Engine;
@@ -6,15 +5,20 @@ using Patch.Management.Client.Backup.Index;
 using Patch.Management.Client.Backup.Restore;
 using Patch.Management.Client.Pipes;
 using Patch.Management.Core.Backup;
+using Patch.Management.Core.Licensing;
 using Patch.Management.Server.Backup;
 using PatchManagement.Tests.BackupServer;
 
 namespace PatchManagement.Tests.BackupClient;
 
 [Collection(BackupClientCollection.Name)]
-public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<BackupServerHost>
+public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<BackupServerHost>, IDisposable
 {
+    private const string Site = "site-1";
     private static readonly CancellationToken None = CancellationToken.None;
+
+    /// <summary>The server's licence, shared by the tests of the class, holds no entitlement of this test's past its end.</summary>
+    public void Dispose() => server.Get<IPmLicense>().Offer(null, nameof(BackupClientTests), Site);
 
     /// <summary>
     /// The client enrolls over the LAN and, once approved, is active; its own backup run stops at the
@@ -49,25 +53,25 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
     }
 
     /// <summary>
-    /// Below both licence gates, the coordinator's run as it goes on after its check, against the real
-    /// server's store: the Documents go up and the index holds them synced; a changed file goes up again
-    /// as a second revision; a deleted one is sent as a tombstone; the first revision restores byte for byte.
+    /// Past both licence gates by the test's own grant to each host's licence, the coordinator's runs over
+    /// the server's routes: the Documents go up and the index holds them synced; a changed file goes up
+    /// again as a second revision and a deleted one is sent as a tombstone; the first revision, queued
+    /// and run by the restore engine, comes back byte for byte.
     /// </summary>
     [Fact]
     public async Task ARunUploadsTheFolderThenAChangeAndADeletionAndARevisionRestores()
     {
         using var client = new BackupClientHost(server);
         await client.EnrollAsync(server);
-        var bridge = new StoreBelowTheGate(server);
-        var wire = client.Create<BackupServerClient>((IHttpClientFactory)bridge);
-        var coordinator = client.Create<BackupCoordinator>(wire, client.Create<BackupUploadEngine>(wire),
-            client.Create<BackupChangeSender>(wire), client.Create<BackupIndexReconciler>(wire));
+        var entitlement = new PmEntitlementWire { SiteRef = Site, Features = ["backup", "backup_client"] };
+        foreach (var licence in new[] { server.Get<IPmLicense>(), client.Get<IPmLicense>() })
+            licence.Offer(entitlement, nameof(BackupClientTests), Site);
         Directory.CreateDirectory(Path.Combine(client.Documents, "sub"));
         await File.WriteAllTextAsync(Path.Combine(client.Documents, "a.txt"), "first");
         await File.WriteAllTextAsync(Path.Combine(client.Documents, "sub", "b.txt"), "beta");
+        var coordinator = client.Get<BackupCoordinator>();
 
-        var first = await RunBelowTheGateAsync(client, coordinator);
-        Assert.Equal(("ok", 2L), (first.Outcome, first.Run.Counters.FilesUploaded));
+        Assert.Equal(BackupRunStatus.Ran, await coordinator.RunAsync(BackupRunKind.Run, kicked: true, None));
         var index = client.Get<BackupIndexStore>();
         string rootId;
         await using (var db = index.CreateContext())
@@ -75,42 +79,32 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
             rootId = (await db.Roots.SingleAsync(r => r.policy_hint == "documents")).root_id;
             Assert.Equal(["a.txt", @"sub\b.txt"], await db.Entries.Where(e => !e.is_dir && e.state == "synced" && e.server_file_id != null)
                 .OrderBy(e => e.rel_path).Select(e => e.rel_path).ToListAsync());
-            Assert.Equal("ok", (await db.Runs.SingleAsync()).outcome);
         }
         Assert.Equal(0, client.Get<BackupReportOutbox>().Count);
         Assert.Equal(["a.txt", @"sub\b.txt"], await ServerPathsAsync(client, rootId));
 
         await File.WriteAllTextAsync(Path.Combine(client.Documents, "a.txt"), "second, longer");
         File.Delete(Path.Combine(client.Documents, "sub", "b.txt"));
-        var second = await RunBelowTheGateAsync(client, coordinator);
-        Assert.Equal(("ok", 1L), (second.Outcome, second.Run.Counters.FilesUploaded));
+        Assert.Equal(BackupRunStatus.Ran, await coordinator.RunAsync(BackupRunKind.Run, kicked: true, None));
         Assert.Equal(["a.txt"], await ServerPathsAsync(client, rootId));
         var store = server.Get<BackupStoreService>();
         var deleted = (BackupDeletedResponse)(await store.DeletedAsync(client.DeviceId, rootId, "0", None)).Body!;
         Assert.Equal(@"sub\b.txt", Assert.Single(deleted.Items!).Path);
-
         long fileId;
         await using (var db = index.CreateContext())
+        {
+            Assert.Equal([("ok", 2L), ("ok", 1L)], (await db.Runs.OrderBy(r => r.started_ms).ToListAsync()).Select(r => (r.outcome, r.files_uploaded)));
             fileId = (await db.Entries.SingleAsync(e => e.rel_path == "a.txt")).server_file_id!.Value;
+        }
         var versions = (BackupRevisionsResponse)(await store.FileRevisionsAsync(client.DeviceId, fileId, "0", None)).Body!;
         Assert.Equal(2, versions.Items!.Count);
 
-        // The older revision, fetched and proven as a restore does, written back by the client's writer.
-        var (ip, session) = Connect(client);
-        var manifest = (await wire.ManifestAsync(ip, session, versions.Items[1].RevisionId, None)).Read<BackupRevisionManifestResponse>()!;
-        var staging = Path.Combine(client.Folder, "restore.part");
-        await using (var part = File.Create(staging))
-            foreach (var chunk in manifest.Chunks!)
-                await part.WriteAsync((await wire.RevisionChunkAsync(ip, session, manifest.RevisionId, chunk.I, None)).Body);
-        Assert.Equal(manifest.Sha256, BackupCrypto.Sha256Hex(await File.ReadAllBytesAsync(staging)));
-        var written = await client.Get<IBackupRestoreWriter>().WriteAsync(new BackupRestoreWrite
-        {
-            RestoreId = Guid.NewGuid().ToString("D"), Mode = "copy", BasePath = Path.Combine(client.Folder, "home"), StagingPath = staging,
-            Size = manifest.Size, MtimeTicks = DateTimeOffset.FromUnixTimeMilliseconds(manifest.MtimeMs).UtcDateTime.ToFileTimeUtc(),
-            Segments = ["Restored (Backup)", "a.txt"],
-        }, None);
-        Assert.Null(written.Error);
-        Assert.Equal("first", await File.ReadAllTextAsync(written.TargetPath!));
+        var restores = client.Get<BackupRestoreEngine>();
+        var (_, queued) = await restores.QueueAsync(new BackupRestoreTicket(versions.Items[1].RevisionId, fileId, rootId, "copy",
+            BackupClientHost.Sid, 1001, false), None);
+        await restores.RunQueuedAsync(None);
+        var restored = (await restores.FindAsync(queued!.restore_id, None))!;
+        Assert.Equal(("done", "first"), (restored.state, await File.ReadAllTextAsync(restored.target_path!)));
     }
 
     /// <summary>
@@ -184,28 +178,6 @@ public sealed class BackupClientTests(BackupServerHost server) : IClassFixture<B
             {
                 Content = new ByteArrayContent(BackupJson.Serialize(new BackupHelloResponse { ServerKeyId = "k" }))
             });
-    }
-
-    /// <summary>What RunLockedAsync does once its licence check has passed: the roots, then the closing of the run.</summary>
-    private async Task<(string Outcome, BackupRunContext Run)> RunBelowTheGateAsync(BackupClientHost client, BackupCoordinator coordinator)
-    {
-        Assert.True(await coordinator.EnsureIndexAsync(None));
-        var policy = client.Get<BackupPolicyCheck>().Apply(((BackupPolicyResponse)server.Get<BackupStoreService>().PolicyFor(null).Body!).Policy);
-        var (ip, session) = Connect(client);
-        var run = new BackupRunContext(ip, session, policy, new BackupTransferBudget(TimeProvider.System, policy, null));
-        var started = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var outcome = await Call<Task<string>>(coordinator, "RunRootsAsync", BackupRunKind.Run, true, new BackupMeResponse { StoreState = "ok" }, policy, run, None);
-        await Call<Task>(coordinator, "FinishAsync", Guid.NewGuid().ToString("D"), BackupRunKind.Run, started, outcome, run, policy, None);
-        return (outcome, run);
-    }
-
-    private static T Call<T>(object target, string method, params object[] args)
-        => (T)target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args)!;
-
-    private static (string Ip, BackupDeviceSession Session) Connect(BackupClientHost client)
-    {
-        client.Get<BackupDeviceStore>().Load(out var identity);
-        return ("127.0.0.1", identity!.OpenSession()!);
     }
 
     private async Task<List<string>> ServerPathsAsync(BackupClientHost client, string rootId)
