@@ -208,18 +208,19 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
 
     /// <summary>
     /// Fetches the files of the daily mirror's index that DailyRepo lacks or holds in another form.
+    /// An index the mirror refuses or does not answer fails the run, as the weekly manifest does.
     /// </summary>
     private async Task DownloadDailyAsync(string? mirrorVersion)
     {
         mirrorVersion = string.IsNullOrWhiteSpace(mirrorVersion) ? "v10" : mirrorVersion;
-        var (username, password) = _credentialOptions.Value.PortalLogin();
+        string mirror = $"{GuardianEndpoints.MirrorHost(_configStore)}/{mirrorVersion}";
 
-        List<DailyManifest> index = await _apiClient.ValidateToGetIndex(username ?? string.Empty, password ?? string.Empty, mirrorVersion);
+        using HttpResponseMessage answer = await MirrorAnswer($"{mirror}/{GaldaTroApiClient.MirrorIndexFile}", "Daily update download");
+        List<DailyManifest> index = JsonSerializer.Deserialize<List<DailyManifest>>(await answer.Content.ReadAsStringAsync(), JsonDefaults.CaseInsensitive) ?? [];
         _logger.Information("Daily mirror {Version} lists {Count} files", mirrorVersion, index.Count);
         _download = new DownloadSet(index.Select(entry => ContainedPath.TryResolve(_dailyRepositoryFolder, entry.Filename ?? "", out string path) ? path : null)
             .OfType<string>().ToList(), index.Sum(entry => entry.Filesize));
         _linkLostDuringDownload = false;
-        string mirror = $"{GuardianEndpoints.MirrorHost(_configStore)}/{mirrorVersion}";
         foreach (DailyManifest entry in index)
         {
             if (string.IsNullOrEmpty(entry.Filename) || !ContainedPath.TryResolve(_dailyRepositoryFolder, entry.Filename, out string path))
@@ -249,11 +250,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
     private async Task<string?> GetUpdateManifest(long? fromVersion, string reason, bool failTask = false)
     {
         string url = GuardianEndpoints.MirrorHost(_configStore) + ManifestPath + (fromVersion.HasValue ? "?version=" + fromVersion : string.Empty);
-        using HttpResponseMessage? response = await _apiClient.GetAsync(url);
-        if (failTask && response == null)
-            throw new TransientSyncException($"{reason}: the update mirror did not answer {url}");
-        if (failTask && !response!.IsSuccessStatusCode)
-            throw new HttpRequestException($"{reason}: the update mirror answered {url} with {(int)response.StatusCode}", null, response.StatusCode);
+        using HttpResponseMessage? response = failTask ? await MirrorAnswer(url, reason) : await _apiClient.GetAsync(url);
         if (response == null || !response.IsSuccessStatusCode)
         {
             _logger.Warning("{Reason}: no update manifest from the mirror ({Status})", reason, response?.StatusCode.ToString() ?? "unreachable");
@@ -264,6 +261,16 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
         if (fromVersion == null && JsonDefaults.TryDeserialize(json, out EsetUpdateManifest? manifest, out _) && manifest?.updates?.Count > 0)
             _chainVersion = manifest.updates.Min(update => update.version);
         return json;
+    }
+
+    /// <summary>The mirror's successful answer to <paramref name="url"/>; else the task's run fails (transient when the mirror is unreachable).</summary>
+    private async Task<HttpResponseMessage> MirrorAnswer(string url, string reason)
+    {
+        HttpResponseMessage response = await _apiClient.GetAsync(url) ?? throw new TransientSyncException($"{reason}: the update mirror did not answer {url}");
+        if (response.IsSuccessStatusCode)
+            return response;
+        response.Dispose();
+        throw new HttpRequestException($"{reason}: the update mirror answered {url} with {(int)response.StatusCode}", null, response.StatusCode);
     }
 
     /// <summary>The version a local update set holds (its version.txt); null when it holds none.</summary>

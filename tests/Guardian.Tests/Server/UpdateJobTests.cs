@@ -11,12 +11,14 @@ using Guardian.Core.Helpers.Path;
 using Guardian.Core.Options;
 using Guardian.Core.Options.Writable.Interfaces;
 using Guardian.Core.Resources;
+using Guardian.Core.Secrets;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Models.Eset;
 using Guardian.EfCore.Models.Settings;
 using Guardian.EfCore.Repositories.Interfaces;
 using Guardian.Server.Service.Caching;
 using Guardian.Server.Service.Controllers;
+using Guardian.Server.Service.Helpers;
 using Guardian.Server.Service.Jobs;
 using Guardian.Server.Service.Models.Dashboard;
 using Guardian.Server.Service.Models.EsetUpdate;
@@ -188,6 +190,30 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
             Directory.Delete(mirrored, recursive: true);
             if (Directory.Exists(daily)) Directory.Delete(daily, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task UpdateTaskOnDailyFailsAndIsRetriedWhenTheMirrorRefusesAndSucceedsOnAnEmptyIndex()
+    {
+        var config = Get<IConfigStore>();
+        Directory.CreateDirectory(Path.Combine(server.Mirror.Folder, "v10"));
+        await WithUpdateSetting(UpdateSettings.Daily, async () =>
+        {
+            // A closed port refuses the connection: the run fails as transient, so the job is retried.
+            config.Set("EsetUpdatesBaseUrl", "http://127.0.0.1:9");
+            try
+            {
+                Assert.IsType<TransientSyncException>((await Fire(TaskEnum.EsetUpdate))?.GetBaseException());
+                Assert.True(Get<IEsetUpdateProcessor>().GetTaskInformation().LastFailed);
+            }
+            finally
+            {
+                config.Set("EsetUpdatesBaseUrl", server.Mirror.Url);
+            }
+
+            // The mirror back, its index empty: nothing to fetch, and the run succeeds.
+            await Run(TaskEnum.EsetUpdate);
+        });
     }
 
     /// <summary>The console's notices, as its route answers them.</summary>
