@@ -90,7 +90,7 @@ namespace IRIS.Tests
         }
 
         [Fact]
-        public async Task AbortDuringAScanOpensTheReport()
+        public async Task AbortDuringAScanOpensTheReportAndClearAllNone()
         {
             using var api = new IrisScanApi();
             UseApi(api);
@@ -114,6 +114,16 @@ namespace IRIS.Tests
             Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Clean, FileStatus.Cancelled }, rows.Select(r => r.Status));
             var nl = Environment.NewLine;
             Assert.Contains($"Scanned: 3{nl}Infected: 1{nl}Clean: 1{nl}{nl}Not Scanned: 1", ((ScanReportViewModel)report?.DataContext)?.ScanReport);
+
+            // Clear all during a scan aborts it too, but leaves no rows to report on.
+            viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { Write("again.bin", new byte[] { 2 }), Write("later.bin", new byte[] { 4 }) }));
+            var again = viewModel.FilesDropped[3];
+            for (var i = 0; i < 100 && !again.IsFinished; i++)
+                await Task.Delay(20);
+            viewModel.RemoveLinesCommand.Execute(true);
+            // The drop ends within its next turn and the wait for unfinished rows, two seconds.
+            await Task.Delay(TimeSpan.FromSeconds(4));
+            Assert.Empty(Application.Current.Windows.OfType<ScanReport>());
         }
 
         [Fact]

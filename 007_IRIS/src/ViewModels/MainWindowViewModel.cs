@@ -283,9 +283,9 @@ namespace IRIS.ViewModels
                 await Task.Delay(TimeSpan.FromSeconds(1));
             while (FilesDropped.Where(a => !a.IsFinished).Any());
 
-            // The report only opens when an abort has happened and no window named ScanReport is
-            // already open.
-            if (!IsWindowOpen<Window>("ScanReport") && IsAbortAll)
+            // The report only opens when an abort has happened, the list still holds rows (Clear
+            // all empties it) and no window named ScanReport is already open.
+            if (!IsWindowOpen<Window>("ScanReport") && IsAbortAll && FilesDropped.Any())
             {
                 // The order of these counts must match the indexes used in
                 // ScanReportViewModel.GenerateHeader: finished, dirty, clean, cancelled.
