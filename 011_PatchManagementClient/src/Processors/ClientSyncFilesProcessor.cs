@@ -1207,7 +1207,7 @@ namespace Patch.Management.Client.Processors
         }
 
         // A file that is missing after the download, or does not match its manifest sha256,
-        // counts as not downloaded.
+        // counts as not downloaded. A file that does not match is deleted, so no step finds it.
         private async Task<FileDownloadResult> DownloadPackage(PackageRun run, PackageDetails.ArchiveContent details, string downloadRootUrl)
         {
             var fileName = details.filename;
@@ -1232,12 +1232,14 @@ namespace Patch.Management.Client.Processors
             if (!File.Exists(filePath) || !outcome.Ok)
                 return outcome with { Ok = false };
 
+            string hash;
             await using (var fileStream = OpenReadAsync(filePath))
+                hash = await _cryptoHelper.CalcSHA256HashStringAsync(fileStream);
+            // The hash comparison ignores case, so hex digests in either case match.
+            if (!string.Equals(hash, details.filesha256, StringComparison.OrdinalIgnoreCase))
             {
-                var hash = await _cryptoHelper.CalcSHA256HashStringAsync(fileStream);
-                // The hash comparison ignores case, so hex digests in either case match.
-                if (!string.Equals(hash, details.filesha256, StringComparison.OrdinalIgnoreCase))
-                    return outcome with { Ok = false };
+                File.Delete(filePath);
+                return outcome with { Ok = false };
             }
             return outcome;
         }
@@ -1359,9 +1361,9 @@ namespace Patch.Management.Client.Processors
         {
             try
             {
-                bool isPassed = true;
-                // A registry value that is absent (null) passes for every purpose, Install
-                // included. Only a value that is present is compared.
+                // A registry value that is absent (null) means not installed: it fails an Install
+                // and passes an Update or a Remove. Only a value that is present is compared.
+                bool isPassed = currentValue != null || packagePurpose != PackagePurpose.Install;
                 if (currentValue != null)
                 {
                     if (packagePurpose == PackagePurpose.Install || packagePurpose == PackagePurpose.Update)

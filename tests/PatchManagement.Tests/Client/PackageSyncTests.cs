@@ -1,6 +1,8 @@
 using System.Net;
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Time.Testing;
+using Patch.Management.Client.Processors;
 using Patch.Management.Client.Processors.Interfaces;
 using Patch.Management.Client.Timing;
 using Patch.Management.Core.Enums;
@@ -63,6 +65,42 @@ public sealed class PackageSyncTests(PmClientHost client)
         Assert.Equal("start extracted executable exit 3 is not a listed success code", reported.reason);
         Assert.Equal("0.9", client.Registry.GetRegistryValue(VersionKey));
         Assert.Equal(PackageStatus.Failed, Activity());
+    }
+
+    [Fact]
+    public async Task FileThatFailsItsHashIsNotRunAndThePackageIsReportedAsFailed()
+    {
+        var since = DateTime.UtcNow;
+        await Offer(exitCode: 0, new Command { order = 2, action = "set registry", file = VersionKey, attributes = "{VERSION}" });
+        var package = (await Server<IPackagesService>().Find(Id))!;
+        package.archive_contents![0].filesha256 = new string('0', 64);
+        Assert.True(await Server<IPackagesService>().Upsert(package));
+
+        // The client's package sync on a clock of its own, moved past the waits between its ten downloads.
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var sync = ActivatorUtilities.CreateInstance<ClientSyncFilesProcessor>(client.Host.Services, clock).SyncPackages();
+        while (await Task.WhenAny(sync, Task.Delay(100)) != sync)
+            clock.Advance(ClientTimings.DownloadBackoff.Cap);
+        await sync;
+
+        var reported = Assert.Single(await Reported(since));
+        Assert.Equal(StatusResult.Fail, reported.result);
+        Assert.EndsWith("install.sh does not exist. Skipping the current process.", reported.reason);
+        Assert.Equal("0.9", client.Registry.GetRegistryValue(VersionKey));
+    }
+
+    [Fact]
+    public async Task InstallRunsOnAHostWithoutTheRegistryValue()
+    {
+        var since = DateTime.UtcNow;
+        await Offer(exitCode: 0, new Command { order = 2, action = "set registry", file = VersionKey, attributes = "{VERSION}" });
+        client.Registry.DeleteValue(VersionKey);
+
+        await client.RunJob(ClientTimings.PackageSyncJob);
+
+        // The steps ran: the last one set the value.
+        Assert.Equal(StatusResult.Success, Assert.Single(await Reported(since)).result);
+        Assert.Equal("1.0", client.Registry.GetRegistryValue(VersionKey));
     }
 
     // The package on the server: its installer (run with the version, a file to write and an exit
