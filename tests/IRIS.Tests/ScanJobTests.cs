@@ -102,13 +102,11 @@ namespace IRIS.Tests
 
             viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { dirty, clean, Write("next.bin", new byte[] { 3 }) }));
             var rows = viewModel.FilesDropped.ToList();
-            for (var i = 0; i < 100 && !rows[1].IsFinished; i++)
-                await Task.Delay(20);
+            await Until(() => rows[1].IsFinished);
             // The third file waits for its turn; Abort stops it there.
             viewModel.AbortProcessesCommand.Execute(null);
             ScanReport report = null;
-            for (var i = 0; i < 100 && (report = Application.Current.Windows.OfType<ScanReport>().SingleOrDefault()) is null; i++)
-                await Task.Delay(50);
+            await Until(() => (report = Application.Current.Windows.OfType<ScanReport>().SingleOrDefault()) is not null);
             Application.Current.Windows.Clear();
 
             Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Clean, FileStatus.Cancelled }, rows.Select(r => r.Status));
@@ -118,8 +116,7 @@ namespace IRIS.Tests
             // Clear all during a scan aborts it too, but leaves no rows to report on.
             viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { Write("again.bin", new byte[] { 2 }), Write("later.bin", new byte[] { 4 }) }));
             var again = viewModel.FilesDropped[3];
-            for (var i = 0; i < 100 && !again.IsFinished; i++)
-                await Task.Delay(20);
+            await Until(() => again.IsFinished);
             viewModel.RemoveLinesCommand.Execute(true);
             // The drop ends within its next turn and the wait for unfinished rows, two seconds.
             await Task.Delay(TimeSpan.FromSeconds(4));
@@ -137,6 +134,13 @@ namespace IRIS.Tests
 
             Assert.False(response.result);
             Assert.StartsWith("Exception", response.outcome);
+        }
+
+        /// <summary>Waits until <paramref name="done"/> holds, for at most 30 seconds, so a loaded machine does not fail the test.</summary>
+        private static async Task Until(Func<bool> done)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < deadline;)
+                await Task.Delay(20);
         }
 
         private static void UseApi(IrisScanApi api)

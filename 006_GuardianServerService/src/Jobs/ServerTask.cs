@@ -23,9 +23,11 @@ public static class ServerTaskRegistration
 
 /// <summary>
 /// The Quartz job of every server task: resolves the task's processor in the job's own scope and
-/// runs it. Runs of one task never overlap.
+/// runs it. Runs of one task never overlap, and the job's data map (the attempt count that
+/// <see cref="JobFailureHandler"/> keeps) is kept from one run to the next.
 /// </summary>
 [DisallowConcurrentExecution]
+[PersistJobDataAfterExecution]
 public sealed class TaskJob(IServiceProvider services, IEnumerable<ServerTask> tasks) : IJob
 {
     public const string TaskKey = "task";

@@ -174,7 +174,7 @@ public sealed class ExplorerViewModel : ObservableObject
     {
         var (file, version) = (_file!, _version!);
         if (replace && !_dialogs.Confirm("Replace " + file.Name,
-                "The file on this PC is replaced by " + version.Title.ToLowerInvariant() + " of " + version.Sub
+                "The file on " + (Source.IsOperator ? Source.SourceText : "this PC") + " is replaced by " + version.Title.ToLowerInvariant() + " of " + version.Sub
                 + ". Changes made after it are lost.", "Replace", danger: true))
             return;
         await TryAsync(() => Source.RestoreAsync(file.Entry, version.Version, replace));

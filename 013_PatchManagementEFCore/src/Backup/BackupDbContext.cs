@@ -362,7 +362,7 @@ public sealed class BackupDbContext(DbContextOptions<BackupDbContext> options) :
             eb.HasKey(r => r.restore_id);
             eb.Property(r => r.restore_id).HasColumnType("uuid").ValueGeneratedNever();
             eb.Property(r => r.device_id).HasColumnType("uuid");
-            eb.Property(r => r.mode).HasColumnType("varchar(8)").IsRequired();
+            eb.Property(r => r.mode).HasColumnType("varchar(16)").IsRequired();
             eb.Property(r => r.reason).HasColumnType("varchar(500)").IsRequired();
             eb.Property(r => r.operator_sid).HasColumnType("varchar(184)").IsRequired();
             eb.Property(r => r.operator_name).HasColumnType("varchar(256)").IsRequired();

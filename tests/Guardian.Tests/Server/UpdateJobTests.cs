@@ -205,6 +205,12 @@ public sealed class UpdateJobTests(ServerHost server, MailServer mail) : IClassF
             {
                 Assert.IsType<TransientSyncException>((await Fire(TaskEnum.EsetUpdate))?.GetBaseException());
                 Assert.True(Get<IEsetUpdateProcessor>().GetTaskInformation().LastFailed);
+                // The job keeps its attempt count: each failure in a row retries a minute later than the one before.
+                async Task<TimeSpan> RetryDelay() => (await (await Get<ISchedulerFactory>().GetScheduler()).GetTrigger(new TriggerKey(
+                    TaskTriggerKeys.JobFor(TaskEnum.EsetUpdate).Name + "-retry", "failTriggerGroup")))!.StartTimeUtc - DateTimeOffset.UtcNow;
+                var delay = await RetryDelay();
+                await Fire(TaskEnum.EsetUpdate);
+                Assert.InRange(await RetryDelay() - delay, TimeSpan.FromSeconds(45), TimeSpan.FromSeconds(61));
             }
             finally
             {

@@ -78,8 +78,8 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
     }
 
     /// <summary>Device, its files (the operator Explorer over the admin pipe): a folder, a file's versions and a
-    /// deleted file; a restore sent with the administrator's reason reaches the device's own route, behind the
-    /// licence this test grants; a cancelled reason sends nothing.</summary>
+    /// deleted file; a copy and a Replace sent with the administrator's reasons reach the device's own route and
+    /// the audit, behind the licence this test grants; a cancelled reason sends nothing.</summary>
     [Fact]
     public async Task ADevicesFilesListedAndRestoredThroughTheOperatorExplorer()
     {
@@ -115,10 +115,31 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         Assert.Equal(Tone.Ok, console.Shell.FootTone);
         _dialogs.Reasons.Enqueue(null);
         await explorer.Source.RestoreDeletedAsync(deleted);
+
+        // A Replace from the explorer's own command, confirmed for the device, not this PC.
+        explorer.SelectedEntry = explorer.Entries.Single();
+        await Until(() => explorer.Entries.Any(e => e.Name == "voyage.txt") && !explorer.IsBusy);
+        explorer.SelectedEntry = explorer.Entries.Single();
+        await Until(() => explorer.Versions.Count == 2 && !explorer.IsBusy);
+        explorer.SelectedVersion = explorer.Versions.Single(v => v.Version.RevisionId == first.RevisionId);
+        _dialogs.Reasons.Enqueue("Put the first report back in place");
+        await explorer.ReplaceCommand.ExecuteAsync(null);
+        Assert.StartsWith("The file on vessel-f is replaced by ", _dialogs.Confirmed.Single());
+        Assert.Null(explorer.Error);
+
         var sent = (await server.DeviceClient().OperatorRestoresAsync(server.Host.Address, session, None)).Read<BackupOperatorRestoresResponse>();
-        var restore = Assert.Single(sent!.Items!);
-        Assert.Equal(("copy", "The report was overwritten by mistake"), (restore.Mode, restore.Reason));
-        Assert.Equal([first.RevisionId], restore.Revisions!);
+        Assert.Equal([("copy", "The report was overwritten by mistake"), ("replace", "Put the first report back in place")],
+            sent!.Items!.Select(r => (r.Mode, r.Reason)).Order());
+        Assert.All(sent.Items!, r => Assert.Equal([first.RevisionId], r.Revisions!));
+        await console.OpenAsync(console.Audit);
+        Assert.Contains(console.Audit.Records, r => (r.Action, r.Target, r.Reason, r.Result.Text)
+            == ("ADM_OPERATOR_RESTORE", "device " + session.DeviceId, "Put the first report back in place", "Done"));
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < deadline;)
+            await Task.Delay(20);
     }
 
     /// <summary>Reads the admin pipe refuses: an unknown device (through the operator Explorer), a malformed
@@ -234,7 +255,13 @@ public sealed class AdminPagesTests(BackupServerHost server) : IClassFixture<Bac
         public Func<IReadOnlyList<DialogOption>, string?> Choice { get; set; } = _ => null;
         public CloudLimits? Limits { get; set; }
 
-        public bool Confirm(string title, string body, string confirmText, bool danger = false) => true;
+        public List<string> Confirmed { get; } = [];
+
+        public bool Confirm(string title, string body, string confirmText, bool danger = false)
+        {
+            Confirmed.Add(body);
+            return true;
+        }
         public string? Choose(string title, string body, IReadOnlyList<DialogOption> options) => Choice(options);
         public string? AskReason(string title, string body, string confirmText, bool required, bool danger = false) => Reasons.Dequeue();
         public void ShowRecoveryCode(string title, string code) { }

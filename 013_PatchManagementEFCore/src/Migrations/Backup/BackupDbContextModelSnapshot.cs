@@ -535,7 +535,7 @@ namespace Patch.Management.EFCore.Migrations.Backup
 
                 b.Property<string>("mode")
                     .IsRequired()
-                    .HasColumnType("varchar(8)");
+                    .HasColumnType("varchar(16)");
 
                 b.Property<string>("operator_name")
                     .IsRequired()
