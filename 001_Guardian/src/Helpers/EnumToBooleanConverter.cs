@@ -18,7 +18,7 @@ public class EnumToBooleanConverter : IValueConverter
             return false;
 
         // A value that is not a defined member of EnumType converts to false.
-        if (EnumType == null || !Enum.IsDefined(EnumType, value))
+        if (EnumType == null || value == null || value.GetType() != EnumType || !Enum.IsDefined(EnumType, value))
             return false;
 
         var enumValue = Enum.Parse(EnumType, enumString);
