@@ -2096,6 +2096,8 @@ namespace Guardian.Modals.EmailUpdates.ViewModel
                     // _storedSettings. If that read fails or returns null, the old values show
                     // "not set".
                     var updatedEmailUpdateSettings = await _emailUpdateService.GetEmailUpdateSettings();
+                    // The entered credentials go into the settings, so the new values show what will be saved.
+                    FinalizeCredentials();
                     LoadSummarySettingsGridData(updatedEmailUpdateSettings);
                     // The license is refreshed before the downgrade warning, which depends on the
                     // current license being Full.
