@@ -10,6 +10,7 @@ using Guardian.Core.Helpers.Path;
 using CredentialOptions = Guardian.Core.Options.CredentialOptions;
 using LicenseTypeEnum = Guardian.Core.Options.LicenseTypeEnum;
 using Guardian.Core.Options.Writable.Interfaces;
+using Guardian.Services;
 using Guardian.Core.Resources;
 using Guardian.EfCore.Models.ClientInfo;
 using Guardian.EfCore.Models.Eset;
@@ -167,6 +168,8 @@ public sealed class ConsoleRouteTests(ConsoleServer server)
             Assert.True(saved.IsSuccessStatusCode);
         var stored = await Client.Get<EmailUpdatesSettings>("AntiVirus/GetEmailUpdateSettings");
         Assert.Equal((UpdateSettings.Pop3, "updates"), (stored.UpdateMethodType, stored.IdentificationSettings.EmailCredentials.Username));
+        // The console reads the stored method as set up, so its download page opens no method dialog.
+        Assert.True(await new EmailUpdateService(Client).IsUpdateMethodConfigured());
 
         var pop3 = await Client.RequestContent<ValidateCredentialsResponse, EmailUpdatesSettings>(HttpMethod.Post, "AntiVirus/ValidatePop3Mail", setup);
         Assert.False(pop3.issuccessful);

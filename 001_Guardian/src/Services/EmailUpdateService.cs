@@ -102,9 +102,10 @@ public class EmailUpdateService : IEmailUpdateService
 
         // A missing, non-numeric or zero method counts as not configured, matching the 0 check in
         // GetEmailUpdateSettings.
-        return root.TryGetProperty(nameof(EmailUpdatesSettings.UpdateMethodType), out var method)
-               && method.ValueKind == JsonValueKind.Number
-               && method.GetInt32() != 0;
+        return root.EnumerateObject().Any(method =>
+               method.Name.Equals(nameof(EmailUpdatesSettings.UpdateMethodType), StringComparison.OrdinalIgnoreCase)
+               && method.Value.ValueKind == JsonValueKind.Number
+               && method.Value.GetInt32() != 0);
     }
 
     public async Task<HttpResponseMessage> SaveEmailUpdateSettings(EmailUpdatesSettings emailUpdatesSettings)
