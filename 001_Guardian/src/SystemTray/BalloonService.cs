@@ -123,7 +123,7 @@ namespace Guardian.SystemTray
             {
                 Icon = icon,
                 ToolTipText = appName,
-                MenuActivation = PopupActivationMode.DoubleClick,
+                MenuActivation = PopupActivationMode.RightClick,
                 ContextMenu = menu,
                 // A click or a double click on the icon opens the console as well.
                 LeftClickCommand = new ButtonCommandHandler(_ => ShowConsole(null)),
