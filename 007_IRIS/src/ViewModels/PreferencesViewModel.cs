@@ -61,8 +61,8 @@ namespace IRIS.ViewModels
         }
 
         /// <summary>
-        /// Writes the defaults to storage but does not refresh AppSettings, so the open form still
-        /// shows the old values.
+        /// Writes the defaults to storage and reloads AppSettings, so the open form shows the
+        /// restored values.
         /// </summary>
         private void RestoreDefaultSettings()
         {
@@ -76,6 +76,8 @@ namespace IRIS.ViewModels
                 // Seconds between remote rechecks; IrisService multiplies it by 1000.
                 SettingsHelper.Update<int>(nameof(AppSettings.RecheckDelay), 30);
                 SettingsHelper.Update<string>(nameof(AppSettings.IrisEndpointUrl), "https://api.scanhub.example/iris");
+
+                AppSettings = SettingsHelper.GetSettings();
             }
             catch { }
         }
