@@ -171,13 +171,15 @@ public sealed class BackupTrayCommands(
     {
         var policy = await coordinator.EffectivePolicyAsync(ct);
         var maximum = policy?.AllowUserPauseMaxMin ?? 0;
-        // A null Minutes passes this check. With no policy the maximum is 0, so every pause is
-        // refused as pause_too_long.
-        if (request.Minutes is < 1 || request.Minutes > maximum)
+        // A null Minutes is refused as invalid_request. With no policy the maximum is 0, so every
+        // pause is refused as pause_too_long.
+        if (request.Minutes is not { } minutes)
+            return BackupTrayResponse.Refused("invalid_request");
+        if (minutes < 1 || minutes > maximum)
             return BackupTrayResponse.Refused("pause_too_long");
         // Minutes are converted to milliseconds as a long, so large values do not overflow int.
         // For example, 90 minutes is 5,400,000 ms added to now.
-        var until = NowMs + (long)request.Minutes * 60_000;
+        var until = NowMs + (long)minutes * 60_000;
         await coordinator.PauseAsync(until, ct);
         var answer = BackupTrayResponse.Accepted();
         answer.PausedUntilMs = until;
