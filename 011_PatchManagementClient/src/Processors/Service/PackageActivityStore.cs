@@ -37,6 +37,8 @@ public sealed class PackageActivityStore : IPackageActivityStore
         lock (_gate)
         {
             var prior = Loaded();
+            // Leaves the file untouched after a failed read, so unknown statuses are not reset.
+            if (_activities == null) return;
             // Replaces the list with the given manifests, carrying over a known status by id and
             // starting new ones as New; packages no longer listed are dropped.
             _activities = packages.Select(p => new PackageActivity
