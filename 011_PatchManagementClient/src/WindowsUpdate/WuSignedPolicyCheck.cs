@@ -363,7 +363,7 @@ public sealed class WuSignedPolicyCheck
         return envelope.SuppressNativeWu && assignment.Reason is null or "no_target" or "content_pending"
             or "paused" && !envelope.GlobalDisabled && envelope.Enabled && envelope.Phase("install")
             && lineReason == null && HostReason(settings) == null && assignment.InstallMode != "none"
-            && !envelope.Exemptions.Any(e => e.Scope == "all" && e.ExpiresAt is { } exp && exp > now
+            && !envelope.Exemptions.Any(e => e.Scope == "all" && (e.ExpiresAt == null || e.ExpiresAt > now)
                 && WuHostname.Matches(e.HostnamePattern?.ToUpperInvariant(), host));
     }
 
