@@ -20,10 +20,11 @@ internal class Program
                   ?? userKey.CreateSubKey(@"Software\Albetro\Patch Management");
         // A missing value converts to 0. The id is stored as a string, and Convert parses it back.
         var pid = Convert.ToInt32(key?.GetValue("TrayAgentProcessId"));
-        // Another live process with the recorded id means an agent already runs for this user, so
-        // this one quits. The id may have been reused by an unrelated process, which also blocks
-        // startup.
-        if (pid != 0 && System.Diagnostics.Process.GetProcesses().Count(p => p.Id == pid) > 0)
+        // Another live process with the recorded id and the same name means an agent already runs
+        // for this user, so this one quits. An id reused by an unrelated process is ignored, and
+        // the record is overwritten below.
+        if (pid != 0 && pid != System.Diagnostics.Process.GetCurrentProcess().Id && System.Diagnostics.Process.GetProcesses().Count(p =>
+                p.Id == pid && p.ProcessName == System.Diagnostics.Process.GetCurrentProcess().ProcessName) > 0)
         {
             key?.Dispose();
             userKey.Dispose();

@@ -41,6 +41,10 @@ public sealed class TrayTests(PmClientHost client)
         {
             while (true) _ = Relay(await relay.AcceptAsync(), seen.Writer);
         });
+        // The agent id an earlier tray left in Mono's registry is now held by an unrelated process, this test's.
+        var record = Directory.CreateDirectory(Path.Combine(folder, ".mono", "registry", "CurrentUser", "software", "albetro", "patch management"));
+        File.WriteAllText(Path.Combine(record.FullName, "values.xml"),
+            $"<values><value name=\"TrayAgentProcessId\" type=\"string\">{Environment.ProcessId}</value></values>");
         var info = new ProcessStartInfo("xvfb-run", ["-a", "mono", Path.Combine(TrayDir, "Patch.Management.ClientSystemTray.exe")]);
         info.Environment["TMPDIR"] = info.Environment["HOME"] = folder;
         using var tray = Process.Start(info)!;
