@@ -55,7 +55,6 @@ public sealed class PatchManagementContext : DbContext
 
     public override ValueTask DisposeAsync()
     {
-        _ = base.DisposeAsync();
-        return default;
+        return base.DisposeAsync();
     }
 }
