@@ -37,7 +37,7 @@ namespace Patch.Management.EFCore.Repositories
         {
             using var scope = _serviceProvider.CreateScope();
             var context = scope.ServiceProvider.GetRequiredService<PatchManagementContext>();
-            return await context.ClientHistories.AsNoTracking().ToListAsync();
+            return await context.ClientHistories.AsNoTracking().Where(a => a.is_deleted == false).ToListAsync();
         }
 
         /// <summary>
