@@ -60,6 +60,7 @@ public class PackagesService : IPackagesService
             clients = JsonSerializer.Deserialize<Clients>(result.clients, JsonOptions.Default)!,
             origin = result.origin,
             active = result.is_active,
+            created_at = result.created_at,
             time_stamp = result.time_stamp
         });
     }
