@@ -196,7 +196,7 @@ public sealed class BackupWanGate
     {
       // A null limits object or a null MaxKbps both select an unlimited bucket, and switching
       // between them also rebuilds it.
-      if (_bucketKbps != limits?.MaxKbps)
+      if (_bucket is null || _bucketKbps != limits?.MaxKbps)
       {
         _bucketKbps = limits?.MaxKbps;
         _bucket = TokenBucket.ForKbps(_time, _bucketKbps);
