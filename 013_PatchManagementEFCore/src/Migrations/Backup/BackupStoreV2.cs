@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using Patch.Management.EFCore.Backup;
 
@@ -11,7 +12,7 @@ public partial class BackupStoreV2 : Migration
     /// <summary>
     /// Adds the store's key and retention columns and the tables of the accounted store (roots,
     /// files, revisions, chunks, uploads, change batches, holds, reports, usage): the reverse of
-    /// <see cref="Down"/>, as the target model in BackupStoreV2.2.cs describes them.
+    /// <see cref="Down"/>, as the target model in BackupStoreV2.Designer.cs describes them.
     /// </summary>
     protected override void Up(MigrationBuilder migrationBuilder)
     {
