@@ -523,7 +523,7 @@ public class ServerApiClient : IServerApiClient
 
     // Full discovery: broadcast, collect until the brand-matching answer or the window closes. Of the
     // servers seen, the one of this endpoint's product ("SameProduct") wins, the NETWORK order is kept
-    // within a product (auto-discovery takes the first found; did-flow-redesign.md).
+    // within a product (auto-discovery takes the first found).
     //
     // stopAt, when given, ends the scan at the first answer with a verified site-key proof for which it
     // returns true: a late autonomous unkeyed answer, or a keyed answer from another site's server, cannot
