@@ -44,19 +44,19 @@ namespace IRIS
             {
                 // The shortcut in the user's SendTo folder is what puts the app on the Explorer
                 // "Send To" menu; an existing one is left untouched.
-                var shellFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
+                var shortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
                                   @"\Microsoft\Windows\SendTo\IRIS.lnk";
-                if (File.Exists(shellFolder))
+                if (File.Exists(shortcutPath))
                 {
                     return;
                 }
 
                 //Create a WScript.Shell object.
-                var iShellFolder = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
+                var wshShellType = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
                 // Late-bound COM creation, so failures surface as exceptions that the empty catch
                 // swallows and startup continues.
-                dynamic shellFolderObj = Activator.CreateInstance(iShellFolder);
-                if (shellFolderObj.CreateShortcut(shellFolder) is IWshRuntimeLibrary.IWshShortcut w)
+                dynamic wshShell = Activator.CreateInstance(wshShellType);
+                if (wshShell.CreateShortcut(shortcutPath) is IWshRuntimeLibrary.IWshShortcut w)
                 {
                     // Points at IRIS.exe beside the entry assembly, so moving or renaming the
                     // executable breaks the shortcut.
@@ -82,12 +82,12 @@ namespace IRIS
 
             // Matches the plain, current and ".vshost" names so a debugger-hosted copy and a
             // normal copy still find each other; the Id check excludes this process.
-            var processExists = System.Diagnostics.Process.GetProcesses().FirstOrDefault(x => (x.ProcessName == processName || x.ProcessName == proc.ProcessName || x.ProcessName == proc.ProcessName + ".vshost") && x.Id != proc.Id);
-            if (processExists != null)
+            var existingProcess = System.Diagnostics.Process.GetProcesses().FirstOrDefault(x => (x.ProcessName == processName || x.ProcessName == proc.ProcessName || x.ProcessName == proc.ProcessName + ".vshost") && x.Id != proc.Id);
+            if (existingProcess != null)
             {
                 // Arguments are joined with commas, so a path containing a comma is split into two
                 // entries by the receiver.
-                CommunicationHelper.SendMessage(processExists.MainWindowHandle, string.Join(",", args));
+                CommunicationHelper.SendMessage(existingProcess.MainWindowHandle, string.Join(",", args));
                 // This copy exits once its files are handed over; only the first copy shows a
                 // window.
                 Current.Shutdown();

@@ -129,7 +129,7 @@ namespace IRIS.ViewModels
             {
                 // The setting is named AvoidIdenticalEntries; when true, paths already listed are
                 // skipped. With no settings, skipping is the default.
-                var allowDuplicateEntries = SettingsHelper.GetSettings() != null
+                var skipDuplicateEntries = SettingsHelper.GetSettings() != null
                ? SettingsHelper.GetSettings().AvoidIdenticalEntries
                : true;
 
@@ -146,7 +146,7 @@ namespace IRIS.ViewModels
                 {
                     // Contains is a substring match, so a dropped path that appears inside an
                     // existing row's path is also skipped.
-                    if (allowDuplicateEntries && FilesDropped.Any(a => a.Path.Contains(file)))
+                    if (skipDuplicateEntries && FilesDropped.Any(a => a.Path.Contains(file)))
                         continue;
 
                     // RowId is the zero-based index into FilesDropped and Id the one-based display
@@ -431,9 +431,9 @@ namespace IRIS.ViewModels
             try
             {
                 List<string> paths = new List<string>();
-                ManagementClass mn = new ManagementClass("Win32_Service");
-                ManagementObjectCollection search = mn.GetInstances();
-                foreach (var service in search)
+                ManagementClass serviceClass = new ManagementClass("Win32_Service");
+                ManagementObjectCollection serviceInstances = serviceClass.GetInstances();
+                foreach (var service in serviceInstances)
                 {
                     if (service.GetPropertyValue("PathName") == null)
                         continue;
@@ -467,11 +467,11 @@ namespace IRIS.ViewModels
                 // None of the lambdas awaits, so they run one after another and the shared list is
                 // not used concurrently. MainModule throws for processes that cannot be accessed,
                 // and the empty catch skips those.
-                await Task.WhenAll(processes.Select(async data =>
+                await Task.WhenAll(processes.Select(async process =>
                 {
                     try
                     {
-                        var path = data?.MainModule?.FileName;
+                        var path = process?.MainModule?.FileName;
                         if (!string.IsNullOrEmpty(path) && !paths.Contains(path))
                             paths.Add(path);
                     }

@@ -37,7 +37,7 @@ namespace IRIS.ViewModels
         /// </summary>
         private string GenerateHeader(int[] values)
         {
-            var header =
+            return
                 "------------------------" + Environment.NewLine +
                 "Scanned Files Report" + Environment.NewLine +
                 "------------------------" + Environment.NewLine +
@@ -45,7 +45,6 @@ namespace IRIS.ViewModels
                 $"Infected: {values[1]}" + Environment.NewLine +
                 $"Clean: {values[2]}" + Environment.NewLine + Environment.NewLine +
                 $"Not Scanned: {values[3]}" + Environment.NewLine;
-            return header;
         }
 
         #endregion Methods
