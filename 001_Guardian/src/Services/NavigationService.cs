@@ -47,7 +47,7 @@ public class NavigationService<TViewModel> : INavigationService
 
         // The page is attached to the shell only after it has become the current page in the
         // store.
-        if (viewModel is PageViewModel page2)
-            page2.AttachToShell(_navigationStore);
+        if (viewModel is PageViewModel pageViewModel)
+            pageViewModel.AttachToShell(_navigationStore);
     }
 }

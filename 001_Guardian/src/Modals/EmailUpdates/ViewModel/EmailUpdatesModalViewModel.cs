@@ -757,26 +757,26 @@ namespace Guardian.Modals.EmailUpdates.ViewModel
                 // EmailUpdatesSettings.EnableSmtpClientSend to decide the SMTP parts of the
                 // layout.
                 EmailUpdatesSettings = data;
-                var returnModelSplit = SetInitialLayoutValueSettings(data.UpdateMethodType);
-                UpdateMethodHeader = returnModelSplit.UpdateMethodHeader;
-                ClientStateCheckBoxVisibility = returnModelSplit.ClientStateCheckBoxVisibility;
-                SettingsServerHeader = returnModelSplit.SettingsServerHeader;
-                SmtpVisibility = returnModelSplit.SmtpVisibility;
-                CredentialsVisibility = returnModelSplit.CredentialsVisibility;
-                CredentialsGridLocation = returnModelSplit.CredentialsGridLocation;
-                SmtpGridLocation = returnModelSplit.SmtpGridLocation;
-                NoAdditionalSettingsVisibility = returnModelSplit.NoAdditionalSettingsVisibility;
-                AdditionalSettingsVisibility = returnModelSplit.AdditionalSettingsVisibility;
-                AdditionalSettingsSmtpVisibility = returnModelSplit.AdditionalSettingsSmtpVisibility;
+                var layout = SetInitialLayoutValueSettings(data.UpdateMethodType);
+                UpdateMethodHeader = layout.UpdateMethodHeader;
+                ClientStateCheckBoxVisibility = layout.ClientStateCheckBoxVisibility;
+                SettingsServerHeader = layout.SettingsServerHeader;
+                SmtpVisibility = layout.SmtpVisibility;
+                CredentialsVisibility = layout.CredentialsVisibility;
+                CredentialsGridLocation = layout.CredentialsGridLocation;
+                SmtpGridLocation = layout.SmtpGridLocation;
+                NoAdditionalSettingsVisibility = layout.NoAdditionalSettingsVisibility;
+                AdditionalSettingsVisibility = layout.AdditionalSettingsVisibility;
+                AdditionalSettingsSmtpVisibility = layout.AdditionalSettingsSmtpVisibility;
                 // An unset location becomes 0 through GetValueOrDefault.
-                AdditionalClientStateSendSettingsLocation = returnModelSplit.AdditionalClientStateSendSettingsLocation.GetValueOrDefault();
-                AdditionalSmtpSettingsLocation = returnModelSplit.AdditionalSmtpSettingsLocation.GetValueOrDefault();
-                AdditionalSettingsClientStateSendVisibility = returnModelSplit.AdditionalSettingsClientStateSendVisibility;
-                ExternalMailSettingsVisibility = returnModelSplit.ExternalMailSettingsVisibility;
-                ValidationFirstGroupHeader = returnModelSplit.ValidationFirstGroupHeader;
-                SmtpTab4MailExportVisibility = returnModelSplit.SmtpTab4MailExportVisibility;
-                SmtpTab4Visibility = returnModelSplit.SmtpTab4Visibility;
-                SmtpTab4Location = returnModelSplit.SmtpTab4Location.GetValueOrDefault();
+                AdditionalClientStateSendSettingsLocation = layout.AdditionalClientStateSendSettingsLocation.GetValueOrDefault();
+                AdditionalSmtpSettingsLocation = layout.AdditionalSmtpSettingsLocation.GetValueOrDefault();
+                AdditionalSettingsClientStateSendVisibility = layout.AdditionalSettingsClientStateSendVisibility;
+                ExternalMailSettingsVisibility = layout.ExternalMailSettingsVisibility;
+                ValidationFirstGroupHeader = layout.ValidationFirstGroupHeader;
+                SmtpTab4MailExportVisibility = layout.SmtpTab4MailExportVisibility;
+                SmtpTab4Visibility = layout.SmtpTab4Visibility;
+                SmtpTab4Location = layout.SmtpTab4Location.GetValueOrDefault();
                 LoadCredentials(data);
                 LoadSummarySettingsGridData(data);
                 // The wizard becomes usable only after every field and the summary are filled. Any
