@@ -31,7 +31,7 @@ namespace Guardian.ClientSystemTray
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    return 3;
+                    return ServerPinFiles.WriteFailed;
                 }
             }
 

@@ -49,7 +49,7 @@ namespace Guardian.ClientSystemTray
             btn_EditSave.TabIndex = 0;
             btn_EditSave.Text = "Edit";
             btn_EditSave.UseVisualStyleBackColor = true;
-            btn_EditSave.Click += button1_Click;
+            btn_EditSave.Click += btn_EditSave_Click;
             // 
             // txt_ipAddress
             // 
@@ -97,7 +97,7 @@ namespace Guardian.ClientSystemTray
             // 
             guardianTimer.Enabled = true;
             guardianTimer.Interval = 5000;
-            guardianTimer.Tick += guardianTimer1_Tick;
+            guardianTimer.Tick += guardianTimer_Tick;
             // 
             // groupBox1
             // 

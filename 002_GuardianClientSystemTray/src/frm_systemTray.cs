@@ -54,7 +54,7 @@ namespace Guardian.ClientSystemTray
             catch { }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btn_EditSave_Click(object sender, EventArgs e)
         {
             try
             {
@@ -106,7 +106,7 @@ namespace Guardian.ClientSystemTray
 
             var exitCode = SaveIpAddressElevatedWhenNeeded(newText, out var detail);
 
-            if (exitCode == 0)
+            if (exitCode == ServerPinFiles.Saved)
             {
                 MessageBox.Show($"Ip address successfully modified to {newText}", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -130,7 +130,7 @@ namespace Guardian.ClientSystemTray
                 // A non-zero return without an exception is a write failure that elevation would
                 // not fix, so it is returned without retrying.
                 var code = ServerPinFiles.Write(SystemTrayContext.InstallDir, address);
-                if (code != 0)
+                if (code != ServerPinFiles.Saved)
                 {
                     detail = $"could not write {SystemTrayContext.ServerIpPath}.";
                 }
@@ -149,7 +149,7 @@ namespace Guardian.ClientSystemTray
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = Environment.ProcessPath!,
-                    Arguments = $"--save-server-ip {address}",
+                    Arguments = $"{ServerPinFiles.SaveArgument} {address}",
                     UseShellExecute = true,
                     Verb = "runas",
                     WorkingDirectory = SystemTrayContext.InstallDir,
@@ -159,7 +159,7 @@ namespace Guardian.ClientSystemTray
                 if (process == null)
                 {
                     detail = "the elevated save could not be started.";
-                    return 3;
+                    return ServerPinFiles.WriteFailed;
                 }
 
                 // This blocks the UI thread until the child exits, so the result message reflects
@@ -167,12 +167,12 @@ namespace Guardian.ClientSystemTray
                 process.WaitForExit();
                 // Exit code 3 means the child itself was still denied access, which is the
                 // UnauthorizedAccessException branch in Main.
-                if (process.ExitCode == 3)
+                if (process.ExitCode == ServerPinFiles.WriteFailed)
                 {
                     detail = $"it needs administrator rights to write {SystemTrayContext.ServerIpPath}. " +
                              "Sign in as an administrator, or run the tray as administrator.";
                 }
-                else if (process.ExitCode != 0)
+                else if (process.ExitCode != ServerPinFiles.Saved)
                 {
                     detail = $"could not write {SystemTrayContext.ServerIpPath} (exit code {process.ExitCode}).";
                 }
@@ -183,17 +183,17 @@ namespace Guardian.ClientSystemTray
                 // The user dismissed the UAC prompt (ERROR_CANCELLED).
                 detail = "it needs administrator rights, and the request was cancelled.";
                 // Win32 error 1223 is ERROR_CANCELLED, raised when the UAC prompt is declined.
-                return 3;
+                return ServerPinFiles.WriteFailed;
             }
             catch (Exception ex)
             {
                 detail = $"it needs administrator rights, and the elevated save failed: {ex.Message}";
-                return 3;
+                return ServerPinFiles.WriteFailed;
             }
         }
 
 
-        private void guardianTimer1_Tick(object sender, EventArgs e)
+        private void guardianTimer_Tick(object sender, EventArgs e)
         {
             try
             {
