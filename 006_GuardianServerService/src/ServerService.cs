@@ -1,4 +1,5 @@
 using System.Net;
+using Guardian.Core.Discovery;
 using Guardian.Core.Jobs;
 using Guardian.Server.Service.Database;
 using Guardian.Server.Service.Helpers;
@@ -42,7 +43,7 @@ public sealed class ServerService(
             _logger.Information("Quartz scheduler started ({SchedulerName}) with the server's jobs", scheduler.SchedulerName);
 
             await new UdpDiscoveryResponder(new IPEndPoint(IPAddress.Parse(config.GetValue("Server:Address", "0.0.0.0")!),
-                config.GetValue("Server:DiscoveryPort", 8015))).RunAsync(stoppingToken);
+                config.GetValue("Server:DiscoveryPort", UdpDiscoveryProtocol.ProbePort))).RunAsync(stoppingToken);
         }
         catch (OperationCanceledException)
         {

@@ -57,8 +57,7 @@ namespace Guardian.EfCore.Repositories
         {
             using IServiceScope scope = _scopeFactory.CreateScope();
             ClientSettingsContext context = scope.ServiceProvider.GetRequiredService<ClientSettingsContext>();
-            IList<ClientActions> actions = await context.ClientActions.AsNoTracking().ToListAsync();
-            return actions;
+            return await context.ClientActions.AsNoTracking().ToListAsync();
         }
 
         /// <summary>

@@ -60,8 +60,7 @@ namespace Guardian.EfCore.Repositories
         {
             using IServiceScope scope = _scopeFactory.CreateScope();
             GeneralContext context = scope.ServiceProvider.GetRequiredService<GeneralContext>();
-            List<News> newsData = await context.NewsData.AsNoTracking().ToListAsync();
-            return newsData;
+            return await context.NewsData.AsNoTracking().ToListAsync();
         }
 
         /// <summary>
@@ -162,10 +161,10 @@ namespace Guardian.EfCore.Repositories
             GeneralContext context = scope.ServiceProvider.GetRequiredService<GeneralContext>();
             // Result blocks on this query below; the row is only updated when its Id still exists,
             // otherwise SaveChanges writes nothing.
-            Task<News?> isNewsIdExists = context.NewsData.AsNoTracking().Where(a => a.Id.Equals(news.Id)).FirstOrDefaultAsync();
+            Task<News?> existingNews = context.NewsData.AsNoTracking().Where(a => a.Id.Equals(news.Id)).FirstOrDefaultAsync();
             news.ModifiedAt = DateTime.UtcNow;
 
-            if (isNewsIdExists.Result != null)
+            if (existingNews.Result != null)
             {
                 _ = context.Update(news);
             }

@@ -48,7 +48,7 @@ internal sealed class ProcessQuery
     /// </summary>
     public IReadOnlyList<RunningProcess>? Run()
     {
-        Task<IReadOnlyList<RunningProcess>> in_flight;
+        Task<IReadOnlyList<RunningProcess>> running;
         lock (_gate)
         {
             // A completed task, whether it succeeded, failed or was never started, lets a new
@@ -61,7 +61,7 @@ internal sealed class ProcessQuery
             // Started and stored under the lock, so two callers racing here never both start a
             // query.
             _inFlight = Task.Run(_query);
-            in_flight = _inFlight;
+            running = _inFlight;
         }
 
         try
@@ -69,7 +69,7 @@ internal sealed class ProcessQuery
             // Wait returns false on timeout and leaves the task running; _inFlight still points at
             // it, so the next Run returns null at once instead of stacking a second query. A
             // faulted task makes Wait throw, and that also becomes null.
-            return in_flight.Wait(_limit) ? in_flight.Result : null;
+            return running.Wait(_limit) ? running.Result : null;
         }
         catch (Exception)
         {

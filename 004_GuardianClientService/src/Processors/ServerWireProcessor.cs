@@ -317,7 +317,7 @@ public class ServerWireProcessor : IServerWireProcessor
 
             _logger.Write(ServerLink.Shared.Quiet(Serilog.Events.LogEventLevel.Information), "Sending UDP broadcast for server discovery");
             byte[] message = Encoding.ASCII.GetBytes("Client data");
-            client.Send(message, message.Length, new IPEndPoint(IPAddress.Broadcast, 8015));
+            client.Send(message, message.Length, new IPEndPoint(IPAddress.Broadcast, UdpDiscoveryProtocol.ProbePort));
 
             DateTime deadline = DateTime.UtcNow.AddSeconds(10);
             while (DateTime.UtcNow < deadline)

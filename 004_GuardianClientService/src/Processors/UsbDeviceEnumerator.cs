@@ -46,9 +46,9 @@ public class UsbDeviceEnumerator : IUsbDeviceEnumerator
 
     public List<DeviceInfo> GetConnectedUsbDevices(string hostname)
     {
-        var out_ = new List<DeviceInfo>();
+        var devices = new List<DeviceInfo>();
 
-        if (!OperatingSystem.IsWindows()) return out_;
+        if (!OperatingSystem.IsWindows()) return devices;
 
         try
         {
@@ -72,7 +72,7 @@ public class UsbDeviceEnumerator : IUsbDeviceEnumerator
                         LastSeen = DateTime.UtcNow,
                         Source = "Windows"
                     };
-                    out_.Add(deviceInfo);
+                    devices.Add(deviceInfo);
                 }
                 catch (Exception exception)
                 {
@@ -97,7 +97,7 @@ public class UsbDeviceEnumerator : IUsbDeviceEnumerator
                 _logger.Debug("USB poll via WMI failed ({Count} in a row, 0x{HResult:X8}): {Message}",
                     UsbDeviceEnumerator.Failures.Consecutive, code, ex.Message);
             }
-            return out_;
+            return devices;
         }
 
         if (UsbDeviceEnumerator.Failures.Success())
@@ -107,7 +107,7 @@ public class UsbDeviceEnumerator : IUsbDeviceEnumerator
 
         // Dedupe — same serial can appear under several PNP children. A device
         // without a serial groups by maker, model and class instead.
-        return out_
+        return devices
             .GroupBy(d => !string.IsNullOrEmpty(d.Serial)
                 ? $"{d.Serial}|{d.Manufacturer}|{d.Model}"
                 : $"|{d.Manufacturer}|{d.Model}|{d.ClassId}")

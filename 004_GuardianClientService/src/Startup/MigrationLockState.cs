@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Pipes;
 using Serilog;
-using WinFile = System.IO.File;
 
 namespace Guardian.Client.Service.Startup;
 
@@ -41,10 +40,10 @@ public sealed class MigrationLock : IDisposable
 
     public MigrationLockState Check(DateTime utcNow)
     {
-        if (!WinFile.Exists(_path)) return MigrationLockState.Free;
+        if (!File.Exists(_path)) return MigrationLockState.Free;
         if (HolderAnswers()) return MigrationLockState.HeldByOtherInstance;
-        if (utcNow - WinFile.GetLastWriteTimeUtc(_path) < StaleAfter) return MigrationLockState.Recent;
-        WinFile.Delete(_path);
+        if (utcNow - File.GetLastWriteTimeUtc(_path) < StaleAfter) return MigrationLockState.Recent;
+        File.Delete(_path);
         return MigrationLockState.RemovedStale;
     }
 
@@ -79,7 +78,7 @@ public sealed class MigrationLock : IDisposable
         if (_pipe is null) return;
         _pipe.Dispose();
         _pipe = null;
-        WinFile.Delete(_path);
+        File.Delete(_path);
     }
 
     private bool HolderAnswers()

@@ -24,12 +24,12 @@ public class ServiceUpdateProcessor
 
     public ServiceUpdateProcessor(GaldaTroApiClient galdaTroApiClient, AppEnum app, ICryptoHelper cryptoHelper)
     {
-        var installationFolderFolder = app == AppEnum.Client ? "client" : "server";
+        var appFolderName = app == AppEnum.Client ? "client" : "server";
         _galdaTroApiClient = galdaTroApiClient;
         // Backup and download folders sit beside the installation folder under its parent, split
         // into "client" or "server" by the app.
-        _backupFolder = $"{Directory.GetParent(Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location)!.ToString())}/backup/{installationFolderFolder}";
-        _downloadFolder = $"{Directory.GetParent(Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location)!.ToString())}/downloads/{installationFolderFolder}";
+        _backupFolder = $"{Directory.GetParent(Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location)!.ToString())}/backup/{appFolderName}";
+        _downloadFolder = $"{Directory.GetParent(Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location)!.ToString())}/downloads/{appFolderName}";
         _cryptoHelper = cryptoHelper;
     }
 
@@ -53,9 +53,9 @@ public class ServiceUpdateProcessor
                 var fileExists = File.Exists($"{_installationFolder}/{part.Filename}");
                 if (fileExists)
                 {
-                    using var fileStreamif = File.OpenRead($"{_installationFolder}/{part.Filename}");
+                    using var installedFile = File.OpenRead($"{_installationFolder}/{part.Filename}");
                     // A file already installed with the expected hash is not downloaded again.
-                    if (_cryptoHelper.CalcSHA256HashString(fileStreamif) == part.Sha256) { continue; }
+                    if (_cryptoHelper.CalcSHA256HashString(installedFile) == part.Sha256) { continue; }
                 }
 
                 var responseFile = await _galdaTroApiClient.GetAsync(part.Url);

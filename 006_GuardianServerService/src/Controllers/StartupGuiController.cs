@@ -117,7 +117,7 @@ public class StartupGuiController(
         {
             try
             {
-                await udp.SendAsync(probe, new IPEndPoint(IPAddress.Parse(target), config.GetValue("Server:DiscoveryPort", 8015)));
+                await udp.SendAsync(probe, new IPEndPoint(IPAddress.Parse(target), config.GetValue("Server:DiscoveryPort", UdpDiscoveryProtocol.ProbePort)));
             }
             catch (SocketException)
             {

@@ -199,8 +199,8 @@ namespace Guardian.Server.Service.Database
             IServiceProvider sp = scope.ServiceProvider;
 
             // Provision MUSS vor jeder EF-Operation laufen.
-            PostgresBootstrapper backbone = new(sp.GetRequiredService<ISecretStore>(), sp.GetRequiredService<IConfiguration>());
-            await backbone.EnsureProvisionedAsync();
+            PostgresBootstrapper bootstrapper = new(sp.GetRequiredService<ISecretStore>(), sp.GetRequiredService<IConfiguration>());
+            await bootstrapper.EnsureProvisionedAsync();
 
             // Probe-Connection: öffnet und schließt die Verbindung des
             // GeneralContext einmal, bevor die Migrations laufen.

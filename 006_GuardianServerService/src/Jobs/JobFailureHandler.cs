@@ -33,8 +33,8 @@ namespace Guardian.Server.Service.Jobs {
                 context.JobDetail.JobDataMap.Put(NumTriesKey, 0);
             }
 
-            int retVal = context.JobDetail.JobDataMap.GetIntValue(NumTriesKey);
-            context.JobDetail.JobDataMap.Put(NumTriesKey, ++retVal);
+            int numTries = context.JobDetail.JobDataMap.GetIntValue(NumTriesKey);
+            context.JobDetail.JobDataMap.Put(NumTriesKey, ++numTries);
             return Task.CompletedTask;
         }
 

@@ -65,8 +65,8 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor {
             "version.txt", SearchOption.AllDirectories);
 
         foreach (var versionFile in versionFiles) {
-            string versionfile = File.ReadAllText(versionFile);
-            long version = Convert.ToInt64(versionfile);
+            string versionText = File.ReadAllText(versionFile);
+            long version = Convert.ToInt64(versionText);
             // The first file seeds the maximum; after that only a larger value replaces it. With
             // no version.txt files the value stays null.
             downloadedVersion ??= version;

@@ -71,7 +71,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                     ? _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.AdditionalSettings?.AttachmentExportSettings?.SubjectFilter
                     : "AV updates";
                 var emailServerSenderFilter = _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.AdditionalSettings?.AttachmentExportSettings?.SenderFilter;
-                var emailAccepedSenders = AcceptedSenders(emailServerSenderFilter);
+                var emailAcceptedSenders = AcceptedSenders(emailServerSenderFilter);
                 var emailServerDeleteUpdateEmails = _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.AdditionalSettings?.UpdateServerSettings?.EnableDeleteExportEmails;
 
                 // The timestamp is taken before connecting, so it records the attempt even if the
@@ -83,7 +83,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                     _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType,
                     emailServer, emailServerPortNumber,
                     _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.AdditionalSettings?.UpdateServerSettings?.SecurityType,
-                    emailServerSecurityType, emailAddress, emailServerSubjectFilter, emailAccepedSenders, emailServerDeleteUpdateEmails);
+                    emailServerSecurityType, emailAddress, emailServerSubjectFilter, emailAcceptedSenders, emailServerDeleteUpdateEmails);
 
                 if (_credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.Pop3
                     || _credentialOptions?.Value?.AntiVirusUpdateEmailSettings?.UpdateMethodType == UpdateSettings.IMAP) {
@@ -111,7 +111,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                             //Check if the subject contains the filter, the sender is accepted & the e-mail is new
                             if (!string.IsNullOrEmpty(message.Subject)
                                 && message.Subject.Contains(emailServerSubjectFilter!, StringComparison.OrdinalIgnoreCase)
-                                && SenderMatches(senderAddress, emailAccepedSenders)
+                                && SenderMatches(senderAddress, emailAcceptedSenders)
                                 && emailList.All(n => n != message.MessageId)) {
                                 _logger.Information("POP3 - Email with update files found");
                                 // The index argument is the current count of staged sets. It grows
@@ -174,7 +174,7 @@ public partial class EsetUpdatesProcessor : IEsetUpdateProcessor
                             //Check if the subject contains the filter, the sender is accepted & the e-mail is new
                             if (!string.IsNullOrEmpty(message.Subject)
                                 && message.Subject.Contains(emailServerSubjectFilter!, StringComparison.OrdinalIgnoreCase)
-                                && SenderMatches(senderAddress, emailAccepedSenders)
+                                && SenderMatches(senderAddress, emailAcceptedSenders)
                                 && emailList.All(n => n != message.MessageId)) {
                                 _logger.Information("IMAP - Email with update files found");
                                 var folderName = NewStagedSetFolder(leftoverFolders.Count);

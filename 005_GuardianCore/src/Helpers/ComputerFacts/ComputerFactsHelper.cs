@@ -349,11 +349,11 @@ namespace Guardian.Core.Helpers.ComputerFacts {
         public static ComputerLastScanFact? MapLastScan(RMMLogScan? scanLog,
             TimeZoneInfo endpointZone) {
 
-            var scanlog = scanLog?.Result?.Scanlog;
+            var scanLogDetail = scanLog?.Result?.Scanlog;
             // An empty Records list falls through to Logs.
-            var records = scanlog?.Records is { Count: > 0 } completed
+            var records = scanLogDetail?.Records is { Count: > 0 } completed
                 ? completed
-                : scanlog?.Logs;
+                : scanLogDetail?.Logs;
             if (records is null || records.Count == 0) return null;
 
             // Null records are skipped; if every record is null, the result is null.

@@ -149,11 +149,7 @@ namespace Guardian.Core.Options.Writable
             }
 
             // Section keys in the file may differ in case from T's properties and still bind.
-            T loaded = sectionNode.ToJsonString() is var sectionJson
-                ? JsonSerializer.Deserialize<T>(sectionJson, JsonDefaults.CaseInsensitive) ?? new T()
-                : new T();
-
-            return loaded;
+            return JsonSerializer.Deserialize<T>(sectionNode.ToJsonString(), JsonDefaults.CaseInsensitive) ?? new T();
         }
 
         private void Save(T value)
