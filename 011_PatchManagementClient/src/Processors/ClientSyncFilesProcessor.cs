@@ -748,11 +748,11 @@ namespace Patch.Management.Client.Processors
                                         // than the verified download. A non-null answer is the
                                         // reason that target is not verified, and the package
                                         // stops before msiexec runs.
-                                        string? blob = StepExitCodePolicy.UnverifiedMsiexecTarget(parameters, downloadedFile);
-                                        if (blob != null)
+                                        string? unverifiedReason = StepExitCodePolicy.UnverifiedMsiexecTarget(parameters, downloadedFile);
+                                        if (unverifiedReason != null)
                                         {
-                                            _logger.LogError("start msiexec: {Reason}; the package stops", blob);
-                                            MarkFailed(clientResult, "signature check failed: " + blob);
+                                            _logger.LogError("start msiexec: {Reason}; the package stops", unverifiedReason);
+                                            MarkFailed(clientResult, "signature check failed: " + unverifiedReason);
                                             stopped = true;
                                             // This break leaves only the switch. The stopped flag
                                             // is what ends the step loop below.
@@ -785,8 +785,8 @@ namespace Patch.Management.Client.Processors
                                 case "sync update":
                                     // A failed sync throws, so the outer catch marks the result
                                     // Fail and the package Failed, and no later step runs.
-                                    bool isSuccessed = await _serverApi.SyncPackageFilesAsync(package.Id, _jsonPath + $"/syncFilesUpdate.json", package);
-                                    if (!isSuccessed)
+                                    bool synced = await _serverApi.SyncPackageFilesAsync(package.Id, _jsonPath + $"/syncFilesUpdate.json", package);
+                                    if (!synced)
                                     {
                                         // The remaining steps install from the previous files: never run
                                         // them on a failed synchronization.
@@ -823,15 +823,15 @@ namespace Patch.Management.Client.Processors
                                     string executable = CreatePath(step.file, step.file, path);
                                     _logger.LogInformation(step.action + " -- " + executable);
                                     string startExecutableParameters = _templates.ExpandLegacy(step.attributes, templateContext);
-                                    int? runCode2 = await RunServicingStepAsync(run, timeoutMs,
+                                    int? startExecutableRunCode = await RunServicingStepAsync(run, timeoutMs,
                                         () => _processRunner.RunExecutable(executable, startExecutableParameters, timeoutMs));
-                                    if (runCode2 is null)
+                                    if (startExecutableRunCode is null)
                                     {
                                         MarkFailed(clientResult, "servicing busy: another install is running");
                                         stopped = true;  // retried with the next sync
                                         break;
                                     }
-                                    int startExecutableCode = runCode2.Value;
+                                    int startExecutableCode = startExecutableRunCode.Value;
                                     if (StepExitCodePolicy.HasExitCodeLists(step))
                                         ApplyExitCodeLists(step, startExecutableCode, clientResult);
                                     else if (startExecutableCode == -1)
@@ -1022,13 +1022,13 @@ namespace Patch.Management.Client.Processors
                         // An exact entry admits only a current version lower than it. For example,
                         // with "5.0" listed, 4.9 is eligible, while 5.0 and 5.1 are not.
                         var cVersion = new Version(currentVersion);
-                        var eligbVersion = new Version(eVersion);
+                        var eligibleParsed = new Version(eVersion);
 
-                        var result = cVersion.CompareTo(eligbVersion);
+                        var result = cVersion.CompareTo(eligibleParsed);
 
                         if (result > 0)
                         {
-                            _logger.LogInformation($"currentVersion is greater than {eligbVersion}");
+                            _logger.LogInformation($"currentVersion is greater than {eligibleParsed}");
                             include = false;
                         }
                         else if (result < 0)
@@ -1190,19 +1190,18 @@ namespace Patch.Management.Client.Processors
             _activities.SetStatus(packageId, status);
         }
 
-        private string CreatePath(string file, string path, string value)
+        private string CreatePath(string file, string path, string folder)
         {
             // When the file name contains this text, in any case, every {...} placeholder in path
             // becomes the folder plus a backslash. For example, "{X}app.exe" with "C:\P" gives
             // "C:\P\app.exe". Otherwise the result is the folder, a backslash and the path.
             if (file.ToLower().Contains("vanir"))
             {
-                var withVanir = System.Text.RegularExpressions.Regex.Replace(path, "{.*?}", value + @"\");
-                return withVanir;
+                return System.Text.RegularExpressions.Regex.Replace(path, "{.*?}", folder + @"\");
             }
             else
             {
-                return value + @"\" + path;
+                return folder + @"\" + path;
             }
         }
 

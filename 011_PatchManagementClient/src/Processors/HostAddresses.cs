@@ -68,12 +68,12 @@ public static class HostAddresses
         if (!IPAddress.TryParse(a, out var parsedA) || !IPAddress.TryParse(b, out var parsedB))
             return string.CompareOrdinal(a, b);
 
-        var ax = Normalize(parsedA).GetAddressBytes();
-        var bx = Normalize(parsedB).GetAddressBytes();
-        if (ax.Length != bx.Length) return ax.Length.CompareTo(bx.Length);
+        var bytesA = Normalize(parsedA).GetAddressBytes();
+        var bytesB = Normalize(parsedB).GetAddressBytes();
+        if (bytesA.Length != bytesB.Length) return bytesA.Length.CompareTo(bytesB.Length);
 
-        for (var i = 0; i < ax.Length; i++)
-            if (ax[i] != bx[i]) return ax[i].CompareTo(bx[i]);
+        for (var i = 0; i < bytesA.Length; i++)
+            if (bytesA[i] != bytesB[i]) return bytesA[i].CompareTo(bytesB[i]);
 
         return 0;
     }

@@ -235,8 +235,7 @@ public class ServerApiClient : IServerApiClient
         }
         _logger.LogInformation("Syncing files for package {PackageId} with {ServerIp}", packageId, serverIp);
 
-        bool success = await _packageFileSync.SyncFilesAsync(serverIp, clientName, packageId, manifestJsonPath, details, ct);
-        return success;
+        return await _packageFileSync.SyncFilesAsync(serverIp, clientName, packageId, manifestJsonPath, details, ct);
     }
 
     public async Task<bool> SendStatusResponseAsync(StatusRequest statusRequest, CancellationToken ct = default)
@@ -598,14 +597,14 @@ public class ServerApiClient : IServerApiClient
                 {
                     found.Add(candidate);
                 }
-                bool own2 = own != null && Patch.Management.Core.Helpers.Endpoint.DiscoveryBrand.ProductOf(text) == own;
-                if (own2)
+                bool isOwnProduct = own != null && Patch.Management.Core.Helpers.Endpoint.DiscoveryBrand.ProductOf(text) == own;
+                if (isOwnProduct)
                 {
                     sameProduct.Add(candidate);   // verified (keyed or keyless) answer of this endpoint's own product
                 }
                 // Even when stopAt matches, the scan stops only on a same-product answer or a
                 // Guardian-host answer, unless the own product is unknown.
-                if (stopAt != null && stopAt(candidate) && (own == null || own2 || guardianHost?.Invoke(candidate) == true))
+                if (stopAt != null && stopAt(candidate) && (own == null || isOwnProduct || guardianHost?.Invoke(candidate) == true))
                 {
                     break;
                 }

@@ -9,15 +9,12 @@ namespace Patch.Management.Client.WindowsUpdate;
 /// Pulls the client's live Windows Update state into a <see cref="WuHostInventory"/> for a
 /// lan-inventory-v1 POST. Registry keys and value names follow the Rust legacy agent's
 /// windows_update.rs (the source of truth) and the proven PS1 scan: these are standardized Windows
-/// interfaces, so a wrong key is a wrong reading, not a missing permission. Keys read here are
-/// referenced in docs/PATCH_MANAGEMENT_SPEC.md#window-registry-keys-reference.
-/// If a docs registry row and code disagree, bump the row's code-reference sha256 once you confirm;
-/// do not mass-rewrite here first (fail-mode discipline).
+/// interfaces, so a wrong key is a wrong reading, not a missing permission.
 /// </summary>
 public sealed class WuInventoryCollector(IRegistryHelper registry, IWuSystemProbe probe, ICapabilityProvider capabilities, TimeProvider time, WuInstallStateStore? install = null, WuEventOutbox? outbox = null, WuRebootStateStore? reboot = null, WuNativeWuBackupStore? nativeBackup = null, WuAgentSelfCheck? selfCheck = null
 )
 {
-	#region Registry paths (docs/PATCH_MANAGEMENT_SPEC.md#window-registry-keys-reference)
+	#region Registry paths
 
 	internal const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 	internal const string WinlogonKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";

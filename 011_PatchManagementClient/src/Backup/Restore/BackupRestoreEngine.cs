@@ -375,9 +375,9 @@ public sealed class BackupRestoreEngine
                 StringComparison.OrdinalIgnoreCase));
             // Folder restores go under the requester's profile. A requester with no loaded profile
             // fails as no_profile.
-            if (forLogon == null || !_fs.TryNormalizeRoot(forLogon.ProfilePath, out var root2))
+            if (forLogon == null || !_fs.TryNormalizeRoot(forLogon.ProfilePath, out var profileRoot))
                 return ("no_profile", null);
-            basePath = root2;
+            basePath = profileRoot;
         }
 
         if (!ProtectedFolders.TryEnsureChild(_security, Staging, out var reason))
