@@ -50,7 +50,7 @@ public sealed class WpfDialogs : IConsoleDialogs
 		{
 			AcceptsReturn = false,
 			TextWrapping = TextWrapping.Wrap,
-			MaxLength = 500,
+			MaxLength = AdminRequests.MaxReason,
 			Height = 56,
 			Margin = new Thickness(0, 4, 0, 4),
 		};
