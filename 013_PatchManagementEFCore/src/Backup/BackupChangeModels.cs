@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Patch.Management.EFCore.Backup;
 
-/// <summary>Idempotency + submitted-generation record (plan §3.7).</summary>
+/// <summary>Idempotency + submitted-generation record.</summary>
 [Table("backup_change_batch")]
 public sealed class BackupChangeBatchRecord
 {
@@ -25,7 +25,7 @@ public sealed class BackupChangeBatchRecord
     /// </summary>
     [Column("generation")] public long generation { get; set; }
     /// <summary>
-    /// The hold a batch opened (safeguard batch rule, §3.8), so its findings
+    /// The hold a batch opened (safeguard batch rule), so its findings
     /// can attach on the retried call — null for batches that raised nothing.
     /// </summary>
     [Column("hold_id")] public Guid? hold_id { get; set; }
@@ -72,7 +72,7 @@ public sealed class BackupHoldItemRecord
     [Column("held_at")] public DateTime held_at { get; set; }
 }
 
-/// <summary>Run report used for fleet alarms (plan §3.4).</summary>
+/// <summary>Run report used for fleet alarms.</summary>
 [Table("backup_report")]
 public sealed class BackupReportRecord
 {
@@ -98,7 +98,7 @@ public sealed class BackupReportRecord
     [Column("received_at")] public DateTime received_at { get; set; }
 }
 
-/// <summary>Per-device dedup-pool usage, recomputed after completions (plan §3.10.6).</summary>
+/// <summary>Per-device dedup-pool usage, recomputed after completions.</summary>
 [Table("backup_device_usage")]
 public sealed class BackupDeviceUsageRecord
 {

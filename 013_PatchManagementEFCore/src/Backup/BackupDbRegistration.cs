@@ -7,7 +7,7 @@ using Patch.Management.EFCore.Context;
 namespace Patch.Management.EFCore.Backup;
 
 /// <summary>
-/// Registration for the backup server's own context (S1 plan §6.2).
+/// Registration for the backup server's own context.
 /// Resolves the same PG connection string as the management context via
 /// <see cref="DbProviderConfig.ResolvePostgresConnectionString"/>, under
 /// its own migrations history table.

@@ -72,7 +72,7 @@ public sealed class BackupDeviceRecord
     [Column("key_thumbprint")] public string key_thumbprint { get; set; } = "";
     [Column("machine_fingerprint")] public string machine_fingerprint { get; set; } = "";
     [Column("machine_uid")] public Guid machine_uid { get; set; }
-    /// <summary>Display only — enrollment fields are unauthenticated (§3.6).</summary>
+    /// <summary>Display only — enrollment fields are unauthenticated.</summary>
     [Column("hostname")] public string? hostname { get; set; }
     [Column("agent_version")] public string agent_version { get; set; } = "";
     [Column("enrolled_at")] public DateTime enrolled_at { get; set; }
@@ -104,7 +104,7 @@ public sealed class BackupRootRecord
     [Column("updated_at")] public DateTime updated_at { get; set; }
 }
 
-/// <summary>Aggregate "file" row (plan §3.8): one per (device,root,path) ever seen.</summary>
+/// <summary>Aggregate "file" row: one per (device,root,path) ever seen.</summary>
 [Table("backup_file")]
 public sealed class BackupFileRecord
 {
@@ -165,7 +165,7 @@ public sealed class BackupRevisionRecord
     [Column("committed_at")] public DateTime committed_at { get; set; }
 
     /// <summary>Where the revision's bytes live: the local chunk store, or (past
-    /// the retention window) only in the WORM vault (cloud sync plan §2.2).</summary>
+    /// the retention window) only in the WORM vault.</summary>
     [Column("location")] public string location { get; set; } = LocationLocal;
     /// <summary>Cloud copy state: null (no cloud copy yet), <c>committed</c>,
     /// <c>purged</c> or <c>failed</c>.</summary>
@@ -177,7 +177,7 @@ public sealed class BackupRevisionRecord
     [Column("cloud_manifest")] public byte[]? cloud_manifest { get; set; }
 }
 
-/// <summary>A file version's full ordered chunk list (plan §3.3); powers restore + rechunk planning.</summary>
+/// <summary>A file version's full ordered chunk list; powers restore + rechunk planning.</summary>
 [Table("backup_revision_chunk")]
 public sealed class BackupRevisionChunkRecord
 {
@@ -196,7 +196,7 @@ public sealed class BackupRevisionChunkRecord
 }
 
 /// <summary>
-/// Device-scoped chunk registry (plan §3.4).
+/// Device-scoped chunk registry.
 /// </summary>
 [Table("backup_chunk")]
 public sealed class BackupChunkRecord
@@ -217,7 +217,7 @@ public sealed class BackupChunkRecord
     [Column("stored_sha256")] public string stored_sha256 { get; set; } = "";
     /// <summary>
     /// SHA-256 of the encrypted parts as stored in the WORM vault (length ==
-    /// size_stored): the v3 manifest's per-part hash (cloud sync plan §2.1).
+    /// size_stored): the v3 manifest's per-part hash.
     /// Defaulting to stored_sha256 is exact while the client compression stub
     /// stores parts byte-identical; nulls (rows created before the column
     /// existed) stay pending and hash on demand before the first upload.

@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace Patch.Management.EFCore.Backup;
 
 /// <summary>
-/// An operator-initiated restore (operator-restore plan §2.5). Delivery rides
+/// An operator-initiated restore. Delivery rides
 /// the finalize ack, so the row lives as long as its device is still
 /// negotiating. Two bounds keep leakage off: <see cref="expires_at"/> ends a
 /// session the device stopped answering (checked at every read and claim, so

@@ -4,10 +4,10 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace Patch.Management.EFCore.Backup;
 
 /// <summary>
-/// The v2 enrollment roster (rev-3 §2.3): the single source of truth for
+/// The v2 enrollment roster: the single source of truth for
 /// who this store serves — admitted at enrollment, removed via a signed
-/// rev-3 revocation (§2.8), never by silence (§2.9) — published and
-/// self-verified by the WOB-roster channel on every cycle (§2.5).
+/// revocation, never by silence — published and
+/// self-verified by the WOB-roster channel on every cycle.
 /// </summary>
 [Table("backup_roster_entry")]
 public sealed class BackupRosterEntryRecord
@@ -17,11 +17,11 @@ public sealed class BackupRosterEntryRecord
     /// </summary>
     [Column("device_id")] public Guid device_id { get; set; }
 
-    /// <summary>Fixed at enrollment, never silently changed (§2.3).</summary>
+    /// <summary>Fixed at enrollment, never silently changed.</summary>
     [Column("machine_fingerprint")] public string machine_fingerprint { get; set; } = "";
 
     /// <summary>This device's <c>adopt_until</c> agreement grace, recorded
-    /// at enrollment from its then-current policy (§2.6): once this passes
+    /// at enrollment from its then-current policy: once this passes
     /// and the device still has no catalog, that is an explicit authority
     /// act — 410, REGISTRY_MISSING eviction, sweep cleanup — never silence.</summary>
     [Column("adopt_until")] public DateTime adopt_until { get; set; }
@@ -33,8 +33,8 @@ public sealed class BackupRosterEntryRecord
 }
 
 /// <summary>
-/// One row per machine's most recent managed-retention execution on a store
-/// (retention-ui plan §6): one row per run regardless of outcome, overwritten
+/// One row per machine's most recent managed-retention execution on a store:
+/// one row per run regardless of outcome, overwritten
 /// on each run — so the fleet view needs no device authentication, and the
 /// same storage holds for a previewing UI or a governed apply alike.
 /// </summary>
@@ -48,7 +48,7 @@ public sealed class BackupDeviceRetentionRecord
     [Column("ran_at")] public DateTime ran_at { get; set; }
     /// <summary>The canonical <c>RetentionRunReport.DryRun</c> bit, used raw.</summary>
     [Column("dry_run")] public bool dry_run { get; set; }
-    /// <summary>Count-only digest of the report — never its examples (plan §6).</summary>
+    /// <summary>Count-only digest of the report — never its examples.</summary>
     [Column("revisions")] public int revisions { get; set; }
     [Column("files")] public int files { get; set; }
     /// <summary>
@@ -56,7 +56,7 @@ public sealed class BackupDeviceRetentionRecord
     /// </summary>
     [Column("deferred")] public int deferred { get; set; }
     /// <summary><see cref="revisions"/> + <see cref="files"/> — what it applied,
-    /// reachable or not (retention-b8 plan §3).</summary>
+    /// reachable or not.</summary>
     [Column("evicted")] public int evicted { get; set; }
     [Column("held")] public bool held { get; set; }
     [Column("capped")] public bool capped { get; set; }

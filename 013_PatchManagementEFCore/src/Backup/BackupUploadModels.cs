@@ -60,14 +60,14 @@ public sealed class BackupUploadChunkRecord
     [Column("sha256")] public string sha256 { get; set; } = "";
     [Column("len")] public int len { get; set; }
     /// <summary>Staged part location (local store) or the WORM vault locator
-    /// wedge (cloud materialize, plan §2.5). Null while Needed is true — those
+    /// wedge (cloud materialize). Null while Needed is true — those
     /// parts travel in the finalize body.</summary>
     [Column("chunk_key")] public string? chunk_key { get; set; }
     /// <summary>
     /// Tells whether the server still has to receive this part. chunk_key stays null while it is
     /// true.
     /// </summary>
-    [Column("needed")] public bool needed { get; set; } // S1 plan §3.9
+    [Column("needed")] public bool needed { get; set; }
     /// <summary>
     /// Null until the part has been received.
     /// </summary>

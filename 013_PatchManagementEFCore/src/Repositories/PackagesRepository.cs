@@ -29,8 +29,7 @@ public class PackagesRepository : IPackagesRepository
     {
       var context = scope.ServiceProvider.GetRequiredService<PatchManagementContext>();
       // Deleted rows are not filtered out here, unlike GetAll.
-      var record = await context.Packages.AsNoTracking().Where(a => a.id.Equals(id)).FirstOrDefaultAsync();
-      return record;
+      return await context.Packages.AsNoTracking().Where(a => a.id.Equals(id)).FirstOrDefaultAsync();
     }
   }
 
@@ -41,8 +40,7 @@ public class PackagesRepository : IPackagesRepository
       var context = scope.ServiceProvider.GetRequiredService<PatchManagementContext>();
       // Matches on package_id, not the numeric id, and deleted rows are included. If several rows
       // share the id, whichever the database returns first wins.
-      var record = await context.Packages.AsNoTracking().Where(a => a.package_id.Equals(packageId)).FirstOrDefaultAsync();
-      return record;
+      return await context.Packages.AsNoTracking().Where(a => a.package_id.Equals(packageId)).FirstOrDefaultAsync();
     }
   }
 
@@ -51,11 +49,10 @@ public class PackagesRepository : IPackagesRepository
     using (IServiceScope scope = _serviceProvider.CreateScope())
     {
       var context = scope.ServiceProvider.GetRequiredService<PatchManagementContext>();
-      var records = await context.Packages
+      return await context.Packages
           .Where(a => a.is_deleted == false)
           .AsNoTracking()
           .ToListAsync();
-      return records;
     }
   }
 
@@ -64,11 +61,10 @@ public class PackagesRepository : IPackagesRepository
     using (IServiceScope scope = _serviceProvider.CreateScope())
     {
       var context = scope.ServiceProvider.GetRequiredService<PatchManagementContext>();
-      var records = await context.Packages
+      return await context.Packages
           .Where(a => a.is_active == true && a.is_deleted == false)
           .AsNoTracking()
           .ToListAsync();
-      return records;
     }
   }
 
@@ -78,11 +74,10 @@ public class PackagesRepository : IPackagesRepository
     {
       var context = scope.ServiceProvider.GetRequiredService<PatchManagementContext>();
       // Ordered by updated_at only, and deleted rows are not excluded.
-      var record = await context.Packages
+      return await context.Packages
           .AsNoTracking()
           .OrderByDescending(a => a.updated_at)
           .FirstOrDefaultAsync();
-      return record;
     }
   }
 

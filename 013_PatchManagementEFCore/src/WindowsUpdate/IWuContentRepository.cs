@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Patch.Management.EFCore.WindowsUpdate
 {
-    // controller.md § 10.1 (schema v7): the WU content descriptor catalog —
+    // Schema v7: the WU content descriptor catalog —
     // the one place the server records what a WU content hash means.
     public interface IWuContentRepository
     {

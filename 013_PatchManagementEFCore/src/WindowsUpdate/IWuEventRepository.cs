@@ -10,7 +10,7 @@ namespace Patch.Management.EFCore.WindowsUpdate
     /// </summary>
     public interface IWuEventRepository
     {
-        /// <summary>Insert rows; UID collisions are conflict-ignored (at-least-once, controller.md § 6.9). The returned UIDs are the rows actually inserted.</summary>
+        /// <summary>Insert rows; UID collisions are conflict-ignored (at-least-once). The returned UIDs are the rows actually inserted.</summary>
         Task<IReadOnlyCollection<Guid>> AddAsync(IReadOnlyList<WuEventRecord> events, CancellationToken ct = default);
         Task<int> CountPendingAsync(CancellationToken ct = default);
         Task<IReadOnlyList<WuEventRecord>> GetPendingAsync(int limit, CancellationToken ct = default);

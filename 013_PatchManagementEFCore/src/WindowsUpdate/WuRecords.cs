@@ -19,14 +19,14 @@ public class WuContent
     public string mirror_state { get; set; }      // "none" | "working" | "never-tried" | "failing" [| "blacklisted"]
     public long size_bytes { get; set; }
     public short priority_class { get; set; }     // Bulk=0 Normal=1 Interactive=2 Expedite=3
-    public int priority { get; set; }             // the mechanism's number, verbatim: BITS-class 0-3 (ADMIN-SPEC §6)
+    public int priority { get; set; }             // the mechanism's number, verbatim: BITS-class 0-3
     public string? line { get; set; }             // the OS line (ProductV2 — "Windows-11-26100") this content fetch serves
-    public string role { get; set; }              // "immediate" | "prestage" | "continuous" — the 'priority' queue (ADMIN-SPEC §6.2)
+    public string role { get; set; }              // "immediate" | "prestage" | "continuous" — the 'priority' queue
     public int file_order { get; set; }           // part order inside an update; the declared xml is the ladder
     public int? checkpoint_build { get; set; }    // evaluation checkpoint
     public int? checkpoint_ubr { get; set; }
     public DateTimeOffset? deadline_at { get; set; }  // from the deadline's eligibility base
-    public bool expedite { get; set; }             // OS-headroom exception (ADMIN-SPEC §3.6 step 1)
+    public bool expedite { get; set; }             // OS-headroom exception
     public long? expedite_budget_mb { get; set; }  // exception cap; collision → none
     public string state { get; set; }            // desired / downloading / verified / lost / obsolete
     public long bytes_done { get; set; }

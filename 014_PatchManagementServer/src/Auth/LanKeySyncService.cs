@@ -10,8 +10,8 @@ using Patch.Management.Core.Models;
 
 namespace Patch.Management.Server.Auth;
 
-/// <summary>Keeps this agent's LAN keys current against the version the coordinator reports
-/// (ARCHITECTURE 5.4). A cheap version compare runs in front of the fetch, so the keys are only
+/// <summary>Keeps this agent's LAN keys current against the version the coordinator reports.
+/// A cheap version compare runs in front of the fetch, so the keys are only
 /// fetched when they changed.</summary>
 public sealed class LanKeySyncService
 {

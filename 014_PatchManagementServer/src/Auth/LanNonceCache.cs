@@ -2,7 +2,7 @@ using Patch.Management.Core.Auth;
 
 namespace Patch.Management.Server.Auth;
 
-/// <summary>Replay cache (ARCHITECTURE 6.5): a (kid, nonce) seen once inside the clock window is refused as a
+/// <summary>Replay cache: a (kid, nonce) seen once inside the clock window is refused as a
 /// replay. A cached nonce can only be evicted after its lifetime has passed, and by then the
 /// signature has a stale timestamp and would fail the clock check anyway, so the order of checks cannot
 /// turn an eviction into acceptance.</summary>
@@ -48,9 +48,9 @@ public sealed class LanNonceCache
 			if (_expiry.Count >= _capacity)
 				return false;
 
-			var until2 = now + PmAuthConstants.NonceLifetime;
-			_expiry[key] = until2;
-			_order.Enqueue((key, until2));
+			var expiresAt = now + PmAuthConstants.NonceLifetime;
+			_expiry[key] = expiresAt;
+			_order.Enqueue((key, expiresAt));
 			return true;
 		}
 	}

@@ -1,6 +1,6 @@
 namespace Patch.Management.Server.Auth;
 
-/// <summary>Declares the largest request body a LAN route accepts (ARCHITECTURE 6.7), bounding what an
+/// <summary>Declares the largest request body a LAN route accepts, bounding what an
 /// unauthenticated LAN caller can make the agent read.</summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false)]
 public sealed class LanRequestSizeLimitAttribute : Attribute

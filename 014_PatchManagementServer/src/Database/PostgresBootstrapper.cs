@@ -143,8 +143,7 @@ public sealed class PostgresBootstrapper
                 "SELECT 1 FROM pg_roles WHERE rolname = $1", conn);
             check.Parameters.AddWithValue(PmRoleName);
 
-            var existing = await check.ExecuteScalarAsync() is not null;
-            return existing;
+            return await check.ExecuteScalarAsync() is not null;
         }
         catch (Exception ex)
         {

@@ -39,14 +39,14 @@ namespace Patch.Management.EFCore.Repositories.Interface
 
         /// <summary>
         /// Mark rows committed_to_server=-1 for this server: rejected 4xx from
-        /// an accepting server. The row stays deliverable on another server
-        /// (v6.4.0.7 plan §5.1); de-listing the server is what retires it.
+        /// an accepting server. The row stays deliverable on another server;
+        /// de-listing the server is what retires it.
         /// Ignores rows already synced or already given up on THIS server.
         /// </summary>
         Task MarkUploadGivenUp(List<int> ids, string reason);
 
         /// <summary>
-        /// v6.4.0.7 plan §5.4, § 12 Q5: retire delivered rows and per-server
+        /// Retire delivered rows and per-server
         /// exhausted rows past SyncedDataGracePeriod (dedicated short-window
         /// knob, decoupled from UpdateHistoryPeriodInDays); never-de-listed
         /// servers keep their undeliverable rows forever (satellite store,
