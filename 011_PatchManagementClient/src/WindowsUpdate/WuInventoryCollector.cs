@@ -155,7 +155,7 @@ public sealed class WuInventoryCollector(IRegistryHelper registry, IWuSystemProb
 		{
 			// The durable install record is the single phase truth; ClientState.Phase is only a legacy
 			// fallback. The tray hint hydrates into that same state store on its next heartbeat, so no
-			// second place ever disagrees (Bundle 16, DECISIONS.md 08db5c1).
+			// second place ever disagrees.
 			Phase = installState?.Phase ?? state.Phase ?? "idle",
 			PhaseEnteredAt = installState?.PhaseEnteredAt ?? state.PhaseEnteredAt,
 			ReleaseId = installState?.ReleaseId is > 0 ? installState.ReleaseId : null,
@@ -170,7 +170,7 @@ public sealed class WuInventoryCollector(IRegistryHelper registry, IWuSystemProb
 			DroppedEvents = installState?.DroppedEvents ?? 0,
 			// PmAgentheartbeatContract suppression cell: the reason a disabled capability is
 			// structurally absent from the header, so the server's audit shows the reason not just
-			// the absence (Bundle 22).
+			// the absence.
 			SuppressedReason = capabilities.SuppressedReason("wu-inventory-v1"),
 			// Roll-up self-check outcome; null while the agent binary lives outside the upgrade set's
 			// naming convention (dev checkouts) to keep laboratory paths off the wire.
@@ -284,7 +284,7 @@ public sealed class WuInventoryCollector(IRegistryHelper registry, IWuSystemProb
 		// own renames never do.
 		var pendingReboot = sources.Any(s => s.Kind == "hard");
 		inventory.PendingReboot = pendingReboot;
-		// Durable timer (03-clean-room.md decision 24): stamped once when pending becomes true
+		// Durable timer: stamped once when pending becomes true
 		// this generation, kept while pending (a WU patch Tuesday must not reset the clock).
 		// A CBS self-clear (cleared with no WU reboot action -- pre-release dirty state) or a
 		// fresh boot under the same sticky clock restamps.
