@@ -23,8 +23,9 @@ internal class Program
         // Another live process with the recorded id and the same name means an agent already runs
         // for this user, so this one quits. An id reused by an unrelated process is ignored, and
         // the record is overwritten below.
-        if (pid != 0 && pid != System.Diagnostics.Process.GetCurrentProcess().Id && System.Diagnostics.Process.GetProcesses().Count(p =>
-                p.Id == pid && p.ProcessName == System.Diagnostics.Process.GetCurrentProcess().ProcessName) > 0)
+        var self = System.Diagnostics.Process.GetCurrentProcess();
+        if (pid != 0 && pid != self.Id && System.Diagnostics.Process.GetProcesses().Count(p =>
+                p.Id == pid && p.ProcessName == self.ProcessName) > 0)
         {
             key?.Dispose();
             userKey.Dispose();
@@ -32,7 +33,7 @@ internal class Program
             return 0;
         }
         // Recorded before the message loop starts, so a second launch sees it straight away.
-        key?.SetValue("TrayAgentProcessId", System.Diagnostics.Process.GetCurrentProcess().Id.ToString(),
+        key?.SetValue("TrayAgentProcessId", self.Id.ToString(),
             Microsoft.Win32.RegistryValueKind.String);
         key?.Dispose();
         userKey.Dispose();
