@@ -1,9 +1,12 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Net.Http;
+using System.Text.Json;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
+using Guardian.Clients.GuardianServerService;
 using Guardian.Models.Awareness;
 using Guardian.Services.Interfaces;
 
@@ -156,8 +159,16 @@ public sealed partial class AwarenessViewModel : PageViewModel {
     [RelayCommand(CanExecute = nameof(CanSync))]
     private async System.Threading.Tasks.Task SyncAsync() {
         // A manual sync is not cancelled with the page, so it always finishes and applies its
-        // answer.
-        Apply(await _awareness.SyncAsync(System.Threading.CancellationToken.None));
+        // answer. A transport failure is shown in the page's notice, as a failed load is.
+        try {
+            Apply(await _awareness.SyncAsync(System.Threading.CancellationToken.None));
+        }
+        catch (Exception ex) when (ex is ServerUnreachableException or HttpRequestException
+            or JsonException or TaskCanceledException or IOException) {
+            ErrorText = ex is ServerUnreachableException unreachable ? unreachable.Message
+                : "The server service did not answer. Try again, or run the connection test in Tools.";
+            return;
+        }
         _toast.Info(this, Resources.Strings.AwarenessSynced);
     }
 
