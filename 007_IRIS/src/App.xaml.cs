@@ -85,9 +85,9 @@ namespace IRIS
             var existingProcess = System.Diagnostics.Process.GetProcesses().FirstOrDefault(x => (x.ProcessName == processName || x.ProcessName == proc.ProcessName || x.ProcessName == proc.ProcessName + ".vshost") && x.Id != proc.Id);
             if (existingProcess != null)
             {
-                // Arguments are joined with commas, so a path containing a comma is split into two
-                // entries by the receiver.
-                CommunicationHelper.SendMessage(existingProcess.MainWindowHandle, string.Join(",", args));
+                // Arguments are joined with '|', which no Windows path can hold, so the receiver
+                // gets each path back whole.
+                CommunicationHelper.SendMessage(existingProcess.MainWindowHandle, string.Join("|", args));
                 // This copy exits once its files are handed over; only the first copy shows a
                 // window.
                 Current.Shutdown();

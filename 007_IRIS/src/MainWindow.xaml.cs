@@ -188,8 +188,8 @@ namespace IRIS
                     if (Application.Current.MainWindow.WindowState == WindowState.Minimized)
                         Application.Current.MainWindow.WindowState = WindowState.Normal;
                     CommunicationHelper.SetForegroundWindow(new WindowInteropHelper(Application.Current.MainWindow).Handle);
-                    // Reverses the comma join done by the sending copy.
-                    string[] args = messageString.Split(',');
+                    // Reverses the '|' join done by the sending copy.
+                    string[] args = messageString.Split('|');
                     HandleParameter(args);
                     handled = true;
                 }
