@@ -28,8 +28,10 @@ namespace IRIS.Tests
         {
             using var api = new IrisScanApi { PendingAnswers = 0 };
             UseApi(api);
+            SettingsHelper.Update(nameof(AppSettings.AutomaticallyDeleteInfectedFiles), true);
             var known = Write("known.bin", new byte[] { 1, 2, 3 });
             api.Known(Hash(known), dirty: true);
+            var gone = Path.Combine(_dir.FullName, "gone.bin");
             var unknown = Write("unknown.txt", "plain text"u8.ToArray());
             var big = Path.Combine(_dir.FullName, "big.bin");
             using (var stream = File.Create(big))
@@ -37,13 +39,17 @@ namespace IRIS.Tests
             var service = new IrisService(new ApiClient(), null);
             var viewModel = new MainWindowViewModel(service);
 
-            viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { known, unknown, big }));
+            viewModel.DroppedFileCommand.Execute(new DragEventArgs(new[] { known, gone, unknown, big }));
             var rows = viewModel.FilesDropped.ToList();
             for (var i = 0; i < 300 && rows.Any(r => !r.IsFinished); i++)
                 await Task.Delay(100);
 
-            Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Clean, FileStatus.Error }, rows.Select(r => r.Status));
-            Assert.Equal("Skipped Scanning due to filesize", rows[2].Progress);
+            // A file that cannot be opened fails its own row; the files after it are still scanned.
+            Assert.Equal(new[] { FileStatus.Dirty, FileStatus.Error, FileStatus.Clean, FileStatus.Error }, rows.Select(r => r.Status));
+            Assert.Equal("Skipped Scanning due to filesize", rows[3].Progress);
+            // The infected row is taken off the list and the rest are numbered from one again.
+            await Until(() => viewModel.FilesDropped.Count == 3);
+            Assert.Equal(new[] { 1, 2, 3 }, viewModel.FilesDropped.Select(r => r.Id));
         }
 
         [Fact]
@@ -147,6 +153,7 @@ namespace IRIS.Tests
         {
             SettingsHelper.Update(nameof(AppSettings.IrisEndpointUrl), $"http://127.0.0.1:{api.Port}/iris");
             SettingsHelper.Update(nameof(AppSettings.RecheckDelay), 0);
+            SettingsHelper.Update(nameof(AppSettings.AutomaticallyDeleteInfectedFiles), false);
         }
 
         private string Write(string name, byte[] content)

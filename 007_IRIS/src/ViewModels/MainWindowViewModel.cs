@@ -188,7 +188,9 @@ namespace IRIS.ViewModels
                     data.Status = FileStatus.Pending;
                     data.Progress = "Hash Checking";
 
-                    using FileStream localFileStream = File.OpenRead(data.Path);
+                    using FileStream localFileStream = OpenForScan(data);
+                    if (localFileStream is null)
+                        continue;
 
                     var localFileHash = CryptoHelper.CalcSHA256HashString(localFileStream);
                     var localFileSize = localFileStream.Length;
@@ -265,11 +267,13 @@ namespace IRIS.ViewModels
                     CurrentInProgressCount--;
                     UpdateStatus();
                     // The setting named AutomaticallyDeleteInfectedFiles removes the row from the
-                    // list, after a one-second pause so the result can be seen.
+                    // list, after a one-second pause so the result can be seen, and renumbers the
+                    // rest as deleting a row does.
                     if (SettingsHelper.GetSettings() != null && SettingsHelper.GetSettings().AutomaticallyDeleteInfectedFiles && data.Status == FileStatus.Dirty)
                     {
                         await Task.Delay(TimeSpan.FromSeconds(1));
                         FilesDropped.Remove(data);
+                        FilesDropped = ArrangeIds(FilesDropped.ToList());
                     }
 
                     UpdateStatus();
@@ -325,6 +329,26 @@ namespace IRIS.ViewModels
                 var a when a != null && a.ToLower().Contains("exception") => FileStatus.ErrorUnknown,
                 _ => FileStatus.Queued,
             };
+        }
+
+        /// <summary>
+        /// Opens the row's file. A file that cannot be opened (gone, locked or denied) finishes its
+        /// row as an error, like a file skipped for its size, and gives null.
+        /// </summary>
+        private FileStream OpenForScan(FileDropped data)
+        {
+            try
+            {
+                return File.OpenRead(data.Path);
+            }
+            catch (Exception ex)
+            {
+                data.IsFinished = true;
+                data.Progress = ex.Message;
+                data.Status = FileStatus.Error;
+                CurrentInProgressCount--;
+                return null;
+            }
         }
 
         private double ConvertBytesToMegabytes(long bytes)
