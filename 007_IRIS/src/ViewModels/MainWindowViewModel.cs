@@ -267,13 +267,12 @@ namespace IRIS.ViewModels
                     CurrentInProgressCount--;
                     UpdateStatus();
                     // The setting named AutomaticallyDeleteInfectedFiles removes the row from the
-                    // list, after a one-second pause so the result can be seen, and renumbers the
-                    // rest as deleting a row does.
+                    // list, after a one-second pause so the result can be seen, as deleting the row
+                    // does, so the rest are renumbered.
                     if (SettingsHelper.GetSettings() != null && SettingsHelper.GetSettings().AutomaticallyDeleteInfectedFiles && data.Status == FileStatus.Dirty)
                     {
                         await Task.Delay(TimeSpan.FromSeconds(1));
-                        FilesDropped.Remove(data);
-                        FilesDropped = ArrangeIds(FilesDropped.ToList());
+                        DeleteSelectedItem(data);
                     }
 
                     UpdateStatus();
